@@ -1,0 +1,7 @@
+namespace JALLETIX.Library;
+
+using UnityEngine;
+
+[AddComponentMenu("JALLETIX/Spawning/Critical Generation")]
+[DisallowMultipleComponent]
+public sealed class JALLETIXCriticalGeneration : MonoBehaviour { public int Order; }
