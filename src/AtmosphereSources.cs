@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using JALLETIX.Library.Core;
-using JALLETIX.Library.Generation;
-using JALLETIX.Library.Identity;
-using JALLETIX.Library.PrefabContracts;
 using UnityEngine;
 
 namespace JALLETIX.Library;

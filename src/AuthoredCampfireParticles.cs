@@ -30,9 +30,9 @@ internal static class AuthoredCampfireParticles
     /// <summary>
     /// Revalidated on each use, since the cached campfire can be destroyed or lose its materials.
     /// </summary>
-    private static Campfire? cachedNative;
+    private static global::Campfire? cachedNative;
 
-    [HarmonyPatch(typeof(Campfire), "Awake")]
+    [HarmonyPatch(typeof(global::Campfire), "Awake")]
     private static class CampfireAwakePatch
     {
         /// <summary>
@@ -40,19 +40,19 @@ internal static class AuthoredCampfireParticles
         /// so Awake still runs.
         /// </summary>
         [HarmonyPrefix]
-        private static void Prefix(Campfire __instance)
+        private static void Prefix(global::Campfire __instance)
         {
             try { AuthoredCampfireParticles.Apply(__instance); }
             catch (Exception exception) { Plugin.JALLETIXLog.LogWarning($"Campfire particles kept as authored: {exception.Message}"); }
         }
     }
 
-    private static void Apply(Campfire Campfire)
+    private static void Apply(global::Campfire Campfire)
     {
         if (!Campfire || !Campfire.GetComponent<JalletixCampfireAuthoring>()) { return; }
         // Nothing is copied when all three systems already have a material.
         if (!NeedsLook(Campfire.fireParticles) && !NeedsLook(Campfire.smokeParticlesOff) && !NeedsLook(Campfire.smokeParticlesLit)) { return; }
-        Campfire? native = FindNative();
+        global::Campfire? native = FindNative();
         if (!native) { return; }
         CopyLook(native!.fireParticles, Campfire.fireParticles);
         CopyLook(native.smokeParticlesOff, Campfire.smokeParticlesOff);
@@ -65,18 +65,18 @@ internal static class AuthoredCampfireParticles
         return Target && Target.TryGetComponent(out ParticleSystemRenderer renderer) && !renderer.sharedMaterial;
     }
 
-    private static Campfire? FindNative()
+    private static global::Campfire? FindNative()
     {
         if (cachedNative && HasLook(cachedNative!)) { return cachedNative; }
         cachedNative = null;
-        foreach (Campfire campfire in UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+        foreach (global::Campfire campfire in UnityEngine.Object.FindObjectsByType<global::Campfire>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (campfire && !campfire.GetComponent<JalletixCampfireAuthoring>() && HasLook(campfire)) { return cachedNative = campfire; }
         }
         return null;
     }
 
-    private static bool HasLook(Campfire Campfire)
+    private static bool HasLook(global::Campfire Campfire)
     {
         return Campfire.fireParticles && Campfire.smokeParticlesOff && Campfire.smokeParticlesLit &&
             !NeedsLook(Campfire.fireParticles) && !NeedsLook(Campfire.smokeParticlesOff) && !NeedsLook(Campfire.smokeParticlesLit);

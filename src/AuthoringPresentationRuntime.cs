@@ -2,7 +2,6 @@ using System;
 using System.Runtime.ExceptionServices;
 using System.Collections.Generic;
 using HarmonyLib;
-using JALLETIX.Library.Core;
 using UnityEngine;
 
 namespace JALLETIX.Library;

@@ -864,11 +864,11 @@ namespace JALLETIX.Library
                     // every other form against its flow material and mode. A flow with no fluid
                     // definition never counts as sharing the material, so it throws.
                     bool SharesCustomMaterial = Fluid != null
-                        && (Flow.Form == FluidSurfaceForm.Zone
+                        && (Flow.Form == JalletixNativeResolverForm.Fluid
                             ? Fluid.ZoneMaterialMode
                             : Fluid.FlowMaterialMode) == JalletixFluidMaterialMode.Custom
                         && ReferenceEquals(
-                            Flow.Form == FluidSurfaceForm.Zone
+                            Flow.Form == JalletixNativeResolverForm.Fluid
                                 ? Fluid.ZoneMaterial
                                 : Fluid.FlowMaterial,
                             Texture.Material);

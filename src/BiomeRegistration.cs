@@ -686,10 +686,10 @@ internal static class BiomeRegistration
                 // 126 sets bits 1 through 6 and leaves bit 0 clear.
                 const int ExportResolvers = 126;
                 var ExportResolverBatch = ResolverSeal.Prepare(ExportResolvers);
-                // This walks every enum value from Auroras through SporeCloud inclusive, one by
+                // This walks every enum value from Rain through SporeCloud inclusive, one by
                 // one. It assumes the values in between are contiguous. SporeCloud writes its
                 // manifest through a different source than the weather kinds.
-                for (var Resolver = (byte)JALLETIXNativeResolverKind.Auroras;
+                for (var Resolver = (byte)JALLETIXNativeResolverKind.Rain;
                      Resolver <= (byte)JALLETIXNativeResolverKind.SporeCloud;
                      Resolver++)
                 {
@@ -710,8 +710,8 @@ internal static class BiomeRegistration
                     0,
                     false,
                     0);
-                for (var Preset = (byte)JalletixNativeVisualPreset.FogSea;
-                     Preset <= (byte)JalletixNativeVisualPreset.VolcanoAshRain;
+                for (var Preset = (byte)JalletixNativeVisualPreset.Beach;
+                     Preset <= (byte)JalletixNativeVisualPreset.Nadir;
                      Preset++)
                 {
                     var Value = (JalletixNativeVisualPreset)Preset;
@@ -721,7 +721,7 @@ internal static class BiomeRegistration
                         Name,
                         Name,
                         ManifestEncoding.CreateRevision(Writer =>
-                            VisualSources.Require(Value).WriteManifest(Writer)));
+                            VisualSources.Require(Value).WriteManifest(Writer, false)));
                 }
                 NativeContentTools.CaptureForceContent();
             }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using BepInEx.Configuration;
-using JALLETIX.Library.Internal;
 
 namespace JALLETIX.Library;
 

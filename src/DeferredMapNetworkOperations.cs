@@ -222,9 +222,9 @@ namespace JALLETIX.Library
         }
 
         /// <summary>
-        /// The `or` pattern binds before `&amp;&amp;`, so this reads as (Committed or Destroying)
+        /// The `or` pattern binds before `&amp;&amp;`, so this reads as (Reserved or Active)
         /// and the destination equals Index. A slot owns progression if it is the current map index
-        /// or the destination of a committed or destroying transition.
+        /// or the destination of a reserved or active transition, the two states with a destination.
         /// </summary>
         private bool OwnsCampfireProgression(MapRun Run, int Index)
         {
@@ -232,8 +232,8 @@ namespace JALLETIX.Library
                 return true;
 
             MapTransitionCoordinator.TransitionLease.State state = Run.Transitions.Lease.Current;
-            return state is MapTransitionCoordinator.TransitionLease.State.Committed
-                or MapTransitionCoordinator.TransitionLease.State.Destroying
+            return state is MapTransitionCoordinator.TransitionLease.State.Reserved
+                or MapTransitionCoordinator.TransitionLease.State.Active
                 && Run.Transitions.Lease.DestinationIndex == Index;
         }
 
@@ -342,7 +342,7 @@ namespace JALLETIX.Library
             // which lets Replay move past this entry.
             if (!CurrentView
                 && Run.Active
-                && key.Kind == GeneratedBatchKind.Slot)
+                && key.Kind == GeneratedBatchKey.Owner.Slot)
             {
                 LazySlotGenerator.GenerateLazySlot(key.RequestIndex);
             }
@@ -422,7 +422,7 @@ namespace JALLETIX.Library
                                     "A deferred synchronized RPC lost its published object batch.");
                             }
 
-                            if (missingKey.Kind == GeneratedBatchKind.Slot)
+                            if (missingKey.Kind == GeneratedBatchKey.Owner.Slot)
                                 LazySlotGenerator.GenerateLazySlot(missingKey.RequestIndex);
 
                             // The RPC stays at the head, and everything behind it waits until its

@@ -12,12 +12,12 @@ internal static class DeterministicObjectIdentity
 {
     /// <summary>
     /// Result is the root index in hex, a colon, then the structural path; both ends must pass the
-    /// same root index and T.
+    /// same root index and T. The root index is 0 when a single root is given.
     /// </summary>
     internal static string RelativeComponentPath<T>(
         T component,
         Transform root,
-        int rootIndex)
+        int rootIndex = 0)
         where T : Component
     {
         return CanonicalRelativeComponentPath(

@@ -275,8 +275,8 @@ public sealed class JalletixEffectZoneAuthoring : MonoBehaviour
         {
             // The uint cast turns negatives into large values, so one upper-bound test rejects
             // both ends; -1 becomes 4294967295.
-            if ((uint)BundleNativeSourceTransitions[i] > (uint)JalletixEffectZoneTransition.Leave ||
-                (uint)BundleNativeSourceOperations[i] > (uint)JalletixNativeSourceOperation.Disable)
+            if ((uint)BundleNativeSourceTransitions[i] > (uint)JalletixEffectZoneTransition.Exit ||
+                (uint)BundleNativeSourceOperations[i] > (uint)JalletixNativeSourceOperation.Deactivate)
                 throw new InvalidOperationException("Effect Zone compiled native source action has an invalid transition or operation.");
             values[i] = new JalletixEffectZoneNativeSourceTrigger(
                 (JalletixEffectZoneTransition)(byte)BundleNativeSourceTransitions[i],
@@ -302,8 +302,8 @@ public sealed class JalletixEffectZoneAuthoring : MonoBehaviour
         var values = new JalletixEffectZoneFogTrigger[BundleFogTargets.Length];
         for (int i = 0; i < values.Length; i++)
         {
-            if ((uint)BundleFogTransitions[i] > (uint)JalletixEffectZoneTransition.Leave ||
-                (uint)BundleFogOperations[i] > (uint)JalletixFogZoneOperation.Disable)
+            if ((uint)BundleFogTransitions[i] > (uint)JalletixEffectZoneTransition.Exit ||
+                (uint)BundleFogOperations[i] > (uint)JalletixFogZoneOperation.Deactivate)
                 throw new InvalidOperationException("Effect Zone compiled fog action has an invalid transition or operation.");
             values[i] = new JalletixEffectZoneFogTrigger(
                 (JalletixEffectZoneTransition)(byte)BundleFogTransitions[i],
@@ -330,8 +330,8 @@ public sealed class JalletixEffectZoneAuthoring : MonoBehaviour
         var values = new JalletixEffectZoneActorSourceTrigger[transitions.Length];
         for (int i = 0; i < values.Length; i++)
         {
-            if ((uint)transitions[i] > (uint)JalletixEffectZoneTransition.Leave ||
-                (uint)operations[i] > (uint)JalletixNativeSourceOperation.Disable)
+            if ((uint)transitions[i] > (uint)JalletixEffectZoneTransition.Exit ||
+                (uint)operations[i] > (uint)JalletixNativeSourceOperation.Deactivate)
                 throw new InvalidOperationException("Effect Zone compiled actor source operation is unsupported.");
             var transition = (JalletixEffectZoneTransition)(byte)transitions[i];
             var operation = (JalletixNativeSourceOperation)(byte)operations[i];
@@ -366,7 +366,7 @@ public sealed class JalletixEffectZoneAuthoring : MonoBehaviour
         {
             // The transition is range checked, but the operation is not. An unknown operation
             // falls through to the throwing arm of the switch.
-            if ((uint)transitions[i] > (uint)JalletixEffectZoneTransition.Leave ||
+            if ((uint)transitions[i] > (uint)JalletixEffectZoneTransition.Exit ||
                 (enabled[i] && operations[i] != (int)JalletixPropOperation.SetBreakableEnabled))
                 throw new InvalidOperationException("Effect Zone compiled prop interaction transition or policy is unsupported.");
             var transition = (JalletixEffectZoneTransition)(byte)transitions[i];

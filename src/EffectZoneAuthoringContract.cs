@@ -161,7 +161,7 @@ internal static EffectZoneAuthoringContract[] CreateAll(
                 $"Biome '{Biome}' effect zone '{component.name}' has an invalid environment-fog mode.",
                 "template");
         ZoneVolumeContract.Validate(
-            component.Volume, Biome, component.name);
+            component.Volume, Biome, component.name, true);
         JalletixPresentationTransition transition = component.Transition;
         string transitionFailure =
             JalletixAuthoringValueContract.TransitionFailure(transition.CoverDelaySeconds);

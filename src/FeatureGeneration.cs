@@ -328,9 +328,9 @@ internal sealed class FeatureGeneration {
                 // occurrences of the same biome.
                 int VariationIndex = authoring == null ? 0 : Occurrence.Slots[0].CountPreviousBiomeOccurrences();
                 NativeFeatureGeneration.GenerationOperation.VariationResolution ResolveVariations = authoring == null ? null:
-                    (RequiredRoot) => authoring.PrepareVariations(RequiredRoot,
+                    new NativeFeatureGeneration.GenerationOperation.VariationResolution((RequiredRoot) => authoring.PrepareVariations(RequiredRoot,
                         (Group, Entry) => ResolvedConfiguration.Biomes[authoring.Id].EffectiveVariationWeight(
-                            Group, Entry, VariationIndex));
+                            Group, Entry, VariationIndex)));
                 resumedConfiguration = new NativeFeatureGeneration.GenerationOperation.Configuration(
                     Occurrence.RequiresNativeVariantSelection, Occurrence.ConfigurationSeed,
                     Occurrence.RecordVariations, ResolveVariations,

@@ -6,6 +6,9 @@ using System.Globalization;
 
 namespace JALLETIX.Library;
 
+// The game has a global Player too; here Player is always Photon's.
+using Player = Photon.Realtime.Player;
+
 /// <summary>
 /// Keeps one round per process. Each player publishes [Protocol, Epoch, Revision] under its own
 /// ready key, and the host publishes [Protocol, Epoch, Revision, MasterActor, Actors] under

@@ -48,7 +48,10 @@ internal sealed class GeneratedGeometryBudget {
         RealizedFingerprint = null;
     }
 
-    internal void ReserveNativeOutput(object Owner, int Instances, int Nodes, int Meshes, long Bytes) {
+    /// <summary>
+    /// An output that builds no mesh reserves no meshes and no bytes.
+    /// </summary>
+    internal void ReserveNativeOutput(object Owner, int Instances, int Nodes, int Meshes = 0, long Bytes = 0) {
         NativeOutputs.TryGetValue(Owner, out var Previous);
         Replace(Previous, (Instances, Nodes, Meshes, Bytes));
         NativeOutputs[Owner] = (Instances, Nodes, Meshes, Bytes);

@@ -11,6 +11,9 @@ using Object = UnityEngine.Object;
 
 namespace JALLETIX.Library
 {
+    // The game has a global Player too; here Player is always Photon's.
+    using Player = Photon.Realtime.Player;
+
     /// <summary>Owns generated PhotonView RPCs until their synchronized object-batch initialization.</summary>
     internal static class GeneratedRpcDeferral
     {

@@ -169,7 +169,7 @@ namespace JALLETIX.Library
             return false;
         }
 
-        internal void SaveOrDefer(Campfire Campfire)
+        internal void SaveOrDefer(global::Campfire Campfire)
         {
             // Uses Unity's object truth test, so a destroyed campfire counts as none. Only one
             // campfire may own a pending save.

@@ -51,7 +51,7 @@ internal static class JalletixHookedPropGenerationSourceContract {
             // PropSpawner_Sphere. Subclasses fail because GetType is compared, not `is`.
             if (!component ||
                 UnsupportedPresentation(component)
-                || component is Campfire
+                || component is global::Campfire
                     or JalletixCampfireAuthoring
                     or JalletixHookedPropGenerationAuthoring
                     or JalletixAmuletSpawnerAuthoring
@@ -271,7 +271,7 @@ internal static class JalletixHookedPropGenerationSourceContract {
             (Generated && Zone.PropTriggers.Count != 0) ||
             Zone.Looped && count == 0 ||
             Zone.Effects.Count == 0 && Zone.OccupancyHook.Length == 0 && count == 0 &&
-            Zone.EnvironmentFog == JalletixEffectZoneFogPolicy.Preserve)
+            Zone.EnvironmentFog == JalletixEffectZoneEnvironmentFog.Preserve)
         {
             throw new ArgumentException("Effect zone has no configured action or contains unsupported generated actions.");
         }
@@ -322,7 +322,7 @@ internal static class JalletixHookedPropGenerationSourceContract {
                 JalletixHookedPropGenerationAuthoring Target) Action = Read(index);
             // Only Entry and Exit transitions are allowed, and targets that generate on load
             // cannot also be triggered. The same target may appear once per transition.
-            if (Action.Transition is not JalletixEffectZoneTransition.Entry
+            if (Action.Transition is not JalletixEffectZoneTransition.Enter
                 and not JalletixEffectZoneTransition.Exit ||
                 !Action.Target || Action.Target.GenerateOnLoad ||
                 !seen.Add(Action))

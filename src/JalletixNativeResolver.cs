@@ -471,7 +471,7 @@ namespace JALLETIX.Library
             {
                 if (JalletixAuthoringValueContract.ZoneVolumeFailure(Shape, Center, Size, Radius) is { } failure)
                 {
-                    throw new ArgumentException(failure.Failure);
+                    throw new ArgumentException(failure.Message);
                 }
             }
 
@@ -562,7 +562,7 @@ namespace JALLETIX.Library
                 JalletixNativeFlowSettings.ValidateTransform(frame);
                 if (JalletixAuthoringValueContract.ZoneVolumeFailure(ContactRegion(index)) is { } failure)
                 {
-                    throw new ArgumentException(failure.Failure);
+                    throw new ArgumentException(failure.Message);
                 }
             }
             var proxies = new HashSet<Collider>();

@@ -85,7 +85,7 @@ internal sealed class JalletixSettingsPage :
         // Key the detail content by the tab that produced the selection.
         JalletixMenu.Show(
             page: this,
-            tabIndex: index);
+            index: index);
     }
 
     public ValueTuple<UIPage, PageTransistion>

@@ -171,6 +171,23 @@ internal sealed partial class PeakAttachmentSource : LayoutSegmentSource, INativ
     }
 
     /// <summary>
+    /// The single summit exit and the progression axis both come from the bridge contact toward
+    /// the summit.
+    /// </summary>
+    private PeakAttachmentSource(
+        NativeOrdinarySegmentSource Terminal,
+        Transform Peak,
+        Transform Reconnect,
+        MountainProgressHandler.ProgressPoint Summit,
+        PeakBridgeProfile Bridge)
+        : this(Terminal, Peak, Reconnect, Summit, Bridge,
+            NativeSegmentPorts.CreatePeakExit(Terminal.Container, Summit.transform, Bridge.Contact,
+                out Vector3 ProgressionAxis),
+            ProgressionAxis)
+    {
+    }
+
+    /// <summary>
     /// The revision embeds the terminal's revision and biome, so the Peak gets a distinct revision
     /// for each terminal it attaches to. It has no campfire, walls, start or entry ports, and
     /// shares the terminal's container, day-night profile and root transform.

@@ -647,7 +647,7 @@ internal sealed class LazySlotGenerator
 
             failure ??= LightGeneration.Failure;
             // Any generated region dirties lighting and forces a new light fence below.
-            lightingGeometryDirty |= LightGeneration.Generated != GenerationRegion.None;
+            lightingGeometryDirty |= LightGeneration.Generated != 0;
             if (failure is null)
             {
             try

@@ -11,6 +11,7 @@ using Zorro.Core;
 
 namespace JALLETIX.Library;
 
+[HarmonyLib.HarmonyPatch]
 internal sealed class LightVolumeBakeOperation
 {
     readonly LightVolumeRun Owner;
@@ -459,6 +460,27 @@ internal sealed class LightVolumeBakeOperation
         // never entered the loop.
         RequireCurrent();
     }
+
+    /// <summary>
+    /// Stands in for PEAK's RunBake on the bound volume: PEAK's own body runs, with its command
+    /// buffers owned through the patches, and a fenced slice must pass before the result is read.
+    /// </summary>
+    internal async Awaitable RunBake(RayTracingContext Context, RenderTexture Target)
+    {
+        RequireCurrent();
+        await NativeRunBake(Volume, Context, Target);
+        await SettleSubmittedFence();
+        RequireCurrent();
+    }
+
+    /// <summary>
+    /// Harmony replaces this body with the original RunBake. The throw is reached only if that
+    /// patch was not applied.
+    /// </summary>
+    [HarmonyLib.HarmonyReversePatch(HarmonyLib.HarmonyReversePatchType.Original)]
+    [HarmonyLib.HarmonyPatch(typeof(LightVolume), "RunBake")]
+    static Awaitable NativeRunBake(LightVolume Instance, RayTracingContext Context, RenderTexture Target)
+        => throw new InvalidOperationException("PEAK's native light-volume bake is unavailable.");
 
     async Awaitable SettleSubmittedFence()
     {

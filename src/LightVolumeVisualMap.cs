@@ -225,6 +225,41 @@ namespace JALLETIX.Library
             PublishMapGlobals(default(Vector3));
         }
 
+        /// <summary>
+        /// Publishes this map to the shader globals, its offset moved by Translation. A compact map
+        /// publishes its halved grid and doubled spacing, as RepublishCompactGlobals does.
+        /// </summary>
+        internal void PublishMapGlobals(Vector3 Translation)
+        {
+            Shader.SetGlobalTexture(LightMapGlobal, Texture);
+            if (Compact)
+            {
+                PublishCompactShaderGeometry(new int3((int)Grid.x, (int)Grid.y, (int)Grid.z),
+                    Spacing, Offset, Translation);
+                return;
+            }
+            Shader.SetGlobalVector(GridResolutionGlobal, new Vector4(Grid.x, Grid.y, Grid.z));
+            Shader.SetGlobalFloat(RaySpacingGlobal, Spacing);
+            Shader.SetGlobalVector(GridOffsetGlobal, Offset + Translation);
+        }
+
+        /// <summary>
+        /// Samples the nearest source cell of this map, as TrySampleCompressed does: the position is
+        /// taken into the full-resolution grid from Offset in Spacing steps, truncated and clamped.
+        /// A compact map's texture is not readable, so its compressed slices are read instead.
+        /// </summary>
+        internal Color Sample(Vector3 WorldPosition)
+        {
+            Vector3 cell = (WorldPosition - Offset) / Spacing;
+            var x = Math.Clamp((int)cell.x, 0, (int)Grid.x - 1);
+            var y = Math.Clamp((int)cell.y, 0, (int)Grid.y - 1);
+            var z = Math.Clamp((int)cell.z, 0, (int)Grid.z - 1);
+            if (Compact)
+                return CompressedPixel(CompressedMap.rgbMapSlices[z].GetPixel(x, y),
+                    CompressedMap.alphaChannelSlices[z].GetPixel(x, y));
+            return Texture.GetPixel(x, y, z);
+        }
+
         internal void ApplyVisual(LightVolume Volume)
         {
             Volume.lightMapData = CompressedMap;

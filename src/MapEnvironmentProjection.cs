@@ -111,7 +111,7 @@ namespace JALLETIX.Library
             // message reports a 1-based position.
             for (int index = 1; index < Slots.Count; ++index)
                 if (Slots[index].Source.Id == "Beach" && !Slots[index - 1].Segment.segmentCampfire &&
-                    Slots[index - 1].ProgressionBoundary == BoundaryKind.None)
+                    Slots[index - 1].ProgressionBoundary == NativeProgressionBoundaryKind.None)
                     throw new InvalidOperationException($"The Beach at layout position {index + 1} has no preceding campfire to activate its water floor.");
         }
 

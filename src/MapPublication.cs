@@ -1374,4 +1374,26 @@ internal static class MapPublication
       }
     }
   }
+
+  /// <summary>
+  /// Wraps PEAK's run-start coroutine, so the layout is resolved, prepared and published before
+  /// PEAK's own startup continues inside BeforeRunStart.
+  /// </summary>
+  [HarmonyLib.HarmonyPatch(typeof(RunManager), nameof(RunManager.StartRunRoutine))]
+  private static class RunStartPatch
+  {
+    [HarmonyLib.HarmonyPostfix]
+    private static void Postfix(ref IEnumerator __result) => __result = BeforeRunStart(__result);
+  }
+
+  /// <summary>
+  /// PEAK's map initialization, run by that coroutine, completes the publication on success and
+  /// rolls back or aborts on failure. A null return lets it finish normally.
+  /// </summary>
+  [HarmonyLib.HarmonyPatch(typeof(MapHandler), nameof(MapHandler.InitializeMap))]
+  private static class InitializeMapPatch
+  {
+    [HarmonyLib.HarmonyFinalizer]
+    private static Exception Finalizer(Exception __exception) => FinalizeInitializeMap(__exception);
+  }
 }

@@ -860,6 +860,25 @@ internal sealed partial class MapQuicksave
         RejectQuicksave(Message, true, QuicksaveRejection.InvalidSave);
 
     /// <summary>
+    /// Reads PEAK's quicksave file through ReadQuicksave and parses the checked text as PEAK's
+    /// save data. A failure is logged and returns false; ReadQuicksave has already marked it.
+    /// </summary>
+    internal static bool TryReadQuicksave(out Peak.Quicksave.SaveData Data)
+    {
+        Data = default;
+        try
+        {
+            Data = JsonUtility.FromJson<Peak.Quicksave.SaveData>(ReadQuicksave(Peak.Quicksave.FilePath));
+            return true;
+        }
+        catch (Exception error)
+        {
+            Plugin.JALLETIXLog.LogError(error.Message);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Marks a read failure and clears the ingress fields first, so any exception leaves the save
     /// rejected. Both are set again only on the successful returns.
     /// </summary>

@@ -43,7 +43,7 @@ internal sealed partial class HookedPropGeneration {
     private readonly RoomPropertyPublication AckPublication =
         new RoomPropertyPublication();
     private readonly Dictionary<int, (
-        object Value,
+        object Key,
         Dictionary<GeneratedBatchKey, Acknowledgement> Values)>
         ActorAcknowledgements =
         new Dictionary<int, (object, Dictionary<GeneratedBatchKey, Acknowledgement>)>();
@@ -64,7 +64,7 @@ internal sealed partial class HookedPropGeneration {
     private bool Restoring;
     private bool SavePending;
     private bool Saving;
-    private Campfire SaveCampfire;
+    private global::Campfire SaveCampfire;
     private bool Released;
     private Exception CancellationFailure;
     private int Authority;
@@ -445,7 +445,7 @@ internal sealed partial class HookedPropGeneration {
         // The anchor is 0 without an initial cohort. Otherwise it is the current room timestamp,
         // with epoch 0.
         Current = new Ledger(Revision, Accepted, 0, unchecked(Run.InitialGenerationCohort == null ?
-            0u : RoomTimestamp));
+            0u : RoomTimestamp), null);
         RestoreCheckpointClocks |= Layout?.worldInteractions is {
             Length: > 0 };
         ReserveDeclarationShape(PhotonNetwork.CurrentRoom);
@@ -629,7 +629,7 @@ internal sealed partial class HookedPropGeneration {
             return 0;
         if (Pending != null || Edges.Count != 0 ||
                 Current == null || Current.Preparing != null ||
-                Run.Transitions.Lease.Current != PendingRun.TargetMode.None)
+                Run.Transitions.Lease.Current != MapTransitionCoordinator.TransitionLease.State.Idle)
             return 0;
         MapSlot Slot = Run.ReadyCurrentSlot;
         if (Slot == null || Slot.Occurrence.HookedTargets.Length == 0)

@@ -281,7 +281,7 @@ namespace JALLETIX.Library {
                 ?? throw new InvalidOperationException("The transitioning Nadir slot lost its placed fixture.");
             Transform Gate = Placed.Gate;
             Transform Peak = Placed.Peak;
-            AmbienceSystem Ambience = Placed.Ambience;
+            Transform Ambience = Placed.Ambience;
             if (!NadirSlot.Container) {
                 throw new InvalidOperationException("The transitioning Nadir slot lost its container.");
             }

@@ -111,6 +111,37 @@ namespace JALLETIX.Library {
             /// </summary>
             public override bool Equals(object value) =>
                 value is PeakProfileKey && Equals((PeakProfileKey)value);
+
+            public bool Equals(PeakProfileKey other) =>
+                string.Equals(peakId, other.peakId, StringComparison.Ordinal)
+                && string.Equals(peakRevision, other.peakRevision, StringComparison.Ordinal)
+                && string.Equals(peakSegmentTypeId, other.peakSegmentTypeId, StringComparison.Ordinal)
+                && string.Equals(peakBiomeId, other.peakBiomeId, StringComparison.Ordinal)
+                && string.Equals(nextId, other.nextId, StringComparison.Ordinal)
+                && string.Equals(nextRevision, other.nextRevision, StringComparison.Ordinal)
+                && string.Equals(nextSegmentTypeId, other.nextSegmentTypeId, StringComparison.Ordinal)
+                && string.Equals(nextBiomeId, other.nextBiomeId, StringComparison.Ordinal)
+                && string.Equals(connector, other.connector, StringComparison.Ordinal)
+                && entryPosition.Equals(other.entryPosition) && boundaryPosition.Equals(other.boundaryPosition)
+                && entryRotation.Equals(other.entryRotation) && boundaryRotation.Equals(other.boundaryRotation);
+
+            public override int GetHashCode() {
+                HashCode hash = new();
+                hash.Add(peakId, StringComparer.Ordinal);
+                hash.Add(peakRevision, StringComparer.Ordinal);
+                hash.Add(peakSegmentTypeId, StringComparer.Ordinal);
+                hash.Add(peakBiomeId, StringComparer.Ordinal);
+                hash.Add(nextId, StringComparer.Ordinal);
+                hash.Add(nextRevision, StringComparer.Ordinal);
+                hash.Add(nextSegmentTypeId, StringComparer.Ordinal);
+                hash.Add(nextBiomeId, StringComparer.Ordinal);
+                hash.Add(connector, StringComparer.Ordinal);
+                hash.Add(entryPosition);
+                hash.Add(boundaryPosition);
+                hash.Add(entryRotation);
+                hash.Add(boundaryRotation);
+                return hash.ToHashCode();
+            }
         }
 
         private readonly Transform[] exclusions;

@@ -27,7 +27,7 @@ internal sealed class NativeContentRequest {
     /// Starts at -1 rather than the enum's zero value, like the -1 indices below, so an unset value
     /// differs from member or index 0.
     /// </summary>
-    [DataMember(Order = 2, IsRequired = true)] public NativeContentRequestKind Kind = (NativeContentRequestKind)(-1);
+    [DataMember(Order = 2, IsRequired = true)] public NativeContentPickKind Kind = (NativeContentPickKind)(-1);
     [DataMember(Order = 3, IsRequired = true)] public NativeContentIdentity Identity = new();
     [DataMember(Order = 4, IsRequired = true)] public long ExpiresUtcTicks;
     [DataMember(Order = 5, IsRequired = true)] public string Configuration = "";

@@ -244,7 +244,7 @@ internal sealed class NativeFlowContract {
                 JALLETIXNativeResolverKind.Water : JALLETIXNativeResolverKind.Lava,
                 Source.SourceProfile);
         } else if (Behavior != JalletixFluidBehavior.VisualOnly &&
-            Source.Volume.Shape != JalletixNativeFlowShape.Box) {
+            Source.Volume.Shape != JalletixZoneShape.Box) {
             throw new ArgumentException(string.Format(
                 "Biome '{0}' fluid Zone needs a Box volume.", Id));
         }

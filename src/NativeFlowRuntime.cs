@@ -144,7 +144,7 @@ internal abstract class NativeFlowRuntime : IDisposable
     {
         NativeFlowRuntime runtime = contract.Form switch
         {
-            JalletixNativeResolverForm.Zone => contract.Behavior switch
+            JalletixNativeResolverForm.Fluid => contract.Behavior switch
             {
                 JalletixFluidBehavior.Lava => new LavaZoneFlow(contract, source, settings, surface, budget),
                 JalletixFluidBehavior.Water => new WaterZoneFlow(contract, source, settings, surface, budget),
@@ -1849,7 +1849,7 @@ internal abstract class NativeFlowRuntime : IDisposable
                         break;
                     }
                 if (!referenced)
-                    foreach (var campfire in Campfire.ALL_CAMPFIRES)
+                    foreach (var campfire in global::Campfire.ALL_CAMPFIRES)
                         if (campfire && campfire.currentlyCookingItem == item)
                         {
                             referenced = true;

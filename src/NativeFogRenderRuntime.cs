@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
-using JALLETIX.ContentBuilder;
 using Photon.Pun;
 using Peak;
 using Peak.Afflictions;

@@ -53,7 +53,7 @@ internal sealed class NativeLuggageCatalog
                 pending.Enqueue(value);
         }
 
-        void Scan(List<MapHandler.MapSegment> segments)
+        void Scan(MapHandler.MapSegment[] segments)
         {
             if (segments == null)
                 return;

@@ -181,7 +181,7 @@ internal sealed class NativeMechanicalHazards
             HashSet<GameObject> Seen = [];
             Queue<GameObject> Pending = new();
             HashSet<Component> VisitedComponents = [];
-            foreach (SegmentDefinition Segment in new[]
+            foreach (NativeOrdinarySegmentSource Segment in new[]
                 {
                     Catalog.RequireOrdinary("Gloom"),
                     Catalog.RequireOrdinary("Citadel")

@@ -1753,6 +1753,39 @@ namespace JALLETIX.Library
             private readonly double bHeight;
             private readonly double cHeight;
 
+            /// <summary>
+            /// Projects onto X and Z with Y as height. B and C are swapped when needed so A, B, C
+            /// run with positive signed area.
+            /// </summary>
+            internal ProjectedGroundTriangle(int order, Point a, Point b, Point c)
+            {
+                ProjectedPoint pa = new ProjectedPoint(a.X, a.Z);
+                ProjectedPoint pb = new ProjectedPoint(b.X, b.Z);
+                ProjectedPoint pc = new ProjectedPoint(c.X, c.Z);
+                if (ProjectedSide(pa, pb, pc) < 0.0)
+                {
+                    (pb, pc) = (pc, pb);
+                    (b, c) = (c, b);
+                }
+                Order = order;
+                A = pa;
+                B = pb;
+                C = pc;
+                aHeight = a.Y;
+                bHeight = b.Y;
+                cHeight = c.Y;
+                MinimumX = Math.Min(pa.X, Math.Min(pb.X, pc.X));
+                MaximumX = Math.Max(pa.X, Math.Max(pb.X, pc.X));
+                MinimumZ = Math.Min(pa.Z, Math.Min(pb.Z, pc.Z));
+                MaximumZ = Math.Max(pa.Z, Math.Max(pb.Z, pc.Z));
+                double x1 = pb.X - pa.X, z1 = pb.Z - pa.Z, y1 = b.Y - a.Y;
+                double x2 = pc.X - pa.X, z2 = pc.Z - pa.Z, y2 = c.Y - a.Y;
+                double determinant = x1 * z2 - z1 * x2;
+                heightX = (y1 * z2 - y2 * z1) / determinant;
+                heightZ = (y2 * x1 - y1 * x2) / determinant;
+                heightConstant = a.Y - heightX * pa.X - heightZ * pa.Z;
+            }
+
             internal int Order { get; }
             internal ProjectedPoint A { get; }
             internal ProjectedPoint B { get; }

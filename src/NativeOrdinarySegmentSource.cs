@@ -21,6 +21,42 @@ internal sealed partial class NativeOrdinarySegmentSource : OrdinaryLayoutSegmen
     {
     }
 
+    /// <summary>
+    /// As in NativeSegmentPorts.Create, a wall, reconnect anchor or profile set on Segment wins
+    /// over the role segment's. The root is the container's world pose and scale.
+    /// </summary>
+    private NativeOrdinarySegmentSource(MapHandler Handler, string Id, string StableId, Segment Role,
+        MapHandler.MapSegment Segment, MountainProgressHandler.ProgressPoint ProgressPoint,
+        NativeOrdinaryBindings Bindings)
+        : base(CreateIdentity(Id, StableId, Role, Segment),
+            Bindings.SegmentParent,
+            Bindings.SegmentCampfire,
+            Segment.wallNext ? Segment.wallNext : Bindings.RoleSegment.wallNext,
+            Segment.wallPrevious ? Segment.wallPrevious : Bindings.RoleSegment.wallPrevious,
+            Segment.reconnectSpawnPos ? Segment.reconnectSpawnPos : Bindings.RoleSegment.reconnectSpawnPos,
+            Segment._dayNightProfile ? Segment._dayNightProfile : Bindings.RoleSegment._dayNightProfile,
+            Bindings.Container,
+            Handler.transform.forward.normalized,
+            Bindings.Ports.Start,
+            Bindings.Ports.Start.HasValue ? "af.jalletix.library/connector/start/v1" : null,
+            Bindings.Ports.Entries,
+            Bindings.Ports.Exits,
+            Bindings.Ports.Exits.Count != 0 ? Bindings.Ports.Exits[0].Pose : default,
+            new Pose(Bindings.Container.position, Bindings.Container.rotation),
+            Bindings.Container.lossyScale)
+    {
+        NativeRole = Role;
+        NativeBiome = Segment._biome;
+        AuthoredSegment = Segment;
+        IsNativeVariant = Segment.isVariant;
+        PeakSuccessorEntry = Bindings.PeakSuccessorEntry;
+        EntryGroundDrop = Bindings.Ports.EntryGroundDrop;
+        ExitGroundDrop = Bindings.Ports.ExitGroundDrop;
+        NadirAmulets = NativeAmuletSourceContract.Capture(Bindings.Container);
+        RequiresNativeVariantSelection = NativeVariantSelectionRequired(Bindings.Container);
+        NativeProgressPoint = ProgressPoint;
+    }
+
     private static LayoutSegmentIdentity CreateIdentity(string Id, string StableId,
         Segment Role, MapHandler.MapSegment Segment)
     {

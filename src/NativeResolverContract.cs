@@ -167,7 +167,7 @@ namespace JALLETIX.Library
                         JalletixChildPropAuthoring role =
                             Prop.GetComponent<JalletixChildPropAuthoring>();
                         if (!role ||
-                            role.Timing != JalletixChildPlacementTiming.AfterPlacementDecisions ||
+                            role.Timing != JalletixChildPropTiming.Late ||
                             !HasFlow(Prop))
                             continue;
                         // Some props are placed after placement decisions and carry a flow, either

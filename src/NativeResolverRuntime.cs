@@ -167,9 +167,9 @@ internal static class NativeResolverRuntime
         JALLETIXNativeResolver Resolver =
             Value.transform.parent.GetComponent<JALLETIXNativeResolver>();
         return Resolver && Resolver.Root == Resolver.gameObject &&
-                Resolver.Kind is JALLETIXNativeResolverKind.ClearWind or
-                JALLETIXNativeResolverKind.WhirlwindCalm or
-                JALLETIXNativeResolverKind.WhirlwindStorm;
+                Resolver.Kind is JALLETIXNativeResolverKind.Rain or
+                JALLETIXNativeResolverKind.Wind or
+                JALLETIXNativeResolverKind.Snow;
     }
 
     private static bool PositiveFinite(float Value)

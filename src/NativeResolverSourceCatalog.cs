@@ -472,6 +472,27 @@ internal static partial class NativeResolverSourceCatalog
 			Writer.Write((int)Setting);
 		}
 
+		internal bool Matches(WeatherFingerprint Other)
+		{
+			// Uses float.Equals like the SporeCloud fingerprint, and compares every curve key.
+			if (Other == null || Other.Curve.Length != Curve.Length) {
+				return false;
+			}
+			for (int Index = 0; Index < Curve.Length; Index++) {
+				if (!KeyMatches(Curve[Index], Other.Curve[Index])) {
+					return false;
+				}
+			}
+			return Other.Stamina.Equals(Stamina) && Other.TimeOn.Equals(TimeOn) && Other.TimeOff.Equals(TimeOff) &&
+			       Other.DebugEnabled == DebugEnabled && Other.LightLower.Equals(LightLower) && Other.LightMargin.Equals(LightMargin) &&
+			       Other.Status == Status && Other.ForceRadius.Equals(ForceRadius) && Other.ForceDelay.Equals(ForceDelay) &&
+			       Other.RagdollMultiplier.Equals(RagdollMultiplier) && Other.MovesItems == MovesItems &&
+			       Other.StatusPerSecond.Equals(StatusPerSecond) && Other.Force.Equals(Force) && Other.Slippy == Slippy &&
+			       Other.ItemFactor.Equals(ItemFactor) && Other.PreWrapMode == PreWrapMode && Other.PostWrapMode == PostWrapMode &&
+			       Other.UseCurve == UseCurve && Other.UseRaycast == UseRaycast && Other.MaxRaycast.Equals(MaxRaycast) &&
+			       Other.MinRaycast.Equals(MinRaycast) && Other.Setting == Setting;
+		}
+
 		private static void WriteVector(BinaryWriter Writer, Vector2 Value) { Writer.Write(Value.x); Writer.Write(Value.y); }
 		private static void WriteKey(BinaryWriter Writer, Keyframe Value)
 		{

@@ -10,6 +10,9 @@ using UnityEngine;
 
 namespace JALLETIX.Library;
 
+// The game has a global Player too; here Player is always Photon's.
+using Player = Photon.Realtime.Player;
+
 file struct GeneratedMushroomSnapshot
 {
     public GeneratedNetworkContract.ContractWriter Writer;

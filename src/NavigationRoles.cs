@@ -15,6 +15,11 @@ namespace JALLETIX.Library
         internal static int MaximumOrdinarySegments { get; } = 254;
 
         /// <summary>
+        /// PEAK's Peak and Nadir roles, in ascending byte order.
+        /// </summary>
+        private static readonly Segment[] SpecialRoles = { Segment.Peak, Segment.SPECIAL_H };
+
+        /// <summary>
         /// Maps a dense ordinary index to a role value that steps over every special role. The
         /// single pass only clears each role when SpecialRoles is visited in ascending byte order.
         /// With roles 2 and 5, index 4 becomes 5 after passing 2, then 6 after passing 5.

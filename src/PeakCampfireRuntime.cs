@@ -13,7 +13,7 @@ internal sealed class PeakCampfireRuntime {
 	private readonly MapRun Owner;
 	private readonly PeakCheckpointRuntime Checkpoints;
 	private PeakCampfireFixture?[] Fixtures = [];
-	private readonly Dictionary<Campfire, PeakCampfireFixture> FixtureIndex = new();
+	private readonly Dictionary<global::Campfire, PeakCampfireFixture> FixtureIndex = new();
 	private readonly Dictionary<ISpawner, PeakCampfireFixture> OutputIndex = new();
 	private bool PlayerOutputReconciliationRequested;
 	internal PeakCampfireRuntime(MapRun Owner, PeakCheckpointRuntime Checkpoints) {
@@ -55,7 +55,7 @@ internal sealed class PeakCampfireRuntime {
 			Root.name = $"JALLETIX_PeakCampfire_{Slot.Index:D3}";
 			Root.transform.SetPositionAndRotation(BridgeTarget.CampfirePose.position, BridgeTarget.CampfirePose.rotation);
 			PhotonCloneIdentity.Reset(Root);
-			Campfire Campfire = Source.ResolveCampfire(Root.transform);
+			global::Campfire Campfire = Source.ResolveCampfire(Root.transform);
 			Campfire.disableFogFakeMountain = false;
 			BerryBush[] Marshmallows = Source.ResolveMarshmallows(Root.transform);
 			GameObject BackpackObject = new("Backpack_Spawner");
@@ -115,7 +115,7 @@ internal sealed class PeakCampfireRuntime {
 		CampfireSlot = TargetSlot;
 		return HasFixture(CampfireSlot);
 	}
-	internal bool TryGetSavedLitCheckpointForTarget(int TargetSlot, IReadOnlyList<byte> SavedStates, out int CampfireSlot, out Transform? Root, out Campfire? Campfire) {
+	internal bool TryGetSavedLitCheckpointForTarget(int TargetSlot, IReadOnlyList<byte> SavedStates, out int CampfireSlot, out Transform? Root, out global::Campfire? Campfire) {
 		// Saved states are indexed by slot, so their count must equal the fixture count.
 		if (SavedStates.Count != Fixtures.Length) {
 			throw new InvalidOperationException("Saved Peak checkpoint state does not match the fixture slots.");
@@ -133,7 +133,7 @@ internal sealed class PeakCampfireRuntime {
 		Campfire = null;
 		return false;
 	}
-	internal bool TryGetLitCheckpointForTarget(int TargetSlot, out int CampfireSlot, out Transform? Root, out Campfire? Campfire) {
+	internal bool TryGetLitCheckpointForTarget(int TargetSlot, out int CampfireSlot, out Transform? Root, out global::Campfire? Campfire) {
 		if (TryGetLit(TargetSlot - 1, out PeakCampfireFixture? Fixture)
 		 || TryGetLit(TargetSlot, out Fixture)) {
 			CampfireSlot = Fixture.Index;
@@ -149,7 +149,7 @@ internal sealed class PeakCampfireRuntime {
 	internal void Bind() {
 		foreach (PeakCampfireFixture? fixture in Fixtures) {
 			if (fixture is { Campfire: var Campfire } && Campfire && !Owner.Slots[fixture.Index].Released) {
-				global::Campfire.Bind(Campfire, fixture.Index);
+				JALLETIX.Library.Campfire.Bind(Campfire, fixture.Index);
 			}
 		}
 	}
@@ -158,7 +158,7 @@ internal sealed class PeakCampfireRuntime {
 		 || !Campfire || Owner.Slots[Index].Released) {
 			return;
 		}
-		global::Campfire.Bind(Campfire, Index);
+		JALLETIX.Library.Campfire.Bind(Campfire, Index);
 	}
 	internal bool EveryoneInRange(int Index) {
 		return Index >= 0 && Index < Fixtures.Length
@@ -180,7 +180,7 @@ internal sealed class PeakCampfireRuntime {
 		}
 		return Owner.Peak.PublishCampfireCompletion(Index, Owner.Peak.CampfireOutputs(Index));
 	}
-	internal bool OnCampfireLight(Campfire Campfire) {
+	internal bool OnCampfireLight(global::Campfire Campfire) {
 		if (!Campfire || !FixtureIndex.TryGetValue(Campfire, out PeakCampfireFixture? Fixture)) {
 			return false;
 		}
@@ -230,7 +230,7 @@ internal sealed class PeakCampfireRuntime {
 		if (Owner.Quicksave.PendingCampfireSaveTarget >= 0) {
 			return;
 		}
-		if (Owner.Transitions.Lease.Current != PeakRoomItemLease.OperationKind.None) {
+		if (Owner.Transitions.Lease.Current != MapTransitionCoordinator.TransitionLease.State.Idle) {
 			return;
 		}
 		PlayerOutputReconciliationRequested = false;
@@ -489,7 +489,7 @@ internal sealed class PeakCampfireRuntime {
 		}
 		return true;
 	}
-	private bool BlocksInteraction(Campfire Campfire) {
+	private bool BlocksInteraction(global::Campfire Campfire) {
 		if (!Campfire || !FixtureIndex.TryGetValue(Campfire, out PeakCampfireFixture? Fixture)) {
 			return false;
 		}
@@ -503,7 +503,7 @@ internal sealed class PeakCampfireRuntime {
 		return !Checkpoints.TryGet(Fixture.Index, out PeakCheckpointRuntime.PeakCheckpoint? Checkpoint)
 			|| !Checkpoints.IsCurrent(Checkpoint) || !Checkpoint.CompletionInteractionReady;
 	}
-	private bool HandleInteraction(Campfire Campfire) {
+	private bool HandleInteraction(global::Campfire Campfire) {
 		if (!Campfire || !FixtureIndex.TryGetValue(Campfire, out PeakCampfireFixture? Fixture)) {
 			return false;
 		}
@@ -566,7 +566,7 @@ internal sealed class PeakCampfireRuntime {
 	[HarmonyPatch(typeof(global::Campfire), nameof(global::Campfire.IsConstantlyInteractable))]
 	private static class CampfireAvailabilityPatch {
 		[HarmonyPrefix]
-		private static bool Prefix(Campfire __instance, ref bool __result) {
+		private static bool Prefix(global::Campfire __instance, ref bool __result) {
 			PeakCampfireRuntime? Applied = Current;
 			if (Applied?.BlocksInteraction(__instance) != true) {
 				return true;
@@ -578,7 +578,7 @@ internal sealed class PeakCampfireRuntime {
 	[HarmonyPatch(typeof(global::Campfire), nameof(global::Campfire.Interact_CastFinished))]
 	private static class CampfireInteractionPatch {
 		[HarmonyPrefix]
-		private static bool Prefix(Campfire __instance) {
+		private static bool Prefix(global::Campfire __instance) {
 			PeakCampfireRuntime? Applied = Current;
 			return Applied?.HandleInteraction(__instance) != true;
 		}

@@ -125,8 +125,8 @@ namespace JALLETIX.Library
 
         internal void ApplyCompletion(int Index, PeakRewardState State, int Actor)
         {
-            // Released slots and inactive or pending-generation states are ignored without error.
-            if(Index < 0 || Index >= Rewards.Length || Rewards[Index] is not PeakStatueReward Current || Owner.Slots[Index].Released || State is PeakRewardState.InactiveOwner or PeakRewardState.PendingGenerationOpen) return;
+            // Released slots and rewards still Available or Opening are ignored without error.
+            if(Index < 0 || Index >= Rewards.Length || Rewards[Index] is not PeakStatueReward Current || Owner.Slots[Index].Released || State is PeakRewardState.Available or PeakRewardState.Opening) return;
             if(!Owner.Peak.ApplyingCompletion || !Current.Published) throw new InvalidOperationException("Peak statue projection requires its published completion owner.");
             // The chest is opened only if it is not already spent, so repeated projection does not
             // reopen it. The result is then checked.
@@ -163,6 +163,19 @@ namespace JALLETIX.Library
         {
             if(!PhotonNetwork.IsMasterClient) return;
             for(var Index = 0; Index < Rewards.Length; ++Index) ReconcileSpent(Index, Inventory);
+        }
+
+        /// <summary>
+        /// For a published reward the room records as spent, the master adopts the live item its
+        /// operation tagged, or else restores the saved history once, as the campfire outputs do.
+        /// A null Inventory searches the live views instead.
+        /// </summary>
+        internal void ReconcileSpent(int Index, IReadOnlyDictionary<PeakRoomItemOperation, PhotonView> Inventory)
+        {
+            if(!PhotonNetwork.IsMasterClient || Index < 0 || Index >= Rewards.Length || Rewards[Index] is not PeakStatueReward Current || Current.ItemOperation is not PeakRoomItemOperation Operation || Owner.Slots[Index].Released || !Owner.Peak.RewardSpent(Index)) return;
+            if(Inventory == null ? PeakRoomItemOperations.TryAdopt(Operation, out var View) : PeakRoomItemOperations.TryAdopt(Operation, Inventory, out View)) PeakRoomItemOperations.Track(Current.Tracker, View);
+            else PeakRoomItemOperations.RestoreLoadedHistory(Current.Tracker, Operation, () => SpawnRewardItems(Current.Chest, Current.Chest.spawnSpots));
+            RemoveStatueGemWhenComplete(Current);
         }
 
         internal void RetireSlot(int Index)

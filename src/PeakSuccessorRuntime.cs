@@ -308,7 +308,7 @@ internal sealed class PeakSuccessorRuntime
         PeakCompletionProjection Base = DesiredProjection ?? Projection;
         // Only one reward may be opening at a time, across all slots, and the target slot must
         // still be Empty.
-        if (Base.RewardOpening || Base.RewardState(Index) != PeakRewardState.Empty)
+        if (Base.RewardOpening || Base.RewardState(Index) != PeakRewardState.Available)
             return false;
         DesiredProjection = Base.WithRewardOpening(
             FixtureSlots,
@@ -647,7 +647,7 @@ internal sealed class PeakSuccessorRuntime
         {
             PeakRewardState State = ProjectionValue.RewardState(Index);
             if ((State == PeakRewardState.Opening || State == PeakRewardState.Spent ||
-                 State == PeakRewardState.Granted) &&
+                 State is PeakRewardState.OpeningReward or PeakRewardState.OpeningRevive) &&
                 ProjectionValue.RewardActor(Index) <= 0)
                 return false;
         }

@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using JALLETIX.Library.Internal;
 using UnityEngine;
 using System;
 using System.Collections;

@@ -1,4 +1,3 @@
-using JALLETIX.Library.Internal;
 using System;
 using System.Collections.Generic;
 

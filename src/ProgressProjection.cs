@@ -754,7 +754,7 @@ internal sealed class ProgressProjection
         return progressPeak is not null && SlotIndex == progressPeak.SlotIndex && progressPeak.Point.Reached;
     }
 
-    private static Campfire RequiredSlotCampfire(int Index)
+    private static global::Campfire RequiredSlotCampfire(int Index)
     {
         var campfire = SpawnTrackerTransaction.SlotCampfire(Index);
         if (!campfire)

@@ -280,7 +280,7 @@ namespace JALLETIX.Library
             if(!Admitted||!IsAuthority()||State.IsBroken)return;
             // Compares squared speeds. For example, an ImpactSpeed of 4 needs a sqrMagnitude of at
             // least 16.
-            if(Recipe.HasBreak&&State.BreakEnabled&&Recipe.Trigger==JalletixPropBreakTrigger.ImpactSpeed&&Collision.relativeVelocity.sqrMagnitude>=Recipe.ImpactSpeed*Recipe.ImpactSpeed){RequestBreak();return;}
+            if(Recipe.HasBreak&&State.BreakEnabled&&Recipe.Trigger==JalletixPropBreakTrigger.Impact&&Collision.relativeVelocity.sqrMagnitude>=Recipe.ImpactSpeed*Recipe.ImpactSpeed){RequestBreak();return;}
             if(!Recipe.HasBreak||Recipe.Trigger!=JalletixPropBreakTrigger.SupportLoad)return;
             Character Character=Collision.collider.GetComponentInParent<Character>();
             if(Character)Contacts[Character]=Clock();

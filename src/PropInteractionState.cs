@@ -380,7 +380,7 @@ internal readonly struct PropInteractionState : IEquatable<PropInteractionState>
 
     private PropInteractionState WithPolicy(bool Enabled)
     {
-        // Disabling returns Wobbling or Falling to Intact, since Read rejects those phases while
+        // Disabling returns OverloadDelay or Warning to Intact, since Read rejects those phases while
         // disabled; Fallen is kept.
         return new PropInteractionState(
             Enabled,
@@ -663,8 +663,8 @@ internal readonly struct PropInteractionState : IEquatable<PropInteractionState>
             MotionPhase >= 1 ||
             (BreakPhase == PropBreakPhase.Fallen && MotionRunning) ||
             (!BreakEnabled &&
-                BreakPhase is PropBreakPhase.Wobbling
-                    or PropBreakPhase.Falling))
+                BreakPhase is PropBreakPhase.OverloadDelay
+                    or PropBreakPhase.Warning))
             throw new InvalidDataException(
                 "Prop interaction state has invalid phase, timing " +
                 "or capacity.");

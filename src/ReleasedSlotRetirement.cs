@@ -97,7 +97,7 @@ internal sealed class ReleasedSlotRetirement
         Map.Active && index == Map.Index && index >= 0 &&
         index < Map.Slots.Length && !Map.Slots[index].Released &&
         Map.Slots[index].ProgressionBoundary !=
-            ProgressionBoundaryKind.None;
+            NativeProgressionBoundaryKind.None;
 
     /// <summary>
     /// The last slot is excluded because there is no slot after it to advance into.
@@ -298,7 +298,7 @@ internal sealed class ReleasedSlotRetirement
             run.HookedGeneration.TransitionBlocked ||
             run.Network.DeferredOperations.HasPending ||
             run.Transitions.Lease.Current !=
-            MapTransitionCoordinator.TransitionLeaseOwner.None ||
+            MapTransitionCoordinator.TransitionLease.State.Idle ||
             run.Transitions.QueuedTransitions.Count != 0 ||
             Map.Pending != null || run.FeatureMutationActive ||
             !Map.CurrentRun.Network.ViewBatches.InitialBatchReady)

@@ -59,8 +59,8 @@ internal sealed class ResolvedNativeResolver
         PhotonView View,
         WindChillZone Zone)
     {
-        // The kind is checked by the WeatherAlternative constructor. Only Blizzard, Snowstorm and
-        // SandStorm pass, and anything else throws from there.
+        // The kind is checked by the WeatherAlternative constructor. Only Rain, Wind and
+        // Snow pass, and anything else throws from there.
         if (!Root || !View || !Zone || PresentationEffectIndex < 0)
             throw new InvalidOperationException(
                 "A resolved weather alternative is incomplete.");
@@ -164,9 +164,9 @@ internal sealed class ResolvedNativeResolver
             : base(PresentationEffectIndex)
         {
             // Three kinds share this one type, so the kind is checked here as well as stored.
-            if (Kind is not JALLETIXNativeResolverKind.Blizzard and not
-                    JALLETIXNativeResolverKind.Snowstorm and not
-                    JALLETIXNativeResolverKind.SandStorm)
+            if (Kind is not JALLETIXNativeResolverKind.Rain and not
+                    JALLETIXNativeResolverKind.Wind and not
+                    JALLETIXNativeResolverKind.Snow)
             {
                 throw new InvalidOperationException(
                     $"Native resolver kind '{Kind}' is not weather.");

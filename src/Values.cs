@@ -77,7 +77,7 @@ static class JalletixAuthoringValueContract
     }
 
     internal static bool DestroyedReference(UnityEngine.Object Value)
-        => Value != null && Value.GetInstanceID() != 0 && !Value;
+        => (object)Value != null && Value.GetInstanceID() != 0 && !Value;
 
     /// <summary>
     /// Reports the first offending setting in stop, collision, trigger order; null when the system

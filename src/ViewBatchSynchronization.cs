@@ -11,6 +11,9 @@ using UnityEngine;
 
 namespace JALLETIX.Library
 {
+    // The game has a global Player too; here Player is always Photon's.
+    using Player = Photon.Realtime.Player;
+
     internal sealed class ViewBatchSynchronization
     {
         private readonly MapRun Run;
@@ -1163,7 +1166,7 @@ namespace JALLETIX.Library
             Run.Network.DeferredOperations.Replay();
             // The jump is replayed only when no deferred operation remains and no transition holds
             // the lease.
-            if (!Run.Network.DeferredOperations.HasPending && Run.Transitions.Lease.Current == TransitionLease.NoTransition) Run.Network.DeferredOperations.ReplayJump(Index);
+            if (!Run.Network.DeferredOperations.HasPending && Run.Transitions.Lease.Current == MapTransitionCoordinator.TransitionLease.State.Idle) Run.Network.DeferredOperations.ReplayJump(Index);
         }
 
         /// <summary>

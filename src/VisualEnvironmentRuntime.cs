@@ -29,7 +29,7 @@ internal sealed class VisualEnvironmentRuntime
         this.Slot = Slot;
         NativeAppearance = contract.NativeVisualAppearance;
         int segmentCount = 0; int trackedCount = 0;
-        foreach (ResolvedCustomVisual visual in resolved.CustomVisuals) if (visual.Space == JalletixVisualSpace.SegmentAttached) segmentCount++; else trackedCount++;
+        foreach (ResolvedCustomVisual visual in resolved.CustomVisuals) if (visual.Space == JalletixCustomVisualSpace.SegmentAttached) segmentCount++; else trackedCount++;
         // Suppression yields null, so no prototypes are captured and no native parent is resolved.
         NativeVisualSource nativeSource = contract.NativeVisualSource; IReadOnlyList<NativeTrackedParticleSource> nativeParticles = contract.SuppressNativeParticles ? null : nativeSource?.Particles;
         segmentRoots = segmentCount == 0 ? Array.Empty<ParticleRoot>() : new ParticleRoot[segmentCount]; CustomTrackedRoots = trackedCount == 0 ? Array.Empty<TrackedParticleRoot>() : new TrackedParticleRoot[trackedCount];
@@ -44,7 +44,7 @@ internal sealed class VisualEnvironmentRuntime
             {
                 ParticleRoot root = new(visual.Root, visual.RootParticles, visual.AllParticles, visual.Authoring.Transition.CoverDelaySeconds);
                 // Custom tracked visuals follow the character on all three axes.
-                if (visual.Space == JalletixVisualSpace.SegmentAttached) segmentRoots[nextSegment++] = root; else CustomTrackedRoots[nextTracked++] = new(root, true, true, true, visual.PositionOffset, visual.RepositionDistance);
+                if (visual.Space == JalletixCustomVisualSpace.SegmentAttached) segmentRoots[nextSegment++] = root; else CustomTrackedRoots[nextTracked++] = new(root, true, true, true, visual.PositionOffset, visual.RepositionDistance);
             }
             if (nativeParticles != null) for (int index = 0; index < nativeParticles.Count; index++) NativeParticlePrototypes[index] = PrototypePool.Capture(nativeParticles[index]);
             specialDay = nativeSource?.SpecialDay;

@@ -310,7 +310,7 @@ case Material Material: WriteMaterial(Material); break;
 case Shader Shader: WriteShader(Shader); break;
 case Texture Texture: WriteTexture(Texture); break;
 case Sprite Sprite: WriteSprite(Sprite); break;
-case Flare Flare:
+case UnityEngine.Flare Flare:
 WriteValue(Flare.texture);
 WriteValue(Flare.textureLayout);
 WriteValue(Flare.useFog);
@@ -2291,7 +2291,7 @@ WriteValue(Value.staticShadowCaster);
 
 private bool TryWriteValueMembers(object Value) {
 switch(Value) {
-case Flare.FlareElement Element: WriteMembers(Element); return true;
+case UnityEngine.Flare.FlareElement Element: WriteMembers(Element); return true;
 case LayerMask Mask: WriteMembers(Mask); return true;
 case ParticleSystem.Burst Burst: WriteMembers(Burst); return true;
 case ParticleSystem.MinMaxCurve Curve: WriteMembers(Curve); return true;
@@ -2302,7 +2302,7 @@ default: return false;
 }
 }
 
-private void WriteMembers(Flare.FlareElement Value) {
+private void WriteMembers(UnityEngine.Flare.FlareElement Value) {
 Writer.Write(8);
 Writer.Write("color");
 WriteValue(Value.color);

@@ -259,7 +259,7 @@ internal sealed class NativeLightSnapshot
     private int CullingMask { get; }
     private int RenderingLayerMask { get; }
     private LightRenderMode RenderMode { get; }
-    private Flare Flare { get; }
+    private UnityEngine.Flare Flare { get; }
     private Texture Cookie { get; }
     private Vector2 CookieSize { get; }
     internal static NativeLightSnapshot Capture(Light Source)

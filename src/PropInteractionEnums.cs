@@ -1,0 +1,73 @@
+namespace JALLETIX.Library;
+
+/// <summary>
+/// The break progress of an interactive prop, read back from a byte. Fallen is the highest value.
+/// </summary>
+internal enum PropBreakPhase : byte
+{
+    Intact,
+    OverloadDelay,
+    Warning,
+    Fallen,
+}
+
+public enum JalletixPropBreakTrigger : byte
+{
+    Manual,
+    Impact,
+    SupportLoad,
+}
+
+public enum JalletixPropMotion : byte
+{
+    NativeBridgeResponse,
+    VisualPivot,
+    PhysicalPivot,
+    FaceOrbit,
+}
+
+public enum JalletixPropOperation
+{
+    Break,
+    SetBreakableEnabled,
+    StartMotion,
+    PauseMotion,
+    ResumeMotion,
+    SetPropMotionEnabled,
+    PinProp,
+    UnpinProp,
+}
+
+public enum JalletixBridgeCapacity : byte
+{
+    Fixed,
+    NativeRandom,
+    SourceContract,
+}
+
+public enum JalletixBridgeResponseProfile : byte
+{
+    NinjaGame2,
+    Custom,
+}
+
+public enum JalletixVineProfile : byte
+{
+    Vine,
+    HangingBridge,
+    RidgeTraverse,
+}
+
+public enum JalletixVineEndpoints : byte
+{
+    Automatic,
+    OwnedAnchors,
+    NativePlatformConnection,
+    Spatial,
+}
+
+public enum JalletixVineAppearance : byte
+{
+    AutomaticRope,
+    CustomSpan,
+}

@@ -1,0 +1,12 @@
+// Stands in for the game's class MainMenuMainPage; only the members the plug-in uses, written from how it uses them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Photon.Pun;
+using Zorro.UI;
+
+public partial class MainMenuMainPage : UIPage
+{
+}

@@ -1,0 +1,14 @@
+// Stands in for the game's class Peak.SpikeTrap; only the members the plug-in uses, written from how it uses them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Photon.Pun;
+
+namespace Peak
+{
+    public partial class SpikeTrap : MonoBehaviour
+    {
+    }
+}
