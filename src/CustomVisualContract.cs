@@ -183,7 +183,7 @@ namespace JALLETIX.Library
         {
             this.Fingerprint = Fingerprint; this.ParticleCount = ParticleCount; this.RootCount = RootCount; this.Staged = Staged;
         }
-        internal static ParticleVisualGraph Capture(GameObject Root, Transform IdentityRoot, JalletixCustomVisualAuthoring Authoring, bool RequireStaged) { ResolvedParticleGraph Graph = ParticleVisualGraphCapture.Capture(Root, IdentityRoot, Authoring, RequireStaged); return new ParticleVisualGraph(Graph.Fingerprint, Graph.AllParticles.Count, Graph.RootParticles.Count, RequireStaged); }
+        internal static ParticleVisualGraph Capture(GameObject Root, Transform IdentityRoot, JalletixCustomVisualAuthoring Authoring = null, bool RequireStaged = false) { ResolvedParticleGraph Graph = ParticleVisualGraphCapture.Capture(Root, IdentityRoot, Authoring, RequireStaged); return new ParticleVisualGraph(Graph.Fingerprint, Graph.AllParticles.Count, Graph.RootParticles.Count, RequireStaged); }
         /// <summary>
         /// Runs against the template before sealing. The staged flag must match the one used at
         /// capture, or the comparison means nothing.
@@ -191,9 +191,9 @@ namespace JALLETIX.Library
         internal void Validate(GameObject Root, Transform IdentityRoot, JalletixCustomVisualAuthoring Authoring, bool RequireStaged) { if (RequireStaged != Staged) throw new InvalidOperationException("A particle visual graph changed its staged-state contract."); ResolvedParticleGraph Graph = ParticleVisualGraphCapture.Capture(Root, IdentityRoot, Authoring, RequireStaged); if (Graph.AllParticles.Count != ParticleCount || Graph.RootParticles.Count != RootCount || !DeterministicObjectIdentity.SameHash(Graph.Fingerprint, Fingerprint)) throw new InvalidOperationException("A particle visual graph changed after compatibility sealing."); }
         /// <summary>
         /// Runs against a clone and returns the recaptured graph once it matches the sealed counts
-        /// and fingerprint.
+        /// and fingerprint. Native graphs pass no authoring and are not staged.
         /// </summary>
-        internal ResolvedParticleGraph Resolve(GameObject Root, Transform IdentityRoot, JalletixCustomVisualAuthoring Authoring, bool RequireStaged) { ResolvedParticleGraph Graph = ParticleVisualGraphCapture.Capture(Root, IdentityRoot, Authoring, RequireStaged); if (Graph.AllParticles.Count != ParticleCount || Graph.RootParticles.Count != RootCount || !DeterministicObjectIdentity.SameHash(Graph.Fingerprint, Fingerprint)) throw new InvalidOperationException("A cloned particle visual graph does not match its sealed source."); return Graph; }
+        internal ResolvedParticleGraph Resolve(GameObject Root, Transform IdentityRoot, JalletixCustomVisualAuthoring Authoring, bool RequireStaged = false) { ResolvedParticleGraph Graph = ParticleVisualGraphCapture.Capture(Root, IdentityRoot, Authoring, RequireStaged); if (Graph.AllParticles.Count != ParticleCount || Graph.RootParticles.Count != RootCount || !DeterministicObjectIdentity.SameHash(Graph.Fingerprint, Fingerprint)) throw new InvalidOperationException("A cloned particle visual graph does not match its sealed source."); return Graph; }
         /// <summary>
         /// The length prefix comes before the fingerprint bytes so a reader can tell where they
         /// end.

@@ -740,7 +740,7 @@ namespace JALLETIX.Library
                 throw new InvalidOperationException("Generated master initialization requires current Photon authority.");
         }
 
-        internal static BatchCatalog SnapshotBatch(MapRun Run, IReadOnlyList<GameObject> Roots, PhotonView[] Views, int InitializationActor, bool HasBeehiveInitialization, int BeehiveEffectOwnerActor)
+        internal static BatchCatalog SnapshotBatch(MapRun Run, IReadOnlyList<GameObject> Roots, PhotonView[] Views, int InitializationActor, bool HasBeehiveInitialization, int BeehiveEffectOwnerActor = 0)
         {
             RequireCurrentRun(Run);
             NativeFeatureGeneration.FeatureRoots BatchRoots = BatchRootsList(Roots);

@@ -222,29 +222,25 @@ namespace JALLETIX.Library
             AckValue = null;
             var Failures = new List<Exception>();
             var Target = Declarations[RecordIndex(Key.RequestIndex)].Occurrence.HookedTargets[Key.TargetIndex];
-            // Scene-bound registries are only touched while the scene still exists.
-            if (!Run.SceneGone)
+            // Scene-bound registries are only touched while the scene still exists. Registries
+            // keyed by a destroyed root are left to the run's release, and RetireRoot's
+            // NativeFeatureGeneration.Clear retires the grouper's other registries and flows.
+            if (!Run.SceneGone && Target.Root)
             {
-                Isolate(() => NativeCollision.Remove(Output.Batch.Batch));
-                Isolate(() => Output.FogRegistry?.RemoveGeneratedFogZones(Output.FogZoneIds));
-                Isolate(() => Output.MobRegistry?.RemoveHookedRegistrations(Target.Contract.StableTargetKey));
-                Isolate(() => Output.AfflictionRegistry?.RemoveRegistrations(
-                    Target.Contract.StableTargetKey));
+                Isolate(() => Run.NativeSpawns.RetireOutputs(Target.Root.gameObject));
             }
             // With false, actor source and prop interaction registrations outlive this output.
-            if (EndSourceLifetime)
+            if (EndSourceLifetime && Target.Root)
             {
-                Isolate(() => Output.ActorSourceRegistry?.Remove(Target.Contract.StableTargetKey));
-                Isolate(() => Output.PropInteractionRegistry?.Remove(Target.Contract.StableTargetKey));
+                Isolate(() => Target.Occurrence.RetireActors(Target.Root.gameObject));
+                Isolate(() => Run.PropInteractions.Retire(Target.Root.gameObject));
             }
-            Isolate(() => Run.Flow.EndGeneratedSources(TargetRoots[Target.Root].TrackerSourceId));
             foreach (var View in Output.Batch.Batch.Views)
             {
                 Views.Remove(View);
                 Isolate(() => PhotonNetwork.UnAllocateViewID(View.ViewID));
             }
-            Isolate(() => Output.Batch.Release());
-            Isolate(() => Output.Destroy());
+            Isolate(() => GeneratedRpcDeferral.ReleaseRegisteredBatch(Output.Batch.Batch.Views));
             FakeItemManager Fake;
             List<FakeItem> Fakes;
             if ((Fake = Output.FakeRegistry) is not null && (Fakes = Fake.allFakeItems) != null)

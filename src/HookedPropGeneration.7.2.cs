@@ -123,15 +123,16 @@ internal sealed partial class HookedPropGeneration
             true,
             capture.AfterClear,
             declaration.Authoring.HasGeneratedFlows ?
-                (parent, collection) =>
-                    AuthoringFlows.InstantiateGenerated(
-                        declaration.Authoring, parent, collection
+                (Prefab, Instance) =>
+                    declaration.Authoring.BindGeneratedFlows(
+                        Prefab, Instance, occurrence.GeometryBudget,
+                        occurrence.RequireCustomFrame(declaration.Authoring.Id)
                     ) : null,
             null,
             null,
             occurrence.GeometryBudget,
             null, null,
-            AuthoringFlows.RetireGenerated
+            null
         );
         // Generation and the light rebake share this operation, so a failure in either is seen
         // through operation.Failure.
@@ -348,7 +349,7 @@ internal sealed partial class HookedPropGeneration
                         PhotonNetwork.AllocateViewID(child);
                     // Any ID that was assigned is recorded before the failure check, so a view
                     // left with an ID when allocation reports failure is still released by
-                    // RetireProvisionalBatch in the finally block.
+                    // ReleaseProvisionalViewIds in the finally block.
                     if (child.ViewID > 0)
                         pendingBatch.ProvisionalViewIds.Add((
                             child,
@@ -611,24 +612,18 @@ internal sealed partial class HookedPropGeneration
             if (!committed)
             {
                 Guard(
-                    () => Run.NativeFlows.Retire(
-                        target.Root.gameObject
+                    () => Run.NativeSpawns.RetireHookedSources(
+                        target, Preparation.Revision
                     ),
                     failures
                 );
-                Guard(
-                    () => Run.NativeSpawns.RetireInitialization(
-                        target.Root.gameObject
-                    ),
-                    failures
-                );
-                Guard(
-                    () => Run.Network.LocalViews
-                        .RemoveGeneratedInitializations(
-                            target.Root.gameObject
+                if (pendingBatch is not null)
+                    Guard(
+                        () => GeneratedRpcDeferral.DiscardBatch(
+                            Run, pendingBatch.Batch.Roots, pendingBatch.Batch.Views
                         ),
-                    failures
-                );
+                        failures
+                    );
                 Guard(
                     () => Run.NativeSpawns.RetireOutputs(
                         target.Root.gameObject
@@ -644,9 +639,8 @@ internal sealed partial class HookedPropGeneration
             if (!committed && lightDraftStarted)
                 Guard(
                     () => Run.LightVolumes
-                        .AbortHookedPublication(
-                            Run,
-                            target,
+                        .CancelHooked(
+                            target.BatchKey,
                             Preparation.Revision
                         ),
                     failures
@@ -654,7 +648,7 @@ internal sealed partial class HookedPropGeneration
             if (!committed && pendingBatch is not null)
                 Guard(
                     () => Run.Network.ViewBatches
-                        .RetireProvisionalBatch(pendingBatch),
+                        .ReleaseProvisionalViewIds(pendingBatch),
                     failures
                 );
             // Any earlier cancellation failure is kept first in the aggregate so it is not lost.

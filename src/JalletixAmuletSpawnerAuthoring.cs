@@ -30,7 +30,7 @@ namespace JALLETIX.Library
                 JalletixAmuletOpportunityCategory.Fourth => 3,
                 JalletixAmuletOpportunityCategory.InheritBiome =>
                     Math.Min((byte)(JalletixBiomeBehaviorCompatibility.Resolve(Behavior) ??
-                        throw new ArgumentException("An Authored biome requires an explicit amulet opportunity category.", nameof(Category))).Role, 3),
+                        throw new ArgumentException("An Authored biome requires an explicit amulet opportunity category.", nameof(Category))).Role, (byte)3),
                 _ => throw new ArgumentException("The amulet opportunity category is undefined.", nameof(Category))
             };
 

@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using TMPro;
 using HarmonyLib;
 using Zorro.UI;
+using Zorro.Settings.UI;
 
 namespace JALLETIX.Library;
 

@@ -560,7 +560,7 @@ internal sealed class LazySlotGenerator
             if (CurrentIndex < 0 || CurrentIndex >= run.Slots.Length) throw MapRun.FeatureWriter.Cancelled();
             MapSlot ReadySlot = run.Slots[index];
             bool IsCurrentSlot = ReferenceEquals(ReadySlot.Occurrence, run.Slots[CurrentIndex].Occurrence);
-            bool NewLightFence = run.LightVolumes.ScheduleRebake(run, ReadySlot, IsCurrentSlot);
+            bool NewLightFence = run.LightVolumes.ScheduleRebake(run, ReadySlot, IsCurrentSlot, false);
             // Without a new light fence there is nothing left to do.
             if (!NewLightFence) yield break;
 

@@ -428,7 +428,7 @@ namespace JALLETIX.Library
             private readonly Spawner.SpawnMode SpawnMode;
             private readonly GameObject? SpawnedObjectPrefab;
             private readonly SpawnList? Spawns;
-            private readonly SpawnPool? SpawnPool;
+            private readonly SpawnPool SpawnPool;
             /// <summary>
             /// Only the list reference is kept, so Restore puts the same list object back.
             /// </summary>

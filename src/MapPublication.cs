@@ -514,6 +514,7 @@ internal static class MapPublication
       if (!prepared.Level)
         throw new InvalidOperationException("PEAK's LevelGeneration component was destroyed before map commit.");
       Campfire.BeginTransaction();
+      Effects.Capture();
       // RollbackPending resets features and restores the handler only when Committed is set. It is
       // set before the first handler field is changed (the seed below), so any later failure rolls
       // those changes back. The Original* fields above are captured before any mutation.

@@ -40,6 +40,24 @@ internal sealed partial class NadirLayoutSegmentSource :
             Segment._segmentCampfire) { }
 
     /// <summary>
+    /// The container is the segment parent's own parent, as for the ordinary native segments; a
+    /// missing segment parent is left for RequireNadirBindings to reject.
+    /// </summary>
+    private NadirLayoutSegmentSource(
+        MapHandler Handler,
+        VoidBiome Nadir,
+        MapHandler.MapSegment Segment,
+        GameObject SegmentParent,
+        GameObject SegmentCampfire)
+        : this(
+            Handler,
+            Nadir,
+            Segment,
+            SegmentParent,
+            SegmentCampfire,
+            SegmentParent ? SegmentParent.transform.parent ?? SegmentParent.transform : null) { }
+
+    /// <summary>
     /// Validation runs inside the constructor argument list, so every rule in RequireNadirBindings
     /// has passed before the base constructor sees any value; a failure produces no instance.
     /// </summary>

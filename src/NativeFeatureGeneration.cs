@@ -70,7 +70,7 @@ namespace JALLETIX.Library
                 global::UnityEngine.Transform Candidate,
                 out int Rank)
             {
-                return DeepestRoot(Values, Candidate, out Rank);
+                return NativeFeatureGeneration.DeepestRoot(Values, Candidate, out Rank);
             }
 
             public global::System.Collections.Generic.IEnumerator<global::UnityEngine.Transform> GetEnumerator()

@@ -794,6 +794,35 @@ namespace JALLETIX.Library
         }
 
         /// <summary>
+        /// Clips a convex subject against the positively wound clip triangle, one edge at a time,
+        /// and writes the remaining polygon into Result. Returns its vertex count, 0 when nothing
+        /// remains.
+        /// </summary>
+        private static int ClipProjected(
+            ReadOnlySpan<ProjectedPoint> Subject,
+            ProjectedGroundTriangle Clip,
+            Span<ProjectedPoint> Result)
+        {
+            Span<ProjectedPoint> First = stackalloc ProjectedPoint[MaximumProjectedPolygonVertices];
+            Span<ProjectedPoint> Second = stackalloc ProjectedPoint[MaximumProjectedPolygonVertices];
+            if (Subject.Length == 0)
+            {
+                return 0;
+            }
+            int Count = ClipProjectedEdge(Subject, Clip.A, Clip.B, First);
+            if (Count == 0)
+            {
+                return 0;
+            }
+            Count = ClipProjectedEdge(First.Slice(0, Count), Clip.B, Clip.C, Second);
+            if (Count == 0)
+            {
+                return 0;
+            }
+            return ClipProjectedEdge(Second.Slice(0, Count), Clip.C, Clip.A, Result);
+        }
+
+        /// <summary>
         /// Keeps the part of a convex polygon on the non-negative side of one directed edge. Points
         /// exactly on the edge are kept without adding a crossing. A crossing is added where
         /// consecutive points straddle the edge. The two sides then differ in sign, so the divisor

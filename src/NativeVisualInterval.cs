@@ -70,7 +70,8 @@ internal sealed class NativeVisualInterval
     internal static NativeVisualInterval CreatePeak(PeakAttachmentSource Peak, NativeVisualInterval ProjectionOwner)
     {
         // Peak spans from its bridge exit to its single summit exit.
-        if (Peak.BridgeExit is not { } bridgeExit || Peak.ExitPorts.Count != 1)
+        LayoutPort bridgeExit = Peak.BridgeExit;
+        if (Peak.ExitPorts.Count != 1)
             throw new InvalidOperationException("PEAK's generic Peak visual interval has no bridge or summit boundary.");
         return new NativeVisualInterval(
             JalletixNativeVisualPreset.Peak,

@@ -74,7 +74,7 @@ internal sealed class PropInteractionContract
         }
         if (!Span) return;
         Vine = Span.Profile;
-        Endpoints = Span.Endpoints;
+        Endpoints = Span.Endpoints.GetValueOrDefault();
         // Anchors are bound only for automatic endpoints. Otherwise they stay null and are written
         // as absent.
         if (Endpoints == JalletixVineEndpoints.Automatic)

@@ -77,8 +77,7 @@ namespace JALLETIX.Library
             bool parsed = biomeSection != null
                 && CustomBiomeConfigRegistry.TryParseSnapshot(
                     biomeSection,
-                    out snapshot,
-                    requireValues: true);
+                    out snapshot);
             if (!parsed)
             {
                 return false;

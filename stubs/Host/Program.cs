@@ -5,8 +5,12 @@
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Zorro.Core;
+using Zorro.UI;
 
 namespace Host
 {
@@ -20,7 +24,7 @@ namespace Host
         public static int Main(string[] args)
         {
             Start(args.Length > 0 ? args[0] : DefaultGameFolder);
-            Console.WriteLine("Commands: frames <n>, quit");
+            Console.WriteLine("Commands: frames <n>, play, settings, layout, start, campfire, savequit, continue, quit");
             string line;
             while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
             {
@@ -32,6 +36,13 @@ namespace Host
                     switch (words[0])
                     {
                         case "frames": RunFrames(words.Length > 1 ? int.Parse(words[1]) : 1); break;
+                        case "play": UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked(); break;
+                        case "settings": OpenSettings(); break;
+                        case "layout": Press(UnityEngine.Object.FindAnyObjectByType<BoardingPass>().ascentTitle.transform.parent, " Layout Next"); break;
+                        case "start": UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame(); break;
+                        case "campfire": LightCampfire(); break;
+                        case "savequit": Player.LeaveCurrentGame(); break;
+                        case "continue": UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().ContinueFromQuicksaveClicked(); break;
                         case "quit": Application.Quit(); break;
                         default: Console.WriteLine("Unknown command: " + words[0]); break;
                     }
@@ -55,6 +66,57 @@ namespace Host
         {
             for (int i = 0; i < count && !PlayerLoop.QuitRequested; i++)
                 PlayerLoop.RunFrame(FrameTime);
+        }
+
+        /// <summary>
+        /// Opens the settings page of the menu on screen (the main menu's, or the pause menu's in game) through its
+        /// page handler, as the Settings button does, then presses the launcher that the plug-in put after the page's
+        /// Back button.
+        /// </summary>
+        private static void OpenSettings()
+        {
+            UIPage page = UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>();
+            UIPage settings = UnityEngine.Object.FindAnyObjectByType<MainMenuSettingsPage>(FindObjectsInactive.Include);
+            if (!page)
+            {
+                page = UnityEngine.Object.FindAnyObjectByType<PauseMenuMainPage>(FindObjectsInactive.Include);
+                settings = UnityEngine.Object.FindAnyObjectByType<PauseMenuSettingsMenuPage>(FindObjectsInactive.Include);
+                UIPageHandler pause = page.GetComponentInParent<UIPageHandler>(true);
+                pause.TransistionToPage(page, new SetActivePageTransistion());
+                RunFrames(1);
+            }
+            page.GetComponentInParent<UIPageHandler>(true).TransistionToPage(settings, new SetActivePageTransistion());
+            RunFrames(1);
+            Transform back = settings.transform.Find("SharedSettingsMenu/UI_MainMenuButton_LeaveGame (2)");
+            Press(back.parent.GetChild(back.GetSiblingIndex() + 1).GetComponent<Button>());
+        }
+
+        /// <summary>The scout lights the campfire of the segment the run is in, as interacting with it does.</summary>
+        private static void LightCampfire()
+        {
+            MapHandler map = Singleton<MapHandler>.Instance;
+            Campfire campfire = map.segments[map.currentSegment].segmentCampfire.GetComponentInChildren<Campfire>();
+            campfire.Interact_CastFinished(Character.localCharacter);
+        }
+
+        /// <summary>Presses the first active button under the parent whose name ends so, as a click does.</summary>
+        private static void Press(Transform parent, string nameEnd)
+        {
+            foreach (Button button in parent.GetComponentsInChildren<Button>())
+                if (button.name.EndsWith(nameEnd, StringComparison.Ordinal))
+                {
+                    Press(button);
+                    return;
+                }
+            Console.WriteLine("No button" + nameEnd + " on screen.");
+        }
+
+        private static void Press(Button button)
+        {
+            if (button && button.isActiveAndEnabled && button.interactable)
+                button.onClick.Invoke();
+            else
+                Console.WriteLine("That button cannot be pressed now.");
         }
 
         /// <summary>The game's exit: every object, the plug-ins among them, is destroyed.</summary>

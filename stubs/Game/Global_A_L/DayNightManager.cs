@@ -44,9 +44,9 @@ public class DayNightManager : MonoBehaviour
         instance = this;
     }
 
-    public int getShaderValue(ShaderParams parameter)
+    public string getShaderValue(ShaderParams parameter)
     {
-        return Shader.PropertyToID(parameter.ToString());
+        return parameter.ToString();
     }
 
     public void BlendProfiles(DayNightProfile profile)

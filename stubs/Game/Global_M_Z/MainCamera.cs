@@ -1,4 +1,4 @@
-// Stands in for the game's class MainCamera; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class MainCamera: the player's camera.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,13 @@ using Photon.Pun;
 
 public partial class MainCamera : MonoBehaviour
 {
+    public static MainCamera instance;
+    public Camera cam;
+
+    public void Awake()
+    {
+        instance = this;
+        if (cam == null)
+            cam = GetComponent<Camera>();
+    }
 }

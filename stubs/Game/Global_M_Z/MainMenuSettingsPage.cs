@@ -1,12 +1,15 @@
-// Stands in for the game's class MainMenuSettingsPage; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class MainMenuSettingsPage: the settings page opened from the title screen.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 using Zorro.UI;
 
 public partial class MainMenuSettingsPage : UIPage
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        if (pageHandler == null)
+            pageHandler = GetComponentInParent<UIPageHandler>();
+    }
 }

@@ -27,6 +27,8 @@ public partial class MapHandler : Singleton<MapHandler>
 
         public GameObject segmentParent => _segmentParent;
 
+        public Biome.BiomeType biome => _biome;
+
         public GameObject segmentCampfire => _segmentCampfire;
     }
 
@@ -210,6 +212,21 @@ public partial class MapHandler : Singleton<MapHandler>
             peak.gameObject.SetActive(true);
     }
 
+    // Lists the biomes present, starts at the first segment and gives every spawner its tracker.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void InitializeMap()
+    {
+        biomes.Clear();
+        foreach (MapSegment segment in segments)
+        {
+            if (segment != null && !biomes.Contains(segment._biome))
+                biomes.Add(segment._biome);
+        }
+        currentSegment = 0;
+        ActivateCurrentSegment();
+        EnsureSpawnTrackersAttached();
+    }
+
     public void ActivateCurrentSegment()
     {
         for (int i = 0; i < segments.Length; i++)
@@ -226,7 +243,7 @@ public partial class MapHandler : Singleton<MapHandler>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (hasSpawnedInitialItems || !ExistsAndInitialized || !PhotonNetwork.IsMasterClient)
+        if (hasSpawnedInitialItems || !ExistsAndInitialized || !PhotonNetwork.IsMasterClient || segments[currentSegment].segmentParent == null)
             return;
         hasSpawnedInitialItems = true;
         List<ISpawner> spawners = new List<ISpawner>();
@@ -248,12 +265,13 @@ public partial class MapHandler : Singleton<MapHandler>
         IEnumerator Transition()
         {
             int previous = currentSegment;
-            segments[previous].segmentParent.SetActive(false);
+            if (segments[previous].segmentParent != null)
+                segments[previous].segmentParent.SetActive(false);
             currentSegment = (int)s;
             ActivateCurrentSegment();
-            if (s != Segment.TheKiln)
+            if (s != Segment.TheKiln && segments[(int)s].wallPrevious != null)
                 segments[(int)s].wallPrevious.SetActive(true);
-            if (s != Segment.TheKiln)
+            if (s != Segment.TheKiln && Singleton<OrbFogHandler>.Instance != null)
                 Singleton<OrbFogHandler>.Instance.SetFogOrigin((int)s);
             trackedViews.Clear();
             if (PhotonNetwork.IsMasterClient)
@@ -272,7 +290,8 @@ public partial class MapHandler : Singleton<MapHandler>
         IEnumerator ShowSegmentTitle()
         {
             yield return new WaitForSeconds(1f);
-            Singleton<MountainProgressHandler>.Instance.SetSegmentComplete((int)s);
+            if (Singleton<MountainProgressHandler>.Instance != null)
+                Singleton<MountainProgressHandler>.Instance.SetSegmentComplete((int)s);
         }
     }
 
@@ -297,12 +316,14 @@ public partial class MapHandler : Singleton<MapHandler>
         {
             if (i == index)
                 continue;
-            handler.segments[i].segmentParent.SetActive(false);
+            if (handler.segments[i].segmentParent != null)
+                handler.segments[i].segmentParent.SetActive(false);
             if (handler.segments[i].wallNext != null)
                 handler.segments[i].wallNext.gameObject.SetActive(false);
         }
         handler.currentSegment = index;
-        target.segmentParent.SetActive(true);
+        if (target.segmentParent != null)
+            target.segmentParent.SetActive(true);
         if (target.segmentCampfire != null)
             target.segmentCampfire.SetActive(true);
         if (segment == Segment.Void)
@@ -331,9 +352,10 @@ public partial class MapHandler : Singleton<MapHandler>
                 destination = VoidBiome.instance.GetSpawnPosition(i);
             character.transform.position = destination;
         }
-        if (updateFog && segment != Segment.Void)
+        if (updateFog && segment != Segment.Void && Singleton<OrbFogHandler>.Instance != null)
             Singleton<OrbFogHandler>.Instance.SetFogOrigin(index);
-        Singleton<MountainProgressHandler>.Instance.JumpToSegment(index, 0f);
+        if (Singleton<MountainProgressHandler>.Instance != null)
+            Singleton<MountainProgressHandler>.Instance.JumpToSegment(index, 0f);
     }
 
     public IEnumerator GoToVoidRoutine()

@@ -8,6 +8,16 @@ using Photon.Pun;
 
 public partial class Mob : MonoBehaviour
 {
+    public enum MobState
+    {
+        Dormant,
+        Idle,
+        Chasing,
+        Attacking,
+        Dead
+    }
+
+    public MobState _mobState;
     public PhotonView photonView;
     public Rigidbody rig;
     public bool started;

@@ -1,4 +1,4 @@
-// Stands in for the game's class ParticleSystemCenter; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class ParticleSystemCenter: keeps a particle system centred on the observed scout.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,10 @@ using Photon.Pun;
 
 public partial class ParticleSystemCenter : MonoBehaviour
 {
+    public void LateUpdate()
+    {
+        Character observed = Character.observedCharacter;
+        if (observed != null)
+            transform.position = observed.Center;
+    }
 }

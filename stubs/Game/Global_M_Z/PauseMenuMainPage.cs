@@ -1,12 +1,15 @@
-// Stands in for the game's class PauseMenuMainPage; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class PauseMenuMainPage: the pause menu's first page (resume, settings, leave).
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 using Zorro.UI;
 
 public partial class PauseMenuMainPage : UIPage
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        if (pageHandler == null)
+            pageHandler = GetComponentInParent<UIPageHandler>();
+    }
 }

@@ -1,12 +1,15 @@
-// Stands in for the game's class PauseMenuSettingsMenuPage; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class PauseMenuSettingsMenuPage: the settings page opened from the pause menu.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 using Zorro.UI;
 
 public partial class PauseMenuSettingsMenuPage : UIPage
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        if (pageHandler == null)
+            pageHandler = GetComponentInParent<UIPageHandler>();
+    }
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class PlayerMoveZone; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class PlayerMoveZone: a box that moves scouts standing in it (a current or a conveyor).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,16 @@ using Photon.Pun;
 
 public partial class PlayerMoveZone : MonoBehaviour
 {
+    public Bounds zoneBounds;
+    public Vector3 moveVelocity;
+
+    public void FixedUpdate()
+    {
+        Character local = Character.localCharacter;
+        if (local == null || !zoneBounds.Contains(local.Center))
+            return;
+        Rigidbody body = local.GetComponent<Rigidbody>();
+        if (body != null)
+            body.AddForce(moveVelocity, ForceMode.Acceleration);
+    }
 }

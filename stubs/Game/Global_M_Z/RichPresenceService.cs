@@ -1,4 +1,4 @@
-// Stands in for the game's class RichPresenceService; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class RichPresenceService: the status friends see (main menu, airport, which biome).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,10 @@ using Photon.Pun;
 
 public partial class RichPresenceService
 {
+    public RichPresenceState State { get; private set; }
+
+    public void SetState(RichPresenceState state)
+    {
+        State = state;
+    }
 }

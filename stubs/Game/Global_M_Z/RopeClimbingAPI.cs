@@ -1,4 +1,4 @@
-// Stands in for the game's class RopeClimbingAPI; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class RopeClimbingAPI: lets scouts grab and climb along a rope.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,5 @@ using Photon.Pun;
 
 public partial class RopeClimbingAPI : MonoBehaviour
 {
+    public Rope rope;
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class RopeSegment; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class RopeSegment: one piece of a rope, climbable, with the angle it may bend.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,7 @@ using Photon.Pun;
 
 public partial class RopeSegment : MonoBehaviour
 {
+    public float angle = 30f;
+    public string displayName = "Rope";
+    public Rope rope;
 }

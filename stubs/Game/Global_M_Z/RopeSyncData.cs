@@ -1,11 +1,17 @@
-// Stands in for the game's class RopeSyncData; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class RopeSyncData: the rope shape sent over the network, one position and rotation per segment.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 
+[Serializable]
 public partial class RopeSyncData
 {
+    [Serializable]
+    public struct SegmentData
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+    }
+
+    public SegmentData[] segments = Array.Empty<SegmentData>();
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class RopeSyncer; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class RopeSyncer: sends the rope's segment positions to the other clients.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,6 @@ using Photon.Pun;
 
 public partial class RopeSyncer : MonoBehaviour
 {
+    public Rope rope;
+    public RopeSyncData lastData = new RopeSyncData();
 }

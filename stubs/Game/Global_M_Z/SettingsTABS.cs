@@ -1,4 +1,4 @@
-// Stands in for the game's class SettingsTABS; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class SettingsTABS: the tab bar of the settings menu; selecting a tab highlights it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,14 @@ using Photon.Pun;
 
 public partial class SettingsTABS : MonoBehaviour
 {
+    public SettingsTABSButton selected;
+
+    public void Select(SettingsTABSButton button)
+    {
+        if (selected != null && selected.SelectedGraphic != null)
+            selected.SelectedGraphic.SetActive(false);
+        selected = button;
+        if (button != null && button.SelectedGraphic != null)
+            button.SelectedGraphic.SetActive(true);
+    }
 }

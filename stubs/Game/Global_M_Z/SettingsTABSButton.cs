@@ -1,4 +1,4 @@
-// Stands in for the game's class SettingsTABSButton; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class SettingsTABSButton: one tab of the settings menu, with its highlight and label.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,6 +6,10 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
 
+using TMPro;
+
 public partial class SettingsTABSButton : MonoBehaviour
 {
+    public GameObject SelectedGraphic;
+    public TextMeshProUGUI text;
 }

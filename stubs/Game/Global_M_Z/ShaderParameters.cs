@@ -1,4 +1,4 @@
-// Stands in for the game's class ShaderParameters; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class ShaderParameters: one global shader float a day-night profile sets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,4 +9,6 @@ using Photon.Pun;
 [Serializable]
 public partial class ShaderParameters
 {
+    public DayNightManager.ShaderParams parameter;
+    public float paramValue;
 }

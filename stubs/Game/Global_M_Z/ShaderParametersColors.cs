@@ -1,4 +1,4 @@
-// Stands in for the game's class ShaderParametersColors; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class ShaderParametersColors: one global shader colour a day-night profile sets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,4 +9,6 @@ using Photon.Pun;
 [Serializable]
 public partial class ShaderParametersColors
 {
+    public DayNightManager.ShaderParams parameter;
+    public Color paramValue;
 }

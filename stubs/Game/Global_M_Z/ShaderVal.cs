@@ -1,4 +1,4 @@
-// Stands in for the game's class ShaderVal; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class ShaderVal: one global shader value a special-day zone sets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,4 +9,6 @@ using Photon.Pun;
 [Serializable]
 public partial class ShaderVal
 {
+    public DayNightManager.ShaderParams parameter;
+    public float value;
 }

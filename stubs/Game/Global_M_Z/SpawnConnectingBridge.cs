@@ -1,4 +1,4 @@
-// Stands in for the game's class SpawnConnectingBridge; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class SpawnConnectingBridge: spawns the vines that connect tree platforms, under one shared parent.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,5 @@ using Photon.Pun;
 
 public partial class SpawnConnectingBridge : MonoBehaviour
 {
+    public static Transform parent;
 }

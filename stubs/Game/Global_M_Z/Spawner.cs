@@ -13,6 +13,7 @@ public partial class Spawner : MonoBehaviour, ISpawner
     {
         SpawnedObjectPrefab = 0,
         Single = 0,
+        ForceFixedSpawnPrefab = 0,
         FromPool = 1,
         Random = 1,
         FromListByHeight = 2,
@@ -38,6 +39,7 @@ public partial class Spawner : MonoBehaviour, ISpawner
     {
         public List<Transform> spawnSpots = new List<Transform>();
         public int weight = 1;
+        public float percentageOdds;
     }
 
     [Serializable]

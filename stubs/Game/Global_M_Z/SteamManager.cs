@@ -1,4 +1,4 @@
-// Stands in for the game's class SteamManager; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class SteamManager: starts the Steam API once and tells whether it is up.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,6 +6,18 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
 
+using Steamworks;
+
 public partial class SteamManager : MonoBehaviour
 {
+    public static SteamManager instance;
+    private static bool initialized;
+
+    public static bool Initialized => initialized;
+
+    public void Awake()
+    {
+        instance = this;
+        initialized = SteamAPI.Init();
+    }
 }

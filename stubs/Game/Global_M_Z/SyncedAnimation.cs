@@ -1,4 +1,4 @@
-// Stands in for the game's class SyncedAnimation; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class SyncedAnimation: keeps an animator's time the same on every client.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,20 @@ using Photon.Pun;
 
 public partial class SyncedAnimation : MonoBehaviour
 {
+    public PhotonView view;
+    public Animator animator;
+    public float time;
+
+    public void Awake()
+    {
+        if (view == null)
+            view = GetComponent<PhotonView>();
+        if (animator == null)
+            animator = GetComponent<Animator>();
+    }
+
+    public void Update()
+    {
+        time = (float)PhotonNetwork.Time;
+    }
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class TerrainBrush; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class TerrainBrush: an area of terrain paint that TerrainSplat applies for one brush kind.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,12 @@ using Photon.Pun;
 
 public partial class TerrainBrush : MonoBehaviour
 {
+    public enum BrushType
+    {
+        Normal,
+        Peak
+    }
+
+    public BrushType brushType;
+    public bool painted;
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class TreePlatform; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class TreePlatform: a platform in a tree, linked to the platforms vines connect it to.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,5 @@ using Photon.Pun;
 
 public partial class TreePlatform : MonoBehaviour
 {
+    public List<TreePlatform> connectedPlatforms = new List<TreePlatform>();
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class TriggerRelay; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class TriggerRelay: passes trigger contacts of its collider on over the network view next to it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,11 @@ using Photon.Pun;
 
 public partial class TriggerRelay : MonoBehaviour
 {
+    public PhotonView view;
+
+    public void Awake()
+    {
+        if (view == null)
+            view = GetComponent<PhotonView>();
+    }
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class VariantObject; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class VariantObject: one of a group of alternative objects; the selector keeps one per group by weight.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,6 @@ using Photon.Pun;
 
 public partial class VariantObject : MonoBehaviour
 {
+    public int group;
+    public float spawnChance = 1f;
 }

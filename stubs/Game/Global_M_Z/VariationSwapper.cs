@@ -1,4 +1,4 @@
-// Stands in for the game's class VariationSwapper; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class VariationSwapper: switches between whole alternative terrain parents, keeping one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,24 @@ using Photon.Pun;
 
 public partial class VariationSwapper : MonoBehaviour
 {
+    [Serializable]
+    public class Variation
+    {
+        public GameObject parent;
+        public float weight = 1f;
+    }
+
+    public Variation[] Variations = Array.Empty<Variation>();
+
+    public void Start()
+    {
+        if (Variations.Length == 0)
+            return;
+        Variation chosen = Variations[UnityEngine.Random.Range(0, Variations.Length)];
+        foreach (Variation variation in Variations)
+        {
+            if (variation.parent != null)
+                variation.parent.SetActive(variation == chosen);
+        }
+    }
 }

@@ -1,4 +1,4 @@
-// Stands in for the game's class WindHeightEffect; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class WindHeightEffect: wind that grows with height between two levels.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,4 +8,11 @@ using Photon.Pun;
 
 public partial class WindHeightEffect : MonoBehaviour
 {
+    public float fromHeight;
+    public float toHeight = 100f;
+
+    public float Strength(float height)
+    {
+        return Mathf.InverseLerp(fromHeight, toHeight, height);
+    }
 }

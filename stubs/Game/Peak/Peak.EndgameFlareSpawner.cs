@@ -1,8 +1,5 @@
-// Stands in for the game's class Peak.EndgameFlareSpawner; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class Peak.EndgameFlareSpawner: puts the rescue flare in the summit's box when the run can end with one.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
 
@@ -10,5 +7,15 @@ namespace Peak
 {
     public partial class EndgameFlareSpawner : MonoBehaviour
     {
+        public GameObject flarePrefab;
+        public bool spawned;
+
+        public void Start()
+        {
+            if (spawned || flarePrefab == null || !Ascents.shouldSpawnFlare || !PhotonNetwork.IsMasterClient)
+                return;
+            spawned = true;
+            PhotonNetwork.InstantiateItemRoom(flarePrefab.name, transform.position, transform.rotation, true);
+        }
     }
 }

@@ -1,14 +1,16 @@
-// Stands in for the game's class Peak.GloomSafeZone; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class Peak.GloomSafeZone: the area around a gloom campfire where the gloom fog does not reach.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 
 namespace Peak
 {
     public partial class GloomSafeZone : MonoBehaviour
     {
+        public float radius = 15f;
+
+        public bool Contains(Vector3 position)
+        {
+            return Vector3.Distance(position, transform.position) <= radius;
+        }
     }
 }

@@ -1,8 +1,5 @@
-// Stands in for the game's class Peak.PhotonCleanupHelper; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class Peak.PhotonCleanupHelper: destroys a networked object over the network once its owner has left.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
 
@@ -10,5 +7,11 @@ namespace Peak
 {
     public partial class PhotonCleanupHelper : MonoBehaviour
     {
+        public void Update()
+        {
+            PhotonView view = GetComponent<PhotonView>();
+            if (view != null && PhotonNetwork.IsMasterClient && PhotonNetwork.InRoom && view.Owner == null)
+                PhotonNetwork.Destroy(gameObject);
+        }
     }
 }

@@ -1,14 +1,12 @@
-// Stands in for the game's class Peak.StatusFieldGloom; only the members the plug-in uses, written from how it uses them.
+// Stands in for the game's class Peak.StatusFieldGloom: the gloom's fog field, which hurts scouts standing in it.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using Photon.Pun;
 
 namespace Peak
 {
     public partial class StatusFieldGloom : MonoBehaviour
     {
+        public float radius = 50f;
+        public float statusPerSecond = 0.01f;
     }
 }

@@ -15,6 +15,7 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => Values[nameID] = value;
         public float GetFloat(int nameID) => Values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
         public void SetColor(string name, Color value) => Values[Shader.PropertyToID(name)] = value;
+        public void SetColor(int nameID, Color value) => Values[nameID] = value;
         public Color GetColor(int nameID) => Values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
         public bool HasFloat(int nameID) => Values.TryGetValue(nameID, out var v) && v is float;
         public bool HasColor(int nameID) => Values.TryGetValue(nameID, out var v) && v is Color;
@@ -117,6 +118,7 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) => Globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
+        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
         public static void SetGlobalVector(string name, Vector4 value) => Globals[PropertyToID(name)] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;

@@ -255,6 +255,11 @@ namespace UnityEngine
             dimension = TextureDimension.Tex3D;
         }
         public int depth => Depth;
+        public Color GetPixel(int x, int y, int z)
+        {
+            RequireReadable();
+            return Pixel(Math.Clamp(x, 0, width - 1), Math.Clamp(y, 0, height - 1), Math.Clamp(z, 0, Depth - 1));
+        }
         public void SetPixels(Color[] colors)
         {
             for (int z = 0; z < Depth; z++) SetBlock(0, 0, z, width, height, colors.AsSpan(z * width * height, width * height).ToArray());

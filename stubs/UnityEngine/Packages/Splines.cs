@@ -196,6 +196,13 @@ namespace UnityEngine.Splines
 
         public IReadOnlyList<Spline> Splines => m_Splines;
 
+        /// <summary>The world position at t (0 to 1) along the first spline.</summary>
+        public float3 EvaluatePosition(float t)
+        {
+            Spline spline = Spline;
+            return spline == null ? (float3)transform.position : (float3)transform.TransformPoint(spline.EvaluatePosition(t));
+        }
+
         public void OnBeforeSerialize()
         {
         }

@@ -128,13 +128,16 @@ namespace TMPro
 
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
 
+        /// <summary>The size the current text needs within width and height.</summary>
+        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
+
         /// <summary>The width and height text needs when wrapped at width (no wrapping at width 0 or with wrapping off).</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             string plain = richText ? RichTextTag.Replace(text ?? string.Empty, string.Empty) : text ?? string.Empty;
             float characterWidth = fontSize * 0.5f + fontSize * characterSpacing / 100f;
             float lineHeight = fontSize * 1.2f;
-            bool wrap = width > 0f && textWrappingMode != TextWrappingModes.NoWrap &&
+            bool wrap = width > 0f && !float.IsPositiveInfinity(width) && textWrappingMode != TextWrappingModes.NoWrap &&
                         textWrappingMode != TextWrappingModes.PreserveWhitespaceNoWrap;
             int maxColumns = wrap && characterWidth > 0f ? Math.Max(1, (int)(width / characterWidth)) : int.MaxValue;
             int lines = 0, widest = 0;

@@ -1,0 +1,446 @@
+// Stands in for the game's scenes: the main menu ("Title"), the airport with its check-in kiosk ("Airport") and the
+// island ("WilIsland"), built in code when loaded. Each holds the plain objects the game's classes and the plug-in
+// look up there - menus, pages, the kiosk and its boarding pass, the map with its segments, biomes, campfires,
+// fog origins and progress points - and no art.
+using System;
+using System.Collections.Generic;
+using Peak;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Zorro.Settings.UI;
+using Zorro.UI;
+
+public static class GameScenes
+{
+    private static TMP_FontAsset font;
+    private static Material fontMaterial;
+    private static GameObject[] amuletStatueProps;
+    private static int sceneViewIds;
+
+    /// <summary>Registers the game's scenes in build order: the main menu first.</summary>
+    public static void Register()
+    {
+        SceneManager.SceneBuilders["Title"] = BuildTitle;
+        SceneManager.SceneBuilders["Airport"] = BuildAirport;
+        SceneManager.SceneBuilders["WilIsland"] = BuildIsland;
+    }
+
+    // The main menu: its canvas with the quit button, the developer bar and notes, and the page handler with the
+    // main page and the settings page.
+    private static void BuildTitle(Scene scene)
+    {
+        sceneViewIds = 0;
+        Camera();
+        GameObject menuObject = new GameObject("MainMenu");
+        RectTransform canvas = Canvas("Canvas", null);
+        DevMessageUI messages = canvas.gameObject.AddComponent<DevMessageUI>();
+
+        RectTransform quit = Ui("Button_Quit", Ui("Buttons", Ui("Menu", canvas)));
+        quit.gameObject.AddComponent<Button>();
+        Label("Text", Ui("Hinge", quit), "QUIT");
+
+        RectTransform bar = Ui("Developers", canvas);
+        MainMenu menu = menuObject.AddComponent<MainMenu>();
+        menu.landfallButton = ImageButton("Button_Landfall", bar, null);
+        menu.aggrocrabButton = ImageButton("Button_Aggrocrab", bar, null);
+
+        RectTransform notes = Ui("DevMessages", canvas);
+        RectTransform normal = Ui("DevMessage_Normal", notes);
+        TextMeshProUGUI normalText = NoteText(normal);
+        RectTransform shill = Ui("DevMessage_ShillGroup", notes);
+        TextMeshProUGUI shillText = NoteText(Ui("DevMessage_Normal", shill));
+        Ui("DevMessage_Shill", shill);
+        messages.parent = normal.gameObject;
+        messages.shillParent = shill.gameObject;
+        messages.texts = new[] { normalText, shillText };
+
+        RectTransform pages = Stretch(Ui("Pages", canvas));
+        UIPageHandler handler = pages.gameObject.AddComponent<UIPageHandler>();
+        RectTransform mainPage = Stretch(Ui("MainPage", pages));
+        MainMenuMainPage main = mainPage.gameObject.AddComponent<MainMenuMainPage>();
+        main.m_continueButton = ImageButton("Button_Continue", mainPage, "CONTINUE");
+        ImageButton("Button_Play", mainPage, "PLAY");
+        ImageButton("Button_Settings", mainPage, "SETTINGS");
+        main.Init(handler);
+        handler.currentPage = main;
+        RectTransform settingsPage = Stretch(Ui("SettingsPage", pages));
+        settingsPage.gameObject.AddComponent<MainMenuSettingsPage>().Init(handler);
+        SettingsPanel(settingsPage);
+        settingsPage.gameObject.SetActive(false);
+    }
+
+    // The airport: the in-game menus, the scouts' spawn and the check-in kiosk with its boarding pass.
+    private static void BuildAirport(Scene scene)
+    {
+        sceneViewIds = 0;
+        Camera();
+        InGameMenus();
+        Spawner(new Vector3(0f, 1f, 0f));
+
+        GameObject kioskObject = new GameObject("AirportCheckInKiosk");
+        kioskObject.transform.position = new Vector3(0f, 0f, 10f);
+        SceneView(kioskObject);
+        AirportCheckInKiosk kiosk = kioskObject.AddComponent<AirportCheckInKiosk>();
+
+        RectTransform passCanvas = Canvas("BoardingPass", kioskObject.transform);
+        BoardingPass pass = passCanvas.gameObject.AddComponent<BoardingPass>();
+        pass.kiosk = kiosk;
+        RectTransform row = Ui("Ascent", Ui("Panel", passCanvas));
+        pass.ascentTitle = Label("AscentTitle", row, string.Empty);
+        pass.ascentTitle.rectTransform.sizeDelta = new Vector2(300f, 40f);
+        pass.ascentDescription = Label("AscentDescription", row, string.Empty);
+        ((RectTransform)pass.ascentDescription.transform).anchoredPosition = new Vector2(0f, -40f);
+        pass.decrementAscentButton = ImageButton("Button_Decrement", row, "<");
+        ((RectTransform)pass.decrementAscentButton.transform).anchoredPosition = new Vector2(-200f, 0f);
+        pass.incrementAscentButton = ImageButton("Button_Increment", row, ">");
+        ((RectTransform)pass.incrementAscentButton.transform).anchoredPosition = new Vector2(200f, 0f);
+        pass.startGameButton = ImageButton("Button_StartGame", Ui("Footer", passCanvas), "START");
+    }
+
+    // The island: the map with its five segment roles and four variants in their containers, campfires, fog
+    // origins, the summit, Nadir, progress points, the run and the level generation.
+    private static void BuildIsland(Scene scene)
+    {
+        sceneViewIds = 0;
+        Camera();
+        InGameMenus();
+        new GameObject("RunManager").AddComponent<RunManager>();
+        GameObject managers = new GameObject("Managers");
+        managers.AddComponent<GameHandler>();
+
+        GameObject mapObject = new GameObject("Map");
+        MapHandler map = mapObject.AddComponent<MapHandler>();
+        mapObject.AddComponent<LevelGeneration>();
+        map.globalParent = Node("Global", mapObject.transform, Vector3.zero).transform;
+
+        // Fog origin i stands at the end of segment i: its Fogwall_Next closes that segment, its Fogwall_Prev
+        // closes the way back from segment i + 1.
+        GameObject fog = new GameObject("OrbFogHandler");
+        SceneView(fog);
+        OrbFogHandler orbFog = fog.AddComponent<OrbFogHandler>();
+        orbFog.sphere = Node("FogSphere", fog.transform, Vector3.zero).AddComponent<FogSphere>();
+        Transform originRoot = Node("FogOrigins", mapObject.transform, Vector3.zero).transform;
+        FogSphereOrigin[] origins = new FogSphereOrigin[4];
+        for (int i = 0; i < origins.Length; i++)
+        {
+            GameObject origin = Node("FogOrigin_" + i, originRoot, SegmentBase(i) + new Vector3(0f, 40f, 195f));
+            origins[i] = origin.AddComponent<FogSphereOrigin>();
+            origins[i].size = 500f - 100f * i;
+            Node("Fogwall_Next", origin.transform, Vector3.zero).SetActive(false);
+            Node("Fogwall_Prev", origin.transform, Vector3.zero).SetActive(false);
+        }
+        orbFog.origins = origins;
+
+        string[] baseNames = { "Beach", "Tropics", "Alpine", "Caldera", "Volcano" };
+        Biome.BiomeType[] baseBiomes = { Biome.BiomeType.Beach, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Volcano, Biome.BiomeType.Volcano };
+        int[] statueCategory = { 0, 1, 2, 3, 3 };
+        Transform volcanoContainer = Container("Volcano", mapObject.transform, SegmentBase(3), 3);
+        map.segments = new MapHandler.MapSegment[baseNames.Length];
+        for (int i = 0; i < baseNames.Length; i++)
+        {
+            Transform container = i >= 3 ? volcanoContainer : Container(baseNames[i], mapObject.transform, SegmentBase(i), statueCategory[i]);
+            MapHandler.MapSegment segment = Segment(map, container, baseNames[i], baseBiomes[i], SegmentBase(i), i < 4 ? i + 1 : -1);
+            segment.wallNext = i < 4 ? origins[i].transform.Find("Fogwall_Next").gameObject : null;
+            segment.wallPrevious = i > 0 ? origins[i - 1].transform.Find("Fogwall_Prev").gameObject : null;
+            segment.reconnectSpawnPos = Node("ReconnectSpawn", segment.segmentParent.transform, new Vector3(0f, 1f, 5f)).transform;
+            map.segments[i] = segment;
+        }
+        Summit(map.segments[4].segmentParent.transform);
+
+        // The variants: Roots for Tropics, Mesa for Alpine, Gloom for Caldera and Citadel for the Kiln.
+        string[] variantNames = { "Roots", "Mesa", "Gloom", "Citadel" };
+        Biome.BiomeType[] variantBiomes = { Biome.BiomeType.Roots, Biome.BiomeType.Mesa, Biome.BiomeType.Gloom, Biome.BiomeType.Citadel };
+        Transform gloomContainer = Container("Gloom", mapObject.transform, SegmentBase(3) + new Vector3(600f, 0f, 0f), 3);
+        map.variantSegments = new MapHandler.MapSegment[variantNames.Length];
+        for (int v = 0; v < variantNames.Length; v++)
+        {
+            int role = v + 1;
+            Vector3 at = SegmentBase(role) + new Vector3(600f, 0f, 0f);
+            Transform container = v >= 2 ? gloomContainer : Container(variantNames[v], mapObject.transform, at, statueCategory[role]);
+            MapHandler.MapSegment variant = Segment(map, container, variantNames[v], variantBiomes[v], at, -1);
+            variant.isVariant = true;
+            variant.segmentParent.SetActive(false);
+            map.variantSegments[v] = variant;
+            map.segments[role].hasVariant = true;
+            map.segments[role].variantBiomeIndex = v;
+        }
+        Summit(map.variantSegments[3].segmentParent.transform);
+        map.respawnThePeak = Node("RespawnThePeak", mapObject.transform, SegmentBase(5)).transform;
+
+        // The progress points: one per segment role and the summit last.
+        GameObject progressObject = new GameObject("MountainProgressHandler");
+        MountainProgressHandler progress = progressObject.AddComponent<MountainProgressHandler>();
+        string[] titles = { "THE SHORE", "TROPICS", "ALPINE", "CALDERA", "THE KILN", "PEAK" };
+        Biome.BiomeType[] progressBiomes = { Biome.BiomeType.Beach, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Volcano, Biome.BiomeType.Volcano, Biome.BiomeType.Peak };
+        progress.progressPoints = new MountainProgressHandler.ProgressPoint[titles.Length];
+        for (int i = 0; i < titles.Length; i++)
+            progress.progressPoints[i] = new MountainProgressHandler.ProgressPoint
+            {
+                transform = Node("Progress_" + titles[i], progressObject.transform, SegmentBase(i) + Vector3.up * 10f).transform,
+                title = titles[i],
+                biome = progressBiomes[i]
+            };
+
+        // Nadir, below the island.
+        GameObject nadir = Node("Nadir", mapObject.transform, new Vector3(0f, -400f, 0f));
+        VoidBiome voidBiome = nadir.AddComponent<VoidBiome>();
+        GameObject nadirSegment = Node("Nadir Segment", nadir.transform, Vector3.zero);
+        nadirSegment.AddComponent<Biome>().biomeType = Biome.BiomeType.Peak;
+        voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment };
+        voidBiome.spawnPoints = new[] { Node("VoidSpawn", nadir.transform, Vector3.up).transform };
+        nadirSegment.SetActive(false);
+
+        Spawner(SegmentBase(0) + new Vector3(0f, 1f, 2f));
+    }
+
+    // Segment i of the climb starts 200 units further on and 100 units higher than segment i - 1.
+    private static Vector3 SegmentBase(int index) => new Vector3(0f, 100f * index, 200f * index);
+
+    // A container under the map that owns one or two segment roots and their amulet-statue spawner.
+    private static Transform Container(string name, Transform map, Vector3 position, int statueCategory)
+    {
+        GameObject container = Node(name, map, position);
+        GameObject statues = Node("AmuletStatues", container.transform, new Vector3(10f, 5f, 100f));
+        PropSpawner_AmuletStatues spawner = statues.AddComponent<PropSpawner_AmuletStatues>();
+        spawner.statueIndex = statueCategory;
+        spawner.props = AmuletStatueProps();
+        return container.transform;
+    }
+
+    // A segment root with its biome and, where the segment ends at a campfire, the campfire group with its scout
+    // statue chest; the campfire moves the run on to segment advanceTo (-1: the segment has no campfire).
+    private static MapHandler.MapSegment Segment(MapHandler map, Transform container, string name, Biome.BiomeType biomeType,
+        Vector3 position, int advanceTo)
+    {
+        GameObject root = Node(name + " Segment", container, container.InverseTransformPoint(position));
+        Biome biome = Node("Biome", root.transform, Vector3.zero).AddComponent<Biome>();
+        biome.biomeType = biomeType;
+        biome.mapHandler = map;
+        MapHandler.MapSegment segment = new MapHandler.MapSegment { _biome = biomeType, _segmentParent = root };
+        if (advanceTo < 0)
+            return segment;
+        GameObject group = Node(name + " Campfire", container, container.InverseTransformPoint(position + new Vector3(0f, 20f, 190f)));
+        GameObject fire = Node("Campfire", group.transform, Vector3.zero);
+        SceneView(fire);
+        Campfire lit = fire.AddComponent<Campfire>();
+        lit.advanceToSegment = (global::Segment)advanceTo;
+        GameObject chest = Node("RespawnChest", group.transform, new Vector3(3f, 0f, 0f));
+        SceneView(chest);
+        chest.AddComponent<RespawnChest>();
+        segment._segmentCampfire = group;
+        return segment;
+    }
+
+    // The summit that ends the climb: the peak's handler with the scout statue and the bridge up to it.
+    private static void Summit(Transform terminalRoot)
+    {
+        GameObject peak = Node("Peak", terminalRoot, new Vector3(0f, 120f, 230f));
+        peak.AddComponent<PeakHandler>();
+        GameObject statueObject = Node("ScoutStatue", peak.transform, new Vector3(0f, 0f, 10f));
+        SceneView(statueObject);
+        ScoutStatue statue = statueObject.AddComponent<ScoutStatue>();
+        statue.gemSpot = Node("GemSpot", statueObject.transform, Vector3.up * 2f).transform;
+        GameObject bridge = Node("Peak Bridge", peak.transform, Vector3.zero);
+        Mesh mesh = BoxMesh("Peak Bridge", new Vector3(4f, 1f, 20f));
+        bridge.AddComponent<MeshFilter>().sharedMesh = mesh;
+        bridge.AddComponent<MeshRenderer>();
+        bridge.AddComponent<MeshCollider>().sharedMesh = mesh;
+    }
+
+    // The four statue props every amulet spawner chooses from, one per amulet kind; prefabs in no scene.
+    private static GameObject[] AmuletStatueProps()
+    {
+        if (amuletStatueProps != null)
+            return amuletStatueProps;
+        string[] kinds = { "Amulet_Fire", "Amulet_Stone", "Amulet_Water", "Amulet_Wind" };
+        GameObject[] props = new GameObject[kinds.Length];
+        using (PlayerLoop.AssetScope())
+        {
+            for (int i = 0; i < kinds.Length; i++)
+            {
+                GameObject itemObject = new GameObject(kinds[i]);
+                Item item = itemObject.AddComponent<Item>();
+                item.itemID = (ushort)(100 + i);
+                itemObject.AddComponent<AmuletBase>().amuletIndex = i;
+                props[i] = new GameObject("AmuletStatue_" + i);
+                FakeItem fake = Node("FakeItem", props[i].transform, Vector3.up).AddComponent<FakeItem>();
+                fake.itemName = kinds[i];
+                fake.realItemPrefab = item;
+            }
+        }
+        return amuletStatueProps = props;
+    }
+
+    // The HUD manager and the pause menu: a page handler with the pause main page and the pause settings page.
+    private static void InGameMenus()
+    {
+        GameObject guiObject = new GameObject("GAME");
+        GUIManager gui = guiObject.AddComponent<GUIManager>();
+        RectTransform canvas = Canvas("Canvas_HUD", guiObject.transform);
+        gui.heroText = Label("HeroText", canvas, string.Empty);
+        gui.quicksaveNotice = Label("QuicksaveNotice", canvas, "SAVED").gameObject;
+
+        RectTransform pauseRoot = Stretch(Ui("PauseMenu", canvas));
+        UIPageHandler handler = pauseRoot.gameObject.AddComponent<UIPageHandler>();
+        RectTransform mainPage = Stretch(Ui("PauseMainPage", pauseRoot));
+        mainPage.gameObject.AddComponent<PauseMenuMainPage>().Init(handler);
+        RectTransform options = Ui("Options", Ui("MainPage", mainPage));
+        ImageButton("UI_MainMenuButton_Resume", options, "RESUME");
+        ImageButton("UI_MainMenuButton_Settings", options, "SETTINGS");
+        ImageButton("UI_MainMenuButton_LeaveGame", options, "SAVE AND QUIT");
+        gui.pauseMenuMainPage = mainPage.gameObject;
+        mainPage.gameObject.SetActive(false);
+        RectTransform settingsPage = Stretch(Ui("PauseSettingsPage", pauseRoot));
+        settingsPage.gameObject.AddComponent<PauseMenuSettingsMenuPage>().Init(handler);
+        SettingsPanel(settingsPage);
+        settingsPage.gameObject.SetActive(false);
+    }
+
+    // The shared settings panel: header, tabs, the settings content and the Back button.
+    private static void SettingsPanel(RectTransform page)
+    {
+        RectTransform panel = Stretch(Ui("SharedSettingsMenu", page));
+        SharedSettingsMenu menu = panel.gameObject.AddComponent<SharedSettingsMenu>();
+        Label("Text", Ui("Header", panel), "SETTINGS");
+        RectTransform content = Ui("Content", panel);
+        RectTransform tabs = Ui("TABS", content);
+        tabs.gameObject.AddComponent<SettingsTABS>();
+        foreach (string tab in new[] { "General", "Accessibility", "Graphics", "Audio", "Controls" })
+        {
+            Button button = ImageButton(tab, tabs, tab.ToUpperInvariant());
+            SettingsTABSButton state = button.gameObject.AddComponent<SettingsTABSButton>();
+            state.text = button.GetComponentInChildren<TextMeshProUGUI>(true);
+            state.SelectedGraphic = Ui("Selected", button.transform).gameObject;
+        }
+        Ui("GlyphLeft", tabs);
+        Ui("GlyphRight", tabs);
+        menu.m_settingsContentParent = Ui("Parent", content);
+        RectTransform back = (RectTransform)ImageButton("UI_MainMenuButton_LeaveGame (2)", panel, "BACK").transform;
+        back.sizeDelta = new Vector2(200f, 67f);
+        back.anchoredPosition = new Vector2(0f, -400f);
+    }
+
+    // The scouts' spawn: a spawn point and the spawner that puts the local scout there.
+    private static void Spawner(Vector3 position)
+    {
+        GameObject point = new GameObject("SpawnPoint");
+        point.transform.position = position;
+        point.AddComponent<SpawnPoint>();
+        GameObject spawnerObject = new GameObject("CharacterSpawner");
+        SceneView(spawnerObject);
+        spawnerObject.AddComponent<CharacterSpawner>().spawnPoints = new[] { point.transform };
+    }
+
+    private static void Camera()
+    {
+        GameObject cameraObject = new GameObject("Main Camera");
+        cameraObject.tag = "MainCamera";
+        MainCamera main = cameraObject.AddComponent<MainCamera>();
+        main.cam = cameraObject.AddComponent<UnityEngine.Camera>();
+    }
+
+    private static void SceneView(GameObject target)
+    {
+        target.AddComponent<PhotonView>().sceneViewId = ++sceneViewIds;
+    }
+
+    private static GameObject Node(string name, Transform parent, Vector3 localPosition)
+    {
+        GameObject node = new GameObject(name);
+        if (parent != null)
+            node.transform.SetParent(parent, false);
+        node.transform.localPosition = localPosition;
+        return node;
+    }
+
+    private static RectTransform Canvas(string name, Transform parent)
+    {
+        RectTransform canvas = Stretch(Ui(name, parent));
+        canvas.gameObject.AddComponent<UnityEngine.Canvas>();
+        canvas.sizeDelta = parent is RectTransform ? Vector2.zero : new Vector2(1920f, 1080f);
+        return canvas;
+    }
+
+    private static RectTransform Ui(string name, Transform parent)
+    {
+        GameObject node = new GameObject(name, typeof(RectTransform));
+        if (parent != null)
+        {
+            node.transform.SetParent(parent, false);
+            node.layer = parent.gameObject.layer;
+        }
+        else
+            node.layer = LayerMask.NameToLayer("UI");
+        return (RectTransform)node.transform;
+    }
+
+    private static RectTransform Stretch(RectTransform rect)
+    {
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+        return rect;
+    }
+
+    private static TextMeshProUGUI Label(string name, Transform parent, string text)
+    {
+        TextMeshProUGUI label = Ui(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
+        if (font == null)
+        {
+            font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.name = "Menu Font SDF";
+            fontMaterial = new Material(Shader.Find("TextMeshPro/Distance Field") ?? new Shader("TextMeshPro/Distance Field"));
+            fontMaterial.name = "Menu Font SDF Material";
+        }
+        label.font = font;
+        label.fontSharedMaterial = fontMaterial;
+        label.text = text;
+        return label;
+    }
+
+    private static Button ImageButton(string name, Transform parent, string text)
+    {
+        RectTransform rect = Ui(name, parent);
+        rect.sizeDelta = new Vector2(200f, 67f);
+        Image image = rect.gameObject.AddComponent<Image>();
+        Button button = rect.gameObject.AddComponent<Button>();
+        button.targetGraphic = image;
+        if (text != null)
+            Label("Text", rect, text);
+        return button;
+    }
+
+    // A developer note's text: the sizing text with its message, panels and caret.
+    private static TextMeshProUGUI NoteText(RectTransform note)
+    {
+        TextMeshProUGUI text = Label("Text (TMP)", note, string.Empty);
+        Label("MESSAGE", text.transform, string.Empty);
+        Ui("Panel", text.transform).gameObject.AddComponent<Image>();
+        Ui("Panel (1)", text.transform).gameObject.AddComponent<Image>();
+        RectTransform caret = Ui("Caret", text.transform);
+        Ui("Panel (3)", caret).gameObject.AddComponent<Image>();
+        Ui("Panel (2)", caret).gameObject.AddComponent<Image>();
+        return text;
+    }
+
+    private static Mesh BoxMesh(string name, Vector3 size)
+    {
+        Vector3 h = size * 0.5f;
+        Mesh mesh = new Mesh { name = name };
+        mesh.vertices = new[]
+        {
+            new Vector3(-h.x, -h.y, -h.z), new Vector3(h.x, -h.y, -h.z), new Vector3(h.x, h.y, -h.z), new Vector3(-h.x, h.y, -h.z),
+            new Vector3(-h.x, -h.y, h.z), new Vector3(h.x, -h.y, h.z), new Vector3(h.x, h.y, h.z), new Vector3(-h.x, h.y, h.z)
+        };
+        mesh.triangles = new[]
+        {
+            0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4,
+            3, 6, 2, 3, 7, 6, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5
+        };
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+}

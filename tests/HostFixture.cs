@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using JALLETIX.Library;
+using Xunit;
+
+namespace JALLETIX.Tests;
+
+/// <summary>
+/// Starts the host once for the whole run, as the README's start command does: a fresh game folder whose
+/// BepInEx/plugins holds the built plug-in, the chainloader, the first scene and its first frame.
+/// </summary>
+public sealed class HostFixture : IDisposable
+{
+    public string GameFolder { get; }
+
+    public HostFixture()
+    {
+        GameFolder = Path.Combine(Path.GetTempPath(), "jalletix-tests-" + Guid.NewGuid().ToString("N"));
+        string plugins = Path.Combine(GameFolder, "BepInEx", "plugins");
+        Directory.CreateDirectory(plugins);
+        File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "JALLETIX.Library.dll"));
+        Host.Program.Start(GameFolder);
+    }
+
+    public static BaseUnityPlugin Plugin => Chainloader.PluginInfos[PrireVel.PluginGuid].Instance;
+
+    public void Dispose()
+    {
+        Host.Program.Quit();
+        try { Directory.Delete(GameFolder, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("Host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture> { }
