@@ -36,7 +36,7 @@ namespace Host
                     switch (words[0])
                     {
                         case "frames": RunFrames(words.Length > 1 ? int.Parse(words[1]) : 1); break;
-                        case "play": UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked(); break;
+                        case "play": Play(); break;
                         case "settings": OpenSettings(); break;
                         case "layout": Press(UnityEngine.Object.FindAnyObjectByType<BoardingPass>().ascentTitle.transform.parent, " Layout Next"); break;
                         case "start": UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame(); break;
@@ -66,6 +66,15 @@ namespace Host
         {
             for (int i = 0; i < count && !PlayerLoop.QuitRequested; i++)
                 PlayerLoop.RunFrame(FrameTime);
+        }
+
+        /// <summary>The main menu's Play: host a game on this machine and go to the airport.</summary>
+        private static void Play()
+        {
+            PhotonNetwork.OfflineMode = true;
+            if (!PhotonNetwork.InRoom)
+                PhotonNetwork.CreateRoom(null);
+            LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess("Airport", false, false, 0f));
         }
 
         /// <summary>

@@ -18,6 +18,7 @@ public partial class PeakSequence : MonoBehaviour
             view = GetComponent<PhotonView>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (!started)

@@ -1,11 +1,4 @@
-// Stands in for the game's enum RichPresenceState; only the members the plug-in uses, written from how it uses them.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using Photon.Pun;
-
+// Stands in for the game's enum RichPresenceState: what friends see the player doing.
 public enum RichPresenceState
 {
     Menu,

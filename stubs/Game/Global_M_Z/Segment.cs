@@ -1,11 +1,4 @@
-// Stands in for the game's enum Segment; only the members the plug-in uses, written from how it uses them.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using Photon.Pun;
-
+// Stands in for the game's enum Segment: the run's segments in climbing order; several names share a value where the game names the same segment twice.
 public enum Segment
 {
     Beach = 0,

@@ -1,11 +1,5 @@
-// Stands in for the game's class SerializableRunBasedValues; only the members the plug-in uses, written from how it uses them.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using Photon.Pun;
-
+// Stands in for the game's class SerializableRunBasedValues: the per-run statistics the achievement manager keeps and saves.
+[System.Serializable]
 public partial class SerializableRunBasedValues
 {
 }

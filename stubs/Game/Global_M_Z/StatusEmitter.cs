@@ -53,7 +53,8 @@ public partial class StatusEmitter : MonoBehaviour
         Character character = Character.localCharacter;
         if (character == null)
             return;
-        if (preventOverlap && overlapPreventedStatusEmitters.TryGetValue(overlapIdentifier, out StatusEmitter owner) && owner != this)
+        if (preventOverlap && !string.IsNullOrEmpty(overlapIdentifier)
+            && overlapPreventedStatusEmitters.TryGetValue(overlapIdentifier, out StatusEmitter owner) && owner != this)
             return;
         timeSinceLastTick += Time.fixedDeltaTime;
         if (timeSinceLastTick < tickTime)

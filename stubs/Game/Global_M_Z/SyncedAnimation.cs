@@ -20,6 +20,7 @@ public partial class SyncedAnimation : MonoBehaviour
             animator = GetComponent<Animator>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         time = (float)PhotonNetwork.Time;

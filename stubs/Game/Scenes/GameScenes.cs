@@ -134,14 +134,22 @@ public static class GameScenes
         }
         orbFog.origins = origins;
 
+        // Each biome shell holds the containers of one segment role and its variant; a container carries the
+        // biome and owns its segment roots, campfires and amulet-statue spawner.
+        Transform[] shells = new Transform[4];
+        for (int i = 0; i < shells.Length; i++)
+        {
+            shells[i] = Node("Biome_" + (i + 1), mapObject.transform, Vector3.zero).transform;
+            shells[i].gameObject.AddComponent<BiomeSelector>();
+        }
         string[] baseNames = { "Beach", "Tropics", "Alpine", "Caldera", "Volcano" };
         Biome.BiomeType[] baseBiomes = { Biome.BiomeType.Beach, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Volcano, Biome.BiomeType.Volcano };
         int[] statueCategory = { 0, 1, 2, 3, 3 };
-        Transform volcanoContainer = Container("Volcano", mapObject.transform, SegmentBase(3), 3);
+        Transform volcanoContainer = Container("Volcano", shells[3], SegmentBase(3), 3, Biome.BiomeType.Volcano, map);
         map.segments = new MapHandler.MapSegment[baseNames.Length];
         for (int i = 0; i < baseNames.Length; i++)
         {
-            Transform container = i >= 3 ? volcanoContainer : Container(baseNames[i], mapObject.transform, SegmentBase(i), statueCategory[i]);
+            Transform container = i >= 3 ? volcanoContainer : Container(baseNames[i], shells[i], SegmentBase(i), statueCategory[i], baseBiomes[i], map);
             MapHandler.MapSegment segment = Segment(map, container, baseNames[i], baseBiomes[i], SegmentBase(i), i < 4 ? i + 1 : -1);
             segment.wallNext = i < 4 ? origins[i].transform.Find("Fogwall_Next").gameObject : null;
             segment.wallPrevious = i > 0 ? origins[i - 1].transform.Find("Fogwall_Prev").gameObject : null;
@@ -153,16 +161,16 @@ public static class GameScenes
         // The variants: Roots for Tropics, Mesa for Alpine, Gloom for Caldera and Citadel for the Kiln.
         string[] variantNames = { "Roots", "Mesa", "Gloom", "Citadel" };
         Biome.BiomeType[] variantBiomes = { Biome.BiomeType.Roots, Biome.BiomeType.Mesa, Biome.BiomeType.Gloom, Biome.BiomeType.Citadel };
-        Transform gloomContainer = Container("Gloom", mapObject.transform, SegmentBase(3) + new Vector3(600f, 0f, 0f), 3);
+        Transform gloomContainer = Container("Gloom", shells[3], SegmentBase(3) + new Vector3(600f, 0f, 0f), 3, Biome.BiomeType.Gloom, map);
         map.variantSegments = new MapHandler.MapSegment[variantNames.Length];
         for (int v = 0; v < variantNames.Length; v++)
         {
             int role = v + 1;
             Vector3 at = SegmentBase(role) + new Vector3(600f, 0f, 0f);
-            Transform container = v >= 2 ? gloomContainer : Container(variantNames[v], mapObject.transform, at, statueCategory[role]);
+            Transform container = v >= 2 ? gloomContainer : Container(variantNames[v], shells[role], at, statueCategory[role], variantBiomes[v], map);
             MapHandler.MapSegment variant = Segment(map, container, variantNames[v], variantBiomes[v], at, -1);
             variant.isVariant = true;
-            variant.segmentParent.SetActive(false);
+            container.gameObject.SetActive(false);
             map.variantSegments[v] = variant;
             map.segments[role].hasVariant = true;
             map.segments[role].variantBiomeIndex = v;
@@ -184,14 +192,23 @@ public static class GameScenes
                 biome = progressBiomes[i]
             };
 
-        // Nadir, below the island.
-        GameObject nadir = Node("Nadir", mapObject.transform, new Vector3(0f, -400f, 0f));
-        VoidBiome voidBiome = nadir.AddComponent<VoidBiome>();
+        // Nadir, below the island: the void controller over its container and segment root.
+        GameObject voidController = Node("VOID", mapObject.transform, new Vector3(0f, -400f, 0f));
+        VoidBiome voidBiome = voidController.AddComponent<VoidBiome>();
+        GameObject nadir = Node("Nadir", voidController.transform, Vector3.zero);
         GameObject nadirSegment = Node("Nadir Segment", nadir.transform, Vector3.zero);
-        nadirSegment.AddComponent<Biome>().biomeType = Biome.BiomeType.Peak;
         voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment };
         voidBiome.spawnPoints = new[] { Node("VoidSpawn", nadir.transform, Vector3.up).transform };
         nadirSegment.SetActive(false);
+
+        // Outside the map: the sea floor with its water and the island's edge walls.
+        GameObject misc = new GameObject("Misc");
+        GameObject water = Node("Water", misc.transform, new Vector3(0f, -5f, 0f));
+        GameObject floor = Node("Collision", water.transform, Vector3.zero);
+        floor.AddComponent<BoxCollider>().size = new Vector3(4000f, 1f, 4000f);
+        Node("WaterMesh", misc.transform, Vector3.zero).AddComponent<MeshRenderer>();
+        Node("WaterZone", misc.transform, Vector3.zero).AddComponent<WaterZone>();
+        Node("EdgeWalls", misc.transform, Vector3.zero);
 
         Spawner(SegmentBase(0) + new Vector3(0f, 1f, 2f));
     }
@@ -200,9 +217,13 @@ public static class GameScenes
     private static Vector3 SegmentBase(int index) => new Vector3(0f, 100f * index, 200f * index);
 
     // A container under the map that owns one or two segment roots and their amulet-statue spawner.
-    private static Transform Container(string name, Transform map, Vector3 position, int statueCategory)
+    private static Transform Container(string name, Transform shell, Vector3 position, int statueCategory,
+        Biome.BiomeType biomeType, MapHandler map)
     {
-        GameObject container = Node(name, map, position);
+        GameObject container = Node(name, shell, position);
+        Biome biome = container.AddComponent<Biome>();
+        biome.biomeType = biomeType;
+        biome.mapHandler = map;
         GameObject statues = Node("AmuletStatues", container.transform, new Vector3(10f, 5f, 100f));
         PropSpawner_AmuletStatues spawner = statues.AddComponent<PropSpawner_AmuletStatues>();
         spawner.statueIndex = statueCategory;
@@ -216,9 +237,6 @@ public static class GameScenes
         Vector3 position, int advanceTo)
     {
         GameObject root = Node(name + " Segment", container, container.InverseTransformPoint(position));
-        Biome biome = Node("Biome", root.transform, Vector3.zero).AddComponent<Biome>();
-        biome.biomeType = biomeType;
-        biome.mapHandler = map;
         MapHandler.MapSegment segment = new MapHandler.MapSegment { _biome = biomeType, _segmentParent = root };
         if (advanceTo < 0)
             return segment;

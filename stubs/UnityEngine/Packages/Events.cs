@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Events: persistent-style events with listener lists and the action
+// Stand-in for UnityEngine.Events: events with lists of listeners added at run time, and the
 // delegates they call.
 using System;
 using System.Collections.Generic;
