@@ -312,7 +312,7 @@ namespace JALLETIX.Library {
                 OriginalSources, MapQuicksave.RestoringJalletixQuicksave(), Suppression);
             Run.AttachPreparation(Preparation);
             Preflight = new MapRunIngress();
-            CurrentRun = Run;
+            Map.CurrentRun = Run;
             return Preparation;
         }
 

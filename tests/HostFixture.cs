@@ -21,6 +21,13 @@ public sealed class HostFixture : IDisposable
         string plugins = Path.Combine(GameFolder, "BepInEx", "plugins");
         Directory.CreateDirectory(plugins);
         File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "JALLETIX.Library.dll"));
+        // The test plug-ins of this assembly load beside the library, and the test biome bundles lie where
+        // the library discovers them at its start.
+        File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(plugins, "JALLETIX.Tests.dll"));
+        string biomes = Path.Combine(plugins, "JALLETIX_Biomes");
+        Directory.CreateDirectory(biomes);
+        foreach (string bundle in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data"), "*.jalletix"))
+            File.Copy(bundle, Path.Combine(biomes, Path.GetFileName(bundle)));
         Host.Program.Start(GameFolder);
     }
 

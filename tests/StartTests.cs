@@ -38,6 +38,8 @@ public sealed class StartTests
         List<string> missing = typeof(Plugin).Assembly.GetTypes()
             .Where(type => type.GetCustomAttributes<HarmonyPatch>(false).Any())
             .Where(type => !type.GetMethods(AccessTools.all).Any(method => method.IsDefined(typeof(HarmonyReversePatch))))
+            .Where(type => type.GetMethods(AccessTools.all).FirstOrDefault(method => method.IsDefined(typeof(HarmonyPrepare))) is not { } prepare
+                || (bool)prepare.Invoke(null, null))
             .Where(type => !applied.Contains(type))
             .Select(type => type.FullName).ToList();
         Assert.Empty(missing);

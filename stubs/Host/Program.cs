@@ -57,6 +57,7 @@ namespace Host
         public static void Start(string gameFolder)
         {
             GameScenes.Register();
+            SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("Scene loaded: " + scene.name);
             Chainloader.Start(gameFolder);
             SceneManager.LoadScene(0);
             RunFrames(1);
@@ -97,15 +98,20 @@ namespace Host
             page.GetComponentInParent<UIPageHandler>(true).TransistionToPage(settings, new SetActivePageTransistion());
             RunFrames(1);
             Transform back = settings.transform.Find("SharedSettingsMenu/UI_MainMenuButton_LeaveGame (2)");
-            Press(back.parent.GetChild(back.GetSiblingIndex() + 1).GetComponent<Button>());
+            if (back.GetSiblingIndex() + 1 < back.parent.childCount)
+                Press(back.parent.GetChild(back.GetSiblingIndex() + 1).GetComponent<Button>());
+            else
+                Console.WriteLine("The settings page has no launcher next to its Back button.");
         }
 
-        /// <summary>The scout lights the campfire of the segment the run is in, as interacting with it does.</summary>
+        /// <summary>The scout walks up to the campfire of the segment the run is in and lights it, as interacting with it does.</summary>
         private static void LightCampfire()
         {
             MapHandler map = Singleton<MapHandler>.Instance;
             Campfire campfire = map.segments[map.currentSegment].segmentCampfire.GetComponentInChildren<Campfire>();
-            campfire.Interact_CastFinished(Character.localCharacter);
+            Character scout = Character.localCharacter;
+            scout.transform.position = campfire.transform.position + Vector3.back * 2f;
+            campfire.Interact_CastFinished(scout);
         }
 
         /// <summary>Presses the first active button under the parent whose name ends so, as a click does.</summary>

@@ -20,14 +20,33 @@ public partial class MainMenuMainPage : UIPage
             m_continueButton.interactable = Quicksave.Exists;
     }
 
-    // Loads the saved run and, once it is read, goes on to the airport to continue it.
+    // Hosts a new game on this machine and goes to the airport.
+    public void PlayClicked()
+    {
+        if (!PhotonNetwork.InRoom)
+        {
+            PhotonNetwork.OfflineMode = true;
+            PhotonNetwork.CreateRoom(null);
+        }
+        Quicksave.ShouldUseSaveData = false;
+        LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess("Airport", false, false, 0f));
+    }
+
+    // Loads the saved run and, once it is read, goes straight back to the island it was saved on.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ContinueFromQuicksaveClicked()
     {
         Quicksave.TryLoadSave(success =>
         {
-            if (success)
-                UnityEngine.SceneManagement.SceneManager.LoadScene("Airport");
+            if (!success)
+                return;
+            if (!PhotonNetwork.InRoom)
+            {
+                PhotonNetwork.OfflineMode = true;
+                PhotonNetwork.CreateRoom(null);
+            }
+            string level = Quicksave.SavedRun != null && !string.IsNullOrEmpty(Quicksave.SavedRun.levelName) ? Quicksave.SavedRun.levelName : MapBaker.GetLevel(0);
+            LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess(level, true, true, 0f));
         });
     }
 }

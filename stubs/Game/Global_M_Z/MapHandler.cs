@@ -42,7 +42,7 @@ public partial class MapHandler : Singleton<MapHandler>
     public List<SpawnedItemTracker> _spawnTrackers = new List<SpawnedItemTracker>();
     public List<PhotonView> trackedViews = new List<PhotonView>();
     public bool hasSpawnedInitialItems;
-    private int lastRevivedSegment = -1;
+    public int lastRevivedSegment = -1;
 
     public int LastRevivedSegment
     {
@@ -146,7 +146,7 @@ public partial class MapHandler : Singleton<MapHandler>
         }
     }
 
-    private static RespawnChest ScoutStatueOf(int index)
+    public static RespawnChest ScoutStatueOf(int index)
     {
         MapHandler handler = Instance;
         if (index < 0 || index >= handler.segments.Length || handler.segments[index].segmentCampfire == null)
@@ -212,7 +212,7 @@ public partial class MapHandler : Singleton<MapHandler>
             peak.gameObject.SetActive(true);
     }
 
-    // Lists the biomes present, starts at the first segment and gives every spawner its tracker.
+    // Lists the biomes present, starts at the first segment, gives every spawner its tracker and starts the progress points over.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InitializeMap()
     {
@@ -225,6 +225,9 @@ public partial class MapHandler : Singleton<MapHandler>
         currentSegment = 0;
         ActivateCurrentSegment();
         EnsureSpawnTrackersAttached();
+        MountainProgressHandler progress = Singleton<MountainProgressHandler>.Instance;
+        if (progress != null)
+            progress.InitProgressPoints();
     }
 
     public void ActivateCurrentSegment()
@@ -239,11 +242,12 @@ public partial class MapHandler : Singleton<MapHandler>
         }
     }
 
-    // The first frame of a run spawns the items of the starting segment and of the objects outside any segment.
+    // The first frame after the run has started spawns the items of the starting segment and of the objects outside any segment.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (hasSpawnedInitialItems || !ExistsAndInitialized || !PhotonNetwork.IsMasterClient || segments[currentSegment].segmentParent == null)
+        if (hasSpawnedInitialItems || RunManager.Instance == null || !RunManager.Instance.runStarted || !ExistsAndInitialized
+            || !PhotonNetwork.IsMasterClient || segments[currentSegment].segmentParent == null)
             return;
         hasSpawnedInitialItems = true;
         List<ISpawner> spawners = new List<ISpawner>();
@@ -254,7 +258,7 @@ public partial class MapHandler : Singleton<MapHandler>
             trackedViews.AddRange(spawner.TrySpawnItems());
     }
 
-    // Moves the run forward to segment s; a request at or behind the current segment is ignored.
+    // Moves the run on to the next segment when s lies ahead of the current one; s names the segment's role, the handler counts segments.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GoToSegment(Segment s)
     {
@@ -267,16 +271,16 @@ public partial class MapHandler : Singleton<MapHandler>
             int previous = currentSegment;
             if (segments[previous].segmentParent != null)
                 segments[previous].segmentParent.SetActive(false);
-            currentSegment = (int)s;
+            currentSegment++;
             ActivateCurrentSegment();
-            if (s != Segment.TheKiln && segments[(int)s].wallPrevious != null)
-                segments[(int)s].wallPrevious.SetActive(true);
+            if (s != Segment.TheKiln && segments[currentSegment].wallPrevious != null)
+                segments[currentSegment].wallPrevious.SetActive(true);
             if (s != Segment.TheKiln && Singleton<OrbFogHandler>.Instance != null)
-                Singleton<OrbFogHandler>.Instance.SetFogOrigin((int)s);
+                Singleton<OrbFogHandler>.Instance.SetFogOrigin(currentSegment);
             trackedViews.Clear();
             if (PhotonNetwork.IsMasterClient)
             {
-                List<ISpawner> spawners = new List<ISpawner>(segments[(int)s].segmentParent.GetComponentsInChildren<ISpawner>());
+                List<ISpawner> spawners = new List<ISpawner>(segments[currentSegment].segmentParent.GetComponentsInChildren<ISpawner>());
                 if (s == Segment.TheKiln)
                     spawners.AddRange(Singleton<PeakHandler>.Instance.gameObject.GetComponentsInChildren<ISpawner>());
                 foreach (ISpawner spawner in spawners)
@@ -290,8 +294,9 @@ public partial class MapHandler : Singleton<MapHandler>
         IEnumerator ShowSegmentTitle()
         {
             yield return new WaitForSeconds(1f);
-            if (Singleton<MountainProgressHandler>.Instance != null)
-                Singleton<MountainProgressHandler>.Instance.SetSegmentComplete((int)s);
+            MountainProgressHandler progress = Singleton<MountainProgressHandler>.Instance;
+            if (progress != null && s != Segment.Void)
+                progress.SetSegmentComplete(currentSegment);
         }
     }
 

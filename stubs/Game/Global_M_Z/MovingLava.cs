@@ -10,7 +10,7 @@ public partial class MovingLava : MonoBehaviour
 {
     public float amplitude = 1f;
     public float period = 10f;
-    private Vector3 start;
+    public Vector3 start;
 
     public void Start()
     {

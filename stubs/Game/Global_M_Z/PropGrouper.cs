@@ -21,8 +21,8 @@ public partial class PropGrouper : MonoBehaviour
     public float maxMillisecondsPerFrame = 8f;
     public bool logGeneration;
     public bool generating;
-    private readonly Stopwatch frameTimer = new Stopwatch();
-    private bool synchronous;
+    public readonly Stopwatch frameTimer = new Stopwatch();
+    public bool synchronous;
 
     // True once this frame's share of generation time is spent; the timer then starts over for the next frame.
     public bool ShouldWaitForFrame
@@ -197,7 +197,7 @@ public partial class PropGrouper : MonoBehaviour
         }
     }
 
-    private static HashSet<GameObject> ChildObjects(Transform root)
+    public static HashSet<GameObject> ChildObjects(Transform root)
     {
         HashSet<GameObject> objects = new HashSet<GameObject>();
         foreach (Transform child in root.GetComponentsInChildren<Transform>(true))

@@ -12,7 +12,7 @@ public partial class RemoveAfterSeconds : MonoBehaviour
     public bool photonRemove;
     public bool shrink;
     public float age;
-    private Vector3 startScale;
+    public Vector3 startScale;
 
     public void Start()
     {

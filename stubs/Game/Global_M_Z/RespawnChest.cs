@@ -10,7 +10,7 @@ public partial class RespawnChest : Luggage
 {
     public GameObject skeleton;
     public bool spent;
-    private Segment segmentNumber;
+    public Segment segmentNumber;
 
     public bool IsSpent
     {

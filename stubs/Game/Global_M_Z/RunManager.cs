@@ -33,6 +33,7 @@ public partial class RunManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator StartRunRoutine()
     {
+        yield return null;
         while (!MapHandler.ExistsAndInitialized)
             yield return null;
         MapHandler.Instance.InitializeMap();

@@ -11,7 +11,7 @@ using Steamworks;
 public partial class SteamManager : MonoBehaviour
 {
     public static SteamManager instance;
-    private static bool initialized;
+    public static bool initialized;
 
     public static bool Initialized => initialized;
 

@@ -22,7 +22,7 @@ public partial class StormAudio : MonoBehaviour
         SetVolume(windLoop, windVisual);
     }
 
-    private static void SetVolume(AudioSource source, StormVisual visual)
+    public static void SetVolume(AudioSource source, StormVisual visual)
     {
         if (source != null)
             source.volume = visual != null ? visual.windFactor : 0f;

@@ -80,7 +80,7 @@ namespace Peak
         public class SaveData
         {
             public int version = 1;
-            public RunProgress runProgress;
+            public RunProgress run;
         }
 
         public static bool ShouldUseSaveData;
@@ -92,12 +92,12 @@ namespace Peak
 
         public static bool Exists => File.Exists(FilePath);
 
-        public static RunProgress SavedRun => _hasLoadedData && _loadedData != null ? _loadedData.runProgress : null;
+        public static RunProgress SavedRun => _hasLoadedData && _loadedData != null ? _loadedData.run : null;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SaveNow()
         {
-            SaveData data = new SaveData { runProgress = RunProgress.Create() };
+            SaveData data = new SaveData { run = RunProgress.Create() };
             File.WriteAllText(FilePath, JsonUtility.ToJson(data));
         }
 
@@ -110,7 +110,7 @@ namespace Peak
                 try
                 {
                     _loadedData = JsonUtility.FromJson<SaveData>(File.ReadAllText(FilePath));
-                    loaded = _loadedData != null && _loadedData.runProgress != null;
+                    loaded = _loadedData != null && _loadedData.run != null;
                 }
                 catch (Exception error)
                 {

@@ -56,7 +56,7 @@ namespace Peak
                 StartCoroutine(Attack());
         }
 
-        private IEnumerator Attack()
+        public IEnumerator Attack()
         {
             _isAttacking = true;
             yield return Move(readySpikeTF, readyTweenTime);
@@ -82,7 +82,7 @@ namespace Peak
             _isAttacking = false;
         }
 
-        private IEnumerator Move(Transform target, float time)
+        public IEnumerator Move(Transform target, float time)
         {
             if (spikes == null || target == null)
                 yield break;

@@ -18,6 +18,10 @@ public static class GameScenes
     private static TMP_FontAsset font;
     private static Material fontMaterial;
     private static GameObject[] amuletStatueProps;
+    private static GameObject settingsCell;
+    private static GameObject campfirePrefab;
+    private static Transform ground;
+    private static Material rock;
     private static int sceneViewIds;
 
     /// <summary>Registers the game's scenes in build order: the main menu first.</summary>
@@ -105,6 +109,7 @@ public static class GameScenes
     private static void BuildIsland(Scene scene)
     {
         sceneViewIds = 0;
+        ground = null;
         Camera();
         InGameMenus();
         new GameObject("RunManager").AddComponent<RunManager>();
@@ -153,20 +158,22 @@ public static class GameScenes
             MapHandler.MapSegment segment = Segment(map, container, baseNames[i], baseBiomes[i], SegmentBase(i), i < 4 ? i + 1 : -1);
             segment.wallNext = i < 4 ? origins[i].transform.Find("Fogwall_Next").gameObject : null;
             segment.wallPrevious = i > 0 ? origins[i - 1].transform.Find("Fogwall_Prev").gameObject : null;
-            segment.reconnectSpawnPos = Node("ReconnectSpawn", segment.segmentParent.transform, new Vector3(0f, 1f, 5f)).transform;
+            segment.reconnectSpawnPos = i == 0 ? BeachStart(segment.segmentParent.transform)
+                : Node("ReconnectSpawn", segment.segmentParent.transform, new Vector3(0f, 1f, 5f)).transform;
             map.segments[i] = segment;
         }
         Summit(map.segments[4].segmentParent.transform);
+        Caldera(map.segments[3].segmentParent.transform);
 
         // The variants: Roots for Tropics, Mesa for Alpine, Gloom for Caldera and Citadel for the Kiln.
         string[] variantNames = { "Roots", "Mesa", "Gloom", "Citadel" };
         Biome.BiomeType[] variantBiomes = { Biome.BiomeType.Roots, Biome.BiomeType.Mesa, Biome.BiomeType.Gloom, Biome.BiomeType.Citadel };
-        Transform gloomContainer = Container("Gloom", shells[3], SegmentBase(3) + new Vector3(600f, 0f, 0f), 3, Biome.BiomeType.Gloom, map);
+        Transform gloomContainer = Container("Gloom", shells[3], SegmentBase(3), 3, Biome.BiomeType.Gloom, map);
         map.variantSegments = new MapHandler.MapSegment[variantNames.Length];
         for (int v = 0; v < variantNames.Length; v++)
         {
             int role = v + 1;
-            Vector3 at = SegmentBase(role) + new Vector3(600f, 0f, 0f);
+            Vector3 at = SegmentBase(role);
             Transform container = v >= 2 ? gloomContainer : Container(variantNames[v], shells[role], at, statueCategory[role], variantBiomes[v], map);
             MapHandler.MapSegment variant = Segment(map, container, variantNames[v], variantBiomes[v], at, -1);
             variant.isVariant = true;
@@ -176,6 +183,7 @@ public static class GameScenes
             map.segments[role].variantBiomeIndex = v;
         }
         Summit(map.variantSegments[3].segmentParent.transform);
+        Roots(map.variantSegments[0].segmentParent.transform);
         map.respawnThePeak = Node("RespawnThePeak", mapObject.transform, SegmentBase(5)).transform;
 
         // The progress points: one per segment role and the summit last.
@@ -192,13 +200,35 @@ public static class GameScenes
                 biome = progressBiomes[i]
             };
 
-        // Nadir, below the island: the void controller over its container and segment root.
+        // Nadir, below the island: the void controller over its container, which holds the segment root (reconnect
+        // lift with the four spawn points, the Nadir peak with its bridge and gate, the void water), the ambience
+        // and the hero-title trigger.
         GameObject voidController = Node("VOID", mapObject.transform, new Vector3(0f, -400f, 0f));
         VoidBiome voidBiome = voidController.AddComponent<VoidBiome>();
         GameObject nadir = Node("Nadir", voidController.transform, Vector3.zero);
         GameObject nadirSegment = Node("Nadir Segment", nadir.transform, Vector3.zero);
-        voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment };
-        voidBiome.spawnPoints = new[] { Node("VoidSpawn", nadir.transform, Vector3.up).transform };
+        Transform lift = Node("ReconnectSpawn", nadirSegment.transform, new Vector3(0f, 1f, 0f)).transform;
+        voidBiome.spawnPoints = new Transform[4];
+        for (int i = 0; i < voidBiome.spawnPoints.Length; i++)
+            voidBiome.spawnPoints[i] = Node("Spawn_" + i, lift, new Vector3(2f * i - 3f, 0f, 0f)).transform;
+        GameObject nadirPeak = Node("Nadir Peak", nadirSegment.transform, new Vector3(0f, 20f, 80f));
+        GameObject nadirBridge = Node("Peak Bridge.001", nadirPeak.transform, Vector3.zero);
+        nadirBridge.layer = LayerMask.NameToLayer("Terrain");
+        Mesh nadirDeck = new Mesh { name = "Peak Bridge.001" };
+        nadirDeck.vertices = new[] { new Vector3(-4f, 0f, -10f), new Vector3(4f, 0f, -10f), new Vector3(-4f, 0f, 10f), new Vector3(4f, 0f, 10f) };
+        nadirDeck.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+        nadirDeck.RecalculateBounds();
+        nadirBridge.AddComponent<MeshFilter>().sharedMesh = nadirDeck;
+        nadirBridge.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+        nadirBridge.AddComponent<MeshCollider>().sharedMesh = nadirDeck;
+        Node("Gate", nadirPeak.transform, new Vector3(0f, 0f, 10f)).AddComponent<PeakGatePortal>();
+        GameObject voidWater = Node("Void Water", nadirSegment.transform, new Vector3(0f, -20f, 0f));
+        Node("Surface", voidWater.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial =
+            new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_Void Water" };
+        Node("Void Water Zone", nadirSegment.transform, new Vector3(0f, -20f, 0f)).AddComponent<WaterZone>();
+        Node("Ambience", nadir.transform, Vector3.zero).AddComponent<AudioLoop>();
+        Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
+        voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift };
         nadirSegment.SetActive(false);
 
         // Outside the map: the sea floor with its water and the island's edge walls.
@@ -206,11 +236,32 @@ public static class GameScenes
         GameObject water = Node("Water", misc.transform, new Vector3(0f, -5f, 0f));
         GameObject floor = Node("Collision", water.transform, Vector3.zero);
         floor.AddComponent<BoxCollider>().size = new Vector3(4000f, 1f, 4000f);
-        Node("WaterMesh", misc.transform, Vector3.zero).AddComponent<MeshRenderer>();
+        Node("WaterMesh", misc.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = Rock();
         Node("WaterZone", misc.transform, Vector3.zero).AddComponent<WaterZone>();
         Node("EdgeWalls", misc.transform, Vector3.zero);
 
-        Spawner(SegmentBase(0) + new Vector3(0f, 1f, 2f));
+        GameObject spawnerObject = new GameObject("CharacterSpawner");
+        SceneView(spawnerObject);
+        Transform starts = map.segments[0].reconnectSpawnPos.parent;
+        Transform[] points = new Transform[starts.childCount];
+        for (int i = 0; i < points.Length; i++)
+            points[i] = starts.GetChild(i);
+        spawnerObject.AddComponent<CharacterSpawner>().spawnPoints = points;
+    }
+
+    // The beach where the run starts: the crashed plane and the four scouts' start places, where they wake up;
+    // returns the first start place.
+    private static Transform BeachStart(Transform beach)
+    {
+        Node("crashed plane", beach, new Vector3(10f, 0f, 15f)).AddComponent<EnablingSubstep>();
+        Transform starts = Node("Spawns", beach, new Vector3(0f, 1f, 5f)).transform;
+        for (int i = 1; i <= 4; i++)
+        {
+            SpawnPoint point = Node("SpawnPoint_" + i, starts, new Vector3(2f * i - 5f, 0f, 0f)).AddComponent<SpawnPoint>();
+            point.index = i;
+            point.startPassedOut = true;
+        }
+        return starts.GetChild(0);
     }
 
     // Segment i of the climb starts 200 units further on and 100 units higher than segment i - 1.
@@ -220,10 +271,32 @@ public static class GameScenes
     private static Transform Container(string name, Transform shell, Vector3 position, int statueCategory,
         Biome.BiomeType biomeType, MapHandler map)
     {
-        GameObject container = Node(name, shell, position);
-        Biome biome = container.AddComponent<Biome>();
+        GameObject owner = Node(name, shell, position);
+        Biome biome = owner.AddComponent<Biome>();
         biome.biomeType = biomeType;
         biome.mapHandler = map;
+        GameObject container = Node(name + " Segments", owner.transform, Vector3.zero);
+        if (biomeType == Biome.BiomeType.Gloom)
+        {
+            // The gloom's fog field and the voice manager that sends ravens to the perches.
+            Peak.Island.GloomVoiceConfuser voices = Node("GloomVoices", container.transform, Vector3.zero).AddComponent<Peak.Island.GloomVoiceConfuser>();
+            voices.fogField = Node("GloomFog", container.transform, new Vector3(0f, 20f, 100f)).AddComponent<StatusFieldGloom>();
+            for (int i = 0; i < 3; i++)
+                Node("RavenPerch_" + i, container.transform, new Vector3(20f * i - 20f, 30f, 60f * i + 40f)).AddComponent<RavenPerch>();
+        }
+        if (biomeType == Biome.BiomeType.Volcano)
+        {
+            // The volcano's model stands beside the segments; the caldera's campfire rests on it.
+            GameObject model = Node("VolcanoModel", Node("VolcanoModel", owner.transform, Vector3.zero).transform, Vector3.zero);
+            model.layer = LayerMask.NameToLayer("Terrain");
+            Mesh mesh = new Mesh { name = "VolcanoModel" };
+            mesh.vertices = new[] { new Vector3(-60f, 10f, 150f), new Vector3(60f, 10f, 150f), new Vector3(-60f, 10f, 230f), new Vector3(60f, 10f, 230f) };
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+            mesh.RecalculateBounds();
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
+            model.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+            model.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
         GameObject statues = Node("AmuletStatues", container.transform, new Vector3(10f, 5f, 100f));
         PropSpawner_AmuletStatues spawner = statues.AddComponent<PropSpawner_AmuletStatues>();
         spawner.statueIndex = statueCategory;
@@ -237,35 +310,160 @@ public static class GameScenes
         Vector3 position, int advanceTo)
     {
         GameObject root = Node(name + " Segment", container, container.InverseTransformPoint(position));
-        MapHandler.MapSegment segment = new MapHandler.MapSegment { _biome = biomeType, _segmentParent = root };
+        // The slope climbed through the segment, from below its entry up to its campfire.
+        GameObject slope = Node("Terrain", root.transform, Vector3.zero);
+        slope.layer = LayerMask.NameToLayer("Terrain");
+        Mesh mesh = new Mesh { name = name + " Terrain" };
+        mesh.vertices = new[] { new Vector3(-50f, -62f, -10f), new Vector3(50f, -62f, -10f), new Vector3(-50f, 15f, 200f), new Vector3(50f, 15f, 200f) };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+        mesh.RecalculateBounds();
+        slope.AddComponent<MeshFilter>().sharedMesh = mesh;
+        slope.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+        slope.AddComponent<MeshCollider>().sharedMesh = mesh;
+        DayNightProfile profile = ScriptableObject.CreateInstance<DayNightProfile>();
+        profile.name = name + " DayNight";
+        if (biomeType == Biome.BiomeType.Gloom)
+            profile.globalStaticShaderFloats = new[] { new ShaderParameters { parameter = DayNightManager.ShaderParams.HeightFogHeight, paramValue = position.y + 20f } };
+        MapHandler.MapSegment segment = new MapHandler.MapSegment { _biome = biomeType, _segmentParent = root, _dayNightProfile = profile };
         if (advanceTo < 0)
             return segment;
         GameObject group = Node(name + " Campfire", container, container.InverseTransformPoint(position + new Vector3(0f, 20f, 190f)));
-        GameObject fire = Node("Campfire", group.transform, Vector3.zero);
+        // The level's campfire spawner casts down onto the ground below and holds the campfire it spawned there.
+        GameObject spawnerObject = Node("Campfire Spawner", group.transform, Vector3.up * 10f);
+        spawnerObject.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        PropSpawner spawner = spawnerObject.AddComponent<PropSpawner>();
+        spawner.props = new[] { CampfirePrefab() };
+        spawner.nrOfSpawns = 1;
+        spawner.area = Vector2.zero;
+        spawner.rayLength = 50f;
+        spawner.layerType = HelperFunctions.LayerType.TerrainMap;
+        GameObject fire = Node("Campfire", spawnerObject.transform, Vector3.zero);
+        fire.transform.position = group.transform.position;
+        fire.transform.rotation = Quaternion.identity;
         SceneView(fire);
         Campfire lit = fire.AddComponent<Campfire>();
         lit.advanceToSegment = (global::Segment)advanceTo;
+        spawner.SpawnedProps.Add(fire);
         GameObject chest = Node("RespawnChest", group.transform, new Vector3(3f, 0f, 0f));
         SceneView(chest);
         chest.AddComponent<RespawnChest>();
+        if (container.parent.Find("VolcanoModel") == null)
+        {
+            GameObject ground = Node(name + " Campfire Ground", Ground(), group.transform.position + Vector3.down * 0.5f);
+            ground.layer = LayerMask.NameToLayer("Terrain");
+            ground.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
+        }
         segment._segmentCampfire = group;
         return segment;
     }
 
-    // The summit that ends the climb: the peak's handler with the scout statue and the bridge up to it.
+    // The caldera's shore, where the rocks are spawned on the terrain, and its lava river that rises and falls.
+    private static void Caldera(Transform root)
+    {
+        PropSpawner shore = Node("Beach", Node("Rocks", root, Vector3.zero).transform, new Vector3(0f, 10f, 150f)).AddComponent<PropSpawner>();
+        shore.raycastPosition = false;
+        shore.nrOfSpawns = 20;
+        shore.layerType = HelperFunctions.LayerType.TerrainMap;
+        GameObject river = Node("River", root, new Vector3(0f, -10f, 100f));
+        river.AddComponent<Lava>().height = 2f;
+        AnimationClip tide = new AnimationClip { name = "LavaRiseAndFall", frameRate = 10f };
+        tide.SetCurve("", typeof(Transform), "m_LocalPosition.y",
+            new AnimationCurve(new Keyframe(0f, -10f), new Keyframe(30f, 5f), new Keyframe(60f, -10f)));
+        river.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "River", clips = new[] { tide } };
+    }
+
+    // The roots' plateau props with the cave variant's spore mushrooms, at the count the level was authored with.
+    private static void Roots(Transform root)
+    {
+        Transform plateau = Node("PlateauProps", root, Vector3.zero).transform;
+        Transform cave = Node("- Cave Mania Variant", plateau, Vector3.zero).transform;
+        PropSpawner spores = Node("SporeShrooms (1)", cave, new Vector3(0f, 5f, 80f)).AddComponent<PropSpawner>();
+        spores.nrOfSpawns = 100200;
+    }
+
+    // The summit that ends the climb: the peak's handler, and its bridge - a deck turned across the climb with the
+    // raised mouth the climbers come up to - with the amulet scout statue standing on it.
     private static void Summit(Transform terminalRoot)
     {
         GameObject peak = Node("Peak", terminalRoot, new Vector3(0f, 120f, 230f));
-        peak.AddComponent<PeakHandler>();
-        GameObject statueObject = Node("ScoutStatue", peak.transform, new Vector3(0f, 0f, 10f));
-        SceneView(statueObject);
-        ScoutStatue statue = statueObject.AddComponent<ScoutStatue>();
-        statue.gemSpot = Node("GemSpot", statueObject.transform, Vector3.up * 2f).transform;
+        PeakHandler handler = peak.AddComponent<PeakHandler>();
+        // Its end branches: the cutscenes (with the scoutmaster and the flare box), the special day's lighting at
+        // the summit, and the peak sequence; and the two cloud rings around it.
+        handler.endCutscene = Node("EndCutscene", peak.transform, Vector3.zero);
+        handler.scoutmaster = Node("Scoutmaster", handler.endCutscene.transform, Vector3.zero);
+        handler.endCutsceneFinal = Node("EndCutscene_Final", peak.transform, Vector3.zero);
+        handler.flareBox = Node("FlareBox", handler.endCutsceneFinal.transform, Vector3.zero);
+        handler.endCutsceneFinalSpecialDay = Node("EndCutscene_Final_SpecialDay", peak.transform, Vector3.zero);
+        handler.normalSpecialDay = Node("SpecialDay Peak", peak.transform, Vector3.zero);
+        SpecialDayZone zone = handler.normalSpecialDay.AddComponent<SpecialDayZone>();
+        zone.bounds = new Bounds(peak.transform.position, new Vector3(100f, 100f, 100f));
+        GameObject sun = Node("Directional Light", handler.normalSpecialDay.transform, Vector3.up * 50f);
+        zone.specialLight = sun.AddComponent<Light>();
+        sun.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalLightData>();
+        handler.peakSequence = Node("PeakSequence", peak.transform, Vector3.zero);
+        foreach (string ring in new[] { "Cloud Ring (1)", "Cloud Ring (2)" })
+        {
+            GameObject clouds = Node(ring, peak.transform, Vector3.down * 20f);
+            clouds.AddComponent<ParticleSystem>();
+            clouds.AddComponent<ParticleSystemRenderer>();
+            clouds.AddComponent<ParticleSystemCenter>();
+        }
         GameObject bridge = Node("Peak Bridge", peak.transform, Vector3.zero);
-        Mesh mesh = BoxMesh("Peak Bridge", new Vector3(4f, 1f, 20f));
+        bridge.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+        bridge.layer = LayerMask.NameToLayer("Terrain");
+        Mesh mesh = new Mesh { name = "Peak Bridge" };
+        mesh.vertices = new[]
+        {
+            new Vector3(-4f, 1f, 0f), new Vector3(4f, 1f, 0f), new Vector3(-4f, 1f, 20f), new Vector3(4f, 1f, 20f),
+            new Vector3(-4f, 0f, 20f), new Vector3(4f, 0f, 20f)
+        };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 3, 5, 4, 2, 3 };
+        mesh.RecalculateBounds();
         bridge.AddComponent<MeshFilter>().sharedMesh = mesh;
-        bridge.AddComponent<MeshRenderer>();
+        bridge.AddComponent<MeshRenderer>().sharedMaterial = Rock();
         bridge.AddComponent<MeshCollider>().sharedMesh = mesh;
+
+        GameObject statueObject = Node("AmuletScoutStatue", peak.transform, new Vector3(10f, 1f, 0f));
+        PhotonView view = statueObject.AddComponent<PhotonView>();
+        ScoutStatue statue = statueObject.AddComponent<ScoutStatue>();
+        view.ObservedComponents = new List<Component> { statue };
+        statue.view = view;
+        Node("Mesh", statueObject.transform, Vector3.zero);
+        statue.gemSpot = Node("StrangeGemSpot", statueObject.transform, new Vector3(0f, 1f, 1f)).transform;
+        Node("Amulets", statueObject.transform, Vector3.zero);
+    }
+
+    // The material the island's rock and ground are drawn with.
+    private static Material Rock()
+    {
+        if (rock == null)
+            rock = new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_Rock" };
+        return rock;
+    }
+
+    // The island's ground outside the map's segment containers, on the terrain layer.
+    private static Transform Ground()
+    {
+        if (ground == null)
+        {
+            ground = new GameObject("Terrain").transform;
+            ground.gameObject.layer = LayerMask.NameToLayer("Terrain");
+        }
+        return ground;
+    }
+
+    // The campfire the level's campfire spawners place; a prefab in no scene.
+    private static GameObject CampfirePrefab()
+    {
+        if (campfirePrefab != null)
+            return campfirePrefab;
+        using (PlayerLoop.AssetScope())
+        {
+            campfirePrefab = new GameObject("Campfire");
+            campfirePrefab.AddComponent<PhotonView>();
+            campfirePrefab.AddComponent<Campfire>();
+        }
+        return campfirePrefab;
     }
 
     // The four statue props every amulet spawner chooses from, one per amulet kind; prefabs in no scene.
@@ -336,9 +534,28 @@ public static class GameScenes
         Ui("GlyphLeft", tabs);
         Ui("GlyphRight", tabs);
         menu.m_settingsContentParent = Ui("Parent", content);
+        menu.m_settingsCellPrefab = SettingsCell();
         RectTransform back = (RectTransform)ImageButton("UI_MainMenuButton_LeaveGame (2)", panel, "BACK").transform;
         back.sizeDelta = new Vector2(200f, 67f);
         back.anchoredPosition = new Vector2(0f, -400f);
+    }
+
+    // The row prefab the settings panel fills its content with, one per setting; a prefab in no scene.
+    private static GameObject SettingsCell()
+    {
+        if (settingsCell != null)
+            return settingsCell;
+        using (PlayerLoop.AssetScope())
+        {
+            RectTransform cell = Ui("SettingsCell", null);
+            cell.sizeDelta = new Vector2(1200f, 60f);
+            SettingsUICell ui = cell.gameObject.AddComponent<SettingsUICell>();
+            ui.m_text = Label("Text", cell, string.Empty);
+            ui.m_text.fontSize = 28f;
+            ui.m_settingsContentParent = Ui("Control", cell);
+            settingsCell = cell.gameObject;
+        }
+        return settingsCell;
     }
 
     // The scouts' spawn: a spawn point and the spawner that puts the local scout there.
@@ -444,21 +661,4 @@ public static class GameScenes
         return text;
     }
 
-    private static Mesh BoxMesh(string name, Vector3 size)
-    {
-        Vector3 h = size * 0.5f;
-        Mesh mesh = new Mesh { name = name };
-        mesh.vertices = new[]
-        {
-            new Vector3(-h.x, -h.y, -h.z), new Vector3(h.x, -h.y, -h.z), new Vector3(h.x, h.y, -h.z), new Vector3(-h.x, h.y, -h.z),
-            new Vector3(-h.x, -h.y, h.z), new Vector3(h.x, -h.y, h.z), new Vector3(h.x, h.y, h.z), new Vector3(-h.x, h.y, h.z)
-        };
-        mesh.triangles = new[]
-        {
-            0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4,
-            3, 6, 2, 3, 7, 6, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5
-        };
-        mesh.RecalculateBounds();
-        return mesh;
-    }
 }

@@ -251,7 +251,7 @@ namespace UnityEngine
 
         public Awaiter GetAwaiter() => new Awaiter(this);
 
-        public struct Awaiter : ICriticalNotifyCompletion
+        public struct Awaiter : INotifyCompletion
         {
             private readonly Awaitable m_Owner;
 
