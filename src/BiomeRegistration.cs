@@ -339,6 +339,7 @@ internal static class BiomeRegistration
                     RetainedFiles.Add(File);
                 }
                 catch (Exception Failure) when (Failure is IOException
+                    or InvalidDataException
                     or UnauthorizedAccessException
                     or ArgumentException
                     or NotSupportedException

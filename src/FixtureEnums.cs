@@ -2,7 +2,6 @@ namespace JALLETIX.Library;
 
 public enum JalletixRestPointProfile : byte
 {
-    Decorative,
     NativeSafePermanent,
     NativeFragileMountedTool,
 }
@@ -28,7 +27,6 @@ public enum JalletixFixturePresentation : byte
 
 public enum JalletixRopeAnchorBehavior : byte
 {
-    Stationary,
     NativeSafePermanent,
     NativeBreakableAnchor,
 }

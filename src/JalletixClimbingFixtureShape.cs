@@ -15,7 +15,7 @@ internal static class JalletixClimbingFixtureShape
 
         // Only two profiles and two mounted models are accepted. Every other combination of enum
         // values, including undefined casts, is rejected.
-        if ((Source.Profile != JalletixRestPointProfile.Decorative &&
+        if ((Source.Profile != JalletixRestPointProfile.NativeSafePermanent &&
             Source.Profile != JalletixRestPointProfile.NativeFragileMountedTool) ||
             (Source.MountedModel != JalletixMountedToolModel.Jungle &&
              Source.MountedModel != JalletixMountedToolModel.Native))
@@ -114,7 +114,7 @@ internal static class JalletixClimbingFixtureShape
         {
             return "Hanging Rope needs an enabled source and a stable local ID.";
         }
-        if (Source.AnchorBehavior != JalletixRopeAnchorBehavior.Stationary &&
+        if (Source.AnchorBehavior != JalletixRopeAnchorBehavior.NativeSafePermanent &&
             Source.AnchorBehavior != JalletixRopeAnchorBehavior.NativeBreakableAnchor ||
             (Source.RopeAppearance != JalletixRopeAppearance.AutomaticSkin &&
              Source.RopeAppearance != JalletixRopeAppearance.NativeRole &&

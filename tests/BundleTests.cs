@@ -9,7 +9,8 @@ namespace JALLETIX.Tests;
 
 /// <summary>
 /// The fixture put tests/Data/*.jalletix into BepInEx/plugins/JALLETIX_Biomes before the host started: meadow, a
-/// whole biome, and broken, whose segment lacks its Exit port and which is tried first.
+/// whole biome; broken, whose segment lacks its Exit port and which is tried first; and marsh, a whole biome whose
+/// configuration file (tests/Data/*.cfg) was already there and belongs to another biome.
 /// </summary>
 [Collection("Host")]
 public sealed class BundleTests
@@ -32,7 +33,7 @@ public sealed class BundleTests
 
         // The bad bundle's registration was rolled back: it left no configuration behind.
         Assert.Null(PrireVel.GetConfig("tests/broken"));
-        Assert.Single(Directory.GetFiles(Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes")));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes")).Length);
 
         // The good one's biome has its configuration, seeded from the bundle's definition.
         ConfigFile config = PrireVel.GetConfig("tests/meadow");
@@ -41,5 +42,16 @@ public sealed class BundleTests
         Assert.Equal("1", config["Version", "Content Revision"].BoxedValue);
         Assert.Equal("peak/beach", config["Generative Map", "After"].BoxedValue);
         Assert.Equal("", config["Generative Map", "Favorites"].BoxedValue);
+    }
+
+    [Fact]
+    public void ABiomeWhoseConfigFileBelongsToAnotherIsRejectedAloneAndTheFileKept()
+    {
+        string log = File.ReadAllText(Path.Combine(host.GameFolder, "BepInEx", "LogOutput.log"));
+        Assert.Contains(Result("marsh") + " ", log);
+        Assert.Contains("does not belong to biome 'tests/marsh'", log);
+        Assert.Null(PrireVel.GetConfig("tests/marsh"));
+        string file = Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes", "tests-marsh-440D97FC3B871A95.cfg");
+        Assert.Contains("ID = tests/other", File.ReadAllText(file));
     }
 }

@@ -21,14 +21,20 @@ public sealed class HostFixture : IDisposable
         string plugins = Path.Combine(GameFolder, "BepInEx", "plugins");
         Directory.CreateDirectory(plugins);
         File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "JALLETIX.Library.dll"));
-        // The test plug-ins of this assembly load beside the library, and the test biome bundles lie where
-        // the library discovers them at its start.
+        // The test plug-ins of this assembly load beside the library; the test biome bundles, and a biome
+        // configuration file left from before, lie where the library looks for them at its start.
         File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(plugins, "JALLETIX.Tests.dll"));
-        string biomes = Path.Combine(plugins, "JALLETIX_Biomes");
-        Directory.CreateDirectory(biomes);
-        foreach (string bundle in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data"), "*.jalletix"))
-            File.Copy(bundle, Path.Combine(biomes, Path.GetFileName(bundle)));
+        string data = Path.Combine(AppContext.BaseDirectory, "Data");
+        CopyAll(data, "*.jalletix", Path.Combine(plugins, "JALLETIX_Biomes"));
+        CopyAll(data, "*.cfg", Path.Combine(GameFolder, "BepInEx", "config", "JALLETIX_Biomes"));
         Host.Program.Start(GameFolder);
+    }
+
+    private static void CopyAll(string from, string pattern, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (string file in Directory.GetFiles(from, pattern))
+            File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
     }
 
     public static BaseUnityPlugin Plugin => Chainloader.PluginInfos[PrireVel.PluginGuid].Instance;

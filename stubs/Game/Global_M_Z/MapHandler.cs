@@ -42,7 +42,7 @@ public partial class MapHandler : Singleton<MapHandler>
     public List<SpawnedItemTracker> _spawnTrackers = new List<SpawnedItemTracker>();
     public List<PhotonView> trackedViews = new List<PhotonView>();
     public bool hasSpawnedInitialItems;
-    public int lastRevivedSegment = -1;
+    public int lastRevivedSegment;
 
     public int LastRevivedSegment
     {

@@ -149,16 +149,16 @@ public partial class PropSpawner : LevelGenStep
         return true;
     }
 
-    // A point in the area, dropped along the spawner's down axis onto whatever the layer mask hits.
+    // A point in the area across the spawner's forward axis, cast forward onto whatever the layer mask hits.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual SpawnData GetRandomPoint()
     {
-        Vector3 local = new Vector3(UnityEngine.Random.Range(-area.x, area.x) * 0.5f, 0f, UnityEngine.Random.Range(-area.y, area.y) * 0.5f);
+        Vector3 local = new Vector3(UnityEngine.Random.Range(-area.x, area.x) * 0.5f, UnityEngine.Random.Range(-area.y, area.y) * 0.5f, 0f);
         Vector3 origin = transform.TransformPoint(local);
-        Vector3 direction = (-transform.up + rayDirectionOffset).normalized;
+        Vector3 direction = (transform.forward + transform.forward * rayNearCutoff + rayDirectionOffset).normalized;
         if (!raycastPosition)
-            return new SpawnData { pos = origin, normal = transform.up, rayDir = direction, spawnerTransform = transform };
-        RaycastHit hit = HelperFunctions.LineCheck(origin + direction * rayNearCutoff, origin + direction * rayLength, layerType, 0f, QueryTriggerInteraction.Ignore);
+            return new SpawnData { pos = origin, normal = -transform.forward, rayDir = direction, spawnerTransform = transform };
+        RaycastHit hit = HelperFunctions.LineCheck(origin, origin + direction * (rayLength - rayNearCutoff), layerType, 0f, QueryTriggerInteraction.Ignore);
         if (hit.transform == null)
             return null;
         return new SpawnData { pos = hit.point, normal = hit.normal, rayDir = direction, hit = hit, spawnerTransform = transform };

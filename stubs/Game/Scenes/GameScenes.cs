@@ -20,6 +20,7 @@ public static class GameScenes
     private static GameObject[] amuletStatueProps;
     private static GameObject settingsCell;
     private static GameObject campfirePrefab;
+    private static GameObject backpackPrefab;
     private static Transform ground;
     private static Material rock;
     private static int sceneViewIds;
@@ -115,6 +116,14 @@ public static class GameScenes
         new GameObject("RunManager").AddComponent<RunManager>();
         GameObject managers = new GameObject("Managers");
         managers.AddComponent<GameHandler>();
+        managers.AddComponent<FakeItemManager>();
+        managers.AddComponent<MobManager>();
+        managers.AddComponent<SpiderManager>();
+        new GameObject("DayNightManager").AddComponent<DayNightManager>();
+        new GameObject("AmbienceManager").AddComponent<AmbienceManager>();
+        new GameObject("SpecialDayManager").AddComponent<SpecialDayManager>();
+        new GameObject("FogCutoutHandler").AddComponent<FogCutoutHandler>();
+        new GameObject("GamefeelHandler").AddComponent<GamefeelHandler>();
 
         GameObject mapObject = new GameObject("Map");
         MapHandler map = mapObject.AddComponent<MapHandler>();
@@ -134,6 +143,8 @@ public static class GameScenes
             GameObject origin = Node("FogOrigin_" + i, originRoot, SegmentBase(i) + new Vector3(0f, 40f, 195f));
             origins[i] = origin.AddComponent<FogSphereOrigin>();
             origins[i].size = 500f - 100f * i;
+            // Between the caldera and the kiln the climb stays inside the volcano, where the fog does not follow.
+            origins[i].disableFog = i == 3;
             Node("Fogwall_Next", origin.transform, Vector3.zero).SetActive(false);
             Node("Fogwall_Prev", origin.transform, Vector3.zero).SetActive(false);
         }
@@ -175,7 +186,9 @@ public static class GameScenes
             int role = v + 1;
             Vector3 at = SegmentBase(role);
             Transform container = v >= 2 ? gloomContainer : Container(variantNames[v], shells[role], at, statueCategory[role], variantBiomes[v], map);
-            MapHandler.MapSegment variant = Segment(map, container, variantNames[v], variantBiomes[v], at, -1);
+            MapHandler.MapSegment variant = Segment(map, container, variantNames[v], variantBiomes[v], at, role < 3 ? role + 1 : -1);
+            if (variantNames[v] == "Gloom")
+                variant._segmentCampfire = GloomCampfire(container, at + new Vector3(0f, 20f, 190f));
             variant.isVariant = true;
             container.gameObject.SetActive(false);
             map.variantSegments[v] = variant;
@@ -230,6 +243,39 @@ public static class GameScenes
         Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
         voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift };
         nadirSegment.SetActive(false);
+
+        // The island's baked light volume, published for the shaders as the level loads.
+        LightVolume light = new GameObject("LightVolume").AddComponent<LightVolume>();
+        light.gridRes = new Unity.Mathematics.uint3(4, 4, 4);
+        light.raySpacing = 400f;
+        light.size = new Vector3(1600f, 1600f, 1600f);
+        light.gridOffset = new Vector3(-800f, -600f, -200f);
+        light.gridCenter = light.gridOffset + light.size * 0.5f;
+        Texture2D[] rgb = new Texture2D[4];
+        Texture2D[] alpha = new Texture2D[4];
+        for (int z = 0; z < 4; z++)
+        {
+            rgb[z] = new Texture2D(4, 4, TextureFormat.RGBAHalf, false) { name = "LightMap_RGB_" + z };
+            alpha[z] = new Texture2D(4, 4, TextureFormat.R8, false) { name = "LightMap_A_" + z };
+            for (int y = 0; y < 4; y++)
+                for (int x = 0; x < 4; x++)
+                {
+                    rgb[z].SetPixel(x, y, new Color(0.8f, 0.8f, 0.75f, 1f));
+                    alpha[z].SetPixel(x, y, new Color(1f, 1f, 1f, 1f));
+                }
+            rgb[z].Apply();
+            alpha[z].Apply();
+        }
+        light.lightMapData = new CompressableLightMap
+        {
+            gridRes = new Unity.Mathematics.int3(4, 4, 4),
+            gridOffset = light.gridOffset,
+            gridCenter = light.gridCenter,
+            rgbMapSlices = rgb,
+            alphaChannelSlices = alpha,
+            hdrDecompressScalar = 1f
+        };
+        light.LoadLightMapData();
 
         // Outside the map: the sea floor with its water and the island's edge walls.
         GameObject misc = new GameObject("Misc");
@@ -344,9 +390,11 @@ public static class GameScenes
         Campfire lit = fire.AddComponent<Campfire>();
         lit.advanceToSegment = (global::Segment)advanceTo;
         spawner.SpawnedProps.Add(fire);
-        GameObject chest = Node("RespawnChest", group.transform, new Vector3(3f, 0f, 0f));
-        SceneView(chest);
-        chest.AddComponent<RespawnChest>();
+        GameObject wrapper = Node("RespawnChest", group.transform, new Vector3(3f, 0f, 0f));
+        SceneView(wrapper);
+        StatueChest(wrapper.transform);
+        if (advanceTo == 1)
+            Node("Backpack Spawner", group.transform, new Vector3(-3f, 0f, 1f)).AddComponent<SingleItemSpawner>().prefab = BackpackPrefab();
         if (container.parent.Find("VolcanoModel") == null)
         {
             GameObject ground = Node(name + " Campfire Ground", Ground(), group.transform.position + Vector3.down * 0.5f);
@@ -379,6 +427,45 @@ public static class GameScenes
         Transform cave = Node("- Cave Mania Variant", plateau, Vector3.zero).transform;
         PropSpawner spores = Node("SporeShrooms (1)", cave, new Vector3(0f, 5f, 80f)).AddComponent<PropSpawner>();
         spores.nrOfSpawns = 100200;
+    }
+
+    // The gloom's campfire, built into the level rather than spawned: the fire with its safe zone against the gloom
+    // and the marshmallows for one to four scouts, followed by the scout statue's chest.
+    private static GameObject GloomCampfire(Transform container, Vector3 position)
+    {
+        GameObject fire = Node("Gloom Campfire", container, container.InverseTransformPoint(position));
+        SceneView(fire);
+        fire.AddComponent<Campfire>().advanceToSegment = global::Segment.TheKiln;
+        fire.AddComponent<GloomSafeZone>();
+        for (int players = 1; players <= 4; players++)
+        {
+            GameObject marshmallow = Node("Marshmallow_" + players, fire.transform, new Vector3(players - 2.5f, 0f, 1.5f));
+            SceneView(marshmallow);
+            BerryBush bush = marshmallow.AddComponent<BerryBush>();
+            bush.playersInRoomRequirement = players;
+            bush.spawnPool = (SpawnPool)(1 << 25);
+            bush.spawnMode = global::Spawner.SpawnMode.Random;
+            bush.spawnOnStart = true;
+            bush.possibleBerries = Vector2.one;
+            bush.spawnSpots = new List<Transform> { marshmallow.transform };
+        }
+        GameObject wrapper = Node("RespawnChest", container, container.InverseTransformPoint(position + new Vector3(4f, 0f, 0f)));
+        SceneView(wrapper);
+        StatueChest(wrapper.transform);
+        return fire;
+    }
+
+    // A scout statue's chest, which brings back the dead scouts at their base camp.
+    private static RespawnChest StatueChest(Transform parent)
+    {
+        GameObject chestObject = Node("RespawnChest", parent, Vector3.zero);
+        SceneView(chestObject);
+        RespawnChest chest = chestObject.AddComponent<RespawnChest>();
+        chest.spawnPool = (SpawnPool)(1 << 17);
+        chest.spawnMode = global::Spawner.SpawnMode.Random;
+        chest.centerItemsVisually = true;
+        chest.skeleton = Node("Skeleton", chestObject.transform, Vector3.zero);
+        return chest;
     }
 
     // The summit that ends the climb: the peak's handler, and its bridge - a deck turned across the climb with the
@@ -464,6 +551,20 @@ public static class GameScenes
             campfirePrefab.AddComponent<Campfire>();
         }
         return campfirePrefab;
+    }
+
+    // The backpack found at the first campfire; a prefab in no scene.
+    private static GameObject BackpackPrefab()
+    {
+        if (backpackPrefab != null)
+            return backpackPrefab;
+        using (PlayerLoop.AssetScope())
+        {
+            backpackPrefab = new GameObject("Backpack");
+            backpackPrefab.AddComponent<PhotonView>();
+            backpackPrefab.AddComponent<Backpack>();
+        }
+        return backpackPrefab;
     }
 
     // The four statue props every amulet spawner chooses from, one per amulet kind; prefabs in no scene.

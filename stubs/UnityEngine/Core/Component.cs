@@ -1,10 +1,9 @@
-// Stand-in for UnityEngine.Component, Behaviour, MonoBehaviour (enabled state, coroutines, Invoke)
+// Stand-in for UnityEngine.Component, Behaviour, MonoBehaviour (enabled state, coroutines)
 // and ScriptableObject (CreateInstance).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -76,12 +75,6 @@ namespace UnityEngine
 
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInParent(includeInactive, results);
 
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options) =>
-            m_GameObject.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -114,16 +107,6 @@ namespace UnityEngine
         [NotCloned] internal bool m_Awoken;
         [NotCloned] internal bool m_Started;
         [NotCloned] internal bool m_EnableCalled;
-        [NotCloned] internal CancellationTokenSource m_DestroyToken;
-
-        public bool useGUILayout { get; set; } = true;
-
-        public bool didAwake => m_Awoken;
-
-        public bool didStart => m_Started;
-
-        public CancellationToken destroyCancellationToken =>
-            (m_DestroyToken ??= new CancellationTokenSource()).Token;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -137,17 +120,6 @@ namespace UnityEngine
             return PlayerLoop.StartCoroutine(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo Method = PlayerLoop.FindMethod(GetType(), methodName);
-            if (Method == null)
-                return null;
-            object Result = Method.Invoke(this, Method.GetParameters().Length == 0 ? null : new[] { value });
-            return Result is IEnumerator Routine ? StartCoroutine(Routine) : null;
-        }
-
         public void StopCoroutine(IEnumerator routine) => PlayerLoop.StopCoroutines(this, c => c.m_Root == routine);
 
         public void StopCoroutine(Coroutine routine)
@@ -156,24 +128,8 @@ namespace UnityEngine
                 PlayerLoop.StopCoroutines(this, c => ReferenceEquals(c, routine));
         }
 
-        public void StopCoroutine(string methodName) => PlayerLoop.StopCoroutines(this, c => c.m_MethodName == methodName);
-
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this, c => true);
 
-        public void Invoke(string methodName, float time) => PlayerLoop.AddInvoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            PlayerLoop.AddInvoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => PlayerLoop.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
-
-        public bool IsInvoking() => PlayerLoop.IsInvoking(this, null);
-
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

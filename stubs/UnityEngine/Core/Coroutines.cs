@@ -20,7 +20,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour m_Owner;
         internal readonly IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal string m_MethodName;
         internal object m_Wait;
         internal int m_WaitFrame;
         internal float m_Due;
@@ -171,8 +170,6 @@ namespace UnityEngine
             Complete();
         }
 
-        public bool IsWaitingForSceneActivation() => false;
-
         public void WaitForCompletion()
         {
             if (isDone)
@@ -229,22 +226,6 @@ namespace UnityEngine
         {
             var Result = new Awaitable();
             PlayerLoop.AfterSeconds(seconds, Result.Resume);
-            cancellationToken.Register(Result.Cancel);
-            return Result;
-        }
-
-        public static Awaitable EndOfFrameAsync(System.Threading.CancellationToken cancellationToken = default)
-        {
-            var Result = new Awaitable();
-            PlayerLoop.AtEndOfFrame(Result.Resume);
-            cancellationToken.Register(Result.Cancel);
-            return Result;
-        }
-
-        public static Awaitable FixedUpdateAsync(System.Threading.CancellationToken cancellationToken = default)
-        {
-            var Result = new Awaitable();
-            PlayerLoop.AtFixedUpdate(Result.Resume);
             cancellationToken.Register(Result.Cancel);
             return Result;
         }

@@ -359,22 +359,6 @@ namespace UnityEngine
 
         // ---- messages ----
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool Received = false;
-            foreach (Component Item in Alive())
-            {
-                if (Item is MonoBehaviour Behaviour)
-                    Received |= PlayerLoop.Send(Behaviour, methodName, value);
-            }
-            if (!Received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
         // ---- find ----
 
         public static GameObject Find(string name)
@@ -401,25 +385,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject Candidate in Object.FindAll<GameObject>(typeof(GameObject), false))
-            {
-                if (Candidate.m_Tag == tag)
-                    return Candidate;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Object.FindAll<GameObject>(typeof(GameObject), false).FindAll(Candidate => Candidate.m_Tag == tag).ToArray();
     }
 
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
 }

@@ -389,9 +389,6 @@ namespace UnityEngine
         public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
-
         private static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
         private static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * MathF.Pow(c, 1f / 2.4f) - 0.055f;
 
@@ -402,48 +399,6 @@ namespace UnityEngine
 
         public static Color LerpUnclamped(Color a, Color b, float t) =>
             new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-
-        public static Color HSVToRGB(float H, float S, float V)
-        {
-            if (S == 0f)
-                return new Color(V, V, V, 1f);
-            float Sector = (H - MathF.Floor(H)) * 6f;
-            int Index = (int)MathF.Floor(Sector);
-            float F = Sector - Index;
-            float P = V * (1f - S), Q = V * (1f - S * F), T = V * (1f - S * (1f - F));
-            return Index switch
-            {
-                0 => new Color(V, T, P, 1f),
-                1 => new Color(Q, V, P, 1f),
-                2 => new Color(P, V, T, 1f),
-                3 => new Color(P, Q, V, 1f),
-                4 => new Color(T, P, V, 1f),
-                _ => new Color(V, P, Q, 1f)
-            };
-        }
-
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            float Max = rgbColor.maxColorComponent;
-            float Min = MathF.Min(MathF.Min(rgbColor.r, rgbColor.g), rgbColor.b);
-            float Delta = Max - Min;
-            V = Max;
-            S = Max > 0f ? Delta / Max : 0f;
-            if (Delta == 0f)
-            {
-                H = 0f;
-                return;
-            }
-            float Hue;
-            if (Max == rgbColor.r)
-                Hue = (rgbColor.g - rgbColor.b) / Delta;
-            else if (Max == rgbColor.g)
-                Hue = 2f + (rgbColor.b - rgbColor.r) / Delta;
-            else
-                Hue = 4f + (rgbColor.r - rgbColor.g) / Delta;
-            Hue /= 6f;
-            H = Hue < 0f ? Hue + 1f : Hue;
-        }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);

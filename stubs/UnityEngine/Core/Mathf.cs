@@ -58,23 +58,8 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float Delta = Repeat(b - a, 360f);
-            if (Delta > 180f)
-                Delta -= 360f;
-            return a + Delta * Clamp01(t);
-        }
-
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = -2f * t * t * t + 3f * t * t;
-            return to * t + from * (1f - t);
-        }
 
         public static bool Approximately(float a, float b) =>
             Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
@@ -87,25 +72,7 @@ namespace UnityEngine
             return length - Abs(t - length);
         }
 
-        public static float DeltaAngle(float current, float target)
-        {
-            float Delta = Repeat(target - current, 360f);
-            return Delta > 180f ? Delta - 360f : Delta;
-        }
-
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-
-        public static int NextPowerOfTwo(int value)
-        {
-            int Result = 1;
-            while (Result < value)
-                Result <<= 1;
-            return Result;
-        }
-
         public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
-
-        public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
 
         private static readonly int[] s_Permutation = BuildPermutation();
 
@@ -246,16 +213,5 @@ namespace UnityEngine
 
         public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
 
-        public static Quaternion rotationUniform
-        {
-            get
-            {
-                float U1 = value, U2 = value * 2f * Mathf.PI, U3 = value * 2f * Mathf.PI;
-                float A = MathF.Sqrt(1f - U1), B = MathF.Sqrt(U1);
-                return new Quaternion(A * MathF.Sin(U2), A * MathF.Cos(U2), B * MathF.Sin(U3), B * MathF.Cos(U3));
-            }
-        }
-
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

@@ -3,7 +3,7 @@
 //     UnityEngine.PlayerLoop.RunFrame(float deltaTime)
 // which, in order: advances Time; loads the scenes queued by SceneManager.LoadScene/LoadSceneAsync;
 // calls Start on behaviours that have not started; runs FixedUpdate (fixed steps of
-// Time.fixedDeltaTime) and WaitForFixedUpdate coroutines; Update; Invoke calls; coroutines (yield
+// Time.fixedDeltaTime) and WaitForFixedUpdate coroutines; Update; coroutines (yield
 // null, WaitForSeconds, WaitUntil/WaitWhile and other CustomYieldInstructions, nested IEnumerator,
 // Coroutine, AsyncOperation) and Awaitable continuations; LateUpdate; the destroys queued by
 // Object.Destroy (OnDisable, OnDestroy); WaitForEndOfFrame coroutines.
@@ -28,13 +28,11 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<GameObject> s_GameObjects = new List<GameObject>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         private static readonly List<Object> s_DestroyQueue = new List<Object>();
         private static readonly List<(Object Target, float Due)> s_TimedDestroys = new List<(Object, float)>();
         private static readonly List<GameObject> s_PendingAwake = new List<GameObject>();
         private static readonly List<(int Frame, float Due, Action Resume)> s_FrameWaiters = new List<(int, float, Action)>();
         private static readonly List<Action> s_EndOfFrameWaiters = new List<Action>();
-        private static readonly List<Action> s_FixedWaiters = new List<Action>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_Messages = new Dictionary<(Type, string), MethodInfo>();
         private static int s_Defer;
         private static int s_AssetScope;
@@ -384,11 +382,9 @@ namespace UnityEngine
         private static void FinishBehaviour(MonoBehaviour behaviour)
         {
             StopCoroutines(behaviour, c => true);
-            CancelInvoke(behaviour, null);
             if (behaviour.m_Awoken && !behaviour.m_Destroyed)
                 Call(behaviour, "OnDestroy");
             behaviour.m_Destroyed = true;
-            behaviour.m_DestroyToken?.Cancel();
         }
 
         // ---- coroutines ----
@@ -517,42 +513,6 @@ namespace UnityEngine
 
         // ---- invoke ----
 
-        private sealed class InvokeEntry
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float Due;
-            public float Repeat;
-        }
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat) =>
-            s_Invokes.Add(new InvokeEntry { Owner = owner, Method = method, Due = Time.time + delay, Repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            s_Invokes.RemoveAll(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_Invokes.Exists(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry Entry in s_Invokes.ToArray())
-            {
-                if (Entry.Owner.m_Destroyed)
-                {
-                    s_Invokes.Remove(Entry);
-                    continue;
-                }
-                if (Time.time < Entry.Due || !s_Invokes.Contains(Entry))
-                    continue;
-                if (Entry.Repeat > 0f)
-                    Entry.Due += Entry.Repeat;
-                else
-                    s_Invokes.Remove(Entry);
-                Send(Entry.Owner, Entry.Method, null);
-            }
-        }
-
         // ---- awaitable ----
 
         internal static void AfterFrames(int frames, Action resume) => s_FrameWaiters.Add((s_Frame + frames, float.NegativeInfinity, resume));
@@ -561,14 +521,12 @@ namespace UnityEngine
 
         internal static void AtEndOfFrame(Action resume) => s_EndOfFrameWaiters.Add(resume);
 
-        internal static void AtFixedUpdate(Action resume) => s_FixedWaiters.Add(resume);
-
         private static void RunFrameWaiters()
         {
             var Due = s_FrameWaiters.FindAll(w => w.Frame <= s_Frame && w.Due <= Time.time);
             s_FrameWaiters.RemoveAll(w => w.Frame <= s_Frame && w.Due <= Time.time);
             foreach (var Waiter in Due)
-                Waiter.Resume();
+                Guarded(Waiter.Resume);
         }
 
         private static void RunList(List<Action> waiters)
@@ -576,7 +534,19 @@ namespace UnityEngine
             Action[] Due = waiters.ToArray();
             waiters.Clear();
             foreach (Action Resume in Due)
-                Resume();
+                Guarded(Resume);
+        }
+
+        private static void Guarded(Action resume)
+        {
+            try
+            {
+                resume();
+            }
+            catch (Exception Failure)
+            {
+                Debug.LogException(Failure);
+            }
         }
 
         // ---- the frame ----
@@ -630,14 +600,12 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunMessage("FixedUpdate");
                 RunCoroutines(Phase.Fixed);
-                RunList(s_FixedWaiters);
                 Time.EndFixedStep();
             }
             if (Steps >= 8)
                 s_FixedAccumulator = 0f;
 
             RunMessage("Update");
-            RunInvokes();
             RunCoroutines(Phase.Update);
             RunFrameWaiters();
             RunMessage("LateUpdate");

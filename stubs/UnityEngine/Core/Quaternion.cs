@@ -92,16 +92,6 @@ namespace UnityEngine
             return new Quaternion(Unit.x * Sine, Unit.y * Sine, Unit.z * Sine, MathF.Cos(Half));
         }
 
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion Unit = Normalize(this);
-            if (Unit.w < 0f)
-                Unit = new Quaternion(-Unit.x, -Unit.y, -Unit.z, -Unit.w);
-            angle = 2f * MathF.Acos(Math.Clamp(Unit.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float Sine = MathF.Sqrt(MathF.Max(0f, 1f - Unit.w * Unit.w));
-            axis = Sine < 1e-4f ? Vector3.right : new Vector3(Unit.x / Sine, Unit.y / Sine, Unit.z / Sine);
-        }
-
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
@@ -199,10 +189,6 @@ namespace UnityEngine
             }
             return AngleAxis(Vector3.Angle(From, To), Vector3.Cross(From, To));
         }
-
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) => this = FromToRotation(fromDirection, toDirection);
-
-        public void SetLookRotation(Vector3 view) => this = LookRotation(view);
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
@@ -340,22 +326,6 @@ namespace UnityEngine
 
         public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 Translate(Vector3 vector)
@@ -386,8 +356,6 @@ namespace UnityEngine
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
         public Vector3 lossyScale => new Vector3(
             new Vector3(m00, m10, m20).magnitude,
             new Vector3(m01, m11, m21).magnitude,
@@ -404,8 +372,6 @@ namespace UnityEngine
                 return Quaternion.FromBasis(R, U, F);
             }
         }
-
-        public bool isIdentity => this == identity;
 
         public Matrix4x4 transpose
         {

@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
 
-        public static float smoothDeltaTime => s_DeltaTime;
-
         public static float fixedTime => (float)s_FixedTime;
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -49,8 +47,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
 
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
-
-        public static float timeSinceLevelLoad => (float)(s_Time - SceneManagement.SceneManager.s_LevelLoadTime);
 
         internal static void Advance(float unscaledDelta)
         {
@@ -96,8 +92,6 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
 
-        public static bool isEditor => false;
-
         public static bool isBatchMode => Array.Exists(Environment.GetCommandLineArgs(),
             a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
 
@@ -110,21 +104,9 @@ namespace UnityEngine
 
         public static string version { get; set; } = "";
 
-        public static string productName { get; set; } = "";
-
-        public static string companyName { get; set; } = "";
-
         public static string dataPath { get; set; } = AppContext.BaseDirectory;
 
         public static string persistentDataPath { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-
-        public static int targetFrameRate { get; set; } = -1;
-
-        public static bool runInBackground { get; set; } = true;
 
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
@@ -176,11 +158,6 @@ namespace UnityEngine
 
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
 
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
     }
 
     public class UnityException : Exception

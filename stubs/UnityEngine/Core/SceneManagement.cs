@@ -16,13 +16,6 @@ namespace UnityEngine.SceneManagement
         Additive = 1
     }
 
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-
-        public LoadSceneParameters(LoadSceneMode mode) => loadSceneMode = mode;
-    }
-
     public readonly struct SceneHandle : IEquatable<SceneHandle>
     {
         private readonly int m_Value;
@@ -125,7 +118,6 @@ namespace UnityEngine.SceneManagement
         private static int s_Active;
         private static int s_DontDestroy;
         private static int s_Building;
-        internal static double s_LevelLoadTime;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
@@ -178,8 +170,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => s_Loaded.Count;
 
-        public static int sceneCountInBuildSettings => SceneBuilders.Count;
-
         public static Scene GetActiveScene()
         {
             if (s_Active == 0)
@@ -189,17 +179,6 @@ namespace UnityEngine.SceneManagement
                 s_Active = First.m_Handle;
             }
             return new Scene(s_Active);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.m_Handle == s_DontDestroy)
-                return false;
-            Scene Previous = GetActiveScene();
-            s_Active = scene.m_Handle;
-            if (Previous != scene)
-                activeSceneChanged?.Invoke(Previous, scene);
-            return true;
         }
 
         public static Scene GetSceneAt(int index)
@@ -219,13 +198,6 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go.transform.parent != null)
-                throw new ArgumentException("Only root GameObjects can be moved to a scene.");
-            go.MoveToScene(scene);
-        }
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode) =>
@@ -241,9 +213,6 @@ namespace UnityEngine.SceneManagement
             s_Queue.Add((sceneName, mode, Operation));
             return Operation;
         }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) =>
-            LoadSceneAsync(sceneName, parameters.loadSceneMode);
 
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameAt(sceneBuildIndex));
 
@@ -314,10 +283,7 @@ namespace UnityEngine.SceneManagement
             Scene Loaded = Create(name);
             s_Loaded.Add(Loaded.m_Handle);
             if (mode == LoadSceneMode.Single)
-            {
                 s_Active = Loaded.m_Handle;
-                s_LevelLoadTime = Time.timeAsDouble;
-            }
             int Outer = s_Building;
             s_Building = Loaded.m_Handle;
             try

@@ -176,13 +176,6 @@ namespace UnityEngine
                 rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion Turn = Quaternion.AngleAxis(angle, axis);
-            position = point + Turn * (position - point);
-            rotation = Turn * rotation;
-        }
-
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -276,12 +269,6 @@ namespace UnityEngine
                 SetSceneRecursive(Child, scene);
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform Child in m_Children.ToArray())
-                Child.SetParent(null, true);
-        }
-
         public bool IsChildOf(Transform parent)
         {
             for (Transform Current = this; Current != null; Current = Current.m_Parent)
@@ -330,8 +317,6 @@ namespace UnityEngine
             Siblings.Remove(this);
             Siblings.Insert(Math.Clamp(index, 0, Siblings.Count), this);
         }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
@@ -434,20 +419,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get
-            {
-                Vector2 Value = anchoredPosition;
-                return new Vector3(Value.x, Value.y, m_LocalPosition.z);
-            }
-            set
-            {
-                anchoredPosition = new Vector2(value.x, value.y);
-                m_LocalPosition.z = value.z;
-            }
-        }
-
         private Vector2 AnchorReference(Rect parentRect)
         {
             Vector2 Min = parentRect.min + Vector2.Scale(m_AnchorMin, parentRect.size);
@@ -496,23 +467,7 @@ namespace UnityEngine
             sizeDelta = Delta;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int Index = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool FromEnd = edge == Edge.Top || edge == Edge.Right;
-            float Anchor = FromEnd ? 1f : 0f;
-            Vector2 Min = m_AnchorMin, Max = m_AnchorMax, Delta = m_SizeDelta, Position = anchoredPosition;
-            Min[Index] = Anchor;
-            Max[Index] = Anchor;
-            m_AnchorMin = Min;
-            m_AnchorMax = Max;
-            Delta[Index] = size;
-            m_SizeDelta = Delta;
-            Position[Index] = FromEnd ? -inset - size * (1f - m_Pivot[Index]) : inset + size * m_Pivot[Index];
-            anchoredPosition = Position;
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        private void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect R = rect;
             fourCornersArray[0] = new Vector3(R.xMin, R.yMin, 0f);
@@ -529,8 +484,5 @@ namespace UnityEngine
                 fourCornersArray[Index] = World.MultiplyPoint(fourCornersArray[Index]);
         }
 
-        public void ForceUpdateRectTransforms()
-        {
-        }
     }
 }
