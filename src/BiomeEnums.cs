@@ -28,7 +28,7 @@ public enum JalletixAmuletOpportunityCategory : byte
 }
 
 /// <summary>
-/// PEAK's native visual environments. The catalog captures the values 1 to 11 (mask 4094), so those
+/// The game's native visual environments. The catalog captures the values 1 to 11 (mask 4094), so those
 /// eleven presets are contiguous from 1.
 /// </summary>
 public enum JalletixNativeVisualPreset : byte

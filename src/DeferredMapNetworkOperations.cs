@@ -224,7 +224,7 @@ namespace JALLETIX.Library
         /// <summary>
         /// The `or` pattern binds before `&amp;&amp;`, so this reads as (Reserved or Active)
         /// and the destination equals Index. A slot owns progression if it is the current map index
-        /// or the destination of a reserved or active transition, the two states with a destination.
+        /// or the destination of a reserved or active transition.
         /// </summary>
         private bool OwnsCampfireProgression(MapRun Run, int Index)
         {

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace JALLETIX.Library;
 
 /// <summary>
-/// The local video memory budget of the graphics adapter PEAK renders with, read through DXGI.
+/// The local video memory budget of the graphics adapter the game renders with, read through DXGI.
 /// Open returns null where DXGI is unavailable (any system other than Windows, or no matching
 /// hardware adapter); LightVolumeRun then uses its own fallback limit.
 /// </summary>

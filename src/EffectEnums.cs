@@ -24,7 +24,7 @@ public enum JalletixEffectMaterialColorChannel : byte
 }
 
 /// <summary>
-/// PEAK's Gloom campfire particle graphs. The catalog captures values 1 to 3 (mask 14).
+/// The game's Gloom campfire particle graphs. The catalog captures values 1 to 3 (mask 14).
 /// </summary>
 public enum JalletixNativeEffectParticles : byte
 {

@@ -669,9 +669,6 @@ internal sealed partial class HookedPropGeneration
     /// <summary>
     /// Runs one cleanup step. A failure is added to Failures, so the later steps still run.
     /// </summary>
-    private static void Guard(Action Action, List<Exception> Failures)
-    {
-        try { Action(); }
-        catch (Exception Failure) { Failures.Add(Failure); }
-    }
+    private static void Guard(Action Action, List<Exception> Failures) =>
+        CleanupOperations.Capture(ref Failures, Action);
 }

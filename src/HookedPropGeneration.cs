@@ -425,7 +425,7 @@ internal sealed partial class HookedPropGeneration
         Room Room = PhotonNetwork.CurrentRoom;
         // An offline room is treated like no room, so the local client may request.
         if (Room != null && !Room.IsOffline && !PhotonNetwork.IsMasterClient) return 0;
-        if (Pending != null || Edges.Count > 0 || Current is not { Preparing: null } || Run.Transitions.Lease.Current != MapTransitionCoordinator.TransitionLease.State.Idle) return 0;
+        if (Pending != null || Edges.Count > 0 || Current is not { Preparing: null } || Run.Transitions.Lease.Current != LeaseMode.Universal) return 0;
         MapSlot Slot = Run.ReadyCurrentSlot;
         if (Slot == null || Slot.Occurrence.HookedTargets.Length == 0) return 0;
         int Declaration = RecordIndex(Slot.Occurrence.RequestIndex);

@@ -749,11 +749,11 @@ internal sealed class LazySlotGenerator
         {
             try
             {
-                // The activation is undone on failure, and also on success when the slot lies
-                // ahead of the current one. For example, generating index 4 while Map.Index is 3
-                // leaves its objects inactive, but generating index 3 while Map.Index is 3 keeps
-                // them active.
-                if (restoreActivation is not null && (!generationComplete || index > Map.Index)) restoreActivation();
+                // The activation is undone on failure, and also on success when the occurrence lies
+                // ahead of the current slot. For example, generating slot 4 while Map.Index is 3
+                // leaves its objects inactive, but generating the occurrence of slots 3 and 4
+                // (request index 4) while Map.Index is 3 keeps them active.
+                if (restoreActivation is not null && (!generationComplete || Occurrence.Slots[0].Index > Map.Index)) restoreActivation();
             }
             catch (Exception Exception) { failure = failure is null ? Exception : new AggregateException(
                     "Lazy feature generation and activation rollback both failed.", failure, Exception); }

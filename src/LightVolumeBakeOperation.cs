@@ -462,7 +462,7 @@ internal sealed class LightVolumeBakeOperation
     }
 
     /// <summary>
-    /// Stands in for PEAK's RunBake on the bound volume: PEAK's own body runs, with its command
+    /// Stands in for the game's RunBake on the bound volume: the game's own body runs, with its command
     /// buffers owned through the patches, and a fenced slice must pass before the result is read.
     /// </summary>
     internal async Awaitable RunBake(RayTracingContext Context, RenderTexture Target)
@@ -480,7 +480,7 @@ internal sealed class LightVolumeBakeOperation
     [HarmonyLib.HarmonyReversePatch(HarmonyLib.HarmonyReversePatchType.Original)]
     [HarmonyLib.HarmonyPatch(typeof(LightVolume), "RunBake")]
     static Awaitable NativeRunBake(LightVolume Instance, RayTracingContext Context, RenderTexture Target)
-        => throw new InvalidOperationException("PEAK's native light-volume bake is unavailable.");
+        => throw new InvalidOperationException("The game's native light-volume bake is unavailable.");
 
     async Awaitable SettleSubmittedFence()
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace JALLETIX.Library;
 
 /// <summary>
-/// Bakes PEAK's light volume again for one map slot's occurrence once its lighting geometry has
+/// Bakes the game's light volume again for one map slot's occurrence once its lighting geometry has
 /// changed. The bake runs through a LightVolumeBakeOperation (Begin, the device and grid checks,
 /// StartBake, then Stage); anything that stops it early rolls the operation back. Where the device
 /// or pipeline cannot bake, or the grid does not fit, the reason is logged once and the occurrence

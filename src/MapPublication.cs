@@ -1377,8 +1377,8 @@ internal static class MapPublication
   }
 
   /// <summary>
-  /// Wraps PEAK's run-start coroutine, so the layout is resolved, prepared and published before
-  /// PEAK's own startup continues inside BeforeRunStart.
+  /// Wraps the game's run-start coroutine, so the layout is resolved, prepared and published before
+  /// the game's own startup continues inside BeforeRunStart.
   /// </summary>
   [HarmonyLib.HarmonyPatch(typeof(RunManager), nameof(RunManager.StartRunRoutine))]
   private static class RunStartPatch
@@ -1388,7 +1388,7 @@ internal static class MapPublication
   }
 
   /// <summary>
-  /// PEAK's map initialization, run by that coroutine, completes the publication on success and
+  /// The game's map initialization, run by that coroutine, completes the publication on success and
   /// rolls back or aborts on failure. A null return lets it finish normally.
   /// </summary>
   [HarmonyLib.HarmonyPatch(typeof(MapHandler), nameof(MapHandler.InitializeMap))]

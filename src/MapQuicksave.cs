@@ -860,7 +860,7 @@ internal sealed partial class MapQuicksave
         RejectQuicksave(Message, true, QuicksaveRejection.InvalidSave);
 
     /// <summary>
-    /// Reads PEAK's quicksave file through ReadQuicksave and parses the checked text as PEAK's
+    /// Reads the game's quicksave file through ReadQuicksave and parses the checked text as the game's
     /// save data. A failure is logged and returns false; ReadQuicksave has already marked it.
     /// </summary>
     internal static bool TryReadQuicksave(out Peak.Quicksave.SaveData Data)

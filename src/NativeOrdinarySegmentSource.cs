@@ -38,7 +38,7 @@ internal sealed partial class NativeOrdinarySegmentSource : OrdinaryLayoutSegmen
             Bindings.Container,
             Handler.transform.forward.normalized,
             Bindings.Ports.Start,
-            Bindings.Ports.Start.HasValue ? "af.jalletix.library/connector/start/v1" : null,
+            Bindings.Ports.Start.HasValue ? PrireVel.StartConnector : null,
             Bindings.Ports.Entries,
             Bindings.Ports.Exits,
             Bindings.Ports.Exits.Count != 0 ? Bindings.Ports.Exits[0].Pose : default,

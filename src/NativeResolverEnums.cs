@@ -1,7 +1,7 @@
 namespace JALLETIX.Library;
 
 /// <summary>
-/// The native source a JALLETIXNativeResolver stands in for. Each kind that PEAK supplies sets the
+/// The native source a JALLETIXNativeResolver stands in for. Each kind that the game supplies sets the
 /// bit of its value in a source mask: Water 1, the weather kinds Rain, Wind and Snow 2 to 4 with
 /// SporeCloud after them at 5, and Lava 6. The content tool walks Rain through SporeCloud in one
 /// loop, so those four stay contiguous.

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace JALLETIX.Library;
 
 /// <summary>
-/// A hanging rope's authored look on PEAK's native rope. NativeRole keeps the native rope mesh and
+/// A hanging rope's authored look on the game's native rope. NativeRole keeps the native rope mesh and
 /// only ties the rope to the native rig it was authored against. CustomMesh replaces the rope
 /// renderer's mesh with an authored mesh that is already skinned to native rope bones (found by
 /// path). AutomaticSkin skins an unskinned rest mesh, laid along RopeRestStart to RopeRestEnd, onto
@@ -70,7 +70,7 @@ internal sealed class NativeRopeAppearance
         Clear();
         NativeEntitySkinDescriptor Descriptor = Source.SkinDescriptor;
         if (RigFingerprint.Length != 0 && RigFingerprint != Descriptor.DescriptorFingerprint)
-            throw new ArgumentException("The hanging rope appearance does not match PEAK's native rope rig.");
+            throw new ArgumentException("The hanging rope appearance does not match the game's native rope rig.");
         string Path = RendererPath.Length != 0 ? RendererPath : FirstSkinPath(Source.Prefab);
         NativeEntitySkinDescriptor.Skin Skin = Descriptor.Require(Path);
         TransformBinding[] SealedBones;
@@ -176,7 +176,7 @@ internal sealed class NativeRopeAppearance
     private static string FirstSkinPath(GameObject Prefab)
     {
         SkinnedMeshRenderer Skin = Prefab.GetComponentInChildren<SkinnedMeshRenderer>(true);
-        if (!Skin) throw new InvalidOperationException("PEAK's native rope has no skinned renderer.");
+        if (!Skin) throw new InvalidOperationException("The game's native rope has no skinned renderer.");
         return JalletixNativeEntityAppearanceValueContract.ReferencePath(Prefab.transform, Skin.transform);
     }
 
@@ -202,13 +202,13 @@ internal sealed class NativeRopeAppearance
 
     private Mesh SkinAlongChain(Matrix4x4[] Bindposes)
     {
-        if (Bindposes.Length < 2) throw new ArgumentException("PEAK's native rope needs at least two bones.");
+        if (Bindposes.Length < 2) throw new ArgumentException("The game's native rope needs at least two bones.");
         // Bone positions in the rope mesh's space.
         var Chain = new Vector3[Bindposes.Length];
         for (int Index = 0; Index < Chain.Length; Index++) Chain[Index] = Bindposes[Index].inverse.MultiplyPoint3x4(Vector3.zero);
         Vector3 RestAxis = RestEnd - RestStart;
         Vector3 ChainAxis = Chain[^1] - Chain[0];
-        if (ChainAxis.sqrMagnitude == 0f) throw new ArgumentException("PEAK's native rope bones have no length.");
+        if (ChainAxis.sqrMagnitude == 0f) throw new ArgumentException("The game's native rope bones have no length.");
         Vector3 Along = RestAxis.normalized;
         float Stretch = ChainAxis.magnitude / RestAxis.magnitude;
         Quaternion Turn = Quaternion.FromToRotation(Along, ChainAxis.normalized);

@@ -1,7 +1,7 @@
 namespace JALLETIX.Library;
 
 /// <summary>
-/// A layout source that stands for one of PEAK's own segments, with its segment role and biome.
+/// A layout source that stands for one of the game's own segments, with its segment role and biome.
 /// </summary>
 internal interface INativeLayoutSegmentSource
 {

@@ -15,7 +15,7 @@ namespace JALLETIX.Library
         internal static int MaximumOrdinarySegments { get; } = 254;
 
         /// <summary>
-        /// PEAK's Peak and Nadir roles, in ascending byte order.
+        /// The game's Peak and Nadir roles, in ascending byte order.
         /// </summary>
         private static readonly Segment[] SpecialRoles = { Segment.Peak, Segment.SPECIAL_H };
 

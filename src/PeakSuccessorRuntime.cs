@@ -307,7 +307,7 @@ internal sealed class PeakSuccessorRuntime
             return false;
         PeakCompletionProjection Base = DesiredProjection ?? Projection;
         // Only one reward may be opening at a time, across all slots, and the target slot must
-        // still be Empty.
+        // still be Available.
         if (Base.RewardOpening || Base.RewardState(Index) != PeakRewardState.Available)
             return false;
         DesiredProjection = Base.WithRewardOpening(

@@ -21,7 +21,7 @@ public enum JalletixFoodPlacement : byte
 }
 
 /// <summary>
-/// The native food pools a food spawner may draw from. A pool is cast straight to PEAK's SpawnPool,
+/// The native food pools a food spawner may draw from. A pool is cast straight to the game's SpawnPool,
 /// so each member carries that pool's value.
 /// </summary>
 public enum JalletixFoodPool
@@ -68,7 +68,7 @@ public enum JalletixLuggageRepeatMode : byte
 }
 
 /// <summary>
-/// PEAK's native actor groups. NativeActorProfileTable gives each one a bit by its value, so the
+/// The game's native actor groups. NativeActorProfileTable gives each one a bit by its value, so the
 /// values stay within 0 to 63.
 /// </summary>
 public enum JalletixNativeActorProfile : byte

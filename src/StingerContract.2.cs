@@ -377,7 +377,7 @@ internal sealed class StingerContract {
                 }
 
                 break;
-            case JalletixBiomeStingerMode.EmitHook:
+            case JalletixBiomeStingerMode.OnEmitHook:
             case JalletixBiomeStingerMode.OnEnterAndEmitHook:
                 try {
                     // Errors from hook validation are rethrown with the biome and stinger name

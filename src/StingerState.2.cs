@@ -39,7 +39,7 @@ internal sealed class StingerState {
 
     internal bool AcceptsHook(string hook) {
         JalletixBiomeStingerMode mode = this.Contract.Mode;
-        return (mode is JalletixBiomeStingerMode.EmitHook or JalletixBiomeStingerMode.OnEnterAndEmitHook) &&
+        return (mode is JalletixBiomeStingerMode.OnEmitHook or JalletixBiomeStingerMode.OnEnterAndEmitHook) &&
             string.Equals(this.Contract.Hook, hook, StringComparison.Ordinal);
     }
 

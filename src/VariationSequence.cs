@@ -6,7 +6,7 @@ using System.Text;
 namespace JALLETIX.Library;
 
 /// <summary>
-/// A native biome's variation choice for one run: Random leaves PEAK's own choice in place;
+/// A native biome's variation choice for one run: Random leaves the game's own choice in place;
 /// otherwise the nth occurrence of the biome (counting from 0) takes choice n, and the list
 /// repeats. Serialized is "Random" or the choices as length-prefixed text after their count.
 /// </summary>

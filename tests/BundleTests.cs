@@ -29,7 +29,7 @@ public sealed class BundleTests
         string log = File.ReadAllText(Path.Combine(host.GameFolder, "BepInEx", "LogOutput.log"));
         Assert.Contains(Result("broken") + " ", log);
         Assert.Contains("Rejected JALLETIX content bundle '" + Bundle("broken") + "'", log);
-        Assert.DoesNotContain(Result("meadow"), log);
+        Assert.DoesNotContain("Rejected JALLETIX content bundle '" + Bundle("meadow") + "'", log);
 
         // The bad bundle's registration was rolled back: it left no configuration behind.
         Assert.Null(PrireVel.GetConfig("tests/broken"));

@@ -37,6 +37,8 @@ public sealed class EffectHookTests
         Assert.Throws<ArgumentException>(() => PrireVel.StopClimbSurface("a>b"));
         Assert.Throws<ArgumentOutOfRangeException>(() => PrireVel.EmitClimbSurface("rain", -1f, 1f));
         Assert.Throws<ArgumentOutOfRangeException>(() => PrireVel.EmitClimbSurface("rain", 1f, float.NaN));
+        // A multiplier must survive the manifest's fixed-point encoding unchanged.
+        Assert.Throws<ArgumentOutOfRangeException>(() => PrireVel.EmitClimbSurface("rain", 0.00001f, 1f));
         Assert.Throws<ArgumentException>(() => PrireVel.GetOccupiedEffectZoneCount(default, "rain"));
     }
 

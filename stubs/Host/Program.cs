@@ -5,11 +5,9 @@
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Zorro.Core;
 using Zorro.UI;
 
 namespace Host
@@ -36,17 +34,18 @@ namespace Host
                     switch (words[0])
                     {
                         case "frames": RunFrames(words.Length > 1 ? int.Parse(words[1]) : 1); break;
-                        case "play": Play(); break;
+                        case "play": Find<MainMenuMainPage>().PlayClicked(); break;
                         case "settings": OpenSettings(); break;
-                        case "layout": Press(UnityEngine.Object.FindAnyObjectByType<BoardingPass>().ascentTitle.transform.parent, " Layout Next"); break;
-                        case "start": UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame(); break;
+                        case "layout": ChooseLayout(); break;
+                        case "start": Find<BoardingPass>().StartGame(); break;
                         case "campfire": LightCampfire(); break;
                         case "savequit": Player.LeaveCurrentGame(); break;
-                        case "continue": UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().ContinueFromQuicksaveClicked(); break;
+                        case "continue": Find<MainMenuMainPage>().ContinueFromQuicksaveClicked(); break;
                         case "quit": Application.Quit(); break;
                         default: Console.WriteLine("Unknown command: " + words[0]); break;
                     }
                 }
+                catch (InvalidOperationException failure) when (failure.Source == "Host") { Console.WriteLine(failure.Message); }
                 catch (Exception failure) { Console.WriteLine(failure); }
             }
             Quit();
@@ -57,6 +56,9 @@ namespace Host
         public static void Start(string gameFolder)
         {
             GameScenes.Register();
+            // The game's own files (quicksaves) stay in the game folder.
+            Application.persistentDataPath = System.IO.Path.Combine(gameFolder, "Data");
+            Directory.CreateDirectory(Application.persistentDataPath);
             SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("Scene loaded: " + scene.name);
             Chainloader.Start(gameFolder);
             SceneManager.LoadScene(0);
@@ -69,13 +71,11 @@ namespace Host
                 PlayerLoop.RunFrame(FrameTime);
         }
 
-        /// <summary>The main menu's Play: host a game on this machine and go to the airport.</summary>
-        private static void Play()
+        /// <summary>The object of the loaded scene that the command acts on (its page may be hidden behind another).</summary>
+        private static T Find<T>() where T : UnityEngine.Object
         {
-            PhotonNetwork.OfflineMode = true;
-            if (!PhotonNetwork.InRoom)
-                PhotonNetwork.CreateRoom(null);
-            LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess("Airport", false, false, 0f));
+            T found = UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
+            return found ? found : throw new InvalidOperationException(typeof(T).Name + " is not in the loaded scene.");
         }
 
         /// <summary>
@@ -85,17 +85,16 @@ namespace Host
         /// </summary>
         private static void OpenSettings()
         {
-            UIPage page = UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>();
             UIPage settings = UnityEngine.Object.FindAnyObjectByType<MainMenuSettingsPage>(FindObjectsInactive.Include);
-            if (!page)
+            if (!settings)
             {
-                page = UnityEngine.Object.FindAnyObjectByType<PauseMenuMainPage>(FindObjectsInactive.Include);
-                settings = UnityEngine.Object.FindAnyObjectByType<PauseMenuSettingsMenuPage>(FindObjectsInactive.Include);
-                UIPageHandler pause = page.GetComponentInParent<UIPageHandler>(true);
-                pause.TransistionToPage(page, new SetActivePageTransistion());
+                // In game the pause menu comes up first; its Settings button leads on to its settings page.
+                PauseMenuMainPage pause = Find<PauseMenuMainPage>();
+                pause.GetComponentInParent<UIPageHandler>(true).TransistionToPage(pause, new SetActivePageTransistion());
                 RunFrames(1);
+                settings = Find<PauseMenuSettingsMenuPage>();
             }
-            page.GetComponentInParent<UIPageHandler>(true).TransistionToPage(settings, new SetActivePageTransistion());
+            settings.GetComponentInParent<UIPageHandler>(true).TransistionToPage(settings, new SetActivePageTransistion());
             RunFrames(1);
             Transform back = settings.transform.Find("SharedSettingsMenu/UI_MainMenuButton_LeaveGame (2)");
             if (back.GetSiblingIndex() + 1 < back.parent.childCount)
@@ -104,11 +103,24 @@ namespace Host
                 Console.WriteLine("The settings page has no launcher next to its Back button.");
         }
 
+        /// <summary>Presses the next-layout button that the plug-in added to the boarding pass and shows the layout chosen.</summary>
+        private static void ChooseLayout()
+        {
+            Transform row = Find<BoardingPass>().ascentTitle.transform.parent;
+            Press(row, " Layout Next");
+            foreach (TMPro.TMP_Text label in row.GetComponentsInChildren<TMPro.TMP_Text>())
+                if (label.name.EndsWith(" Layout Title", StringComparison.Ordinal))
+                    Console.WriteLine("Layout: " + label.text);
+        }
+
         /// <summary>The scout walks up to the campfire of the segment the run is in and lights it, as interacting with it does.</summary>
         private static void LightCampfire()
         {
-            MapHandler map = Singleton<MapHandler>.Instance;
-            Campfire campfire = map.segments[map.currentSegment].segmentCampfire.GetComponentInChildren<Campfire>();
+            MapHandler map = Find<MapHandler>();
+            GameObject group = map.segments[map.currentSegment].segmentCampfire;
+            Campfire campfire = group ? group.GetComponentInChildren<Campfire>() : null;
+            if (!campfire)
+                throw new InvalidOperationException("This segment has no campfire.");
             Character scout = Character.localCharacter;
             scout.transform.position = campfire.transform.position + Vector3.back * 2f;
             campfire.Interact_CastFinished(scout);

@@ -23,7 +23,7 @@ public class AscentData : SingletonAsset<AscentData>
     // plain peak (0), then ascents 1..7.
     private static List<AscentInstanceData> DefaultAscents()
     {
-        string[] titles = { "TENDERFOOT", "TUTORIAL", "PEAK", "ASCENT 1", "ASCENT 2", "ASCENT 3", "ASCENT 4", "ASCENT 5", "ASCENT 6", "ASCENT 7" };
+        string[] titles = { "TENDERFOOT", "TUTORIAL", "SUMMIT", "ASCENT 1", "ASCENT 2", "ASCENT 3", "ASCENT 4", "ASCENT 5", "ASCENT 6", "ASCENT 7" };
         List<AscentInstanceData> list = new List<AscentInstanceData>();
         foreach (string title in titles)
             list.Add(new AscentInstanceData { title = title, localizedTitle = title, description = string.Empty });

@@ -14,10 +14,14 @@ public partial class MainMenuMainPage : UIPage
 {
     public Button m_continueButton;
 
+    // Continue is offered only when the save reads back as a run.
     public void Start()
     {
-        if (m_continueButton != null)
-            m_continueButton.interactable = Quicksave.Exists;
+        Quicksave.TryLoadSave(loaded =>
+        {
+            if (m_continueButton != null)
+                m_continueButton.interactable = loaded;
+        });
     }
 
     // Hosts a new game on this machine and goes to the airport.
@@ -32,21 +36,22 @@ public partial class MainMenuMainPage : UIPage
         LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess("Airport", false, false, 0f));
     }
 
-    // Loads the saved run and, once it is read, goes straight back to the island it was saved on.
+    // Continues the run read when the page came up: hosts a room for it again and goes back to the island it was saved on;
+    // the networked load creates the room once the client is connected.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ContinueFromQuicksaveClicked()
     {
-        Quicksave.TryLoadSave(success =>
+        Quicksave.RunProgress saved = Quicksave.SavedRun;
+        if (saved == null)
+            return;
+        Quicksave.ShouldUseSaveData = true;
+        if (!PhotonNetwork.InRoom)
         {
-            if (!success)
-                return;
-            if (!PhotonNetwork.InRoom)
-            {
-                PhotonNetwork.OfflineMode = true;
-                PhotonNetwork.CreateRoom(null);
-            }
-            string level = Quicksave.SavedRun != null && !string.IsNullOrEmpty(Quicksave.SavedRun.levelName) ? Quicksave.SavedRun.levelName : MapBaker.GetLevel(0);
-            LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess(level, true, true, 0f));
-        });
+            PhotonNetwork.OfflineMode = false;
+            NetworkConnector.ChangeConnectionState(new HostState(Guid.NewGuid().ToString("N")));
+            PhotonNetwork.ConnectUsingSettings();
+        }
+        string level = !string.IsNullOrEmpty(saved.levelName) ? saved.levelName : MapBaker.GetLevel(0);
+        LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess(level, true, true, 0f));
     }
 }

@@ -63,31 +63,31 @@ public partial class MapHandler : Singleton<MapHandler>
     public static Segment CurrentSegmentNumber
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return Instance.GetCurrentSegment(); }
+        get { return Instance != null ? Instance.GetCurrentSegment() : Segment.Beach; }
     }
 
     public static bool BaseCampHasRevived
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return Instance.LastRevivedSegment == Instance.currentSegment; }
+        get { return Instance != null && Instance.LastRevivedSegment == Instance.currentSegment; }
     }
 
     public static RespawnChest CurrentScoutStatue
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return ScoutStatueOf(Instance.currentSegment); }
+        get { return Instance != null ? ScoutStatueOf(Instance.currentSegment) : null; }
     }
 
     public static RespawnChest BaseCampScoutStatue
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return ScoutStatueOf(Instance.currentSegment); }
+        get { return Instance != null ? ScoutStatueOf(Instance.currentSegment) : null; }
     }
 
     public static RespawnChest PreviousScoutStatue
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return ScoutStatueOf(Instance.currentSegment - 1); }
+        get { return Instance != null ? ScoutStatueOf(Instance.currentSegment - 1) : null; }
     }
 
     public static Transform CurrentBaseCampSpawnPoint
@@ -149,7 +149,7 @@ public partial class MapHandler : Singleton<MapHandler>
     public static RespawnChest ScoutStatueOf(int index)
     {
         MapHandler handler = Instance;
-        if (index < 0 || index >= handler.segments.Length || handler.segments[index].segmentCampfire == null)
+        if (handler == null || index < 0 || index >= handler.segments.Length || handler.segments[index].segmentCampfire == null)
             return null;
         return handler.segments[index].segmentCampfire.GetComponentInChildren<RespawnChest>(true);
     }
@@ -182,15 +182,20 @@ public partial class MapHandler : Singleton<MapHandler>
         return campfire != null ? campfire.GetComponentsInChildren<Luggage>(true) : Array.Empty<Luggage>();
     }
 
+    // Every spawner under the map gets a tracker, and the map lists them all.
     public static void EnsureSpawnTrackersAttached()
     {
         MapHandler handler = Instance;
         handler._spawnTrackers ??= new List<SpawnedItemTracker>();
         foreach (MonoBehaviour behaviour in handler.GetComponentsInChildren<MonoBehaviour>(true))
         {
-            if (behaviour is not ISpawner || behaviour.GetComponent<SpawnedItemTracker>() != null)
+            if (behaviour is not ISpawner)
                 continue;
-            handler._spawnTrackers.Add(behaviour.gameObject.AddComponent<SpawnedItemTracker>());
+            SpawnedItemTracker tracker = behaviour.GetComponent<SpawnedItemTracker>();
+            if (tracker == null)
+                tracker = behaviour.gameObject.AddComponent<SpawnedItemTracker>();
+            if (!handler._spawnTrackers.Contains(tracker))
+                handler._spawnTrackers.Add(tracker);
         }
     }
 
@@ -212,7 +217,8 @@ public partial class MapHandler : Singleton<MapHandler>
             peak.gameObject.SetActive(true);
     }
 
-    // Lists the biomes present, starts at the first segment, gives every spawner its tracker and starts the progress points over.
+    // Lists the biomes present, starts at the first segment, gives every spawner its tracker (with its saved history when a
+    // saved run is continued) and starts the progress points over.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InitializeMap()
     {
@@ -225,6 +231,18 @@ public partial class MapHandler : Singleton<MapHandler>
         currentSegment = 0;
         ActivateCurrentSegment();
         EnsureSpawnTrackersAttached();
+        Quicksave.RunProgress saved = Quicksave.ShouldUseSaveData ? Quicksave.SavedRun : null;
+        if (saved != null)
+        {
+            PopulateSpawnHistories(saved.SpawnRecords());
+            foreach (int viewID in saved.openLuggageViewIds)
+            {
+                PhotonView view = PhotonNetwork.GetPhotonView(viewID);
+                Luggage luggage = view != null ? view.GetComponent<Luggage>() : null;
+                if (luggage != null)
+                    luggage.isOpen = true;
+            }
+        }
         MountainProgressHandler progress = Singleton<MountainProgressHandler>.Instance;
         if (progress != null)
             progress.InitProgressPoints();
@@ -263,6 +281,8 @@ public partial class MapHandler : Singleton<MapHandler>
     public void GoToSegment(Segment s)
     {
         if (s <= (Segment)currentSegment)
+            return;
+        if (currentSegment + 1 >= segments.Length)
             return;
         StartCoroutine(Transition());
 

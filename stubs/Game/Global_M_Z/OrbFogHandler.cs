@@ -28,7 +28,8 @@ public partial class OrbFogHandler : Singleton<OrbFogHandler>
         {
             OrbFogHandler handler = Instance;
             return handler != null && handler.sphere != null && handler.currentID >= 0
-                && handler.currentID < handler.origins.Length && !handler.origins[handler.currentID].disableFog;
+                && handler.currentID < handler.origins.Length && handler.origins[handler.currentID] != null
+                && !handler.origins[handler.currentID].disableFog;
         }
     }
 
@@ -49,7 +50,7 @@ public partial class OrbFogHandler : Singleton<OrbFogHandler>
         currentWaitTime = 0f;
         hasArrived = false;
         isMoving = false;
-        if (id < 0 || id >= origins.Length || sphere == null)
+        if (id < 0 || id >= origins.Length || sphere == null || origins[id] == null)
             return;
         FogSphereOrigin origin = origins[id];
         sphere.transform.position = origin.transform.position;
@@ -77,7 +78,7 @@ public partial class OrbFogHandler : Singleton<OrbFogHandler>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WaitToMove()
     {
-        if (!PhotonNetwork.IsMasterClient || origins[currentID].disableFog)
+        if (!PhotonNetwork.IsMasterClient || origins[currentID] == null || origins[currentID].disableFog)
             return;
         currentWaitTime += Time.deltaTime;
         if (currentWaitTime >= waitTime)
@@ -101,7 +102,7 @@ public partial class OrbFogHandler : Singleton<OrbFogHandler>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Move()
     {
-        float target = currentID + 1 < origins.Length ? origins[currentID + 1].size : 0f;
+        float target = currentID + 1 < origins.Length && origins[currentID + 1] != null ? origins[currentID + 1].size : 0f;
         currentSize = Mathf.MoveTowards(currentSize, target, speed * Time.deltaTime);
         sphere.currentSize = currentSize;
         if (Mathf.Approximately(currentSize, target))

@@ -7,6 +7,7 @@ using UnityEngine;
 using Photon.Pun;
 
 using Zorro.Core;
+using Peak;
 
 public partial class RunManager : MonoBehaviour
 {
@@ -39,7 +40,10 @@ public partial class RunManager : MonoBehaviour
         MapHandler.Instance.InitializeMap();
         yield return null;
         StartRun();
-        if (RunSettings.isMiniRun)
+        Quicksave.RunProgress saved = Quicksave.ShouldUseSaveData ? Quicksave.SavedRun : null;
+        if (saved != null && saved.biomeReached != Segment.Beach && PhotonNetwork.IsMasterClient)
+            MapHandler.JumpToSegment(saved.biomeReached);
+        else if (RunSettings.isMiniRun)
             yield return JumpToMiniRunBiomeWhenReady();
     }
 

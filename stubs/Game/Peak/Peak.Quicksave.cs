@@ -64,6 +64,14 @@ namespace Peak
                 return progress;
             }
 
+            public Dictionary<Hash128, List<SpawnedItemTracker.SpawnRecord>> SpawnRecords()
+            {
+                Dictionary<Hash128, List<SpawnedItemTracker.SpawnRecord>> records = new Dictionary<Hash128, List<SpawnedItemTracker.SpawnRecord>>();
+                foreach (SpawnHistory history in spawnHistory)
+                    records[history.spawnerId] = new List<SpawnedItemTracker.SpawnRecord>(history.spawnedItems ?? Array.Empty<SpawnedItemTracker.SpawnRecord>());
+                return records;
+            }
+
             public Dictionary<Hash128, SpawnHistory> SpawnHistoryLookup()
             {
                 if (_spawnHistoryLookup == null)
@@ -121,15 +129,11 @@ namespace Peak
             onLoaded?.Invoke(loaded);
         }
 
-        // Loads the file and, when it holds a run, marks the next island load to continue from it.
+        // Reads the file, if there is one, and tells whether it holds a run to continue.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TryLoadSave(Action<bool> onLoaded)
         {
-            LoadSaveData(success =>
-            {
-                ShouldUseSaveData = success;
-                onLoaded?.Invoke(success);
-            });
+            LoadSaveData(success => onLoaded?.Invoke(success && _hasLoadedData));
         }
     }
 }

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Zorro.Settings.UI;
+using Zorro.Core;
 using Zorro.UI;
 
 public static class GameScenes
@@ -21,13 +22,17 @@ public static class GameScenes
     private static GameObject settingsCell;
     private static GameObject campfirePrefab;
     private static GameObject backpackPrefab;
-    private static Transform ground;
     private static Material rock;
     private static int sceneViewIds;
+    // The titles shown on reaching each part of the climb, keys of the game's text table.
+    private static readonly string[] ProgressTitles = { "THE SHORE", "TROPICS", "ALPINE", "CALDERA", "THE KILN", "THE SUMMIT" };
 
-    /// <summary>Registers the game's scenes in build order: the main menu first.</summary>
+    /// <summary>Registers the game's scenes in build order (the main menu first) and the items they spawn.</summary>
     public static void Register()
     {
+        RegisterItems();
+        foreach (string title in ProgressTitles)
+            LocalizedText.mainTable[title] = new List<string> { title };
         SceneManager.SceneBuilders["Title"] = BuildTitle;
         SceneManager.SceneBuilders["Airport"] = BuildAirport;
         SceneManager.SceneBuilders["WilIsland"] = BuildIsland;
@@ -39,6 +44,8 @@ public static class GameScenes
     {
         sceneViewIds = 0;
         Camera();
+        if (!SteamManager.Initialized)
+            new GameObject("SteamManager").AddComponent<SteamManager>();
         GameObject menuObject = new GameObject("MainMenu");
         RectTransform canvas = Canvas("Canvas", null);
         DevMessageUI messages = canvas.gameObject.AddComponent<DevMessageUI>();
@@ -49,8 +56,8 @@ public static class GameScenes
 
         RectTransform bar = Ui("Developers", canvas);
         MainMenu menu = menuObject.AddComponent<MainMenu>();
-        menu.landfallButton = ImageButton("Button_Landfall", bar, null);
-        menu.aggrocrabButton = ImageButton("Button_Aggrocrab", bar, null);
+        menu.landfallButton = ImageButton("Button_DeveloperLogo", bar, null);
+        menu.aggrocrabButton = ImageButton("Button_PublisherLogo", bar, null);
 
         RectTransform notes = Ui("DevMessages", canvas);
         RectTransform normal = Ui("DevMessage_Normal", notes);
@@ -110,20 +117,28 @@ public static class GameScenes
     private static void BuildIsland(Scene scene)
     {
         sceneViewIds = 0;
-        ground = null;
         Camera();
         InGameMenus();
         new GameObject("RunManager").AddComponent<RunManager>();
         GameObject managers = new GameObject("Managers");
         managers.AddComponent<GameHandler>();
         managers.AddComponent<FakeItemManager>();
+        managers.AddComponent<AchievementManager>();
         managers.AddComponent<MobManager>();
         managers.AddComponent<SpiderManager>();
         new GameObject("DayNightManager").AddComponent<DayNightManager>();
         new GameObject("AmbienceManager").AddComponent<AmbienceManager>();
         new GameObject("SpecialDayManager").AddComponent<SpecialDayManager>();
-        new GameObject("FogCutoutHandler").AddComponent<FogCutoutHandler>();
+        // The fog cutouts along the climb, one per segment from the shore up to the kiln.
+        FogCutoutHandler cutouts = new GameObject("FogCutoutHandler").AddComponent<FogCutoutHandler>();
+        cutouts.cutoutZones = new FogCutoutZone[5];
+        for (int i = 0; i < cutouts.cutoutZones.Length; i++)
+        {
+            cutouts.cutoutZones[i] = Node("FogCutout_" + i, cutouts.transform, SegmentBase(i)).AddComponent<FogCutoutZone>();
+            cutouts.cutoutZones[i].transitionPoint = 10f;
+        }
         new GameObject("GamefeelHandler").AddComponent<GamefeelHandler>();
+        new GameObject("TerrainSplat").AddComponent<TerrainSplat>();
 
         GameObject mapObject = new GameObject("Map");
         MapHandler map = mapObject.AddComponent<MapHandler>();
@@ -202,7 +217,7 @@ public static class GameScenes
         // The progress points: one per segment role and the summit last.
         GameObject progressObject = new GameObject("MountainProgressHandler");
         MountainProgressHandler progress = progressObject.AddComponent<MountainProgressHandler>();
-        string[] titles = { "THE SHORE", "TROPICS", "ALPINE", "CALDERA", "THE KILN", "PEAK" };
+        string[] titles = ProgressTitles;
         Biome.BiomeType[] progressBiomes = { Biome.BiomeType.Beach, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Volcano, Biome.BiomeType.Volcano, Biome.BiomeType.Peak };
         progress.progressPoints = new MountainProgressHandler.ProgressPoint[titles.Length];
         for (int i = 0; i < titles.Length; i++)
@@ -313,11 +328,13 @@ public static class GameScenes
     // Segment i of the climb starts 200 units further on and 100 units higher than segment i - 1.
     private static Vector3 SegmentBase(int index) => new Vector3(0f, 100f * index, 200f * index);
 
-    // A container under the map that owns one or two segment roots and their amulet-statue spawner.
+    // A biome owner in its shell and, under it, the container that owns one or two segment roots and their
+    // amulet-statue spawner (the gloom's voices and the volcano's model where the biome has them).
     private static Transform Container(string name, Transform shell, Vector3 position, int statueCategory,
         Biome.BiomeType biomeType, MapHandler map)
     {
-        GameObject owner = Node(name, shell, position);
+        // Like the segments they hold, biome owners and containers stand at the island's origin.
+        GameObject owner = Node(name, shell, Vector3.zero);
         Biome biome = owner.AddComponent<Biome>();
         biome.biomeType = biomeType;
         biome.mapHandler = map;
@@ -325,33 +342,38 @@ public static class GameScenes
         if (biomeType == Biome.BiomeType.Gloom)
         {
             // The gloom's fog field and the voice manager that sends ravens to the perches.
-            Peak.Island.GloomVoiceConfuser voices = Node("GloomVoices", container.transform, Vector3.zero).AddComponent<Peak.Island.GloomVoiceConfuser>();
-            voices.fogField = Node("GloomFog", container.transform, new Vector3(0f, 20f, 100f)).AddComponent<StatusFieldGloom>();
+            Peak.Island.GloomVoiceConfuser voices = Node("GloomVoices", container.transform, position).AddComponent<Peak.Island.GloomVoiceConfuser>();
+            voices.fogField = Node("GloomFog", container.transform, position + new Vector3(0f, 20f, 100f)).AddComponent<StatusFieldGloom>();
             for (int i = 0; i < 3; i++)
-                Node("RavenPerch_" + i, container.transform, new Vector3(20f * i - 20f, 30f, 60f * i + 40f)).AddComponent<RavenPerch>();
+                Node("RavenPerch_" + i, container.transform, position + new Vector3(20f * i - 20f, 30f, 60f * i + 40f)).AddComponent<RavenPerch>();
         }
         if (biomeType == Biome.BiomeType.Volcano)
         {
             // The volcano's model stands beside the segments; the caldera's campfire rests on it.
-            GameObject model = Node("VolcanoModel", Node("VolcanoModel", owner.transform, Vector3.zero).transform, Vector3.zero);
+            GameObject model = Node("VolcanoModel", Node("VolcanoModel", owner.transform, Vector3.zero).transform, position);
             model.layer = LayerMask.NameToLayer("Terrain");
             Mesh mesh = new Mesh { name = "VolcanoModel" };
-            mesh.vertices = new[] { new Vector3(-60f, 10f, 150f), new Vector3(60f, 10f, 150f), new Vector3(-60f, 10f, 230f), new Vector3(60f, 10f, 230f) };
+            mesh.vertices = new[] { new Vector3(-60f, 8f, 150f), new Vector3(60f, 8f, 150f), new Vector3(-60f, 12f, 230f), new Vector3(60f, 12f, 230f) };
             mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
             mesh.RecalculateBounds();
             model.AddComponent<MeshFilter>().sharedMesh = mesh;
             model.AddComponent<MeshRenderer>().sharedMaterial = Rock();
             model.AddComponent<MeshCollider>().sharedMesh = mesh;
         }
-        GameObject statues = Node("AmuletStatues", container.transform, new Vector3(10f, 5f, 100f));
+        GameObject statues = Node("AmuletStatues", container.transform, position + new Vector3(10f, 5f, 100f));
         PropSpawner_AmuletStatues spawner = statues.AddComponent<PropSpawner_AmuletStatues>();
         spawner.statueIndex = statueCategory;
         spawner.props = AmuletStatueProps();
+        spawner.nrOfSpawns = 1;
+        spawner.rayLength = 200f;
+        spawner.layerType = HelperFunctions.LayerType.TerrainMap;
+        statues.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         return container.transform;
     }
 
-    // A segment root with its biome and, where the segment ends at a campfire, the campfire group with its scout
-    // statue chest; the campfire moves the run on to segment advanceTo (-1: the segment has no campfire).
+    // A segment root with its day-night profile and the slope climbed through it and, where the segment ends at a
+    // campfire, the campfire's clearing with its spawner and the scout statue's chest; the campfire moves the run on
+    // to segment advanceTo (-1: the segment has no campfire).
     private static MapHandler.MapSegment Segment(MapHandler map, Transform container, string name, Biome.BiomeType biomeType,
         Vector3 position, int advanceTo)
     {
@@ -397,9 +419,10 @@ public static class GameScenes
             Node("Backpack Spawner", group.transform, new Vector3(-3f, 0f, 1f)).AddComponent<SingleItemSpawner>().prefab = BackpackPrefab();
         if (container.parent.Find("VolcanoModel") == null)
         {
-            GameObject ground = Node(name + " Campfire Ground", Ground(), group.transform.position + Vector3.down * 0.5f);
-            ground.layer = LayerMask.NameToLayer("Terrain");
-            ground.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
+            // The flat ground of the campfire's clearing.
+            GameObject flat = Node("Campfire Ground", group.transform, Vector3.down * 0.5f);
+            flat.layer = LayerMask.NameToLayer("Terrain");
+            flat.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
         }
         segment._segmentCampfire = group;
         return segment;
@@ -443,7 +466,7 @@ public static class GameScenes
             SceneView(marshmallow);
             BerryBush bush = marshmallow.AddComponent<BerryBush>();
             bush.playersInRoomRequirement = players;
-            bush.spawnPool = (SpawnPool)(1 << 25);
+            bush.spawnPool = SpawnPool.Marshmallow;
             bush.spawnMode = global::Spawner.SpawnMode.Random;
             bush.spawnOnStart = true;
             bush.possibleBerries = Vector2.one;
@@ -461,7 +484,7 @@ public static class GameScenes
         GameObject chestObject = Node("RespawnChest", parent, Vector3.zero);
         SceneView(chestObject);
         RespawnChest chest = chestObject.AddComponent<RespawnChest>();
-        chest.spawnPool = (SpawnPool)(1 << 17);
+        chest.spawnPool = SpawnPool.Respawn;
         chest.spawnMode = global::Spawner.SpawnMode.Random;
         chest.centerItemsVisually = true;
         chest.skeleton = Node("Skeleton", chestObject.transform, Vector3.zero);
@@ -472,7 +495,7 @@ public static class GameScenes
     // raised mouth the climbers come up to - with the amulet scout statue standing on it.
     private static void Summit(Transform terminalRoot)
     {
-        GameObject peak = Node("Peak", terminalRoot, new Vector3(0f, 120f, 230f));
+        GameObject peak = Node("Summit", terminalRoot, new Vector3(0f, 120f, 230f));
         PeakHandler handler = peak.AddComponent<PeakHandler>();
         // Its end branches: the cutscenes (with the scoutmaster and the flare box), the special day's lighting at
         // the summit, and the peak sequence; and the two cloud rings around it.
@@ -528,17 +551,6 @@ public static class GameScenes
         return rock;
     }
 
-    // The island's ground outside the map's segment containers, on the terrain layer.
-    private static Transform Ground()
-    {
-        if (ground == null)
-        {
-            ground = new GameObject("Terrain").transform;
-            ground.gameObject.layer = LayerMask.NameToLayer("Terrain");
-        }
-        return ground;
-    }
-
     // The campfire the level's campfire spawners place; a prefab in no scene.
     private static GameObject CampfirePrefab()
     {
@@ -556,15 +568,37 @@ public static class GameScenes
     // The backpack found at the first campfire; a prefab in no scene.
     private static GameObject BackpackPrefab()
     {
-        if (backpackPrefab != null)
-            return backpackPrefab;
-        using (PlayerLoop.AssetScope())
-        {
-            backpackPrefab = new GameObject("Backpack");
-            backpackPrefab.AddComponent<PhotonView>();
-            backpackPrefab.AddComponent<Backpack>();
-        }
+        if (backpackPrefab == null)
+            using (PlayerLoop.AssetScope())
+                backpackPrefab = ItemPrefab<Backpack>("Backpack", 201).gameObject;
         return backpackPrefab;
+    }
+
+    // The items the scenes' spawners hand out, in the item database and the network's prefab pool: the amulets,
+    // the backpack and the campfires' marshmallows.
+    private static void RegisterItems()
+    {
+        AmuletStatueProps();
+        BackpackPrefab();
+        using (PlayerLoop.AssetScope())
+            ItemPrefab<Item>("Marshmallow", 200).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Marshmallow;
+        LootData.AllSpawnWeightData = null;
+    }
+
+    // An item prefab with its network view, known to the item database and to the prefab pool by name.
+    private static T ItemPrefab<T>(string name, ushort id) where T : Item
+    {
+        GameObject prefab = new GameObject(name);
+        prefab.AddComponent<PhotonView>();
+        T item = prefab.AddComponent<T>();
+        item.itemID = id;
+        SingletonAsset<ItemDatabase>.Instance.Register(item);
+        if (PhotonNetwork.PrefabPool is DefaultPool pool)
+        {
+            pool.ResourceCache[name] = prefab;
+            pool.ResourceCache["0_Items/" + name] = prefab;
+        }
+        return item;
     }
 
     // The four statue props every amulet spawner chooses from, one per amulet kind; prefabs in no scene.
@@ -578,10 +612,8 @@ public static class GameScenes
         {
             for (int i = 0; i < kinds.Length; i++)
             {
-                GameObject itemObject = new GameObject(kinds[i]);
-                Item item = itemObject.AddComponent<Item>();
-                item.itemID = (ushort)(100 + i);
-                itemObject.AddComponent<AmuletBase>().amuletIndex = i;
+                Item item = ItemPrefab<Item>(kinds[i], (ushort)(100 + i));
+                item.gameObject.AddComponent<AmuletBase>().amuletIndex = i;
                 props[i] = new GameObject("AmuletStatue_" + i);
                 FakeItem fake = Node("FakeItem", props[i].transform, Vector3.up).AddComponent<FakeItem>();
                 fake.itemName = kinds[i];

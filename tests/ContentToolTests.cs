@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using JALLETIX.Library;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace JALLETIX.Tests;
+
+[Collection("Host")]
+public sealed class ContentToolTests
+{
+    private readonly HostFixture host;
+    public ContentToolTests(HostFixture host) => this.host = host;
+
+    private static string Sha256(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+
+    /// <summary>A catalog request for the test's meadow bundle, built against the installed runtime.</summary>
+    private string Request(string id, long expiresUtcTicks)
+    {
+        string plugins = Path.Combine(host.GameFolder, "BepInEx", "plugins");
+        string runtime = typeof(Plugin).Assembly.Location;
+        return "{\"Schema\":\"JALLETIX/native-content-request/v1\",\"Id\":\"" + id + "\",\"Kind\":5,\"Identity\":{" +
+            "\"RuntimeSha256\":\"" + Sha256(runtime) + "\",\"RuntimeMvid\":\"" + typeof(Plugin).Assembly.ManifestModule.ModuleVersionId.ToString("D") +
+            "\",\"PeakSha256\":\"\",\"UnityVersion\":\"" + Application.unityVersion + "\",\"BundleFile\":\"meadow.jalletix\",\"BundleSha256\":\"" +
+            Sha256(Path.Combine(plugins, "JALLETIX_Biomes", "meadow.jalletix")) + "\"},\"ExpiresUtcTicks\":" + expiresUtcTicks +
+            ",\"Configuration\":\"\",\"SeedText\":\"\",\"SlotIndex\":-1,\"OccurrenceRequestIndex\":-1,\"SourceId\":\"\"," +
+            "\"NativeRunSettingsSha256\":\"\",\"Ascent\":-1}";
+    }
+
+    private static void GoToAirport()
+    {
+        SceneManager.LoadScene("Title");
+        Host.Program.RunFrames(2);
+        UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
+        for (int frame = 0; frame < 120 && SceneManager.GetActiveScene().name != "Airport"; frame++)
+            Host.Program.RunFrames(1);
+        Host.Program.RunFrames(2);
+    }
+
+    [Fact]
+    public void AnExpiredRequestIsAnsweredCancelledWhenTheRunStarts()
+    {
+        string tools = Path.Combine(host.GameFolder, "BepInEx", "plugins", "JALLETIX_ContentTools");
+        Directory.CreateDirectory(tools);
+        string request = Request("expired-catalog", 1);
+        File.WriteAllText(Path.Combine(tools, "request.json"), request);
+        GoToAirport();
+        try
+        {
+            Exception refused = Record.Exception(() => UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame());
+            Assert.IsType<OperationCanceledException>(refused);
+
+            string result = File.ReadAllText(Path.Combine(tools, "expired-catalog", "result.json"));
+            Assert.Contains("\"Outcome\":\"Cancelled\"", result);
+            Assert.Contains("The native content request expired.", result);
+            Assert.Equal(request, File.ReadAllText(Path.Combine(tools, "expired-catalog", "request.json")));
+            Assert.False(File.Exists(Path.Combine(tools, "request.json")));
+            Assert.Equal("Airport", SceneManager.GetActiveScene().name);
+        }
+        finally
+        {
+            if (Photon.Pun.PhotonNetwork.InRoom)
+                Photon.Pun.PhotonNetwork.LeaveRoom();
+            SceneManager.LoadScene("Title");
+            Host.Program.RunFrames(2);
+        }
+    }
+}
