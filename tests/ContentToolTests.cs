@@ -29,16 +29,6 @@ public sealed class ContentToolTests
             "\"NativeRunSettingsSha256\":\"\",\"Ascent\":-1}";
     }
 
-    private static void GoToAirport()
-    {
-        SceneManager.LoadScene("Title");
-        Host.Program.RunFrames(2);
-        UnityEngine.Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
-        for (int frame = 0; frame < 120 && SceneManager.GetActiveScene().name != "Airport"; frame++)
-            Host.Program.RunFrames(1);
-        Host.Program.RunFrames(2);
-    }
-
     [Fact]
     public void AnExpiredRequestIsAnsweredCancelledWhenTheRunStarts()
     {
@@ -46,7 +36,7 @@ public sealed class ContentToolTests
         Directory.CreateDirectory(tools);
         string request = Request("expired-catalog", 1);
         File.WriteAllText(Path.Combine(tools, "request.json"), request);
-        GoToAirport();
+        MenuTests.GoToAirport();
         try
         {
             Exception refused = Record.Exception(() => UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame());
@@ -59,12 +49,6 @@ public sealed class ContentToolTests
             Assert.False(File.Exists(Path.Combine(tools, "request.json")));
             Assert.Equal("Airport", SceneManager.GetActiveScene().name);
         }
-        finally
-        {
-            if (Photon.Pun.PhotonNetwork.InRoom)
-                Photon.Pun.PhotonNetwork.LeaveRoom();
-            SceneManager.LoadScene("Title");
-            Host.Program.RunFrames(2);
-        }
+        finally { MenuTests.LeaveAirport(); }
     }
 }

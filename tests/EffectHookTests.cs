@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Threading;
 using JALLETIX.Library;
+using UnityEngine;
 using Xunit;
 
 namespace JALLETIX.Tests;
@@ -26,6 +27,44 @@ public sealed class EffectHookTests
         Assert.Equal(0, PrireVel.EmitClimbSurface("rain", 2f, 0.5f));
         Assert.Equal(0, PrireVel.StopClimbSurface("rain"));
         Assert.Equal(0, PrireVel.GetOccupiedEffectZoneCount(Biome, "rain"));
+    }
+
+    [Fact]
+    public void AnEffectOfTheCurrentBiomePlaysAndStopsByItsHook()
+    {
+        HookedPropTests.EnterTheMeadow();
+        try
+        {
+            ParticleSystem rain = UnityEngine.Object.FindAnyObjectByType<JalletixEffectAuthoring>().Root.GetComponent<ParticleSystem>();
+            // Hooks match by exact case.
+            Assert.Equal(0, PrireVel.EmitEffect("Rain"));
+            Assert.Equal(1, PrireVel.EmitEffect("rain"));
+            Assert.True(rain.isPlaying);
+            Assert.Equal(1, PrireVel.StopEffects("rain"));
+            Assert.False(rain.isPlaying);
+            // Only playing effects are counted as stopped.
+            Assert.Equal(0, PrireVel.StopEffects("rain"));
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
+    }
+
+    [Fact]
+    public void AClimbSurfaceOfTheCurrentBiomeTakesItsRulesByHookAndGivesThemBack()
+    {
+        HookedPropTests.EnterTheMeadow();
+        try
+        {
+            ClimbModifierSurface wall = UnityEngine.Object.FindAnyObjectByType<JalletixClimbSurfaceAuthoring>().GetComponent<ClimbModifierSurface>();
+            Assert.Equal((1f, 1f), (wall.staminaUsageMultiplier, wall.speedMultiplier));
+            Assert.Equal(1, PrireVel.EmitClimbSurface("rain"));
+            Assert.Equal((3f, 2f), (wall.staminaUsageMultiplier, wall.speedMultiplier));
+            Assert.Equal(1, PrireVel.EmitClimbSurface("rain", 0.5f, 4f));
+            Assert.Equal((0.5f, 4f), (wall.staminaUsageMultiplier, wall.speedMultiplier));
+            Assert.Equal(1, PrireVel.StopClimbSurface("rain"));
+            Assert.Equal((1f, 1f), (wall.staminaUsageMultiplier, wall.speedMultiplier));
+            Assert.Equal(0, PrireVel.StopClimbSurface("rain"));
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
     }
 
     [Fact]
@@ -58,30 +97,32 @@ public sealed class EffectHookTests
     }
 
     [Fact]
-    public void AThrowingOccupancySubscriberIsLoggedAndTheRestStillRun()
+    public void ZoneOccupancyIsCountedAndAThrowingSubscriberIsLoggedWhileTheRestStillRun()
     {
         var seen = new List<JalletixEffectZoneOccupancyChange>();
         Action<JalletixEffectZoneOccupancyChange> throwing = _ => throw new InvalidOperationException("subscriber broke");
         Action<JalletixEffectZoneOccupancyChange> recording = seen.Add;
         PrireVel.EffectZoneOccupancyChanged += throwing;
         PrireVel.EffectZoneOccupancyChanged += recording;
+        var meadow = new BiomeId("tests/meadow");
         try
         {
-            // Occupancy is published only by a custom biome's effect zones; nothing public reaches it without one.
-            typeof(Plugin).Assembly.GetType("JALLETIX.Library.AuthoringRuntime")
-                .GetMethod("PublishEffectZoneOccupancy", BindingFlags.Static | BindingFlags.NonPublic)
-                .Invoke(null, new object[] { Biome, "rain", 2 });
+            // The meadow's zone spans the whole segment, so the scout is inside it there.
+            HookedPropTests.EnterTheMeadow();
+            RunTests.RunUntil(() => seen.Count != 0);
+            Assert.Equal(1, PrireVel.GetOccupiedEffectZoneCount(meadow, "rain"));
+            Assert.Equal(0, PrireVel.GetOccupiedEffectZoneCount(Biome, "rain"));
         }
         finally
         {
+            HookedPropTests.LeaveTheMeadow();
             PrireVel.EffectZoneOccupancyChanged -= throwing;
             PrireVel.EffectZoneOccupancyChanged -= recording;
         }
-        JalletixEffectZoneOccupancyChange change = Assert.Single(seen);
-        Assert.Equal(Biome, change.BiomeId);
-        Assert.Equal("rain", change.Hook);
-        Assert.True(change.IsInside);
+        Assert.Equal(new[] { 1, 0 }, seen.Select(change => change.OccupiedZoneCount));
+        Assert.All(seen, change => Assert.Equal((meadow, "rain"), (change.BiomeId, change.Hook)));
+        Assert.True(seen[0].IsInside);
         string log = File.ReadAllText(Path.Combine(host.GameFolder, "BepInEx", "LogOutput.log"));
-        Assert.Contains("Effect-zone occupancy handler failed for biome 'tests/biome' hook 'rain'", log);
+        Assert.Contains("Effect-zone occupancy handler failed for biome 'tests/meadow' hook 'rain'", log);
     }
 }

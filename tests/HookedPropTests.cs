@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using JALLETIX.Library;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace JALLETIX.Tests;
 
@@ -8,6 +13,71 @@ namespace JALLETIX.Tests;
 public sealed class HookedPropTests
 {
     public HookedPropTests(HostFixture host) { }
+
+    private static void PressOnPass(string button)
+    {
+        Transform row = Object.FindAnyObjectByType<BoardingPass>().ascentTitle.transform.parent;
+        row.Find(button).GetComponent<Button>().onClick.Invoke();
+    }
+
+    private static void ToAirport()
+    {
+        SceneManager.LoadScene("Title");
+        Host.Program.RunFrames(2);
+        Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
+        Host.Program.RunFrames(10);
+    }
+
+    /// <summary>The test plug-in's layout "Meadow Run" (Beach, then the meadow biome), chosen on the pass; its first campfire lit.</summary>
+    internal static void EnterTheMeadow()
+    {
+        ToAirport();
+        PressOnPass("JALLETIX Layout Next");
+        Object.FindAnyObjectByType<BoardingPass>().StartGame();
+        RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+        RunTests.LightCampfire();
+    }
+
+    /// <summary>Save and quit; then the configured layout is chosen on the pass again, for the runs after this one.</summary>
+    internal static void LeaveTheMeadow()
+    {
+        Player.LeaveCurrentGame();
+        Host.Program.RunFrames(5);
+        ToAirport();
+        PressOnPass("JALLETIX Layout Previous");
+        Player.LeaveCurrentGame();
+        Host.Program.RunFrames(5);
+    }
+
+    [Fact]
+    public void PropsOfTheCurrentRunAreListedByHookAndAnnounced()
+    {
+        var added = new List<JALLETIXHookedProp>();
+        var removing = new List<JALLETIXHookedProp>();
+        Action<JALLETIXHookedProp> onAdded = added.Add, onRemoving = removing.Add;
+        PrireVel.HookedPropAdded += onAdded;
+        PrireVel.HookedPropRemoving += onRemoving;
+        try
+        {
+            EnterTheMeadow();
+            Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
+            JALLETIXHookedProp lantern = Assert.Single(PrireVel.HookedProps);
+            Assert.Equal("lantern", lantern.Hook);
+            Assert.Same(lantern, Assert.Single(PrireVel.GetHookedProps("lantern")));
+            Assert.Empty(PrireVel.GetHookedProps("Lantern"));
+            Assert.Same(lantern, Assert.Single(added));
+            // The meadow's lantern has no generation target.
+            Assert.Equal(0, PrireVel.RequestPropGeneration("lantern"));
+        }
+        finally
+        {
+            LeaveTheMeadow();
+            PrireVel.HookedPropAdded -= onAdded;
+            PrireVel.HookedPropRemoving -= onRemoving;
+        }
+        Assert.Single(removing);
+        Assert.Empty(PrireVel.HookedProps);
+    }
 
     [Fact]
     public void BeforeARunNoPropsAreHookedAndNoGenerationIsRequested()

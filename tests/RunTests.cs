@@ -20,18 +20,30 @@ public sealed class RunTests : IDisposable
     /// <summary>Play, then START at the kiosk; frames until the island's run stands in a ready segment.</summary>
     internal static void StartRun()
     {
-        Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
-        Host.Program.RunFrames(10);
-        Object.FindAnyObjectByType<BoardingPass>().StartGame();
+        GoToTheKiosk().StartGame();
         RunUntil(() => PrireVel.CurrentSegmentId != null);
+    }
+
+    /// <summary>Play on the title; frames until the airport's kiosk with its boarding pass is up.</summary>
+    internal static BoardingPass GoToTheKiosk()
+    {
+        Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
+        RunUntil(() => Object.FindAnyObjectByType<BoardingPass>());
+        Host.Program.RunFrames(2);
+        return Object.FindAnyObjectByType<BoardingPass>();
     }
 
     /// <summary>The scout walks to the current segment's campfire and lights it; frames until the next segment is ready.</summary>
     internal static void LightCampfire()
     {
         MapHandler map = Singleton<MapHandler>.Instance;
+        LightCampfire(map.segments[map.currentSegment].segmentCampfire.GetComponentInChildren<Campfire>());
+    }
+
+    internal static void LightCampfire(Campfire campfire)
+    {
+        MapHandler map = Singleton<MapHandler>.Instance;
         int from = map.currentSegment;
-        Campfire campfire = map.segments[from].segmentCampfire.GetComponentInChildren<Campfire>();
         Character.localCharacter.transform.position = campfire.transform.position + Vector3.back * 2f;
         campfire.Interact_CastFinished(Character.localCharacter);
         RunUntil(() => map.currentSegment == from + 1 && PrireVel.CurrentSegmentId != null);
@@ -66,6 +78,19 @@ public sealed class RunTests : IDisposable
     }
 
     [Fact]
+    public void WithTheLayoutOrderTurnedOffAtTheKioskTheRunKeepsTheIslandsOwnLayout()
+    {
+        BoardingPass pass = GoToTheKiosk();
+        pass.ascentTitle.transform.parent.Find("JALLETIX Order Toggle").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        pass.StartGame();
+        RunUntil(() => PrireVel.CurrentSegmentId != null);
+
+        Assert.Equal("Beach", PrireVel.CurrentSegmentId);
+        Assert.Equal(new[] { "Beach", "Tropics", "Alpine", "Caldera", "Volcano" },
+            Singleton<MapHandler>.Instance.segments.Select(segment => segment.segmentParent.name.Replace(" Segment", "")));
+    }
+
+    [Fact]
     public void CampfiresMoveTheRunOnGeneratingAheadAndReleasingOldZones()
     {
         StartRun();
@@ -81,5 +106,42 @@ public sealed class RunTests : IDisposable
         RunUntil(() => Zone("JALLETIX_000_Beach") == null);
         Assert.Null(Zone("JALLETIX_000_Beach"));
         Assert.NotNull(Zone("JALLETIX_001_Tropics"));
+    }
+
+    [Fact]
+    public void MountainProgressAndTitlesFollowThePublishedLayout()
+    {
+        StartRun();
+        MountainProgressHandler progress = Singleton<MountainProgressHandler>.Instance;
+        // One progress point per zone, each with its role's title, the summit after the last Peak.
+        Assert.Equal(new[] { "THE SHORE", "TROPICS", "TROPICS", "ALPINE", "ALPINE", "CALDERA", "THE KILN", "CALDERA", "THE KILN", "THE SUMMIT" },
+            progress.progressPoints.Take(10).Select(point => point.title));
+
+        LightCampfire();
+        Assert.Equal("TROPICS", GUIManager.instance.heroText.text);
+        LightCampfire();
+        Assert.Equal(2, progress.maxProgressPointReached);
+        Assert.False(progress.progressPoints[3].Reached);
+    }
+
+    [Fact]
+    public void OffDirect3D11EachZoneIsLitByTheBakedMapMovedToIt()
+    {
+        StartRun();
+        LightCampfire();
+        LightCampfire();
+        // The Roots are placed one zone further on than where the island authors them.
+        LightVolume volume = LightVolume.Instance();
+        Vector3 moved = Zone("JALLETIX_002_Roots").position - Singleton<MapHandler>.Instance.variantSegments[0].segmentParent.transform.parent.position;
+        Assert.Same(volume.lightMapData.Uncompressed, Shader.GetGlobalTexture(Shader.PropertyToID("_LightMap")));
+        Assert.Equal(volume.gridOffset + moved, (Vector3)Shader.GetGlobalVector(Shader.PropertyToID("_GridOffset")));
+        Assert.Contains("light volumes use the baked map as a fallback", Log());
+    }
+
+    internal static string Log()
+    {
+        using var reader = new System.IO.StreamReader(new System.IO.FileStream(System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log"),
+            System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
+        return reader.ReadToEnd();
     }
 }

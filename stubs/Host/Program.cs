@@ -83,7 +83,7 @@ namespace Host
         /// page handler, as the Settings button does, then presses the launcher that the plug-in put after the page's
         /// Back button.
         /// </summary>
-        private static void OpenSettings()
+        public static void OpenSettings()
         {
             UIPage settings = UnityEngine.Object.FindAnyObjectByType<MainMenuSettingsPage>(FindObjectsInactive.Include);
             if (!settings)

@@ -24,11 +24,22 @@ public partial class MainMenuMainPage : UIPage
         });
     }
 
-    // Hosts a new game on this machine and goes to the airport.
+    // Hosts a new game on this machine and goes to the airport; a client still connected from an earlier game leaves first.
     public void PlayClicked()
+    {
+        StartCoroutine(PlayRoutine());
+    }
+
+    public IEnumerator PlayRoutine()
     {
         if (!PhotonNetwork.InRoom)
         {
+            if (PhotonNetwork.IsConnected && !PhotonNetwork.OfflineMode)
+            {
+                PhotonNetwork.Disconnect();
+                while (PhotonNetwork.IsConnected)
+                    yield return null;
+            }
             PhotonNetwork.OfflineMode = true;
             PhotonNetwork.CreateRoom(null);
         }

@@ -24,7 +24,8 @@ namespace Peak
                 view = GetComponent<PhotonView>();
         }
 
-        // -2 plays the activation effect; any other index goes into the first empty slot.
+        // -2 plays the activation effect; -1 inserts nothing but checks whether the statue is full; any other index goes
+        // into the first empty slot.
         [PunRPC]
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RPC_InsertAmulet(int amuletIndex)
@@ -35,9 +36,9 @@ namespace Peak
                     StartCoroutine(ActivateScoutsHonorFXRoutine());
                 return;
             }
-            if (amuletIndex < 0)
+            if (amuletIndex < -1)
                 return;
-            for (int i = 0; i < hasAmulets.Length; i++)
+            for (int i = 0; i < hasAmulets.Length && amuletIndex >= 0; i++)
             {
                 if (hasAmulets[i] != -1)
                     continue;

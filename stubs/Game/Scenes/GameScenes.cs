@@ -118,6 +118,8 @@ public static class GameScenes
     {
         sceneViewIds = 0;
         Camera();
+        // The local player's interaction probe, with its reach.
+        new GameObject("Interaction").AddComponent<Interaction>();
         InGameMenus();
         new GameObject("RunManager").AddComponent<RunManager>();
         GameObject managers = new GameObject("Managers");
@@ -211,6 +213,8 @@ public static class GameScenes
             map.segments[role].variantBiomeIndex = v;
         }
         Summit(map.variantSegments[3].segmentParent.transform);
+        // The citadel's ambience volume, which the ambience audio fades in there.
+        Node("CitadelAmbience", map.variantSegments[3].segmentParent.transform, Vector3.zero).AddComponent<CitadelAmbience>();
         Roots(map.variantSegments[0].segmentParent.transform);
         map.respawnThePeak = Node("RespawnThePeak", mapObject.transform, SegmentBase(5)).transform;
 
@@ -575,13 +579,16 @@ public static class GameScenes
     }
 
     // The items the scenes' spawners hand out, in the item database and the network's prefab pool: the amulets,
-    // the backpack and the campfires' marshmallows.
+    // the backpack, the campfires' marshmallows and the scout statues' reward.
     private static void RegisterItems()
     {
         AmuletStatueProps();
         BackpackPrefab();
         using (PlayerLoop.AssetScope())
+        {
             ItemPrefab<Item>("Marshmallow", 200).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Marshmallow;
+            ItemPrefab<Item>("Statue Reward", 202).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Respawn;
+        }
         LootData.AllSpawnWeightData = null;
     }
 

@@ -15,7 +15,7 @@ namespace Zorro.Settings.UI
         public void Setup(Setting setting)
         {
             this.setting = setting;
-            if (m_text != null && setting is IExposedSetting exposed) m_text.text = exposed.GetDisplayName();
+            if (m_text != null && setting is IExposedSetting exposed) m_text.text = LocalizedText.GetText(exposed.GetDisplayName());
             GameObject prefab = setting.GetSettingUICell();
             if (prefab == null) return;
             Transform parent = m_settingsContentParent != null ? m_settingsContentParent : transform;
