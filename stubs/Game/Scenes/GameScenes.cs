@@ -579,16 +579,13 @@ public static class GameScenes
     }
 
     // The items the scenes' spawners hand out, in the item database and the network's prefab pool: the amulets,
-    // the backpack, the campfires' marshmallows and the scout statues' reward.
+    // the backpack and the campfires' marshmallows.
     private static void RegisterItems()
     {
         AmuletStatueProps();
         BackpackPrefab();
         using (PlayerLoop.AssetScope())
-        {
             ItemPrefab<Item>("Marshmallow", 200).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Marshmallow;
-            ItemPrefab<Item>("Statue Reward", 202).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Respawn;
-        }
         LootData.AllSpawnWeightData = null;
     }
 
