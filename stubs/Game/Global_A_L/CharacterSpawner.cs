@@ -37,20 +37,20 @@ public class CharacterSpawner : MonoBehaviour
         if (PhotonNetwork.IsMasterClient) UpdateBaseCampRevival();
     }
 
-    // Host only: once the scouts have moved on from the base camp's segment, the dead are brought
+    // Host only: while a scout is dead and the scouts have moved on from the base camp's segment, the dead are brought
     // back at its scout statue. Nothing is revived in the last segment of a mini-run.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBaseCampRevival()
     {
         MapHandler map = Singleton<MapHandler>.Instance;
         if (map == null || MapHandler.BaseCampScoutStatue == null) return;
-        if (map.GetCurrentSegment() == Segment.Peak) return;
-        Segment baseCamp = MapHandler.BaseCampScoutStatue.SegmentNumber;
-        if (revivedAtSegment == baseCamp || ScoutsWereRevivedAtCurrentBaseCamp) return;
         bool anyDead = false;
         foreach (Character character in Character.AllCharacters)
             if (character != null && character.data.dead) anyDead = true;
         if (!anyDead) return;
+        if (map.GetCurrentSegment() == Segment.Peak) return;
+        Segment baseCamp = MapHandler.BaseCampScoutStatue.SegmentNumber;
+        if (revivedAtSegment == baseCamp || ScoutsWereRevivedAtCurrentBaseCamp) return;
         revivedAtSegment = baseCamp;
         MapHandler.BaseCampScoutStatue.RespawnAllPlayersHere();
     }
