@@ -34,10 +34,11 @@ public class Beehive : ItemComponent
     {
         if (initialized) return;
         initialized = true;
-        instanceID = ++currentMaxInstanceID;
-        OnInstanceDataSet();
+        int id = currentMaxInstanceID + 1;
         if (photonView != null && PhotonNetwork.InRoom)
-            photonView.RPC(nameof(SetInstanceIDRPC), RpcTarget.Others, instanceID, currentMaxInstanceID);
+            photonView.RPC(nameof(SetInstanceIDRPC), RpcTarget.All, id, id);
+        else
+            SetInstanceIDRPC(id, id);
     }
 
     [PunRPC]

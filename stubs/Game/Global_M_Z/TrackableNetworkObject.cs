@@ -39,7 +39,7 @@ public partial class TrackableNetworkObject : ItemComponent
     {
         int id = currentMaxInstanceID + 1;
         if (photonView != null && PhotonNetwork.InRoom)
-            photonView.RPC(nameof(SetInstanceIDRPC), RpcTarget.AllBuffered, id, id, true);
+            photonView.RPC(nameof(SetInstanceIDRPC), RpcTarget.All, id, id, true);
         else
             SetInstanceIDRPC(id, id, true);
     }
