@@ -10,7 +10,8 @@ namespace JALLETIX.Tests;
 /// <summary>
 /// The fixture put tests/Data/*.jalletix into BepInEx/plugins/JALLETIX_Biomes before the host started: meadow, a
 /// whole biome; broken, whose segment lacks its Exit port and which is tried first; and marsh, a whole biome whose
-/// configuration file (tests/Data/*.cfg) was already there and belongs to another biome.
+/// configuration file (tests/Data/*.cfg) was already there and belongs to another biome (ridge, of RunContentTests, is
+/// another whole biome).
 /// </summary>
 [Collection("Host")]
 public sealed class BundleTests
@@ -33,7 +34,7 @@ public sealed class BundleTests
 
         // The bad bundle's registration was rolled back: it left no configuration behind.
         Assert.Null(PrireVel.GetConfig("tests/broken"));
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes")).Length);
+        Assert.Equal(3, Directory.GetFiles(Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes")).Length);
 
         // The good one's biome has its configuration, seeded from the bundle's definition.
         ConfigFile config = PrireVel.GetConfig("tests/meadow");

@@ -100,11 +100,11 @@ public partial class PropSpawner : LevelGenStep
                     attempts = int.MaxValue - 1;
             }
         }
+        // A copy of an inactive prop stays inactive for its owner to activate; each such copy takes a frame.
         foreach (GameObject spawned in spawnedThisRun)
         {
             if (spawned == null || spawned.activeSelf)
                 continue;
-            spawned.SetActive(true);
             yield return null;
         }
         yield return null;

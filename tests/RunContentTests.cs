@@ -1,0 +1,112 @@
+using System.Collections.Generic;
+using BepInEx;
+using JALLETIX.Library;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace JALLETIX.Tests;
+
+/// <summary>Another mod's plug-in whose Awake deploys the layout "Ridge Run": the Beach, then the ridge biome of tests/Data/ridge.jalletix.</summary>
+[BepInPlugin(Guid, "JALLETIX run content test plug-in", "1.0.0")]
+public sealed class RidgeTestPlugin : BaseUnityPlugin
+{
+    public const string Guid = "jalletix.tests.ridge";
+
+    public static readonly List<Climber> Climbers = new();
+
+    private void Awake()
+    {
+        PrireVel.DeployLayout(new LayoutDefinition(new LayoutId("tests/ridge-run"), "Ridge Run", "1", new[] { "Beach", "tests/ridge" }));
+        PrireVel.RegisterEntityFactory(this, "climber", "1", new Factory());
+    }
+
+    /// <summary>Gives the ridge's code-free climber prefab the manually observed view the library requires.</summary>
+    private sealed class Factory : IJalletixPluginEntityFactory
+    {
+        public void ConfigurePrototype(GameObject Prototype) =>
+            Prototype.AddComponent<PhotonView>().observableSearch = PhotonView.ObservableSearch.Manual;
+
+        public IJalletixPluginEntityInstance Bind(GameObject Entity, JalletixPluginEntitySpawn Spawn)
+        {
+            var climber = new Climber(Entity);
+            Climbers.Add(climber);
+            return climber;
+        }
+    }
+
+    public sealed class Climber : IJalletixPluginEntityInstance
+    {
+        public readonly GameObject Entity;
+        public bool Admitted, Disposed;
+        public Climber(GameObject Entity) => this.Entity = Entity;
+        public void Admit() => Admitted = true;
+        public void Dispose() => Disposed = true;
+    }
+}
+
+/// <summary>Content a biome's author places in its prefab, as it stands live once the run enters the biome.</summary>
+[Collection("Host")]
+public sealed class RunContentTests
+{
+    public RunContentTests(HostFixture host) { }
+
+    private static void PressOnPass(string button)
+    {
+        Transform row = Object.FindAnyObjectByType<BoardingPass>().ascentTitle.transform.parent;
+        row.Find(button).GetComponent<Button>().onClick.Invoke();
+    }
+
+    private static void ToTheKiosk()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        Host.Program.RunFrames(2);
+        RunTests.GoToTheKiosk();
+    }
+
+    [Fact]
+    public void TheBiomesRestPointAndPluginEntityZoneArePlacedLiveAndTheEntitiesReleasedWithTheRun()
+    {
+        RidgeTestPlugin.Climbers.Clear();
+        try
+        {
+            // The ridge's layout sorts last, so it is the choice before the configured one.
+            ToTheKiosk();
+            PressOnPass("JALLETIX Layout Previous");
+            Object.FindAnyObjectByType<BoardingPass>().StartGame();
+            RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+            RunTests.LightCampfire();
+            Assert.Equal("tests/ridge", PrireVel.CurrentBiomeId);
+
+            JalletixRestPointAuthoring rest = Assert.Single(Object.FindObjectsByType<JalletixRestPointAuthoring>(FindObjectsSortMode.None));
+            ClimbHandle handle = rest.HoldAnchor.GetComponent<ClimbHandle>();
+            // The staged hold is admitted: its view has an id, the handle hangs on it, and its interaction box is on.
+            Assert.NotEqual(0, handle.GetComponent<PhotonView>().ViewID);
+            Assert.Same(handle.GetComponent<PhotonView>(), handle.view);
+            Assert.True(rest.HoldAnchor.GetComponent<BoxCollider>().enabled);
+
+            // The entity zone spawned the plug-in's climbers under its output, each bound by the factory and admitted live.
+            Transform output = Object.FindAnyObjectByType<JalletixEntityZoneAuthoring>().OutputRoot;
+            Assert.NotEmpty(RidgeTestPlugin.Climbers);
+            foreach (RidgeTestPlugin.Climber climber in RidgeTestPlugin.Climbers)
+            {
+                Assert.True(climber.Admitted);
+                Assert.True(climber.Entity.activeInHierarchy);
+                Assert.True(climber.Entity.transform.IsChildOf(output));
+                Assert.NotEqual(0, climber.Entity.GetComponent<PhotonView>().ViewID);
+            }
+        }
+        finally
+        {
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+            ToTheKiosk();
+            PressOnPass("JALLETIX Layout Next");
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+        }
+        Assert.All(RidgeTestPlugin.Climbers, climber => Assert.True(climber.Disposed));
+    }
+}
