@@ -33,6 +33,8 @@ internal static class NativeContentTools
     Path.Combine(Paths.PluginPath, "JALLETIX_ContentTools");
 
   internal static bool ExportRequested => Current is Export;
+  internal static ResolvedRunConfiguration StartupConfiguration =>
+    (Current as Export)?.Configuration ?? (Current as Preview)?.Configuration;
 
   internal static StartupTicket CaptureStartupTicket() => Current?.Claim.Ticket;
   internal static bool Owns(StartupTicket Ticket) => ReferenceEquals(Ticket, Current?.Claim.Ticket);

@@ -142,8 +142,10 @@ namespace JALLETIX.Library
                             MapQuicksave.QuicksaveRejection.IncompatibleConfiguration);
                     QuicksaveSelection = FlightSelection;
                 }
+                // A native content request's startup configuration is kept, as the room's copy is
+                // online.
                 var Local = RunConfigurationCodec.CaptureLocal(
-                    QuicksaveSelection);
+                    QuicksaveSelection, NativeContentTools.StartupConfiguration);
                 CurrentConfiguration = Local;
                 Complete(Local);
                 return Local;

@@ -51,4 +51,26 @@ public sealed class ContentToolTests
         }
         finally { MenuTests.LeaveAirport(); }
     }
+
+    [Fact]
+    public void ACatalogRequestIsExportedFromTheNextRun()
+    {
+        string tools = Path.Combine(host.GameFolder, "BepInEx", "plugins", "JALLETIX_ContentTools");
+        Directory.CreateDirectory(tools);
+        File.WriteAllText(Path.Combine(tools, "request.json"), Request("catalog", DateTime.UtcNow.AddHours(1).Ticks));
+        MenuTests.GoToAirport();
+        string result = Path.Combine(tools, "catalog", "result.json");
+        try
+        {
+            UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame();
+            RunTests.RunUntil(() => File.Exists(result));
+            Assert.Contains("\"Outcome\":\"Exported\"", File.ReadAllText(result));
+            Assert.Contains("\"RequestId\":\"catalog\"", File.ReadAllText(Path.Combine(tools, "catalog", "catalog.json")));
+        }
+        finally
+        {
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+        }
+    }
 }

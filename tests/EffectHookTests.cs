@@ -49,6 +49,22 @@ public sealed class EffectHookTests
     }
 
     [Fact]
+    public void AStingerOfTheCurrentBiomePlaysOnTheLocalMusicRouteAndStopsByItsHook()
+    {
+        HookedPropTests.EnterTheMeadow();
+        try
+        {
+            AudioSource sting = UnityEngine.Object.FindAnyObjectByType<JalletixBiomeStingerAuthoring>().GetComponent<AudioSource>();
+            Assert.Equal(1, PrireVel.EmitStinger("rain"));
+            Assert.True(sting.isPlaying);
+            Assert.Same(UnityEngine.Object.FindAnyObjectByType<AmbienceAudio>().mainMusic.outputAudioMixerGroup, sting.outputAudioMixerGroup);
+            Assert.Equal(1, PrireVel.StopStingers("rain"));
+            Assert.False(sting.isPlaying);
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
+    }
+
+    [Fact]
     public void AClimbSurfaceOfTheCurrentBiomeTakesItsRulesByHookAndGivesThemBack()
     {
         HookedPropTests.EnterTheMeadow();

@@ -46,6 +46,7 @@ public class AmbienceAudio : MonoBehaviour
     public void Start()
     {
         if (character == null) character = GetComponentInParent<Character>();
+        if (character == null) character = Character.localCharacter;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

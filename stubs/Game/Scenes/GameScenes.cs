@@ -8,7 +8,9 @@ using Peak;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
+using UnityEngine.Splines;
 using UnityEngine.UI;
 using Zorro.Settings.UI;
 using Zorro.Core;
@@ -22,6 +24,8 @@ public static class GameScenes
     private static GameObject settingsCell;
     private static GameObject campfirePrefab;
     private static GameObject backpackPrefab;
+    private static GameObject beetlePrefab;
+    private static GameObject zombieMarker;
     private static Material rock;
     private static int sceneViewIds;
     // The titles shown on reaching each part of the climb, keys of the game's text table.
@@ -31,6 +35,7 @@ public static class GameScenes
     public static void Register()
     {
         RegisterItems();
+        RegisterActors();
         foreach (string title in ProgressTitles)
             LocalizedText.mainTable[title] = new List<string> { title };
         SceneManager.SceneBuilders["Title"] = BuildTitle;
@@ -216,6 +221,14 @@ public static class GameScenes
         // The citadel's ambience volume, which the ambience audio fades in there.
         Node("CitadelAmbience", map.variantSegments[3].segmentParent.transform, Vector3.zero).AddComponent<CitadelAmbience>();
         Roots(map.variantSegments[0].segmentParent.transform);
+        Mesa(map.variantSegments[1].segmentParent.transform);
+        // The tropics' waterfalls and the caldera's lava falls, poured by the level's river spawners.
+        Node("Waterfalls", map.segments[1].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("Waterfall", false) };
+        Node("LavaFalls", map.segments[3].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("LavaFall", true) };
+        Weather(map.segments[1].segmentParent.transform, RunSettings.SETTINGTYPE.BiomeTropics_DisableRain, CharacterAfflictions.STATUSTYPE.Cold);
+        Weather(map.variantSegments[0].segmentParent.transform, RunSettings.SETTINGTYPE.BiomeRoots_DisableWind, CharacterAfflictions.STATUSTYPE.Cold);
+        Weather(map.segments[2].segmentParent.transform, RunSettings.SETTINGTYPE.BiomeAlpine_DisableSnow, CharacterAfflictions.STATUSTYPE.Cold);
+        CalderaCondor(map.segments[3].segmentParent.transform);
         map.respawnThePeak = Node("RespawnThePeak", mapObject.transform, SegmentBase(5)).transform;
 
         // The progress points: one per segment role and the summit last.
@@ -260,7 +273,9 @@ public static class GameScenes
         Node("Void Water Zone", nadirSegment.transform, new Vector3(0f, -20f, 0f)).AddComponent<WaterZone>();
         Node("Ambience", nadir.transform, Vector3.zero).AddComponent<AudioLoop>();
         Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
-        voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift };
+        DayNightProfile nadirSky = ScriptableObject.CreateInstance<DayNightProfile>();
+        nadirSky.name = "Nadir DayNight";
+        voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift, _dayNightProfile = nadirSky };
         nadirSegment.SetActive(false);
 
         // The island's baked light volume, published for the shaders as the level loads.
@@ -312,6 +327,14 @@ public static class GameScenes
         for (int i = 0; i < points.Length; i++)
             points[i] = starts.GetChild(i);
         spawnerObject.AddComponent<CharacterSpawner>().spawnPoints = points;
+
+        // The local scout's ambience audio, after the spawner so it starts once the scout is there: the music on
+        // the mixer's music group and the stinger source.
+        AmbienceAudio ambience = new GameObject("AmbienceAudio").AddComponent<AmbienceAudio>();
+        AudioMixer mixer = new AudioMixer { name = "Mixer" };
+        ambience.mainMusic = Node("Music", ambience.transform, Vector3.zero).AddComponent<AudioSource>();
+        ambience.mainMusic.outputAudioMixerGroup = new AudioMixerGroup(mixer, "Music", new AudioMixerGroup(mixer, "Master"));
+        ambience.stingerSource = Node("Stinger", ambience.transform, Vector3.zero).AddComponent<AudioSource>();
     }
 
     // The beach where the run starts: the crashed plane and the four scouts' start places, where they wake up;
@@ -441,6 +464,7 @@ public static class GameScenes
         shore.layerType = HelperFunctions.LayerType.TerrainMap;
         GameObject river = Node("River", root, new Vector3(0f, -10f, 100f));
         river.AddComponent<Lava>().height = 2f;
+        Node("Surface", river.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = Rock();
         AnimationClip tide = new AnimationClip { name = "LavaRiseAndFall", frameRate = 10f };
         tide.SetCurve("", typeof(Transform), "m_LocalPosition.y",
             new AnimationCurve(new Keyframe(0f, -10f), new Keyframe(30f, 5f), new Keyframe(60f, -10f)));
@@ -454,6 +478,182 @@ public static class GameScenes
         Transform cave = Node("- Cave Mania Variant", plateau, Vector3.zero).transform;
         PropSpawner spores = Node("SporeShrooms (1)", cave, new Vector3(0f, 5f, 80f)).AddComponent<PropSpawner>();
         spores.nrOfSpawns = 100200;
+        // The hot spore cloud below the plateau, which the roots' wind switches off.
+        GameObject cloud = Node("SporeCloud", plateau, new Vector3(0f, -50f, 100f));
+        cloud.AddComponent<WindAffectedStatusEmitter>().statusType = CharacterAfflictions.STATUSTYPE.Spores;
+        cloud.AddComponent<DisableBasedOnRunSettings>().disableIfSettingDisabled = RunSettings.SETTINGTYPE.BiomeHot_DisableHotSpores;
+        // The beetles and the mushroom zombies' spawn markers the roots' spawners choose from.
+        Node("Beetles", plateau, new Vector3(0f, 5f, 120f)).AddComponent<PropSpawner>().props = new[] { beetlePrefab };
+        Node("Zombie Spawners", plateau, new Vector3(0f, 5f, 140f)).AddComponent<PropSpawner>().props = new[] { zombieMarker };
+    }
+
+    // A segment's storm zone - the tropics' rain, the roots' wind, the alpine snow - switched off by its run setting.
+    private static void Weather(Transform root, RunSettings.SETTINGTYPE setting, CharacterAfflictions.STATUSTYPE status)
+    {
+        GameObject storm = Node("WindChillZone", root, Vector3.zero);
+        SceneView(storm);
+        WindChillZone zone = storm.AddComponent<WindChillZone>();
+        zone.disableIfSettingDisabled = setting;
+        zone.statusType = status;
+    }
+
+    // The mesa's tumbleweed spawners and its tornado spawner with the points the tornados start from.
+    private static void Mesa(Transform root)
+    {
+        GameObject tumblers = Node("Tumblers", Node("Props", Node("Platteau", root, Vector3.zero).transform, Vector3.zero).transform, new Vector3(0f, 10f, 100f));
+        tumblers.AddComponent<DisableBasedOnRunSettings>().disableIfSettingDisabled = RunSettings.SETTINGTYPE.TumbleWeeds;
+        tumblers.AddComponent<NetworkedObjectSpawner>().objToSpawn = Resources.Load<GameObject>("tumbleweed");
+        GameObject tornados = Node("Tornados", Node("Misc", root, Vector3.zero).transform, new Vector3(0f, 10f, 100f));
+        SceneView(tornados);
+        tornados.AddComponent<TornadoSpawner>();
+        Node("Point_0", Node("TornadoPoints", tornados.transform, Vector3.zero).transform, Vector3.zero);
+    }
+
+    // The caldera's condor, circling high above its tall lava pillar, with its nest beside it.
+    private static void CalderaCondor(Transform root)
+    {
+        Transform pillar = Node("LavaPillar_ExtraTall", Node("UltraTall", root.Find("Rocks"), Vector3.zero).transform, new Vector3(0f, 150f, 100f)).transform;
+        GameObject bird = Node("Condor", pillar, Vector3.zero);
+        SceneView(bird);
+        bird.AddComponent<DisableBasedOnRunSettings>().disableIfSettingDisabled = RunSettings.SETTINGTYPE.Condor;
+        Condor condor = bird.AddComponent<Condor>();
+        condor.view = bird.GetComponent<PhotonView>();
+        condor.rb = bird.AddComponent<Rigidbody>();
+        condor.anim = bird.AddComponent<Animator>();
+        condor.anim.runtimeAnimatorController = new RuntimeAnimatorController { name = "Condor" };
+        condor.nest = Node("Nest", pillar, Vector3.down * 5f);
+        condor.dragToPoint = Node("DragPoint", bird.transform, Vector3.down).transform;
+        condor.carryTrigger = Node("CarryTrigger", bird.transform, Vector3.down).AddComponent<CapsuleCollider>();
+        condor.carryTrigger.isTrigger = true;
+        Skin(bird.transform, 54);
+    }
+
+    // A river poured along its spline, a prefab in no scene: lava burns and knocks back where it is touched, water
+    // pushes down and cools along its stream.
+    private static GameObject RiverPrefab(string name, bool lava)
+    {
+        using (PlayerLoop.AssetScope())
+        {
+            GameObject prefab = new GameObject(name);
+            LavaRiver river = prefab.AddComponent<LavaRiver>();
+            river.endRock = Node("EndRock", prefab.transform, Vector3.forward * 10f);
+            GameObject extrude = Node("Extrude", prefab.transform, Vector3.zero);
+            extrude.AddComponent<SplineContainer>();
+            extrude.AddComponent<SplineExtrude>().Container = extrude.GetComponent<SplineContainer>();
+            extrude.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+            if (lava)
+            {
+                extrude.AddComponent<MeshCollider>();
+                extrude.AddComponent<CollisionModifier>().statusType = CharacterAfflictions.STATUSTYPE.Hot;
+                return prefab;
+            }
+            river.spawnAlongSpline = new GameObject(name + " Stream");
+            river.spawnAlongSpline.AddComponent<WaterfallTrigger>();
+            StatusEmitter cooling = river.spawnAlongSpline.AddComponent<StatusEmitter>();
+            cooling.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+            cooling.amount = -0.05f;
+            return prefab;
+        }
+    }
+
+    // A skinned mesh under root, bound to the given number of bones under root's armature.
+    private static void Skin(Transform root, int bones)
+    {
+        Transform armature = Node("Armature", root, Vector3.zero).transform;
+        Transform[] chain = new Transform[bones];
+        Matrix4x4[] poses = new Matrix4x4[bones];
+        for (int i = 0; i < bones; i++)
+        {
+            chain[i] = Node("Bone_" + i, armature, Vector3.up * (0.1f * i)).transform;
+            poses[i] = Matrix4x4.identity;
+        }
+        Mesh mesh = new Mesh { name = root.name + " Skin" };
+        mesh.vertices = new[] { Vector3.zero, Vector3.up, Vector3.forward };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.bindposes = poses;
+        mesh.RecalculateBounds();
+        SkinnedMeshRenderer skin = Node("Mesh", root, Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = mesh;
+        skin.sharedMaterial = Rock();
+        skin.bones = chain;
+        skin.rootBone = chain[0];
+    }
+
+    // The creatures the island's spawners bring in - the beetle, the mushroom zombie, the tornado, the tumbleweed
+    // and the climbers' hanging rope - prefabs in no scene, the network ones known to Resources and the prefab pool.
+    private static void RegisterActors()
+    {
+        if (beetlePrefab != null)
+            return;
+        using (PlayerLoop.AssetScope())
+        {
+            beetlePrefab = new GameObject("Beetle");
+            beetlePrefab.AddComponent<PhotonView>();
+            beetlePrefab.AddComponent<Rigidbody>();
+            beetlePrefab.AddComponent<BoxCollider>();
+            beetlePrefab.AddComponent<PhysicsSyncer>();
+            Beetle beetle = beetlePrefab.AddComponent<Beetle>();
+            beetle.visuals = Node("Visuals", beetlePrefab.transform, Vector3.zero).transform;
+            Skin(beetle.visuals, 8);
+            beetle.mesh = beetle.visuals.Find("Mesh");
+            beetle.anim = beetle.visuals.gameObject.AddComponent<Animator>();
+            beetle.anim.runtimeAnimatorController = new RuntimeAnimatorController { name = "Beetle" };
+            beetle.bonkPoint = Node("BonkPoint", beetlePrefab.transform, Vector3.forward).transform;
+
+            GameObject zombie = NetworkResource("MushroomZombie");
+            zombie.AddComponent<Character>();
+            zombie.AddComponent<CharacterSyncer>();
+            Node("Head", zombie.transform, Vector3.up).AddComponent<PhotonView>();
+            Skin(zombie.transform, 120);
+            zombieMarker = new GameObject("ZombieSpawner");
+            zombieMarker.AddComponent<MushroomZombieSpawner>().mushroomZombiePrefab = zombie.AddComponent<MushroomZombie>();
+
+            GameObject tornado = NetworkResource("Tornado");
+            tornado.AddComponent<PhotonTransformView>();
+            tornado.AddComponent<PhotonCleanupHelper>();
+            tornado.AddComponent<Tornado>().tornadoSFX = Node("SFX", tornado.transform, Vector3.zero);
+            Skin(tornado.transform, 1);
+
+            GameObject tumbleweed = NetworkResource("tumbleweed");
+            tumbleweed.AddComponent<Rigidbody>();
+            tumbleweed.AddComponent<SphereCollider>();
+            tumbleweed.AddComponent<PhotonRigidbodyView>();
+            tumbleweed.AddComponent<PhotonCleanupHelper>();
+            tumbleweed.AddComponent<TumbleWeed>();
+            RemoveAfterSeconds lifetime = tumbleweed.AddComponent<RemoveAfterSeconds>();
+            lifetime.seconds = 30f;
+            lifetime.photonRemove = true;
+
+            GameObject rope = NetworkResource("RopeDynamic");
+            Rope hanging = rope.AddComponent<Rope>();
+            RopeSyncer syncer = rope.AddComponent<RopeSyncer>();
+            rope.GetComponent<PhotonView>().ObservedComponents = new List<Component> { syncer };
+            rope.AddComponent<RopeClimbingAPI>();
+            RopeBoneVisualizer visual = rope.AddComponent<RopeBoneVisualizer>();
+            Skin(rope.transform, 40);
+            visual.boneRoot = rope.transform.Find("Armature").gameObject;
+            visual.ropeMaterial = new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_Rope" };
+            visual.ghostMaterial = new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_RopeGhost" };
+            hanging.ropeSegmentPrefab = new GameObject("RopeSegment");
+            hanging.ropeSegmentPrefab.AddComponent<Rigidbody>();
+            hanging.ropeSegmentPrefab.AddComponent<ConfigurableJoint>();
+            hanging.ropeSegmentPrefab.AddComponent<CapsuleCollider>();
+            hanging.ropeSegmentPrefab.AddComponent<RopeSegment>();
+            hanging.remoteSegmentPrefab = new GameObject("RemoteRopeSegment");
+            hanging.remoteSegmentPrefab.AddComponent<CapsuleCollider>();
+            hanging.remoteSegmentPrefab.AddComponent<RopeSegment>();
+        }
+    }
+
+    // A prefab with its network view, loaded by its address from Resources and the prefab pool.
+    private static GameObject NetworkResource(string address)
+    {
+        GameObject prefab = new GameObject(address);
+        prefab.AddComponent<PhotonView>();
+        Resources.Assets[address] = prefab;
+        if (PhotonNetwork.PrefabPool is DefaultPool pool)
+            pool.ResourceCache[address] = prefab;
+        return prefab;
     }
 
     // The gloom's campfire, built into the level rather than spawned: the fire with its safe zone against the gloom
