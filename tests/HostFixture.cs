@@ -27,9 +27,9 @@ public sealed class HostFixture : IDisposable
         string data = Path.Combine(AppContext.BaseDirectory, "Data");
         CopyAll(data, "*.jalletix", Path.Combine(plugins, "JALLETIX_Biomes"));
         CopyAll(data, "*.cfg", Path.Combine(GameFolder, "BepInEx", "config", "JALLETIX_Biomes"));
-        // The player has turned the loading progress line on in the library's own settings file.
+        // The player has turned the loading progress line and the layout label on in the library's own settings file.
         File.WriteAllText(Path.Combine(GameFolder, "BepInEx", "config", PrireVel.PluginGuid + ".cfg"),
-            "[Version]\nSchemaRevision = 29\n\n[JALLETIX]\nDisplay Progress = true\n");
+            "[Version]\nSchemaRevision = 29\n\n[JALLETIX]\nDisplay Progress = true\nAdvertise Layout = true\n");
         Host.Program.Start(GameFolder);
     }
 

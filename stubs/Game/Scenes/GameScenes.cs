@@ -835,6 +835,7 @@ public static class GameScenes
         RectTransform canvas = Canvas("Canvas_HUD", guiObject.transform);
         gui.heroText = Label("HeroText", canvas, string.Empty);
         gui.quicksaveNotice = Label("QuicksaveNotice", canvas, "SAVED").gameObject;
+        Label("AscentUI", canvas, string.Empty).gameObject.AddComponent<AscentUI>();
 
         RectTransform pauseRoot = Stretch(Ui("PauseMenu", canvas));
         UIPageHandler handler = pauseRoot.gameObject.AddComponent<UIPageHandler>();
