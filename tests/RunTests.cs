@@ -96,9 +96,13 @@ public sealed class RunTests : IDisposable
         StartRun();
         LightCampfire();
         Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
-        // Each zone is generated as the run enters it.
+        // Zones ahead stay off until the run enters them.
         Assert.False(Zone("JALLETIX_002_Roots").gameObject.activeSelf);
 
+        // A player who waits more than two seconds of real time before the campfire has the next zone prepared in the background.
+        System.Threading.Thread.Sleep(2500);
+        Host.Program.RunFrames(60);
+        Assert.Contains("Preparing layout position 3 in the background.", Log());
         LightCampfire();
         Assert.Equal("Roots", PrireVel.CurrentSegmentId);
         Assert.True(Zone("JALLETIX_002_Roots").gameObject.activeSelf);

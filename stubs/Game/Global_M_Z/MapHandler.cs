@@ -292,6 +292,7 @@ public partial class MapHandler : Singleton<MapHandler>
             if (segments[previous].segmentParent != null)
                 segments[previous].segmentParent.SetActive(false);
             currentSegment++;
+            segments[currentSegment].segmentParent.SetActive(true);
             ActivateCurrentSegment();
             if (s != Segment.TheKiln && segments[currentSegment].wallPrevious != null)
                 segments[currentSegment].wallPrevious.SetActive(true);
