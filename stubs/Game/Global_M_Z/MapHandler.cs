@@ -294,6 +294,8 @@ public partial class MapHandler : Singleton<MapHandler>
             currentSegment++;
             segments[currentSegment].segmentParent.SetActive(true);
             ActivateCurrentSegment();
+            if (DayNightManager.instance != null)
+                DayNightManager.instance.BlendProfiles(segments[currentSegment]._dayNightProfile);
             if (s != Segment.TheKiln && segments[currentSegment].wallPrevious != null)
                 segments[currentSegment].wallPrevious.SetActive(true);
             if (s != Segment.TheKiln && Singleton<OrbFogHandler>.Instance != null)

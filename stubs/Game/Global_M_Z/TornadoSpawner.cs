@@ -37,9 +37,10 @@ public partial class TornadoSpawner : MonoBehaviour
 
     public Vector3 GetSpawnPos()
     {
-        if (transform.childCount == 0)
+        Transform points = transform.Find("TornadoPoints");
+        if (points == null || points.childCount == 0)
             return transform.position;
-        return transform.GetChild(UnityEngine.Random.Range(0, transform.childCount)).position;
+        return points.GetChild(UnityEngine.Random.Range(0, points.childCount)).position;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,7 +6,8 @@
 // Time.fixedDeltaTime) and WaitForFixedUpdate coroutines; Update; coroutines (yield
 // null, WaitForSeconds, WaitUntil/WaitWhile and other CustomYieldInstructions, nested IEnumerator,
 // Coroutine, AsyncOperation) and Awaitable continuations; LateUpdate; the destroys queued by
-// Object.Destroy (OnDisable, OnDestroy); WaitForEndOfFrame coroutines.
+// Object.Destroy (OnDisable, OnDestroy); RenderPipelineManager.endCameraRendering for each active and
+// enabled camera (nothing is drawn); WaitForEndOfFrame coroutines.
 // PlayerLoop.Quit() calls OnApplicationQuit, raises Application.quitting and destroys every object;
 // PlayerLoop.QuitRequested turns true when Application.Quit is called.
 // PlayerLoop.AssetScope() returns an IDisposable; GameObjects created while it is open belong to
@@ -610,6 +611,9 @@ namespace UnityEngine
             RunFrameWaiters();
             RunMessage("LateUpdate");
             RunDestroys();
+            foreach (Camera Rendered in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                if (Rendered.isActiveAndEnabled)
+                    Guarded(() => Rendering.RenderPipelineManager.EndCameraRendering(Rendered));
             RunCoroutines(Phase.EndOfFrame);
             RunList(s_EndOfFrameWaiters);
             RunDestroys();
