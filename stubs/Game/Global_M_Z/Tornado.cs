@@ -35,7 +35,7 @@ public partial class Tornado : MonoBehaviour
     {
         PhotonView spawnerView = PhotonNetwork.GetPhotonView(targetViewID);
         if (spawnerView != null)
-            targetParent = spawnerView.transform;
+            targetParent = spawnerView.transform.Find("TornadoPoints");
     }
 
     [PunRPC]
