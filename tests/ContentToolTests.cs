@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using System.Threading;
 using JALLETIX.Library;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -66,6 +68,24 @@ public sealed class ContentToolTests
             RunTests.RunUntil(() => File.Exists(result));
             Assert.Contains("\"Outcome\":\"Exported\"", File.ReadAllText(result));
             Assert.Contains("\"RequestId\":\"catalog\"", File.ReadAllText(Path.Combine(tools, "catalog", "catalog.json")));
+            JsonNode catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(tools, "catalog", "catalog.json")));
+
+            // A preview of the catalog's first occurrence is rendered from the next run of its configuration.
+            JsonNode preview = JsonNode.Parse(Request("preview", DateTime.UtcNow.AddHours(1).Ticks));
+            preview["Kind"] = 0;
+            preview["SeedText"] = "preview";
+            foreach (string key in new[] { "Configuration", "NativeRunSettingsSha256", "Ascent" })
+                preview[key] = catalog[key].DeepClone();
+            foreach (string key in new[] { "SlotIndex", "OccurrenceRequestIndex", "SourceId" })
+                preview[key] = catalog["Occurrences"][0][key].DeepClone();
+            File.WriteAllText(Path.Combine(tools, "request.json"), preview.ToJsonString());
+            Player.LeaveCurrentGame();
+            MenuTests.GoToAirport();
+            UnityEngine.Object.FindAnyObjectByType<BoardingPass>().StartGame();
+            // The island's loading screen, which the capture waits behind, stays up for two real seconds.
+            RunTests.RunUntil(() => { Thread.Sleep(1); return File.Exists(Path.Combine(tools, "preview", "result.json")); });
+            Assert.Contains("\"Outcome\":\"Rendered\"", File.ReadAllText(Path.Combine(tools, "preview", "result.json")));
+            Assert.True(File.Exists(Path.Combine(tools, "preview", "preview.png")));
         }
         finally
         {

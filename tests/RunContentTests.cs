@@ -97,6 +97,13 @@ public sealed class RunContentTests
                 Assert.True(climber.Entity.transform.IsChildOf(output));
                 Assert.NotEqual(0, climber.Entity.GetComponent<PhotonView>().ViewID);
             }
+
+            // The day/night profile the game blends to is the ridge's, and the tornado zone's due tornado appears at its one point.
+            Assert.Equal("ridge-sky", DayNightManager.instance.newProfile.name);
+            Transform gale = Object.FindAnyObjectByType<JalletixHazardZoneAuthoring>().OutputRoot;
+            gale.GetComponentInChildren<TornadoSpawner>().untilNext = 0f;
+            Host.Program.RunFrames(1);
+            Assert.True(Vector3.Distance(gale.TransformPoint(new Vector3(15f, 0f, 10f)), Object.FindAnyObjectByType<Tornado>().transform.position) < 0.1f);
         }
         finally
         {
