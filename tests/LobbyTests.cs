@@ -91,13 +91,16 @@ public sealed class LobbyTests
     [Fact]
     public void ALobbyWithoutTheMarkerIsNotJoinedAndSaysSoOnce()
     {
-        // A lobby made by a host without the library: no handler of this client hears of it.
+        // A lobby made by a host without the library: no handler of this client hears of it, the game's own included.
+        SteamLobbyHandler game = GameHandler.GetService<SteamLobbyHandler>();
+        game.lobbyCreated.Unregister();
         CSteamID lobby = CSteamID.Nil;
         using (Callback<LobbyCreated_t>.Create(created => lobby = new CSteamID(created.m_ulSteamIDLobby)))
         {
             SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 4);
             Frames(1);
         }
+        game.lobbyCreated = Callback<LobbyCreated_t>.Create(game.OnLobbyCreated);
         SteamLobbyHandler joiner = Handler();
         int modals = Modal.Open.Count;
         try

@@ -17,7 +17,7 @@ namespace JALLETIX.Tests;
 
 /// <summary>
 /// Runs hosted in an online room held in memory, with the host's Steam lobby, as a host starts them from the
-/// airport: the run's configuration across the room and the network ids of its generated content. Each test
+/// airport (hosting from the title, or a room and lobby made here): the run's configuration across the room and the network ids of its generated content. Each test
 /// leaves the room, the lobby and the run for the title again.
 /// </summary>
 [Collection("Host")]
@@ -28,7 +28,7 @@ public sealed class NetworkTests : IDisposable
     private readonly ConnectionState connection = NetworkConnector.CurrentConnectionState;
     private readonly bool offline = PhotonNetwork.OfflineMode;
     private readonly int modals = Modal.Open.Count;
-    private SteamLobbyHandler lobby;
+    private readonly SteamLobbyHandler lobby = GameHandler.GetService<SteamLobbyHandler>();
 
     public NetworkTests(HostFixture host) { }
 
@@ -51,15 +51,17 @@ public sealed class NetworkTests : IDisposable
         PhotonNetwork.CreateRoom("network-room", new RoomOptions { BroadcastPropsChangeToAll = broadcastProperties });
         Frames(3);
         NetworkConnector.ChangeConnectionState(new InRoomState());
-        if (!SteamManager.Initialized)
-            new GameObject("SteamManager").AddComponent<SteamManager>();
-        lobby = new SteamLobbyHandler();
         lobby.CreateLobby(4);
+        WaitForLobbyMarker();
+        SceneManager.LoadScene("Airport");
+        Frames(3);
+    }
+
+    private void WaitForLobbyMarker()
+    {
         var clock = Stopwatch.StartNew();
         while (SteamMatchmaking.GetLobbyData(lobby.LobbySteamId, "JalletixAdmission") != "2" && clock.Elapsed < TimeSpan.FromSeconds(5))
             Frames(1);
-        SceneManager.LoadScene("Airport");
-        Frames(3);
     }
 
     private static void StartGame() => Object.FindAnyObjectByType<BoardingPass>().StartGame();
@@ -70,14 +72,7 @@ public sealed class NetworkTests : IDisposable
     {
         while (Modal.Open.Count > modals)
             Modal.Open[^1].Close(0);
-        if (lobby != null)
-        {
-            lobby.LeaveLobby();
-            lobby.lobbyCreated.Dispose();
-            lobby.lobbyEnter.Dispose();
-            lobby.lobbyDataUpdate.Dispose();
-            lobby.lobbyChat.Dispose();
-        }
+        lobby.LeaveLobby();
         Player.LeaveCurrentGame();
         Frames(2);
         PhotonNetwork.Disconnect();
@@ -112,6 +107,18 @@ public sealed class NetworkTests : IDisposable
         object[] go = (object[])Room(State + "generation/go");
         Assert.Equal(epoch, go[0]);
         Assert.Equal(new object[] { generationReady[2], new[] { 1 } }, (object[])go[2]);
+    }
+
+    [Fact]
+    public void APlayerHostingFromTheTitleStartsARunConfiguredInTheRoom()
+    {
+        Object.FindAnyObjectByType<MainMenuMainPage>().HostClicked();
+        WaitForLobbyMarker();
+        StartGame();
+        RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+
+        Assert.False(PhotonNetwork.CurrentRoom.IsOffline);
+        Assert.Contains("Beach > Tropics > Roots > Alpine > Mesa > Volcano > Citadel > Nadir", (string)Room(Configuration));
     }
 
     [Fact]

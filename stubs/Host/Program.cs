@@ -22,7 +22,7 @@ namespace Host
         public static int Main(string[] args)
         {
             Start(args.Length > 0 ? args[0] : DefaultGameFolder);
-            Console.WriteLine("Commands: frames <n>, play, settings, layout, start, campfire, savequit, continue, quit");
+            Console.WriteLine("Commands: frames <n>, play, host, settings, layout, start, campfire, savequit, continue, quit");
             string line;
             while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
             {
@@ -35,6 +35,7 @@ namespace Host
                     {
                         case "frames": RunFrames(words.Length > 1 ? int.Parse(words[1]) : 1); break;
                         case "play": Find<MainMenuMainPage>().PlayClicked(); break;
+                        case "host": Find<MainMenuMainPage>().HostClicked(); break;
                         case "settings": OpenSettings(); break;
                         case "layout": ChooseLayout(); break;
                         case "start": Find<BoardingPass>().StartGame(); break;

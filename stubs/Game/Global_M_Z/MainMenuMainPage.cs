@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
+using Photon.Realtime;
 
 using UnityEngine.UI;
 using Zorro.UI;
@@ -24,13 +25,19 @@ public partial class MainMenuMainPage : UIPage
         });
     }
 
-    // Hosts a new game on this machine and goes to the airport; a client still connected from an earlier game leaves first.
+    // Hosts a new game and goes to the airport: offline on this machine, or online in a Photon room with its Steam lobby;
+    // a client still connected from an earlier game leaves first.
     public void PlayClicked()
     {
-        StartCoroutine(PlayRoutine());
+        StartCoroutine(PlayRoutine(false));
     }
 
-    public IEnumerator PlayRoutine()
+    public void HostClicked()
+    {
+        StartCoroutine(PlayRoutine(true));
+    }
+
+    public IEnumerator PlayRoutine(bool online)
     {
         if (!PhotonNetwork.InRoom)
         {
@@ -40,8 +47,22 @@ public partial class MainMenuMainPage : UIPage
                 while (PhotonNetwork.IsConnected)
                     yield return null;
             }
-            PhotonNetwork.OfflineMode = true;
-            PhotonNetwork.CreateRoom(null);
+            PhotonNetwork.OfflineMode = !online;
+            if (online)
+            {
+                HostState host = new HostState(Guid.NewGuid().ToString("N"));
+                NetworkConnector.ChangeConnectionState(host);
+                PhotonNetwork.ConnectUsingSettings();
+                while (PhotonNetwork.NetworkClientState != ClientState.ConnectedToMasterServer)
+                    yield return null;
+                PhotonNetwork.CreateRoom(host.RoomName, NetworkingUtilities.HostRoomOptions(), null);
+                while (!PhotonNetwork.InRoom)
+                    yield return null;
+                NetworkConnector.ChangeConnectionState(new InRoomState());
+                GameHandler.GetService<SteamLobbyHandler>().CreateLobby(PhotonNetwork.CurrentRoom.MaxPlayers);
+            }
+            else
+                PhotonNetwork.CreateRoom(null);
         }
         Quicksave.ShouldUseSaveData = false;
         LoadingScreenHandler.Instance.Load(LoadingScreenHandler.Instance.LoadSceneProcess("Airport", false, false, 0f));

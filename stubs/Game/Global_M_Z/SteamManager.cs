@@ -1,4 +1,4 @@
-// Stands in for the game's class SteamManager: starts the Steam API once and tells whether it is up.
+// Stands in for the game's class SteamManager: starts the Steam API once, tells whether it is up and runs its callbacks each frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,6 +18,13 @@ public partial class SteamManager : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        DontDestroyOnLoad(gameObject);
         initialized = SteamAPI.Init();
+    }
+
+    public void Update()
+    {
+        if (initialized)
+            SteamAPI.RunCallbacks();
     }
 }

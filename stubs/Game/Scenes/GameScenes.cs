@@ -51,6 +51,8 @@ public static class GameScenes
         Camera();
         if (!SteamManager.Initialized)
             new GameObject("SteamManager").AddComponent<SteamManager>();
+        // The game's lobby handler, which hears Steam's lobby results from the title on.
+        GameHandler.GetService<SteamLobbyHandler>();
         GameObject menuObject = new GameObject("MainMenu");
         RectTransform canvas = Canvas("Canvas", null);
         DevMessageUI messages = canvas.gameObject.AddComponent<DevMessageUI>();
