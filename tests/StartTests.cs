@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -55,5 +57,24 @@ public sealed class StartTests
         again.AddComponent<Plugin>();
         Host.Program.RunFrames(1);
         Assert.NotEmpty(AppliedPatchClasses());
+    }
+
+    [Fact]
+    public void TheAwakeFailureOnAnUnsupportedSettingsSchemaIsInLogOutput()
+    {
+        // A game folder of its own, whose settings file names a schema this version does not read, started as the README does.
+        string game = Path.Combine(Path.GetTempPath(), "jalletix-schema-" + System.Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins"));
+        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+        File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(game, "BepInEx", "plugins", "JALLETIX.Library.dll"));
+        File.WriteAllText(Path.Combine(game, "BepInEx", "config", PrireVel.PluginGuid + ".cfg"), "[Version]\nSchemaRevision = 99\n");
+        using (Process started = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Host.Program).Assembly.Location, game }, RedirectStandardInput = true }))
+        {
+            started.StandardInput.WriteLine("quit");
+            Assert.True(started.WaitForExit(60000));
+        }
+        Assert.Contains("[Error  :Unity Log] System.IO.InvalidDataException: Configuration schema '99' is unsupported",
+            File.ReadAllText(Path.Combine(game, "BepInEx", "LogOutput.log")));
+        Directory.Delete(game, true);
     }
 }

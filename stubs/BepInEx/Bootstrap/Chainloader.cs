@@ -1,6 +1,6 @@
 // Stand-in for BepInEx.Bootstrap.Chainloader: lays out the loader's folders, starts the log (console and
-// BepInEx/LogOutput.log), loads each plug-in assembly in BepInEx/plugins and creates a GameObject for each
-// [BepInPlugin] class so that its Awake runs, recording it in PluginInfos.
+// BepInEx/LogOutput.log, which takes Unity's log too), loads each plug-in assembly in BepInEx/plugins and creates
+// a GameObject for each [BepInPlugin] class so that its Awake runs, recording it in PluginInfos.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +14,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
+        private static readonly ManualLogSource UnityLog = new ManualLogSource("Unity Log");
         private static DiskLogListener diskLog;
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
@@ -35,6 +36,9 @@ namespace BepInEx.Bootstrap
                 BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
             diskLog = new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
             BepInEx.Logging.Logger.Listeners.Add(diskLog);
+            // Unity's log, which the console shows already, reaches the log file too.
+            Application.logMessageReceived += (condition, stackTrace, type) => diskLog?.LogEvent(null, new LogEventArgs(condition,
+                type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, UnityLog));
             Started = true;
             Log.LogMessage("Chainloader started");
 
