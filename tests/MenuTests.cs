@@ -72,10 +72,55 @@ public sealed class MenuTests
         Assert.True(Object.FindAnyObjectByType<MainMenuSettingsPage>().gameObject.activeInHierarchy);
     }
 
+    [Fact]
+    public void SettingsRowsChangeTheConfigThroughTheirControls()
+    {
+        LoadScene("Title");
+        Host.Program.OpenSettings();
+        // A choice, a text and a range on the Map tab, an on/off on the Configuration tab.
+        Host.Program.SetRow("Stop 2 = Mesa");
+        Host.Program.SetRow("Seed = 4242");
+        Host.Program.SetRow("Light Map Minimum = 100");
+        Host.Program.PressTab("JALLETIX Configuration");
+        Host.Program.SetRow("Peak at end = On");
+        string saved = System.IO.File.ReadAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, JALLETIX.Library.PrireVel.PluginGuid + ".cfg"));
+        // The settings go back as they were for the other tests' runs.
+        Host.Program.SetRow("Peak at end = Off");
+        Host.Program.PressTab("Map");
+        Host.Program.SetRow("Stop 2 = Tropics");
+        Host.Program.SetRow("Seed =");
+        Host.Program.SetRow("Light Map Minimum = 25");
+        Assert.Contains("LayoutOrder = Beach > Mesa > Roots", saved);
+        Assert.Contains("Seed = 4242", saved);
+        Assert.Contains("Light Map Minimum = 100", saved);
+        Assert.Contains("Peak at end = true", saved);
+    }
+
+    [Fact]
+    public void BackLeavesTheSettingsForTheMainPageWherePlayGoesOn()
+    {
+        LoadScene("Title");
+        Host.Program.OpenSettings();
+        // The plug-in's page goes back to the game's settings page, whose Back goes to the main page.
+        Host.Program.PressBack();
+        Host.Program.PressBack();
+        try
+        {
+            Play();
+            Assert.Equal("Airport", SceneManager.GetActiveScene().name);
+        }
+        finally { LeaveAirport(); }
+    }
+
     /// <summary>The main menu's Play: an offline room and the airport.</summary>
     internal static void GoToAirport()
     {
         LoadScene("Title");
+        Play();
+    }
+
+    private static void Play()
+    {
         Object.FindAnyObjectByType<MainMenuMainPage>().PlayClicked();
         for (int frame = 0; frame < 120 && SceneManager.GetActiveScene().name != "Airport"; frame++)
             Host.Program.RunFrames(1);

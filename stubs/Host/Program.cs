@@ -3,11 +3,15 @@
 // game's first scene and runs frames until it is told to quit. What a player does in the game comes as
 // typed commands on standard input.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Zorro.Settings.UI;
 using Zorro.UI;
 
 namespace Host
@@ -22,13 +26,14 @@ namespace Host
         public static int Main(string[] args)
         {
             Start(args.Length > 0 ? args[0] : DefaultGameFolder);
-            Console.WriteLine("Commands: frames <n>, play, host, settings, layout, start, campfire, savequit, continue, quit");
+            Console.WriteLine("Commands: frames <n>, play, host, settings, tab <name>, set <row> = <value>, back, layout, start, campfire, savequit, continue, quit");
             string line;
             while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
             {
                 string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0)
                     continue;
+                string rest = line.Trim().Substring(words[0].Length).Trim();
                 try
                 {
                     switch (words[0])
@@ -37,6 +42,9 @@ namespace Host
                         case "play": Find<MainMenuMainPage>().PlayClicked(); break;
                         case "host": Find<MainMenuMainPage>().HostClicked(); break;
                         case "settings": OpenSettings(); break;
+                        case "tab": PressTab(rest); break;
+                        case "set": SetRow(rest); break;
+                        case "back": PressBack(); break;
                         case "layout": ChooseLayout(); break;
                         case "start": Find<BoardingPass>().StartGame(); break;
                         case "campfire": LightCampfire(); break;
@@ -102,6 +110,64 @@ namespace Host
                 Press(back.parent.GetChild(back.GetSiblingIndex() + 1).GetComponent<Button>());
             else
                 Console.WriteLine("The settings page has no launcher next to its Back button.");
+        }
+
+        /// <summary>
+        /// Sets the control of the settings row on screen whose label reads so, as the player does: picks the choice
+        /// of a drop-down, types the text in a field and leaves it, or drags a slider to the number.
+        /// </summary>
+        public static void SetRow(string command)
+        {
+            int equals = command.IndexOf('=');
+            if (equals < 0)
+                throw new InvalidOperationException("Use: set <row> = <value>");
+            string label = command.Substring(0, equals).Trim(), value = command.Substring(equals + 1).Trim();
+            foreach (SettingsUICell cell in UnityEngine.Object.FindObjectsByType<SettingsUICell>(FindObjectsSortMode.None))
+            {
+                if (!string.Equals(cell.m_text.text, label, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                if (cell.GetComponentInChildren<TMPro.TMP_Dropdown>() is TMPro.TMP_Dropdown dropdown)
+                {
+                    // A choice is named by its shown text, or by the start of it.
+                    List<string> choices = dropdown.options.ConvertAll(option => Regex.Replace(option.text, "<[^<>]*>", string.Empty));
+                    int index = choices.FindIndex(choice => string.Equals(choice, value, StringComparison.OrdinalIgnoreCase));
+                    if (index < 0)
+                        index = choices.FindIndex(choice => choice.StartsWith(value, StringComparison.OrdinalIgnoreCase));
+                    if (index < 0)
+                        throw new InvalidOperationException(label + " has the choices: " + string.Join(", ", choices));
+                    dropdown.value = index;
+                }
+                else if (cell.GetComponentInChildren<TMPro.TMP_InputField>() is TMPro.TMP_InputField input)
+                {
+                    input.text = value;
+                    input.onEndEdit.Invoke(input.text);
+                }
+                else if (cell.GetComponentInChildren<Slider>() is Slider slider)
+                    slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+                RunFrames(1);
+                return;
+            }
+            throw new InvalidOperationException("No row " + label + " on screen.");
+        }
+
+        /// <summary>Presses the tab of the settings page on screen whose label reads so.</summary>
+        public static void PressTab(string label) => PressOnScreen(button => button.transform.parent?.name == "TABS"
+            && string.Equals(button.GetComponentInChildren<TMPro.TMP_Text>()?.text, label, StringComparison.OrdinalIgnoreCase), "tab " + label);
+
+        /// <summary>Presses the Back button of the settings page on screen.</summary>
+        public static void PressBack() => PressOnScreen(button => button.name == "UI_MainMenuButton_LeaveGame (2)", "Back button");
+
+        /// <summary>Presses the button on screen that the player picks out so, as a click does.</summary>
+        private static void PressOnScreen(Func<Button, bool> picked, string what)
+        {
+            foreach (Button button in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
+                if (picked(button))
+                {
+                    Press(button);
+                    RunFrames(1);
+                    return;
+                }
+            Console.WriteLine("No " + what + " on screen.");
         }
 
         /// <summary>Presses the next-layout button that the plug-in added to the boarding pass and shows the layout chosen.</summary>

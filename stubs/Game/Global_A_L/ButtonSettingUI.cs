@@ -19,6 +19,8 @@ public class ButtonSettingUI : MonoBehaviour
     {
         this.setting = setting;
         if (button == null) button = GetComponentInChildren<Button>();
-        if (button != null) button.onClick.AddListener(() => setting.OnClicked(settingHandler));
+        if (button == null) return;
+        button.onClick.AddListener(() => setting.OnClicked(settingHandler));
+        if (button.GetComponentInChildren<TMPro.TMP_Text>() is TMPro.TMP_Text label) label.text = setting.GetButtonText();
     }
 }

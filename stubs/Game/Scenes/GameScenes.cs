@@ -12,6 +12,7 @@ using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using UnityEngine.Splines;
 using UnityEngine.UI;
+using Zorro.Settings;
 using Zorro.Settings.UI;
 using Zorro.Core;
 using Zorro.UI;
@@ -87,7 +88,7 @@ public static class GameScenes
         handler.currentPage = main;
         RectTransform settingsPage = Stretch(Ui("SettingsPage", pages));
         settingsPage.gameObject.AddComponent<MainMenuSettingsPage>().Init(handler);
-        SettingsPanel(settingsPage);
+        SettingsPanel(settingsPage, main);
         settingsPage.gameObject.SetActive(false);
     }
 
@@ -842,7 +843,8 @@ public static class GameScenes
         RectTransform pauseRoot = Stretch(Ui("PauseMenu", canvas));
         UIPageHandler handler = pauseRoot.gameObject.AddComponent<UIPageHandler>();
         RectTransform mainPage = Stretch(Ui("PauseMainPage", pauseRoot));
-        mainPage.gameObject.AddComponent<PauseMenuMainPage>().Init(handler);
+        PauseMenuMainPage pause = mainPage.gameObject.AddComponent<PauseMenuMainPage>();
+        pause.Init(handler);
         RectTransform options = Ui("Options", Ui("MainPage", mainPage));
         ImageButton("UI_MainMenuButton_Resume", options, "RESUME");
         ImageButton("UI_MainMenuButton_Settings", options, "SETTINGS");
@@ -851,12 +853,12 @@ public static class GameScenes
         mainPage.gameObject.SetActive(false);
         RectTransform settingsPage = Stretch(Ui("PauseSettingsPage", pauseRoot));
         settingsPage.gameObject.AddComponent<PauseMenuSettingsMenuPage>().Init(handler);
-        SettingsPanel(settingsPage);
+        SettingsPanel(settingsPage, pause);
         settingsPage.gameObject.SetActive(false);
     }
 
-    // The shared settings panel: header, tabs, the settings content and the Back button.
-    private static void SettingsPanel(RectTransform page)
+    // The shared settings panel: header, tabs, the settings content and the Back button, which returns to the parent page.
+    private static void SettingsPanel(RectTransform page, UIPage parent)
     {
         RectTransform panel = Stretch(Ui("SharedSettingsMenu", page));
         SharedSettingsMenu menu = panel.gameObject.AddComponent<SharedSettingsMenu>();
@@ -878,9 +880,10 @@ public static class GameScenes
         RectTransform back = (RectTransform)ImageButton("UI_MainMenuButton_LeaveGame (2)", panel, "BACK").transform;
         back.sizeDelta = new Vector2(200f, 67f);
         back.anchoredPosition = new Vector2(0f, -400f);
+        back.GetComponent<Button>().onClick.AddListener(() => parent.PageHandler.TransistionToPage(parent, new SetActivePageTransistion()));
     }
 
-    // The row prefab the settings panel fills its content with, one per setting; a prefab in no scene.
+    // The row prefab the settings panel fills its content with, one per setting, and the controls its cells take; prefabs in no scene.
     private static GameObject SettingsCell()
     {
         if (settingsCell != null)
@@ -894,6 +897,19 @@ public static class GameScenes
             ui.m_text.fontSize = 28f;
             ui.m_settingsContentParent = Ui("Control", cell);
             settingsCell = cell.gameObject;
+            // The game's cell asset: the control that each kind of setting gets in its row.
+            InputCellMapper cells = ScriptableObject.CreateInstance<InputCellMapper>();
+            cells.EnumSettingCell = Ui("EnumSettingCell", null).gameObject;
+            cells.EnumSettingCell.AddComponent<TMP_Dropdown>();
+            cells.FloatSettingCell = Ui("FloatSettingCell", null).gameObject;
+            cells.FloatSettingCell.AddComponent<Slider>();
+            TMP_InputField input = Ui("StringSettingCell", null).gameObject.AddComponent<TMP_InputField>();
+            input.textComponent = Label("Text", input.transform, string.Empty);
+            input.placeholder = Label("Placeholder", input.transform, string.Empty);
+            cells.StringSettingCell = input.gameObject;
+            ButtonSettingUI button = Ui("ButtonSettingCell", null).gameObject.AddComponent<ButtonSettingUI>();
+            button.button = ImageButton("Button", button.transform, string.Empty);
+            cells.ButtonSettingCell = button.gameObject;
         }
         return settingsCell;
     }

@@ -1,7 +1,9 @@
-// Stands in for the game's Zorro.Settings.UI.SettingsUICell: one row of the settings menu, holding a setting's label and control.
+// Stands in for the game's Zorro.Settings.UI.SettingsUICell: one row of the settings menu, holding a setting's label and its control, bound to the setting.
 using System.Collections;
+using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Zorro.Settings.UI
 {
@@ -20,6 +22,22 @@ namespace Zorro.Settings.UI
             if (prefab == null) return;
             Transform parent = m_settingsContentParent != null ? m_settingsContentParent : transform;
             control = Object.Instantiate(prefab, parent, false);
+            // The cell's control shows the setting's value and hands the player's changes back to it.
+            if (setting is IEnumSetting choices && control.GetComponentInChildren<TMP_Dropdown>(true) is TMP_Dropdown dropdown)
+            {
+                dropdown.options = choices.GetUnlocalizedChoices().Select(choice => new TMP_Dropdown.OptionData(choice)).ToList();
+                dropdown.value = choices.GetValue();
+                dropdown.onValueChanged.AddListener(index => choices.SetValue(index, null, true));
+            }
+            if (setting is FloatSetting range && control.GetComponentInChildren<Slider>(true) is Slider slider)
+            {
+                slider.minValue = range.MinValue;
+                slider.maxValue = range.MaxValue;
+                slider.value = range.Value;
+                slider.onValueChanged.AddListener(value => range.SetValue(value, null));
+            }
+            if (setting is ButtonSetting button && control.GetComponentInChildren<ButtonSettingUI>(true) is ButtonSettingUI buttonUI)
+                buttonUI.Setup(button, null);
         }
 
         public void FadeIn()

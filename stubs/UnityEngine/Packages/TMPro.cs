@@ -231,6 +231,9 @@ namespace TMPro
 
         internal string m_Text = string.Empty;
 
+        /// <summary>What the field holds; typing sets it, and leaving the field calls onEndEdit with it.</summary>
+        public string text { get => m_Text; set => SetTextWithoutNotify(value); }
+
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
@@ -254,5 +257,37 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
+        public class OptionData
+        {
+            public OptionData(string text) => this.text = text;
+
+            public string text { get; set; }
+        }
+
+        [Serializable]
+        public class DropdownEvent : UnityEvent<int>
+        {
+        }
+
+        private int m_Value;
+
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+
+        /// <summary>The index of the option shown, kept within the options; a change calls the listeners, as picking from the list does.</summary>
+        public int value
+        {
+            get => m_Value;
+            set
+            {
+                value = Mathf.Clamp(value, 0, options.Count - 1);
+                if (m_Value == value)
+                    return;
+                m_Value = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        [field: NotCloned]
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
     }
 }

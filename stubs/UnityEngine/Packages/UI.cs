@@ -232,6 +232,33 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
+        [Serializable]
+        public class SliderEvent : UnityEvent<float>
+        {
+        }
+
+        private float m_Value;
+
+        public float minValue { get; set; }
+
+        public float maxValue { get; set; } = 1f;
+
+        /// <summary>Kept between the ends; a change calls the listeners, as dragging the handle does.</summary>
+        public float value
+        {
+            get => m_Value;
+            set
+            {
+                value = Mathf.Clamp(value, minValue, maxValue);
+                if (m_Value == value)
+                    return;
+                m_Value = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        [field: NotCloned]
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
     }
 
     public class Scrollbar : Selectable
