@@ -144,6 +144,8 @@ namespace Host
                 }
                 else if (cell.GetComponentInChildren<Slider>() is Slider slider)
                     slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+                else
+                    throw new InvalidOperationException(label + " has no value to set.");
                 RunFrames(1);
                 return;
             }
