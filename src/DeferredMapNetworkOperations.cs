@@ -1013,7 +1013,7 @@ namespace JALLETIX.Library
             Room CurrentRoom = PhotonNetwork.CurrentRoom;
             if (CurrentRoom is null || CurrentRoom.IsOffline)
             {
-                Run.Transitions.RequestedDirectAdvance = -1;
+                Run.Transitions.RequestedDirectAdvance = HasSuccessor ? Index : -1;
                 if (HasSuccessor)
                     ApplyDirectAdvance(Index);
                 else if (Run.Configuration.Terminal.Winnable)

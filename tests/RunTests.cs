@@ -33,19 +33,12 @@ public sealed class RunTests : IDisposable
         return Object.FindAnyObjectByType<BoardingPass>();
     }
 
-    /// <summary>The scout walks to the current segment's campfire and lights it; frames until the next segment is ready.</summary>
+    /// <summary>The host's campfire command: the scout lights the campfire of the zone the run is in; frames until the next segment is ready.</summary>
     internal static void LightCampfire()
     {
         MapHandler map = Singleton<MapHandler>.Instance;
-        LightCampfire(map.segments[map.currentSegment].segmentCampfire.GetComponentInChildren<Campfire>());
-    }
-
-    internal static void LightCampfire(Campfire campfire)
-    {
-        MapHandler map = Singleton<MapHandler>.Instance;
         int from = map.currentSegment;
-        Character.localCharacter.transform.position = campfire.transform.position + Vector3.back * 2f;
-        campfire.Interact_CastFinished(Character.localCharacter);
+        Host.Program.LightCampfire();
         RunUntil(() => map.currentSegment == from + 1 && PrireVel.CurrentSegmentId != null);
         Host.Program.RunFrames(60);
     }

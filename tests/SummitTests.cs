@@ -1,4 +1,5 @@
 using System;
+using BepInEx;
 using JALLETIX.Library;
 using UnityEngine;
 using Xunit;
@@ -6,6 +7,14 @@ using Zorro.Core;
 using Object = UnityEngine.Object;
 
 namespace JALLETIX.Tests;
+
+/// <summary>Another mod's plug-in whose Awake deploys the layout "Nadir Run": past the Kiln, Nadir, then the meadow biome.</summary>
+[BepInPlugin("jalletix.tests.nadir", "JALLETIX Nadir test plug-in", "1.0.0")]
+public sealed class NadirTestPlugin : BaseUnityPlugin
+{
+    private void Awake() =>
+        PrireVel.DeployLayout(new LayoutDefinition(new LayoutId("tests/nadir-run"), "Nadir Run", "1", new[] { "Beach", "Volcano", "Nadir", "tests/meadow" }));
+}
 
 /// <summary>
 /// The top of the climb and what stands in the zones on the way, in a run driven as a player drives it: past the
@@ -48,7 +57,7 @@ public sealed class SummitTests : IDisposable
         Assert.False(summit.gameObject.activeInHierarchy);
 
         // The Kiln has no campfire of its own: the layout stands a Peak at its top, whose campfire leads on.
-        RunTests.LightCampfire(RunTests.Zone("JALLETIX_005_Caldera_Volcano").Find("JALLETIX_PassivePeak_005/JALLETIX_PeakCampfire_006").GetComponent<Campfire>());
+        RunTests.LightCampfire();
         Assert.Equal("Gloom", PrireVel.CurrentSegmentId);
         RunTests.LightCampfire();
         Assert.Equal("Citadel", PrireVel.CurrentSegmentId);
@@ -69,7 +78,7 @@ public sealed class SummitTests : IDisposable
     public void FourAmuletsBestowedAtTheSummitOpenNadirWhoseGateLeadsBackUp()
     {
         ClimbToTheKiln();
-        RunTests.LightCampfire(RunTests.Zone("JALLETIX_005_Caldera_Volcano").Find("JALLETIX_PassivePeak_005/JALLETIX_PeakCampfire_006").GetComponent<Campfire>());
+        RunTests.LightCampfire();
         RunTests.LightCampfire();
         PeakHandler summit = Object.FindAnyObjectByType<PeakHandler>();
         Peak.ScoutStatue statue = summit.GetComponentInChildren<Peak.ScoutStatue>();
@@ -87,11 +96,19 @@ public sealed class SummitTests : IDisposable
             RunTests.RunUntil(() => !scout.data.currentItem);
         }
         Assert.Equal(new[] { 0, 1, 2, 3 }, statue.hasAmulets);
+        // Empty-handed, the scout takes the statue's reward: its chest gives an item at the statue, and the run goes on.
+        statue.Interact_CastFinished(scout);
         RunTests.RunUntil(() => summitFire.IsConstantlyInteractable(scout));
+        Assert.Contains(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), item => item.transform.position == statue.gemSpot.position);
         Assert.True(summitFire.IsConstantlyInteractable(scout));
         // The summit's campfire leads on to Nadir, below the island, where the gate stands ready.
-        RunTests.LightCampfire(summitFire);
+        RunTests.LightCampfire();
         Assert.Equal("Nadir", PrireVel.CurrentSegmentId);
+        // The scouts walk in at its lift, where Nadir's title greets them.
+        MapHandler map = Singleton<MapHandler>.Instance;
+        scout.transform.position = map.segments[map.currentSegment].reconnectSpawnPos.position;
+        RunTests.RunUntil(() => GUIManager.instance.heroText.text == "NADIR");
+        Assert.Equal("NADIR", GUIManager.instance.heroText.text);
         PeakGatePortal gate = Object.FindAnyObjectByType<PeakGatePortal>();
         scout.transform.position = gate.transform.position + Vector3.back;
         Assert.True(gate.IsInteractible(scout));
@@ -99,6 +116,45 @@ public sealed class SummitTests : IDisposable
         gate.Interact_CastFinished(scout);
         Host.Program.RunFrames(10);
         Assert.InRange(Vector3.Distance(scout.transform.position, summit.transform.position), 0f, 50f);
+        // Back at the summit the run stays there: a flare lit on it calls the helicopter, and the run is won.
+        Host.Program.RunFrames(60);
+        Assert.Equal("Citadel", PrireVel.CurrentSegmentId);
+        Flare flare = new GameObject("Flare").AddComponent<Flare>();
+        flare.transform.position = summit.transform.position;
+        flare.lit = true;
+        Host.Program.RunFrames(2);
+        Assert.True(flare.triggeredHelicopter);
+    }
+
+    [Fact]
+    public void ANadirWithinTheLayoutLeadsThroughItsGateIntoTheNextZone()
+    {
+        Transform row = RunTests.GoToTheKiosk().ascentTitle.transform.parent;
+        try
+        {
+            // The test plug-in's layout is the second choice after the configured one.
+            row.Find("JALLETIX Layout Next").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            row.Find("JALLETIX Layout Next").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Object.FindAnyObjectByType<BoardingPass>().StartGame();
+            RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+            for (int zone = 0; zone < 3; zone++)
+                RunTests.LightCampfire();
+            Assert.Equal("Nadir", PrireVel.CurrentSegmentId);
+            PeakGatePortal gate = Object.FindAnyObjectByType<PeakGatePortal>();
+            Character scout = Character.localCharacter;
+            scout.transform.position = gate.transform.position + Vector3.back;
+            gate.Interact_CastFinished(scout);
+            RunTests.RunUntil(() => PrireVel.CurrentBiomeId == "tests/meadow");
+            Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
+        }
+        finally
+        {
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+            row = RunTests.GoToTheKiosk().ascentTitle.transform.parent;
+            row.Find("JALLETIX Layout Previous").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            row.Find("JALLETIX Layout Previous").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
     }
 
     [Fact]

@@ -182,11 +182,14 @@ namespace Host
                     Console.WriteLine("Layout: " + label.text);
         }
 
-        /// <summary>The scout walks up to the campfire of the segment the run is in and lights it, as interacting with it does.</summary>
-        private static void LightCampfire()
+        /// <summary>
+        /// The scout walks up to the campfire of the zone the run is in (the segment's own, or the one of the Peak the
+        /// layout stands there) and lights it, as interacting with it does.
+        /// </summary>
+        public static void LightCampfire()
         {
             MapHandler map = Find<MapHandler>();
-            GameObject group = map.segments[map.currentSegment].segmentCampfire;
+            GameObject group = GameObject.Find("JALLETIX_PeakCampfire_" + map.currentSegment.ToString("D3")) ?? map.segments[map.currentSegment].segmentCampfire;
             Campfire campfire = group ? group.GetComponentInChildren<Campfire>() : null;
             if (!campfire)
                 throw new InvalidOperationException("This segment has no campfire.");

@@ -12,7 +12,6 @@ public class Flare : MonoBehaviour
     public Item item;
     public bool lit;
     public bool triggeredHelicopter;
-    public float summitHeight = 1800f;
 
     private void Awake()
     {
@@ -23,7 +22,7 @@ public class Flare : MonoBehaviour
     public void Update()
     {
         if (!lit || triggeredHelicopter) return;
-        if (transform.position.y < summitHeight) return;
+        if (!Singleton<MountainProgressHandler>.Instance.IsAtPeak(transform.position)) return;
         if (Ascents.shouldRequireNadir) return;
         TriggerHelicopter();
     }

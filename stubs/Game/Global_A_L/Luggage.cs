@@ -39,6 +39,12 @@ public class Luggage : Spawner, IInteractible
         GlobalEvents.TriggerLuggageOpened(this, interactor);
     }
 
+    // A closed suitcase spawns nothing; its items come out as it opens.
+    public override List<PhotonView> SpawnItems(List<Transform> spawnSpots)
+    {
+        return isOpen ? base.SpawnItems(spawnSpots) : new List<PhotonView>();
+    }
+
     [PunRPC]
     public virtual void OpenLuggageRPC(bool spawnItems)
     {

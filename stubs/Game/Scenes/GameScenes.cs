@@ -39,6 +39,7 @@ public static class GameScenes
         RegisterActors();
         foreach (string title in ProgressTitles)
             LocalizedText.mainTable[title] = new List<string> { title };
+        LocalizedText.mainTable["NADIR"] = new List<string> { "NADIR" };
         SceneManager.SceneBuilders["Title"] = BuildTitle;
         SceneManager.SceneBuilders["Airport"] = BuildAirport;
         SceneManager.SceneBuilders["WilIsland"] = BuildIsland;
@@ -269,13 +270,17 @@ public static class GameScenes
         nadirBridge.AddComponent<MeshFilter>().sharedMesh = nadirDeck;
         nadirBridge.AddComponent<MeshRenderer>().sharedMaterial = Rock();
         nadirBridge.AddComponent<MeshCollider>().sharedMesh = nadirDeck;
-        Node("Gate", nadirPeak.transform, new Vector3(0f, 0f, 10f)).AddComponent<PeakGatePortal>();
+        PeakGatePortal gate = Node("Gate", nadirPeak.transform, new Vector3(0f, 0f, 10f)).AddComponent<PeakGatePortal>();
+        gate.teleportInstance = ScriptableObject.CreateInstance<SFX_Instance>();
+        gate.teleportInstance.clips = new[] { AudioClip.Create("Teleport", 44100, 1, 44100, false) };
         GameObject voidWater = Node("Void Water", nadirSegment.transform, new Vector3(0f, -20f, 0f));
         Node("Surface", voidWater.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial =
             new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_Void Water" };
         Node("Void Water Zone", nadirSegment.transform, new Vector3(0f, -20f, 0f)).AddComponent<WaterZone>();
         Node("Ambience", nadir.transform, Vector3.zero).AddComponent<AudioLoop>();
-        Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
+        ForceHeroTextTrigger heroTitle = Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
+        heroTitle.textIndex = "NADIR";
+        heroTitle.extents = new Vector3(20f, 10f, 20f);
         DayNightProfile nadirSky = ScriptableObject.CreateInstance<DayNightProfile>();
         nadirSky.name = "Nadir DayNight";
         voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift, _dayNightProfile = nadirSky };
@@ -782,13 +787,16 @@ public static class GameScenes
     }
 
     // The items the scenes' spawners hand out, in the item database and the network's prefab pool: the amulets,
-    // the backpack and the campfires' marshmallows.
+    // the backpack, the campfires' marshmallows and the statue chests' bandages.
     private static void RegisterItems()
     {
         AmuletStatueProps();
         BackpackPrefab();
         using (PlayerLoop.AssetScope())
+        {
             ItemPrefab<Item>("Marshmallow", 200).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Marshmallow;
+            ItemPrefab<Item>("Bandages", 202).gameObject.AddComponent<LootData>().spawnPools = SpawnPool.Respawn;
+        }
         LootData.AllSpawnWeightData = null;
     }
 
