@@ -96,10 +96,10 @@ public sealed class SummitTests : IDisposable
             RunTests.RunUntil(() => !scout.data.currentItem);
         }
         Assert.Equal(new[] { 0, 1, 2, 3 }, statue.hasAmulets);
-        // Empty-handed, the scout takes the statue's reward: its chest gives an item at the statue, and the run goes on.
+        // Empty-handed, the scout takes the statue's reward: its chest gives its one item at the statue, and the run goes on.
         statue.Interact_CastFinished(scout);
         RunTests.RunUntil(() => summitFire.IsConstantlyInteractable(scout));
-        Assert.Contains(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), item => item.transform.position == statue.gemSpot.position);
+        Assert.Single(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), item => item.transform.position == statue.gemSpot.position);
         Assert.True(summitFire.IsConstantlyInteractable(scout));
         // The summit's campfire leads on to Nadir, below the island, where the gate stands ready.
         RunTests.LightCampfire();
