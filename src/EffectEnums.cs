@@ -10,14 +10,14 @@ public enum JalletixEffectMode : byte
 public enum JalletixEffectParticleColorMode : byte
 {
     Original,
-    Inherit,
+    Inherit = Original,
     Override,
 }
 
 public enum JalletixEffectMaterialColorChannel : byte
 {
     None,
-    Inherit,
+    Inherit = None,
     Color,
     BaseColor,
     Tint,

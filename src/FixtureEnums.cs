@@ -35,8 +35,8 @@ public enum JalletixRopeAppearance : byte
 {
     Default,
     AutomaticSkin,
-    NativeRole,
     CustomMesh,
+    NativeRole = Default,
 }
 
 /// <summary>

@@ -62,8 +62,8 @@ public enum JalletixFluidMaterialMode : byte
     Native,
     Custom,
     Inherited,
-    NativeDefault,
-    NativeOverrides,
+    NativeDefault = Native,
+    NativeOverrides = Inherited,
 }
 
 /// <summary>
@@ -76,7 +76,7 @@ public enum JalletixFlowOutput : byte
     Native,
     Custom,
     Audio,
-    Auto,
+    Auto = Audio,
     Default,
-    UseFluidDefault,
+    UseFluidDefault = Default,
 }

@@ -23,7 +23,7 @@ public enum JalletixPropMotion : byte
     NativeBridgeResponse,
     VisualPivot,
     PhysicalPivot,
-    FaceOrbit,
+    FaceOrbit = VisualPivot,
 }
 
 public enum JalletixPropOperation
@@ -33,16 +33,16 @@ public enum JalletixPropOperation
     StartMotion,
     PauseMotion,
     ResumeMotion,
-    SetPropMotionEnabled,
-    PinProp,
-    UnpinProp,
+    SetPropMotionEnabled = StartMotion,
+    PinProp = PauseMotion,
+    UnpinProp = ResumeMotion,
 }
 
 public enum JalletixBridgeCapacity : byte
 {
     Fixed,
     NativeRandom,
-    SourceContract,
+    SourceContract = NativeRandom,
 }
 
 public enum JalletixBridgeResponseProfile : byte
@@ -55,15 +55,15 @@ public enum JalletixVineProfile : byte
 {
     Vine,
     HangingBridge,
-    RidgeTraverse,
+    RidgeTraverse = Vine,
 }
 
 public enum JalletixVineEndpoints : byte
 {
     Automatic,
-    OwnedAnchors,
+    OwnedAnchors = Automatic,
     NativePlatformConnection,
-    Spatial,
+    Spatial = Automatic,
 }
 
 public enum JalletixVineAppearance : byte
