@@ -71,4 +71,25 @@ public sealed class PresentationTests : IDisposable
         }
         finally { HookedPropTests.LeaveTheMeadow(); }
     }
+
+    [Fact]
+    public void AMeadowDressedAsTheRootsHasTheRootsSpecialDayWhileTheRunIsInIt()
+    {
+        try
+        {
+            // The meadow's native visual resolver takes the Roots with their default appearance, and with them the
+            // special day of the island's Roots, which thickens the fog to 0.4.
+            HookedPropTests.EnterTheMeadow();
+            RunTests.RunUntil(() => SpecialDayManager.instance.currentZone);
+            SpecialDayZone day = SpecialDayManager.instance.currentZone;
+            Assert.Equal("JALLETIX_NativeSpecialDay", day.name);
+            Assert.Equal(0.4f, AmbienceManager.instance.maxFog, 3);
+
+            RunTests.LightCampfire();
+            Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
+            Assert.NotEqual(day, SpecialDayManager.instance.currentZone);
+            Assert.Equal(1f, AmbienceManager.instance.maxFog);
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
+    }
 }

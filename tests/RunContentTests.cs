@@ -116,4 +116,19 @@ public sealed class RunContentTests
         }
         Assert.All(RidgeTestPlugin.Climbers, climber => Assert.True(climber.Disposed));
     }
+
+    [Fact]
+    public void TheMeadowsVisualPivotSignSwings()
+    {
+        try
+        {
+            HookedPropTests.EnterTheMeadow();
+            Transform board = Object.FindAnyObjectByType<JalletixSwingingPropAuthoring>().MotionRoot;
+            float angle = board.localEulerAngles.z;
+            System.Threading.Thread.Sleep(200);
+            Host.Program.RunFrames(1);
+            Assert.NotEqual(angle, board.localEulerAngles.z);
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
+    }
 }

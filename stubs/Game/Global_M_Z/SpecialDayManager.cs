@@ -36,7 +36,7 @@ public partial class SpecialDayManager : MonoBehaviour
         float bestFactor = 0f;
         foreach (SpecialDayZone zone in zones)
         {
-            if (zone == null || !zone.isActiveAndEnabled || zone.globalZone)
+            if (zone == null || !zone.isActiveAndEnabled || zone == defaultZone)
                 continue;
             float factor = zone.BlendFactor(position);
             if (factor > bestFactor)

@@ -423,6 +423,12 @@ public static class GameScenes
         slope.AddComponent<MeshFilter>().sharedMesh = mesh;
         slope.AddComponent<MeshRenderer>().sharedMaterial = Rock();
         slope.AddComponent<MeshCollider>().sharedMesh = mesh;
+        // The biome's special day: a box over the middle of the segment's climb whose day thickens the fog to the
+        // biome's own density.
+        SpecialDayZone day = Node("SpecialDay", root.transform, new Vector3(0f, 50f, 100f)).AddComponent<SpecialDayZone>();
+        day.bounds = new Bounds(day.transform.position, new Vector3(100f, 100f, 200f));
+        day.overrideFog = true;
+        day.fogDensity = 0.1f + 0.05f * (int)biomeType;
         DayNightProfile profile = ScriptableObject.CreateInstance<DayNightProfile>();
         profile.name = name + " DayNight";
         if (biomeType == Biome.BiomeType.Gloom)
