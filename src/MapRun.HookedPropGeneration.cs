@@ -504,9 +504,9 @@ internal sealed partial class HookedPropGeneration {
         FeatureOccurrence Occurrence, Component Source, out bool Target) {
         Target = false;
         if (Released || Failed || Current == null ||
-                !Run.Network.OwnsCurrentRun)
+                !Run.Network.OwnsCurrentRun ||
+                !RecordIndices.TryGetValue(Occurrence.RequestIndex, out int RecordIndex))
             return false;
-        int RecordIndex = this.RecordIndex(Occurrence.RequestIndex);
         Declaration Declaration = Declarations[RecordIndex];
         Record Record = Current.Records[RecordIndex];
         if (Record == null || !Declaration.NativeSourceIndices.TryGetValue(

@@ -67,7 +67,7 @@ public sealed class RunContentTests
     }
 
     [Fact]
-    public void TheBiomesRestPointAndPluginEntityZoneArePlacedLiveAndTheEntitiesReleasedWithTheRun()
+    public void TheBiomesRestPointPluginEntityZoneAndThornsArePlacedLiveAndTheEntitiesReleasedWithTheRun()
     {
         RidgeTestPlugin.Climbers.Clear();
         try
@@ -104,6 +104,11 @@ public sealed class RunContentTests
             gale.GetComponentInChildren<TornadoSpawner>().untilNext = 0f;
             Host.Program.RunFrames(1);
             Assert.True(Vector3.Distance(gale.TransformPoint(new Vector3(15f, 0f, 10f)), Object.FindAnyObjectByType<Tornado>().transform.position) < 0.1f);
+            // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.
+            CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
+            float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+            Object.FindAnyObjectByType<JalletixHazardContact>().GetComponent<CollisionModifier>().Collide(Character.localCharacter, null, null);
+            Assert.Equal(injury + 0.2f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
         }
         finally
         {
