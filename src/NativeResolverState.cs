@@ -15,7 +15,7 @@ internal sealed class NativeResolverState
 {
     private readonly GameObject Root;
     private readonly Behaviour Native;
-    private readonly bool NativeEnabled;
+    private readonly bool NativeEnabled, NativeActive;
     private readonly Func<bool> Acting;
     private readonly Action Reset;
     private readonly EffectState Presentation;
@@ -34,6 +34,7 @@ internal sealed class NativeResolverState
         if (Native)
         {
             NativeEnabled = Native.enabled;
+            NativeActive = Native.gameObject.activeSelf;
             Native.enabled = false;
         }
     }
@@ -77,7 +78,12 @@ internal sealed class NativeResolverState
         Current = Value;
         if (Value)
         {
-            if (Native) Native.enabled = true;
+            // The translated native object is placed inactive; it acts only while its area is current.
+            if (Native)
+            {
+                Native.enabled = true;
+                Native.gameObject.SetActive(true);
+            }
             Follow(Now, PresentationClock);
             return;
         }
@@ -85,6 +91,7 @@ internal sealed class NativeResolverState
         if (Presentation != null)
             CleanupOperations.Capture(ref Failures, () => Presentation.Deactivate(PresentationClock));
         if (Native) CleanupOperations.Capture(ref Failures, () => Native.enabled = false);
+        if (Native) CleanupOperations.Capture(ref Failures, () => Native.gameObject.SetActive(NativeActive));
         if (Reset != null) CleanupOperations.Capture(ref Failures, Reset);
         CleanupOperations.Throw(Failures, "Native resolver deactivation failed.");
     }
@@ -96,8 +103,8 @@ internal sealed class NativeResolverState
         Current && Presentation != null && Follow(Now, PresentationClock);
 
     /// <summary>
-    /// Undoes what this state changed: the native source is reset and its component gets back the
-    /// enabled state it was placed with.
+    /// Undoes what this state changed: the native source is reset and its component and object get
+    /// back the enabled and active states they were placed with.
     /// </summary>
     internal void Restore()
     {
@@ -107,6 +114,7 @@ internal sealed class NativeResolverState
             CleanupOperations.Capture(ref Failures, () => Presentation.Deactivate(0d));
         if (Reset != null) CleanupOperations.Capture(ref Failures, Reset);
         if (Native) CleanupOperations.Capture(ref Failures, () => Native.enabled = NativeEnabled);
+        if (Native) CleanupOperations.Capture(ref Failures, () => Native.gameObject.SetActive(NativeActive));
         CleanupOperations.Throw(Failures, "Native resolver restoration failed.");
     }
 

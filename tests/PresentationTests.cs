@@ -92,4 +92,23 @@ public sealed class PresentationTests : IDisposable
         }
         finally { HookedPropTests.LeaveTheMeadow(); }
     }
+
+    [Fact]
+    public void TheMeadowsStormBlowsOverTheScoutStandingInIt()
+    {
+        try
+        {
+            HookedPropTests.EnterTheMeadow();
+            WindChillZone storm = Object.FindObjectsByType<WindChillZone>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Single(zone => zone.name == "__JALLETIX_NativeWeather");
+            Character.localCharacter.transform.position = storm.windZoneBounds.center;
+            RunTests.RunUntil(() => storm.windActive);
+            Assert.True(storm.windActive);
+            Assert.True(storm.localCharacterInsideBounds);
+            // While the storm blows over the scout, its gust presentation plays.
+            Host.Program.RunFrames(2);
+            Assert.True(storm.transform.parent.Find("Gust/Root").GetComponent<ParticleSystem>().isPlaying);
+        }
+        finally { HookedPropTests.LeaveTheMeadow(); }
+    }
 }
