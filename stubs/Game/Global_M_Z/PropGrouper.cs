@@ -64,12 +64,10 @@ public partial class PropGrouper : MonoBehaviour
         List<GameObject> stepObjects = new List<GameObject>();
         List<LevelGenStep> emptySteps = new List<LevelGenStep>();
         Dictionary<string, int> stepTypes = new Dictionary<string, int>();
-        if (clearFirst)
-        {
-            ClearAll();
-            if (!runSynchronously)
-                await Awaitable.NextFrameAsync();
-        }
+        // The steps' earlier output is cleared before they run again.
+        ClearAll();
+        if (!runSynchronously)
+            await Awaitable.NextFrameAsync();
         LevelGenStep[] steps = GetComponentsInChildren<LevelGenStep>();
         for (int i = 0; i < steps.Length; i++)
         {
