@@ -548,12 +548,16 @@ namespace JALLETIX.Library
                                  CurrentSlot.Occurrence))
             {
                 // A mismatch is tolerated only when the fallback was already adopted for this
-                // occurrence. Adoption clears PreparedFallbackSlot.
+                // occurrence. Adoption clears PreparedFallbackSlot. The adopted fallback satisfies
+                // the pending rebake as well.
                 if (PreparedFallbackSlot == null &&
                     FallbackProjectionActive &&
                     ReferenceEquals(ProjectionSlot?.Occurrence,
                                     CurrentSlot.Occurrence))
+                {
+                    DirtyOccurrences.Remove(CurrentSlot.Occurrence);
                     return;
+                }
                 throw new InvalidOperationException(
                     "The settled fallback does not match " +
                     "its requested map slot.");

@@ -237,7 +237,9 @@ internal sealed partial class HookedPropGeneration {
         for (int I = 0; I < Declarations.Length; I++)
             RecordIndices.Add(Declarations[I].Occurrence.RequestIndex, I);
         Record[] Accepted = new Record[Declarations.Length];
-        MapQuicksave.QuicksaveLayout Layout = Run.Ingress.LoadedQuicksaveLayout;
+        // The save read at the title counts only when this run restores it.
+        MapQuicksave.QuicksaveLayout Layout = global::Peak.Quicksave.ShouldUseSaveData ?
+            Run.Ingress.LoadedQuicksaveLayout : null;
         MapQuicksave.HookedGenerationSave[] Saved =
             Layout?.hookedGeneration;
         int[] Retired = Layout?.retiredHookedGeneration;

@@ -80,6 +80,25 @@ public sealed class HookedPropTests
     }
 
     [Fact]
+    public void RequestedGenerationOfAHookedTargetRegeneratesItAndTheRunGoesOn()
+    {
+        try
+        {
+            EnterTheMeadow();
+            Transform spawner = Object.FindAnyObjectByType<JalletixHookedPropGenerationAuthoring>().transform.Find("Spawner");
+            Transform rock = spawner.GetChild(0);
+            Assert.Equal(1, PrireVel.RequestPropGeneration("rocks"));
+            RunTests.RunUntil(() => !rock);
+            Host.Program.RunFrames(60);
+            // The spawner's rocks were generated anew, and the run stands in the meadow still.
+            Assert.False(rock);
+            Assert.Equal(3, spawner.childCount);
+            Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
+        }
+        finally { LeaveTheMeadow(); }
+    }
+
+    [Fact]
     public void BeforeARunNoPropsAreHookedAndNoGenerationIsRequested()
     {
         Assert.Empty(PrireVel.HookedProps);
