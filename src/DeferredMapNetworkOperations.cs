@@ -481,7 +481,7 @@ namespace JALLETIX.Library
                             // Dequeue before applying, so a throw from ApplyDirectAdvance (caught
                             // below and aborted) or a reentrant Replay cannot apply it twice.
                             queue.Dequeue();
-                            Run.Transitions.RequestedDirectAdvance = RejectedDirectAdvanceRequest;
+                            Run.Transitions.RequestedDirectAdvance = directAdvance.Index;
                             ApplyDirectAdvance(directAdvance.Index);
                             break;
 
@@ -1342,7 +1342,9 @@ namespace JALLETIX.Library
                     return;
                 }
 
-                Run.Transitions.RequestedDirectAdvance = -1;
+                // The applied advance stays requested, as offline, so a lit Peak slot that the run
+                // comes back to (from a terminal Nadir's gate) is not advanced from again.
+                Run.Transitions.RequestedDirectAdvance = Index;
                 ApplyDirectAdvance(Index);
                 return;
             }
