@@ -408,6 +408,8 @@ internal sealed class LazySlotGenerator
         try
         {
 			if (!ReferenceEquals(Map.CurrentRun, Run) || Run == null || !Run.Active || Run.Retirement.ApplyingReleasedPrefix) return;
+			// A transition under way has not settled its arrival; its completion prefetches anew.
+			if (Run.Transitions.Lease.Current != MapTransitionCoordinator.TransitionLease.State.Idle) return;
 			int Next = Map.Index + 1;
 			if (Map.Index < 0 || Next >= Map.Slots.Length) return;
 			// Released slots, slots that are not deferred, and slots already generated are

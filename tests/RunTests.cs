@@ -87,6 +87,8 @@ public sealed class RunTests : IDisposable
     public void CampfiresMoveTheRunOnGeneratingAheadAndReleasingOldZones()
     {
         StartRun();
+        // The Beach's background preparation falls due while the campfire moves the run on.
+        System.Threading.Thread.Sleep(2500);
         LightCampfire();
         Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
         // Zones ahead stay off until the run enters them.
