@@ -27,9 +27,16 @@ namespace Host
         {
             Start(args.Length > 0 ? args[0] : DefaultGameFolder);
             Console.WriteLine("Commands: frames <n>, play, host, settings, tab <name>, set <row> = <value>, back, layout, start, campfire, savequit, continue, quit");
-            string line;
-            while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
+            // The game runs its frames while the player thinks: between commands, one frame per frame time of real time.
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() => { string read; while ((read = Console.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            while (!PlayerLoop.QuitRequested && !lines.IsCompleted)
             {
+                if (!lines.TryTake(out string line, TimeSpan.FromSeconds(FrameTime)))
+                {
+                    RunFrames(1);
+                    continue;
+                }
                 string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0)
                     continue;
