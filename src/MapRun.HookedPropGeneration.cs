@@ -128,7 +128,8 @@ internal sealed partial class HookedPropGeneration {
         Pending == null && Edges.Count == 0 && Current != null &&
         Current.Preparing == null &&
         !Run.WorldInteractions.HasPending &&
-        !Run.PropInteractions.HasPendingIntent && AllCommittedLocallyReady();
+        !Run.PropInteractions.HasPendingIntent && AllCommittedLocallyReady() &&
+        !Run.Peak.HasPendingCompletion && !Run.Network.RunProperties.IsPending(Map.PeakCompletionKey);
     internal bool PendingQuicksave => SavePending;
     internal double? CheckpointRestoreClock => CurrentValue == null
         ? default(double?) : Current.CheckpointRestoreClock;
