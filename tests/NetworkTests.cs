@@ -121,6 +121,17 @@ public sealed class NetworkTests : IDisposable
         Assert.Contains("Beach > Tropics > Roots > Alpine > Mesa > Volcano > Citadel > Nadir", (string)Room(Configuration));
     }
 
+    /// <summary>Hosted from the title, the run climbs past Caldera, whose Peak campfire's marshmallows and backpack the host publishes in the room on the way in, up to the summit, into Nadir and back up through its gate.</summary>
+    [Fact]
+    public void AHostedRunPastCalderasPeakCampfireGoesThroughNadirsGateBackToTheSummit() =>
+        SummitTests.ToNadirAndBackUp(() =>
+        {
+            Object.FindAnyObjectByType<MainMenuMainPage>().HostClicked();
+            WaitForLobbyMarker();
+            StartGame();
+            RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+        });
+
     [Fact]
     public void GeneratedObjectsTakeTheirViewIdsFromTheLibrarysBatches()
     {

@@ -75,11 +75,14 @@ public sealed class SummitTests : IDisposable
     }
 
     [Fact]
-    public void FourAmuletsBestowedAtTheSummitOpenNadirWhoseGateLeadsBackUp()
+    public void FourAmuletsBestowedAtTheSummitOpenNadirWhoseGateLeadsBackUp() => ToNadirAndBackUp(RunTests.StartRun);
+
+    /// <summary>The run begun by startRun climbs to the summit, where four amulets bestowed open Nadir, whose gate leads back up.</summary>
+    internal static void ToNadirAndBackUp(Action startRun)
     {
-        ClimbToTheKiln();
-        RunTests.LightCampfire();
-        RunTests.LightCampfire();
+        startRun();
+        for (int zone = 0; zone < 8; zone++)
+            RunTests.LightCampfire();
         PeakHandler summit = Object.FindAnyObjectByType<PeakHandler>();
         Peak.ScoutStatue statue = summit.GetComponentInChildren<Peak.ScoutStatue>();
         Campfire summitFire = summit.GetComponentInChildren<Campfire>();
