@@ -23,6 +23,7 @@ public sealed class LayoutTestPlugin : BaseUnityPlugin
             new[] { LayoutEdit.InsertAfter("tests/meadow", 0, new[] { "Tropics" }) })));
         SameId = Record(() => PrireVel.DeployLayout(new LayoutDefinition(MeadowRun, "Other Run", "1", new[] { "Beach" })));
         SameNameOtherCase = Record(() => PrireVel.DeployLayout(new LayoutDefinition(new LayoutId("tests/other-run"), "MEADOW RUN", "1", new[] { "Beach" })));
+        PrireVel.DeployLayout(new LayoutDefinition(new LayoutId("tests/native-run"), "Native Run", "1", new[] { "Tropics", "Alpine", "Nadir" }));
     }
 
     internal static Exception Record(Action register)

@@ -84,6 +84,33 @@ public sealed class RunTests : IDisposable
     }
 
     [Fact]
+    public void ARunStartsInANativeSegmentBeyondTheBeachAndMeetsNadirAfterIt()
+    {
+        // The layout plug-in's "Native Run" is the second choice on the pass; the choice goes back after the run.
+        ChooseOnThePass(GoToTheKiosk(), "JALLETIX Layout Next").StartGame();
+        try
+        {
+            RunUntil(() => PrireVel.CurrentSegmentId != null);
+            Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
+            Assert.Equal(new[] { "Tropics", "Alpine", "Nadir" },
+                Singleton<MapHandler>.Instance.segments.Select(segment => segment.segmentParent.name.Replace(" Segment", "")));
+        }
+        finally
+        {
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+            ChooseOnThePass(GoToTheKiosk(), "JALLETIX Layout Previous");
+        }
+    }
+
+    private static BoardingPass ChooseOnThePass(BoardingPass pass, string button)
+    {
+        for (int i = 0; i < 2; i++)
+            pass.ascentTitle.transform.parent.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        return pass;
+    }
+
+    [Fact]
     public void CampfiresMoveTheRunOnGeneratingAheadAndReleasingOldZones()
     {
         StartRun();

@@ -349,7 +349,19 @@ public static class GameScenes
     // returns the first start place.
     private static Transform BeachStart(Transform beach)
     {
-        Node("crashed plane", beach, new Vector3(10f, 0f, 15f)).AddComponent<EnablingSubstep>();
+        GameObject plane = Node("crashed plane", beach, new Vector3(10f, 0f, 15f));
+        plane.AddComponent<EnablingSubstep>();
+        // Its fuselage lies across the climb: 12 units long, 4 wide and 5 high, its floor and roof drawn.
+        Mesh fuselage = new Mesh { name = "crashed plane" };
+        fuselage.vertices = new[]
+        {
+            new Vector3(-6f, 0f, -2f), new Vector3(6f, 0f, -2f), new Vector3(-6f, 0f, 2f), new Vector3(6f, 0f, 2f),
+            new Vector3(-6f, 5f, -2f), new Vector3(6f, 5f, -2f), new Vector3(-6f, 5f, 2f), new Vector3(6f, 5f, 2f)
+        };
+        fuselage.triangles = new[] { 0, 1, 2, 1, 3, 2, 4, 6, 5, 5, 6, 7 };
+        fuselage.RecalculateBounds();
+        plane.AddComponent<MeshFilter>().sharedMesh = fuselage;
+        plane.AddComponent<MeshRenderer>().sharedMaterial = Rock();
         Transform starts = Node("Spawns", beach, new Vector3(0f, 1f, 5f)).transform;
         for (int i = 1; i <= 4; i++)
         {
@@ -460,10 +472,15 @@ public static class GameScenes
             Node("Backpack Spawner", group.transform, new Vector3(-3f, 0f, 1f)).AddComponent<SingleItemSpawner>().prefab = BackpackPrefab();
         if (container.parent.Find("VolcanoModel") == null)
         {
-            // The flat ground of the campfire's clearing.
-            GameObject flat = Node("Campfire Ground", group.transform, Vector3.down * 0.5f);
+            // The flat ground of the campfire's clearing: static terrain that stays active with the campfire and ends the
+            // segment under its fog wall.
+            GameObject flat = Node("Campfire Ground", group.transform, Vector3.zero);
             flat.layer = LayerMask.NameToLayer("Terrain");
-            flat.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
+            Mesh ground = new Mesh { name = name + " Campfire Ground" };
+            ground.vertices = new[] { new Vector3(-15f, 0f, -15f), new Vector3(15f, 0f, -15f), new Vector3(-15f, 0f, 15f), new Vector3(15f, 0f, 15f) };
+            ground.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+            ground.RecalculateBounds();
+            flat.AddComponent<MeshCollider>().sharedMesh = ground;
         }
         segment._segmentCampfire = group;
         return segment;

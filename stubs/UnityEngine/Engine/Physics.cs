@@ -1,6 +1,6 @@
 // Stand-in for Unity's 3D physics: colliders, rigidbodies, joints and materials as data, and scene queries
 // answered from the live colliders (rays against boxes, spheres and mesh triangles; capsules by their bounds;
-// sphere casts and overlaps against collider bounds). Nothing is simulated.
+// sphere casts and box overlaps against collider bounds; sphere overlaps against mesh triangles). Nothing is simulated.
 using System;
 using System.Collections.Generic;
 
@@ -118,6 +118,9 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+
+        // Sphere against the shape; by default its bounds.
+        internal virtual bool OverlapsSphere(Vector3 center, float radius) => (ClosestPointOnBounds(center) - center).sqrMagnitude <= radius * radius;
     }
 
     public class BoxCollider : Collider
@@ -211,6 +214,21 @@ namespace UnityEngine
                     };
                 }
             return found;
+        }
+
+        // Convex colliders answer from their bounds; others test each triangle's nearest point.
+        internal override bool OverlapsSphere(Vector3 center, float radius)
+        {
+            if (!sharedMesh || !base.OverlapsSphere(center, radius)) return false;
+            if (convex || !sharedMesh.isReadable) return true;
+            var vertices = sharedMesh.RawVertices;
+            var toWorld = transform.localToWorldMatrix;
+            foreach (var (indices, baseVertex) in sharedMesh.RawTriangleLists())
+                for (int index = 0; index + 2 < indices.Length; index += 3)
+                    if ((Physics.ClosestOnTriangle(center, toWorld.MultiplyPoint3x4(vertices[indices[index] + baseVertex]),
+                        toWorld.MultiplyPoint3x4(vertices[indices[index + 1] + baseVertex]), toWorld.MultiplyPoint3x4(vertices[indices[index + 2] + baseVertex])) - center).sqrMagnitude <= radius * radius)
+                        return true;
+            return false;
         }
     }
 
@@ -398,7 +416,7 @@ namespace UnityEngine
         {
             var found = new List<Collider>();
             foreach (var collider in Candidates(layerMask, queryTriggerInteraction))
-                if ((collider.ClosestPointOnBounds(position) - position).sqrMagnitude <= radius * radius) found.Add(collider);
+                if (collider.OverlapsSphere(position, radius)) found.Add(collider);
             return found.ToArray();
         }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
@@ -457,6 +475,26 @@ namespace UnityEngine
             if (normal == Vector3.zero) normal = -direction.normalized;
             t = near;
             return true;
+        }
+
+        // The triangle's nearest point to p: its projection onto the plane where that lies inside, else the nearest edge point.
+        internal static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 n = Vector3.Cross(b - a, c - a);
+            if (n.sqrMagnitude > 0f)
+            {
+                Vector3 q = p - n * (Vector3.Dot(p - a, n) / n.sqrMagnitude);
+                if (Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= 0f && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= 0f
+                    && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= 0f) return q;
+            }
+            Vector3 best = a;
+            foreach (var (from, to) in new[] { (a, b), (b, c), (c, a) })
+            {
+                Vector3 edge = to - from;
+                Vector3 point = from + edge * Mathf.Clamp01(edge.sqrMagnitude > 0f ? Vector3.Dot(p - from, edge) / edge.sqrMagnitude : 0f);
+                if ((point - p).sqrMagnitude < (best - p).sqrMagnitude) best = point;
+            }
+            return best;
         }
 
         // Two-sided ray and triangle test (Moller-Trumbore).
