@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using JALLETIX.Library;
 using Photon.Pun;
@@ -67,7 +68,7 @@ public sealed class RunContentTests
     }
 
     [Fact]
-    public void TheBiomesRestPointPluginEntityZoneAndThornsArePlacedLiveAndTheEntitiesReleasedWithTheRun()
+    public void TheBiomesRestPointsPluginEntityZoneAndThornsArePlacedLiveAndTheEntitiesReleasedWithTheRun()
     {
         RidgeTestPlugin.Climbers.Clear();
         try
@@ -80,12 +81,18 @@ public sealed class RunContentTests
             RunTests.LightCampfire();
             Assert.Equal("tests/ridge", PrireVel.CurrentBiomeId);
 
-            JalletixRestPointAuthoring rest = Assert.Single(Object.FindObjectsByType<JalletixRestPointAuthoring>(FindObjectsSortMode.None));
-            ClimbHandle handle = rest.HoldAnchor.GetComponent<ClimbHandle>();
-            // The staged hold is admitted: its view has an id, the handle hangs on it, and its interaction box is on.
-            Assert.NotEqual(0, handle.GetComponent<PhotonView>().ViewID);
-            Assert.Same(handle.GetComponent<PhotonView>(), handle.view);
-            Assert.True(rest.HoldAnchor.GetComponent<BoxCollider>().enabled);
+            JalletixRestPointAuthoring[] rests = Object.FindObjectsByType<JalletixRestPointAuthoring>(FindObjectsSortMode.None);
+            Assert.Equal(2, rests.Length);
+            foreach (JalletixRestPointAuthoring rest in rests)
+            {
+                ClimbHandle handle = rest.HoldAnchor.GetComponent<ClimbHandle>();
+                // The staged hold is admitted: its view has an id, the handle hangs on it, and its interaction box is on.
+                Assert.NotEqual(0, handle.GetComponent<PhotonView>().ViewID);
+                Assert.Same(handle.GetComponent<PhotonView>(), handle.view);
+                Assert.True(rest.HoldAnchor.GetComponent<BoxCollider>().enabled);
+            }
+            // The fragile one carries the model of the island's own mounted tool.
+            Assert.NotNull(rests.Single(rest => rest.Id == "tool").HoldAnchor.Find("JALLETIX_MountedToolModel"));
 
             // The entity zone spawned the plug-in's climbers under its output, each bound by the factory and admitted live.
             Transform output = Object.FindAnyObjectByType<JalletixEntityZoneAuthoring>().OutputRoot;

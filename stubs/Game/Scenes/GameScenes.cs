@@ -26,6 +26,7 @@ public static class GameScenes
     private static GameObject campfirePrefab;
     private static GameObject backpackPrefab;
     private static GameObject beetlePrefab;
+    private static GameObject pitonPrefab;
     private static GameObject zombieMarker;
     private static Material rock;
     private static int sceneViewIds;
@@ -528,7 +529,7 @@ public static class GameScenes
         zone.statusType = status;
     }
 
-    // The mesa's tumbleweed spawners and its tornado spawner with the points the tornados start from.
+    // The mesa's tumbleweed spawners, its tornado spawner with the points the tornados start from, and its pitons.
     private static void Mesa(Transform root)
     {
         GameObject tumblers = Node("Tumblers", Node("Props", Node("Platteau", root, Vector3.zero).transform, Vector3.zero).transform, new Vector3(0f, 10f, 100f));
@@ -538,6 +539,7 @@ public static class GameScenes
         SceneView(tornados);
         tornados.AddComponent<TornadoSpawner>();
         Node("Point_0", Node("TornadoPoints", tornados.transform, Vector3.zero).transform, Vector3.zero);
+        Node("Pitons", root, new Vector3(0f, 10f, 60f)).AddComponent<PropSpawner>().props = new[] { pitonPrefab };
     }
 
     // The caldera's condor, circling high above its tall lava pillar, with its nest beside it.
@@ -610,8 +612,8 @@ public static class GameScenes
         skin.rootBone = chain[0];
     }
 
-    // The creatures the island's spawners bring in - the beetle, the mushroom zombie, the tornado, the tumbleweed
-    // and the climbers' hanging rope - prefabs in no scene, the network ones known to Resources and the prefab pool.
+    // The creatures the island's spawners bring in - the beetle, the piton, the mushroom zombie, the tornado, the
+    // tumbleweed and the climbers' hanging rope - prefabs in no scene, the network ones known to Resources and the prefab pool.
     private static void RegisterActors()
     {
         if (beetlePrefab != null)
@@ -630,6 +632,18 @@ public static class GameScenes
             beetle.anim = beetle.visuals.gameObject.AddComponent<Animator>();
             beetle.anim.runtimeAnimatorController = new RuntimeAnimatorController { name = "Beetle" };
             beetle.bonkPoint = Node("BonkPoint", beetlePrefab.transform, Vector3.forward).transform;
+
+            // The mesa's piton: a pickaxe handle that cracks while a scout hangs from it, and its model.
+            pitonPrefab = new GameObject("ShittyPiton");
+            pitonPrefab.AddComponent<PhotonView>();
+            pitonPrefab.AddComponent<ClimbHandle>().isPickaxe = true;
+            pitonPrefab.AddComponent<BoxCollider>().size = Vector3.one * 0.35f;
+            ShittyPiton piton = pitonPrefab.AddComponent<ShittyPiton>();
+            piton.crack = Node("Crack", pitonPrefab.transform, Vector3.zero);
+            piton.crack.SetActive(false);
+            piton.vfx = Node("BreakVFX", pitonPrefab.transform, Vector3.zero);
+            piton.vfx.SetActive(false);
+            Node("Piton", pitonPrefab.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = Rock();
 
             GameObject zombie = NetworkResource("MushroomZombie");
             zombie.AddComponent<Character>();
