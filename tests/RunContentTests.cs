@@ -68,7 +68,7 @@ public sealed class RunContentTests
     }
 
     [Fact]
-    public void TheBiomesRestPointsPluginEntityZoneAndThornsArePlacedLiveAndTheEntitiesReleasedWithTheRun()
+    public void TheBiomesRestPointsEntityZonesAndThornsArePlacedLiveAndTheEntitiesReleasedWithTheRun()
     {
         RidgeTestPlugin.Climbers.Clear();
         try
@@ -95,7 +95,8 @@ public sealed class RunContentTests
             Assert.NotNull(rests.Single(rest => rest.Id == "tool").HoldAnchor.Find("JALLETIX_MountedToolModel"));
 
             // The entity zone spawned the plug-in's climbers under its output, each bound by the factory and admitted live.
-            Transform output = Object.FindAnyObjectByType<JalletixEntityZoneAuthoring>().OutputRoot;
+            JalletixEntityZoneAuthoring[] zones = Object.FindObjectsByType<JalletixEntityZoneAuthoring>(FindObjectsSortMode.None);
+            Transform output = zones.Single(zone => zone.Id == "walkers").OutputRoot;
             Assert.NotEmpty(RidgeTestPlugin.Climbers);
             foreach (RidgeTestPlugin.Climber climber in RidgeTestPlugin.Climbers)
             {
@@ -104,6 +105,10 @@ public sealed class RunContentTests
                 Assert.True(climber.Entity.transform.IsChildOf(output));
                 Assert.NotEqual(0, climber.Entity.GetComponent<PhotonView>().ViewID);
             }
+            // The beetle zone placed the island's beetles under its output, live with their views.
+            Beetle[] beetles = zones.Single(zone => zone.Id == "beetles").OutputRoot.GetComponentsInChildren<Beetle>();
+            Assert.NotEmpty(beetles);
+            Assert.All(beetles, beetle => Assert.NotEqual(0, beetle.GetComponent<PhotonView>().ViewID));
 
             // The day/night profile the game blends to is the ridge's, and the tornado zone's due tornado appears at its one point.
             Assert.Equal("ridge-sky", DayNightManager.instance.newProfile.name);

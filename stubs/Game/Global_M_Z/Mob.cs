@@ -23,13 +23,17 @@ public partial class Mob : MonoBehaviour
     public bool started;
     public float lifetime;
 
+    // The mob holds its rigidbody from the moment it exists.
+    public void Awake()
+    {
+        rig = GetComponent<Rigidbody>();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (photonView == null)
             photonView = GetComponent<PhotonView>();
-        if (rig == null)
-            rig = GetComponent<Rigidbody>();
         started = true;
         MobManager manager = MobManager.instance;
         if (manager != null && !manager.mobs.Contains(this))
