@@ -86,7 +86,7 @@ public sealed class RunTests : IDisposable
     [Fact]
     public void ARunStartsInANativeSegmentBeyondTheBeachAndMeetsNadirAfterIt()
     {
-        // The layout plug-in's "Native Run" is the second choice on the pass; the choice goes back after the run.
+        // The layout plug-in's "Native Run" is the third choice on the pass; the choice goes back after the run.
         ChooseOnThePass(GoToTheKiosk(), "JALLETIX Layout Next").StartGame();
         try
         {
@@ -105,7 +105,7 @@ public sealed class RunTests : IDisposable
 
     private static BoardingPass ChooseOnThePass(BoardingPass pass, string button)
     {
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < 3; i++)
             pass.ascentTitle.transform.parent.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         return pass;
     }
