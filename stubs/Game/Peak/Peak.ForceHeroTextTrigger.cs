@@ -20,7 +20,7 @@ namespace Peak
         {
             if (photonView == null)
                 photonView = GetComponent<PhotonView>();
-            bounds = new Bounds(transform.position + centerOffset, extents * 2f);
+            bounds = new Bounds(transform.position + centerOffset, extents);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -281,7 +281,7 @@ public static class GameScenes
         Node("Ambience", nadir.transform, Vector3.zero).AddComponent<AudioLoop>();
         ForceHeroTextTrigger heroTitle = Node("HeroTitle", nadir.transform, Vector3.zero).AddComponent<ForceHeroTextTrigger>();
         heroTitle.textIndex = "NADIR";
-        heroTitle.extents = new Vector3(20f, 10f, 20f);
+        heroTitle.extents = new Vector3(40f, 20f, 40f);
         DayNightProfile nadirSky = ScriptableObject.CreateInstance<DayNightProfile>();
         nadirSky.name = "Nadir DayNight";
         voidBiome.segment = new MapHandler.MapSegment { _biome = Biome.BiomeType.Peak, _segmentParent = nadirSegment, reconnectSpawnPos = lift, _dayNightProfile = nadirSky };
