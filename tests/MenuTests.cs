@@ -81,16 +81,19 @@ public sealed class MenuTests
         Host.Program.SetRow("Stop 2 = Mesa");
         Host.Program.SetRow("Seed = 4242");
         Host.Program.SetRow("Light Map Minimum = 100");
+        // A button row: the route gains the first biome it lacks, before Nadir.
+        Host.Program.SetRow("Add a stop");
         Host.Program.PressTab("JALLETIX Configuration");
         Host.Program.SetRow("Peak at end = On");
         string saved = System.IO.File.ReadAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, JALLETIX.Library.PrireVel.PluginGuid + ".cfg"));
         // The settings go back as they were for the other tests' runs.
         Host.Program.SetRow("Peak at end = Off");
         Host.Program.PressTab("Map");
+        Host.Program.SetRow("Stop 8 = Remove this stop");
         Host.Program.SetRow("Stop 2 = Tropics");
         Host.Program.SetRow("Seed =");
         Host.Program.SetRow("Light Map Minimum = 25");
-        Assert.Contains("LayoutOrder = Beach > Mesa > Roots", saved);
+        Assert.Contains("LayoutOrder = Beach > Mesa > Roots > Alpine > Mesa > Volcano > Citadel > Tropics > Nadir", saved);
         Assert.Contains("Seed = 4242", saved);
         Assert.Contains("Light Map Minimum = 100", saved);
         Assert.Contains("Peak at end = true", saved);

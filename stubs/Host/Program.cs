@@ -26,7 +26,7 @@ namespace Host
         public static int Main(string[] args)
         {
             Start(args.Length > 0 ? args[0] : DefaultGameFolder);
-            Console.WriteLine("Commands: frames <n>, play, host, settings, tab <name>, set <row> = <value>, back, layout, start, campfire, savequit, continue, quit");
+            Console.WriteLine("Commands: frames <n>, play, host, settings, tab <name>, set <row> = <value>, set <row>, back, layout, start, campfire, savequit, continue, quit");
             // The game runs its frames while the player thinks: between commands, one frame per frame time of real time.
             var lines = new System.Collections.Concurrent.BlockingCollection<string>();
             new System.Threading.Thread(() => { string read; while ((read = Console.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
@@ -125,15 +125,16 @@ namespace Host
         /// </summary>
         public static void SetRow(string command)
         {
+            // Without a value, the row's button is pressed (a button row such as "Add a stop").
             int equals = command.IndexOf('=');
-            if (equals < 0)
-                throw new InvalidOperationException("Use: set <row> = <value>");
-            string label = command.Substring(0, equals).Trim(), value = command.Substring(equals + 1).Trim();
+            string label = (equals < 0 ? command : command.Substring(0, equals)).Trim(), value = equals < 0 ? null : command.Substring(equals + 1).Trim();
             foreach (SettingsUICell cell in UnityEngine.Object.FindObjectsByType<SettingsUICell>(FindObjectsSortMode.None))
             {
                 if (!string.Equals(cell.m_text.text, label, StringComparison.OrdinalIgnoreCase))
                     continue;
-                if (cell.GetComponentInChildren<TMPro.TMP_Dropdown>() is TMPro.TMP_Dropdown dropdown)
+                if (value == null)
+                    Press(cell.GetComponentInChildren<Button>() ?? throw new InvalidOperationException(label + " has no button; use: set <row> = <value>"));
+                else if (cell.GetComponentInChildren<TMPro.TMP_Dropdown>() is TMPro.TMP_Dropdown dropdown)
                 {
                     // A choice is named by its shown text, or by the start of it.
                     List<string> choices = dropdown.options.ConvertAll(option => Regex.Replace(option.text, "<[^<>]*>", string.Empty));
