@@ -100,6 +100,8 @@ internal static class FileManager
         if (ChoicesByBiome == null) throw new ArgumentNullException(nameof(ChoicesByBiome));
         if (Bindings == null) throw new InvalidOperationException("The JALLETIX configuration is not initialized.");
         if (File.Exists(ConfigPath)) ConfigDocument.PublishNativeVariationDescriptions(ConfigPath, ChoicesByBiome);
+        // The settings page reads the new choices from the file the next time it fills a tab.
+        JalletixMenuFill._fileChoices.Clear();
     }
 
     private static string Read(Dictionary<string, string> Stored, string Key, ConfigEntry<string> Bound) =>

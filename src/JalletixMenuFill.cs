@@ -743,15 +743,15 @@ namespace JALLETIX.Library
 
         // For an entry whose line in the config file is preceded by an "# Acceptable values:" comment, the values
         // listed there (read once per file and cached), so it gets a drop-down.
-        private static readonly Dictionary<string, Dictionary<string, string[]>> _fileChoices = new Dictionary<string, Dictionary<string, string[]>>();
+        internal static readonly Dictionary<string, Dictionary<string, string[]>> _fileChoices = new Dictionary<string, Dictionary<string, string[]>>();
         private string[] FileChoices(ConfigEntryBase e)
         {
             try
             {
                 string path = e.ConfigFile?.ConfigFilePath;
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
-                // Each file is parsed once and looked up by its path. The cache is only emptied by
-                // Reload on the JALLETIX Configuration tab.
+                // Each file is parsed once and looked up by its path. The cache is emptied by Reload
+                // on the JALLETIX Configuration tab and when the island's variation choices are written.
                 if (!_fileChoices.TryGetValue(path, out var byEntry))
                 {
                     byEntry = new Dictionary<string, string[]>();
