@@ -103,6 +103,46 @@ public sealed class RunTests : IDisposable
         }
     }
 
+    [Fact]
+    public void TheIslandsVariationsAreChoicesOnTheMapTabAndTheChosenLookIsTheNextRuns()
+    {
+        // The title's Map tab is read before the island has loaded this session; a change there writes the whole settings file.
+        MenuTests.LeaveAirport();
+        Host.Program.OpenSettings();
+        Host.Program.SetRow("Light Map Minimum = 26");
+        Host.Program.SetRow("Light Map Minimum = 25");
+        Host.Program.PressBack();
+        Host.Program.PressBack();
+        // Once the island has loaded, the pause menu's Map tab lists the Alpine's looks; Pattern brings its pattern row.
+        StartRun();
+        Host.Program.OpenSettings();
+        Host.Program.SetRow("Alpine = Pattern");
+        Host.Program.SetRow("Alpine pattern = ");
+        Host.Program.SetRow("Alpine = Gully");
+        Player.LeaveCurrentGame();
+        Host.Program.RunFrames(5);
+        try
+        {
+            // The layout plug-in's "Native Run" climbs from the Tropics into the Alpine.
+            ChooseOnThePass(GoToTheKiosk(), "JALLETIX Layout Next").StartGame();
+            RunUntil(() => PrireVel.CurrentSegmentId != null);
+            LightCampfire();
+            Assert.True(Zone("JALLETIX_001_Alpine").Find("Alpine Segment/Looks/Gully").gameObject.activeSelf);
+            Assert.False(Zone("JALLETIX_001_Alpine").Find("Alpine Segment/Looks/Ridge").gameObject.activeSelf);
+        }
+        finally
+        {
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(5);
+            ChooseOnThePass(GoToTheKiosk(), "JALLETIX Layout Previous");
+            MenuTests.LeaveAirport();
+            Host.Program.OpenSettings();
+            Host.Program.SetRow("Alpine = Random");
+            Host.Program.PressBack();
+            Host.Program.PressBack();
+        }
+    }
+
     private static BoardingPass ChooseOnThePass(BoardingPass pass, string button)
     {
         for (int i = 0; i < 3; i++)

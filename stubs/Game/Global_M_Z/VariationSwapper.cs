@@ -1,4 +1,4 @@
-// Stands in for the game's class VariationSwapper: switches between whole alternative terrain parents, keeping one.
+// Stands in for the game's class VariationSwapper: a generation config step that switches between whole alternative terrain parents, keeping one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Photon.Pun;
 
-public partial class VariationSwapper : MonoBehaviour
+public partial class VariationSwapper : MonoBehaviour, IGenConfigStep
 {
     [Serializable]
     public class Variation
@@ -17,7 +17,8 @@ public partial class VariationSwapper : MonoBehaviour
 
     public Variation[] Variations = Array.Empty<Variation>();
 
-    public void Start()
+    // A generation config step: level generation runs it and it keeps one parent.
+    public void RunStep()
     {
         if (Variations.Length == 0)
             return;

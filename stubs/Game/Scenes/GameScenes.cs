@@ -227,6 +227,9 @@ public static class GameScenes
         Node("CitadelAmbience", map.variantSegments[3].segmentParent.transform, Vector3.zero).AddComponent<CitadelAmbience>();
         Roots(map.variantSegments[0].segmentParent.transform);
         Mesa(map.variantSegments[1].segmentParent.transform);
+        // The alpine's two looks: alternative terrain parents, of which its swapper keeps one.
+        Transform looks = Node("Looks", map.segments[2].segmentParent.transform, Vector3.zero).transform;
+        looks.gameObject.AddComponent<VariationSwapper>().Variations = new[] { new VariationSwapper.Variation { parent = Node("Ridge", looks, Vector3.zero) }, new VariationSwapper.Variation { parent = Node("Gully", looks, Vector3.zero) } };
         // The tropics' waterfalls and the caldera's lava falls, poured by the level's river spawners.
         Node("Waterfalls", map.segments[1].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("Waterfall", false) };
         Node("LavaFalls", map.segments[3].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("LavaFall", true) };
