@@ -1152,7 +1152,9 @@ namespace JALLETIX.Library
             {
                 Run.ClimbingFixtures.Admit(Run.Slots[Index].Occurrence);
                 Run.PropInteractions.Admit(Run.Slots[Index].Occurrence);
-                Run.Slots[Index].Occurrence.PublishActors();
+                // An occurrence ahead of the current slot goes inactive again after its lazy
+                // generation; its actors publish when it is entered (their OnEnable resumes them).
+                if (Run.Slots[Index].Occurrence.Slots[0].Index <= Map.Index) Run.Slots[Index].Occurrence.PublishActors();
             }
             Run.Peak.Campfire.ReconcileCurrentOutputs();
             if (Index == 0 && !InitialBatchReady)

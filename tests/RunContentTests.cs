@@ -78,7 +78,11 @@ public sealed class RunContentTests
             PressOnPass("JALLETIX Layout Previous");
             Object.FindAnyObjectByType<BoardingPass>().StartGame();
             RunTests.RunUntil(() => PrireVel.CurrentSegmentId != null);
+            // The ridge is prepared in the background while the run is still on the Beach; its climbers are admitted once it is entered.
+            System.Threading.Thread.Sleep(2500);
+            Host.Program.RunFrames(120);
             RunTests.LightCampfire();
+            RunTests.RunUntil(() => RidgeTestPlugin.Climbers.All(climber => climber.Admitted));
             Assert.Equal("tests/ridge", PrireVel.CurrentBiomeId);
 
             JalletixRestPointAuthoring[] rests = Object.FindObjectsByType<JalletixRestPointAuthoring>(FindObjectsSortMode.None);
@@ -102,7 +106,8 @@ public sealed class RunContentTests
             {
                 Assert.True(climber.Admitted);
                 Assert.True(climber.Entity.activeInHierarchy);
-                Assert.True(climber.Entity.transform.IsChildOf(output));
+                // The plug-in hazard's climber, generated while the run was still on the Beach, is admitted on entering and stays.
+                Assert.True(climber.Entity.transform.IsChildOf(output) || climber.Entity.transform.IsChildOf(Object.FindObjectsByType<JalletixHazardAuthoring>(FindObjectsSortMode.None).Single(hazard => hazard.Id == "crawler").transform));
                 Assert.NotEqual(0, climber.Entity.GetComponent<PhotonView>().ViewID);
             }
             // The beetle zone placed the island's beetles under its output, live with their views.
