@@ -169,7 +169,8 @@ internal static class HookedPropRuntime
         void AddUnique(MapSlot Slot, HookedPropContract contract, int order, JALLETIXHookedProp value)
         {
             var featureRoot = Slot.CustomResolved!.Root.Value;
-            if (ActiveForOccurrence(featureRoot, value.transform) && seenIds.Add(value.GetInstanceID()))
+            // A stable marker is taken even while inactive, so DiscoverFeature never claims it as generated.
+            if (seenIds.Add(value.GetInstanceID()) && ActiveForOccurrence(featureRoot, value.transform))
                 result.Add((Feature(Slot, value.transform), order, string.Empty, value));
         }
         void DiscoverFeature(GameObject featureRoot, int feature)

@@ -28,6 +28,15 @@ public sealed class HookedPropTests
         Host.Program.RunFrames(10);
     }
 
+    private static void SetLazyGeneration(string value)
+    {
+        SceneManager.LoadScene("Title");
+        Host.Program.RunFrames(2);
+        Host.Program.OpenSettings();
+        Host.Program.PressTab("JALLETIX Configuration");
+        Host.Program.SetRow("Lazy Generation = " + value);
+    }
+
     /// <summary>The test plug-in's layout "Meadow Run" (Beach, then the meadow biome), chosen on the pass; its first campfire lit.</summary>
     internal static void EnterTheMeadow()
     {
@@ -57,6 +66,8 @@ public sealed class HookedPropTests
         Action<JALLETIXHookedProp> onAdded = added.Add, onRemoving = removing.Add;
         PrireVel.HookedPropAdded += onAdded;
         PrireVel.HookedPropRemoving += onRemoving;
+        // With lazy generation off the meadow is generated at the run's start, while the run stands on the Beach.
+        SetLazyGeneration("Off");
         try
         {
             EnterTheMeadow();
@@ -72,6 +83,7 @@ public sealed class HookedPropTests
         finally
         {
             LeaveTheMeadow();
+            SetLazyGeneration("On");
             PrireVel.HookedPropAdded -= onAdded;
             PrireVel.HookedPropRemoving -= onRemoving;
         }
