@@ -15,6 +15,8 @@ public sealed class BiomeConfigTests
     public void ABiomesConfigIsItsOwnFileAndSavesAsUsual()
     {
         ConfigFile config = PrireVel.GetConfig("tests/meadow");
+        // A mod reads it from its Awake too: the chainloader ran the library's Awake first (by GUID, not by file name).
+        Assert.Same(config, LayoutTestPlugin.MeadowConfig);
         Assert.Equal(Path.Combine(host.GameFolder, "BepInEx", "config", "JALLETIX_Biomes", "tests-meadow-2322E337F0CDD5A0.cfg"), config.ConfigFilePath);
         var chance = (ConfigEntry<int>)config["Generative Map", "Spawn Chance"];
         Assert.Equal(40, chance.Value);

@@ -21,9 +21,9 @@ public sealed class HostFixture : IDisposable
         string plugins = Path.Combine(GameFolder, "BepInEx", "plugins");
         Directory.CreateDirectory(plugins);
         File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "JALLETIX.Library.dll"));
-        // The test plug-ins of this assembly load beside the library; the test biome bundles, and a biome
-        // configuration file left from before, lie where the library looks for them at its start.
-        File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(plugins, "JALLETIX.Tests.dll"));
+        // The test plug-ins of this assembly load beside the library (from a file whose name sorts before the library's);
+        // the test biome bundles, and a biome configuration file left from before, lie where the library looks for them at its start.
+        File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(plugins, "Addons.JALLETIX.Tests.dll"));
         string data = Path.Combine(AppContext.BaseDirectory, "Data");
         CopyAll(data, "*.jalletix", Path.Combine(plugins, "JALLETIX_Biomes"));
         CopyAll(data, "*.cfg", Path.Combine(GameFolder, "BepInEx", "config", "JALLETIX_Biomes"));

@@ -15,9 +15,11 @@ public sealed class LayoutTestPlugin : BaseUnityPlugin
     public const string Guid = "jalletix.tests.layouts";
     public static readonly LayoutId MeadowRun = new("tests/meadow-run");
     public static Exception Deployed, Modified, SameId, SameNameOtherCase;
+    public static BepInEx.Configuration.ConfigFile MeadowConfig;
 
     private void Awake()
     {
+        MeadowConfig = PrireVel.GetConfig("tests/meadow");
         Deployed = Record(() => PrireVel.DeployLayout(new LayoutDefinition(MeadowRun, "Meadow Run", "1", new[] { "Beach", "tests/meadow" })));
         Modified = Record(() => PrireVel.ModifyLayout(new LayoutModification("tests/meadow-run-tropics", "1", MeadowRun,
             new[] { LayoutEdit.InsertAfter("tests/meadow", 0, new[] { "Tropics" }) })));

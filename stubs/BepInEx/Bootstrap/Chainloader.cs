@@ -1,6 +1,6 @@
 // Stand-in for BepInEx.Bootstrap.Chainloader: lays out the loader's folders, starts the log (console and
 // BepInEx/LogOutput.log, which takes Unity's log too), loads each plug-in assembly in BepInEx/plugins and creates
-// a GameObject for each [BepInPlugin] class so that its Awake runs, recording it in PluginInfos.
+// a GameObject for each [BepInPlugin] class, in GUID order, so that its Awake runs, recording it in PluginInfos.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -69,7 +69,8 @@ namespace BepInEx.Bootstrap
             }
             Log.LogInfo(candidates.Count + " plugin" + (candidates.Count == 1 ? "" : "s") + " to load");
 
-            foreach ((Type type, BepInPlugin metadata, string location) in candidates)
+            // Plug-ins that name no dependency load in the order of their GUIDs, whatever their files are called.
+            foreach ((Type type, BepInPlugin metadata, string location) in candidates.OrderBy(candidate => candidate.Metadata.GUID, StringComparer.InvariantCultureIgnoreCase))
             {
                 if (string.IsNullOrEmpty(metadata.GUID) || metadata.Version == null)
                 {
