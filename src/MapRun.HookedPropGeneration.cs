@@ -604,6 +604,10 @@ internal sealed partial class HookedPropGeneration {
             if (Record == null)
                 return true;
             for (int Target = 0; Target < Occurrence.HookedTargets.Length; Target++) {
+                // An inactive target is exempt: it is generated only once its occurrence is
+                // entered, and a jump enters only a ready occurrence.
+                if (!Occurrence.HookedTargets[Target].Grouper.gameObject.activeInHierarchy)
+                    continue;
                 GeneratedBatchKey Key = GeneratedBatchKey.Hooked(
                     Occurrence.RequestIndex, Target);
                 if (Replacing == Key ||
