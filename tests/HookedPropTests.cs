@@ -106,6 +106,14 @@ public sealed class HookedPropTests
             Assert.False(rock);
             Assert.Equal(3, spawner.childCount);
             Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
+            // Saved and quit there, Continue brings the run back to the meadow, whose rocks are rebuilt to be asked for again.
+            Player.LeaveCurrentGame();
+            Host.Program.RunFrames(10);
+            Object.FindAnyObjectByType<MainMenuMainPage>().ContinueFromQuicksaveClicked();
+            RunTests.RunUntil(() => PrireVel.CurrentBiomeId == "tests/meadow");
+            Host.Program.RunFrames(60);
+            Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
+            Assert.Equal(1, PrireVel.RequestPropGeneration("rocks"));
         }
         finally { LeaveTheMeadow(); }
     }
