@@ -119,6 +119,15 @@ public sealed class NetworkTests : IDisposable
 
         Assert.False(PhotonNetwork.CurrentRoom.IsOffline);
         Assert.Contains("Beach > Tropics > Roots > Alpine > Mesa > Volcano > Citadel > Nadir", (string)Room(Configuration));
+
+        // Saved at the Tropics camp and left for the title, the hosted run comes back on Continue.
+        RunTests.LightCampfire();
+        Player.LeaveCurrentGame();
+        RunTests.RunUntil(() => Object.FindAnyObjectByType<MainMenuMainPage>() && !PhotonNetwork.InRoom);
+        Host.Program.RunFrames(10);
+        Object.FindAnyObjectByType<MainMenuMainPage>().ContinueFromQuicksaveClicked();
+        RunTests.RunUntil(() => PrireVel.CurrentSegmentId == "Tropics");
+        Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
     }
 
     /// <summary>Hosted from the title, the run climbs past Caldera, whose Peak campfire's marshmallows and backpack the host publishes in the room on the way in, up to the summit, into Nadir and back up through its gate.</summary>

@@ -1,4 +1,4 @@
-// Stands in for the game's class Player: a scout's player object with its item slots; leaving the game goes back to the title.
+// Stands in for the game's class Player: a scout's player object with its item slots; leaving the game goes back to the title (online once the room is left).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,8 +25,20 @@ public partial class Player : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LeaveCurrentGame()
     {
+        bool online = PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
         if (PhotonNetwork.InRoom)
             PhotonNetwork.LeaveRoom();
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        if (online)
+            LoadingScreenHandler.Instance.Load(TitleOnceOutOfTheRoom());
+        else
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+    }
+
+    // Online the room is left on the server's answer; the title comes up only once the client is out of it.
+    private static IEnumerator TitleOnceOutOfTheRoom()
+    {
+        while (PhotonNetwork.NetworkClientState == Photon.Realtime.ClientState.Leaving)
+            yield return null;
+        yield return LoadingScreenHandler.Instance.LoadSceneProcess("Title", false, false, 0f);
     }
 }
