@@ -47,6 +47,10 @@ public sealed class QuicksaveTests : IDisposable
 
         Assert.Equal("Tropics", PrireVel.CurrentSegmentId);
         Assert.Equal("Roots Segment", ThirdZone());
+        // The continued run climbs on into Caldera, whose Peak campfire spawns its outputs, unspawned when saved.
+        for (int camp = 0; camp < 4; camp++)
+            RunTests.LightCampfire();
+        Assert.Equal("Caldera", PrireVel.CurrentSegmentId);
     }
 
     [Fact]

@@ -1,4 +1,4 @@
-// Stands in for the game's static class Peak.Quicksave: writes the run's progress to a file at a campfire and reads it back to continue.
+// Stands in for the game's static class Peak.Quicksave: writes the run's progress (the history of each spawner that has spawned) to a file at a campfire and reads it back to continue.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -58,7 +58,7 @@ namespace Peak
                 RunProgress progress = new RunProgress(CurrentRunId, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name, reached, statueSpent);
                 foreach (SpawnedItemTracker tracker in handler._spawnTrackers)
                 {
-                    if (tracker != null)
+                    if (tracker != null && tracker.HasSpawnHistory)
                         progress.spawnHistory.Add(new SpawnHistory { spawnerId = tracker.SpawnerId, spawnedItems = tracker.GetHistory().ToArray() });
                 }
                 return progress;
