@@ -51,6 +51,13 @@ public sealed class QuicksaveTests : IDisposable
         for (int camp = 0; camp < 4; camp++)
             RunTests.LightCampfire();
         Assert.Equal("Caldera", PrireVel.CurrentSegmentId);
+        // Saved there and continued, the run comes back in Caldera under its own title.
+        Player.LeaveCurrentGame();
+        Host.Program.RunFrames(10);
+        Continue();
+        RunTests.RunUntil(() => PrireVel.CurrentSegmentId == "Caldera");
+        Host.Program.RunFrames(10);
+        Assert.Equal("CALDERA", GUIManager.instance.heroText.text);
     }
 
     [Fact]

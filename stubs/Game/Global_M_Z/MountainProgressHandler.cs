@@ -103,7 +103,7 @@ public partial class MountainProgressHandler : Singleton<MountainProgressHandler
             TriggerReached(progressPoints[segment], true);
     }
 
-    // Jumping past points marks their biomes as skipped; the title of the new point follows after the delay.
+    // Jumping past points marks their biomes as skipped; the title of the segment jumped to follows after the delay.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void JumpToSegment(int segment, float titleDelaySeconds)
     {
@@ -117,7 +117,7 @@ public partial class MountainProgressHandler : Singleton<MountainProgressHandler
         if (segment < 0 || segment >= progressPoints.Length)
             return;
         SetRichPresence(progressPoints[segment]);
-        StartCoroutine(DisplaySegmentTitleAfterDelay(segment, titleDelaySeconds));
+        StartCoroutine(DisplaySegmentTitleAfterDelay((int)MapHandler.CurrentSegmentNumber, titleDelaySeconds));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
