@@ -1246,6 +1246,13 @@ internal sealed class NativeMechanicalHazards
 
         internal override void Resume()
         {
+            // A hazard of an occurrence prepared ahead of the run publishes when it is entered.
+            if (State == Admission.Prepared && !Retired)
+            {
+                Publish();
+                return;
+            }
+
             if (State == Admission.Prepared || !IsReady)
             {
                 return;
