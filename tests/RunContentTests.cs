@@ -121,6 +121,10 @@ public sealed class RunContentTests
             gale.GetComponentInChildren<TornadoSpawner>().untilNext = 0f;
             Host.Program.RunFrames(1);
             Assert.True(Vector3.Distance(gale.TransformPoint(new Vector3(15f, 0f, 10f)), Object.FindAnyObjectByType<Tornado>().transform.position) < 0.1f);
+            // The spike trap and the saw are armed with the island's own traps.
+            JalletixHazardAuthoring[] hazards = Object.FindObjectsByType<JalletixHazardAuthoring>(FindObjectsSortMode.None);
+            Assert.True(hazards.Single(hazard => hazard.Id == "spike").GetComponent<Peak.SpikeTrap>().enabled);
+            Assert.True(hazards.Single(hazard => hazard.Id == "saw").GetComponentInChildren<Peak.MovingSawBlade>().enabled);
             // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
             float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);

@@ -27,6 +27,8 @@ public static class GameScenes
     private static GameObject backpackPrefab;
     private static GameObject beetlePrefab;
     private static GameObject pitonPrefab;
+    private static GameObject spikeTrapPrefab;
+    private static GameObject sawPrefab;
     private static GameObject zombieMarker;
     private static Material rock;
     private static int sceneViewIds;
@@ -230,6 +232,8 @@ public static class GameScenes
         // The alpine's two looks: alternative terrain parents, of which its swapper keeps one.
         Transform looks = Node("Looks", map.segments[2].segmentParent.transform, Vector3.zero).transform;
         looks.gameObject.AddComponent<VariationSwapper>().Variations = new[] { new VariationSwapper.Variation { parent = Node("Ridge", looks, Vector3.zero) }, new VariationSwapper.Variation { parent = Node("Gully", looks, Vector3.zero) } };
+        // The gloom's traps: spike traps and moving saws that the level's spawner places.
+        Node("Traps", map.variantSegments[2].segmentParent.transform, new Vector3(0f, 10f, 80f)).AddComponent<PropSpawner>().props = new[] { spikeTrapPrefab, sawPrefab };
         // The tropics' waterfalls and the caldera's lava falls, poured by the level's river spawners.
         Node("Waterfalls", map.segments[1].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("Waterfall", false) };
         Node("LavaFalls", map.segments[3].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("LavaFall", true) };
@@ -647,6 +651,34 @@ public static class GameScenes
             piton.vfx = Node("BreakVFX", pitonPrefab.transform, Vector3.zero);
             piton.vfx.SetActive(false);
             Node("Piton", pitonPrefab.transform, Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = Rock();
+
+            // The gloom's spike trap: spikes that rise through their poses, a solid support and a hitbox whose blow strikes when it is switched on.
+            spikeTrapPrefab = new GameObject("SpikeTrap");
+            Peak.SpikeTrap trap = spikeTrapPrefab.AddComponent<Peak.SpikeTrap>();
+            trap.view = spikeTrapPrefab.AddComponent<PhotonView>();
+            trap.spikes = Node("Spikes", spikeTrapPrefab.transform, Vector3.down).transform;
+            trap.restSpikeTF = Node("Rest", spikeTrapPrefab.transform, Vector3.down).transform;
+            trap.readySpikeTF = Node("Ready", spikeTrapPrefab.transform, Vector3.down * 0.3f).transform;
+            trap.activeSpikeTF = Node("Active", spikeTrapPrefab.transform, Vector3.up * 0.5f).transform;
+            GameObject support = Node("Support", spikeTrapPrefab.transform, Vector3.zero);
+            support.layer = LayerMask.NameToLayer("Map");
+            trap.selfCollider = support.AddComponent<BoxCollider>();
+            trap.hitbox = Node("Hitbox", spikeTrapPrefab.transform, Vector3.up * 0.5f);
+            trap.hitbox.SetActive(false);
+            AOE blow = trap.hitbox.AddComponent<AOE>();
+            blow.useSingleDirection = true;
+            blow.singleDirectionForwardTF = Node("Forward", trap.hitbox.transform, Vector3.up).transform;
+            blow.range = 2f;
+            blow.statusType = CharacterAfflictions.STATUSTYPE.Injury;
+            blow.statusAmount = 0.25f;
+            // The gloom's moving saw: a blade on its path, heard when it cuts.
+            sawPrefab = new GameObject("MovingSaw");
+            Peak.MovingSawBlade saw = sawPrefab.AddComponent<Peak.MovingSawBlade>();
+            saw.path = Node("Path", sawPrefab.transform, Vector3.zero).AddComponent<UnityEngine.Splines.SplineContainer>();
+            saw.sawBlade = Node("Blade", sawPrefab.transform, Vector3.zero);
+            saw.sawBladeVisual = Node("Visual", saw.sawBlade.transform, Vector3.zero);
+            saw.hitSound = ScriptableObject.CreateInstance<SFX_Instance>();
+            saw.hitSound.clips = new[] { AudioClip.Create("SawHit", 44100, 1, 44100, false) };
 
             GameObject zombie = NetworkResource("MushroomZombie");
             zombie.AddComponent<Character>();
