@@ -125,6 +125,10 @@ public sealed class RunContentTests
             JalletixHazardAuthoring[] hazards = Object.FindObjectsByType<JalletixHazardAuthoring>(FindObjectsSortMode.None);
             Assert.True(hazards.Single(hazard => hazard.Id == "spike").GetComponent<Peak.SpikeTrap>().enabled);
             Assert.True(hazards.Single(hazard => hazard.Id == "saw").GetComponentInChildren<Peak.MovingSawBlade>().enabled);
+            // The saw's blade runs up its rail to the rail's end.
+            Transform rail = hazards.Single(hazard => hazard.Id == "saw").transform.Find("Rail");
+            RunTests.RunUntil(() => Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position) < 0.1f);
+            Assert.InRange(Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position), 0f, 0.1f);
             // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
             float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);

@@ -35,7 +35,7 @@ namespace Peak
             sinceHit += Time.deltaTime;
             progress = Mathf.Repeat(progress + traceSpeed * Time.deltaTime, 1f);
             if (path != null && sawBlade != null)
-                sawBlade.transform.position = Vector3.Lerp(path.transform.position, path.transform.TransformPoint(Vector3.forward * path.transform.localScale.z), Mathf.PingPong(progress * 2f, 1f));
+                sawBlade.transform.position = path.EvaluatePosition(Mathf.PingPong(progress * 2f, 1f));
             if (sawBladeVisual != null)
                 sawBladeVisual.transform.Rotate(Vector3.forward, sawOscillateSpeed * 360f * Time.deltaTime);
         }
