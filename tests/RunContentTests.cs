@@ -117,7 +117,8 @@ public sealed class RunContentTests
 
             // The day/night profile the game blends to is the ridge's, and the tornado zone's due tornado appears at its one point.
             Assert.Equal("ridge-sky", DayNightManager.instance.newProfile.name);
-            Transform gale = Object.FindAnyObjectByType<JalletixHazardZoneAuthoring>().OutputRoot;
+            JalletixHazardZoneAuthoring[] hazardZones = Object.FindObjectsByType<JalletixHazardZoneAuthoring>(FindObjectsSortMode.None);
+            Transform gale = hazardZones.Single(zone => zone.Id == "gale").OutputRoot;
             gale.GetComponentInChildren<TornadoSpawner>().untilNext = 0f;
             Host.Program.RunFrames(1);
             Assert.True(Vector3.Distance(gale.TransformPoint(new Vector3(15f, 0f, 10f)), Object.FindAnyObjectByType<Tornado>().transform.position) < 0.1f);
@@ -129,6 +130,8 @@ public sealed class RunContentTests
             Transform rail = hazards.Single(hazard => hazard.Id == "saw").transform.Find("Rail");
             RunTests.RunUntil(() => Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position) < 0.1f);
             Assert.InRange(Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position), 0f, 0.1f);
+            // The vent zone erupts with the caldera's own eruptions.
+            Assert.NotNull(hazardZones.Single(zone => zone.Id == "vent").OutputRoot.GetComponentInChildren<EruptionSpawner>().eruption.GetComponent<StatusEmitter>());
             // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
             float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);

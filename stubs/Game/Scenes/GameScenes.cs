@@ -29,6 +29,7 @@ public static class GameScenes
     private static GameObject pitonPrefab;
     private static GameObject spikeTrapPrefab;
     private static GameObject sawPrefab;
+    private static GameObject eruptionPrefab;
     private static GameObject zombieMarker;
     private static Material rock;
     private static int sceneViewIds;
@@ -508,6 +509,12 @@ public static class GameScenes
         tide.SetCurve("", typeof(Transform), "m_LocalPosition.y",
             new AnimationCurve(new Keyframe(0f, -10f), new Keyframe(30f, 5f), new Keyframe(60f, -10f)));
         river.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "River", clips = new[] { tide } };
+        // The volcano's eruptions, spawned between the spawner's start and stop points.
+        GameObject vents = Node("EruptionSpawner", root, new Vector3(0f, 10f, 100f));
+        SceneView(vents);
+        Node("Start", vents.transform, Vector3.zero);
+        Node("Stop", vents.transform, Vector3.forward * 50f);
+        vents.AddComponent<EruptionSpawner>().eruption = eruptionPrefab;
     }
 
     // The roots' plateau props with the cave variant's spore mushrooms, at the count the level was authored with.
@@ -679,6 +686,13 @@ public static class GameScenes
             saw.sawBladeVisual = Node("Visual", saw.sawBlade.transform, Vector3.zero);
             saw.hitSound = ScriptableObject.CreateInstance<SFX_Instance>();
             saw.hitSound.clips = new[] { AudioClip.Create("SawHit", 44100, 1, 44100, false) };
+
+            // The caldera's eruption: a burst of heat that clears itself away.
+            eruptionPrefab = new GameObject("Eruption");
+            eruptionPrefab.AddComponent<RemoveAfterSeconds>().seconds = 5f;
+            StatusEmitter heat = eruptionPrefab.AddComponent<StatusEmitter>();
+            heat.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+            heat.radius = 10f;
 
             GameObject zombie = NetworkResource("MushroomZombie");
             zombie.AddComponent<Character>();
