@@ -130,6 +130,12 @@ public sealed class RunContentTests
             Transform rail = hazards.Single(hazard => hazard.Id == "saw").transform.Find("Rail");
             RunTests.RunUntil(() => Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position) < 0.1f);
             Assert.InRange(Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position), 0f, 0.1f);
+            // The scout steps onto the spike trap: its spikes strike and hurt.
+            CharacterAfflictions hurt = Character.localCharacter.refs.afflictions;
+            float unhurt = hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+            Character.localCharacter.transform.position = hazards.Single(hazard => hazard.Id == "spike").transform.position + Vector3.down * 0.5f;
+            RunTests.RunUntil(() => hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > unhurt);
+            Assert.True(hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > unhurt);
             // The vent zone erupts with the caldera's own eruptions.
             Assert.NotNull(hazardZones.Single(zone => zone.Id == "vent").OutputRoot.GetComponentInChildren<EruptionSpawner>().eruption.GetComponent<StatusEmitter>());
             // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.

@@ -68,6 +68,9 @@ public class CharacterSpawner : MonoBehaviour
         body.transform.position = position;
         PhotonView characterView = body.AddComponent<PhotonView>();
         if (PhotonNetwork.InRoom) PhotonNetwork.AllocateViewID(characterView);
+        // The scout's body: its rigidbody and the capsule that touches what it walks into.
+        body.AddComponent<Rigidbody>();
+        body.AddComponent<CapsuleCollider>().center = Vector3.up;
         return body.AddComponent<Character>();
     }
 

@@ -600,6 +600,7 @@ namespace UnityEngine
                 s_FixedAccumulator -= Time.fixedDeltaTime;
                 Time.BeginFixedStep();
                 RunMessage("FixedUpdate");
+                Physics.SendTriggerMessages();
                 RunCoroutines(Phase.Fixed);
                 Time.EndFixedStep();
             }

@@ -352,6 +352,36 @@ namespace UnityEngine
             }
         }
 
+        // Trigger messages, after each fixed step: a trigger and a collider whose bounds overlap, one of them on a rigidbody, get
+        // OnTriggerEnter on the step they first touch, OnTriggerStay on each step after and OnTriggerExit once apart; every
+        // behaviour on each object hears of the other, enabled or not.
+        static HashSet<(Collider, Collider)> s_Touching = new HashSet<(Collider, Collider)>();
+        internal static void SendTriggerMessages()
+        {
+            var colliders = new List<Collider>(Candidates(AllLayers, QueryTriggerInteraction.Collide));
+            var touching = new HashSet<(Collider, Collider)>();
+            foreach (var trigger in colliders)
+                if (trigger.isTrigger)
+                    foreach (var other in colliders)
+                        if (other != trigger && (!other.isTrigger || trigger.GetInstanceID() < other.GetInstanceID())
+                            && (trigger.attachedRigidbody || other.attachedRigidbody) && trigger.bounds.Intersects(other.bounds))
+                            touching.Add((trigger, other));
+            foreach (var pair in touching)
+                SendTrigger(pair, s_Touching.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
+            foreach (var pair in s_Touching)
+                if (!touching.Contains(pair) && pair.Item1 && pair.Item2)
+                    SendTrigger(pair, "OnTriggerExit");
+            s_Touching = touching;
+        }
+
+        static void SendTrigger((Collider, Collider) pair, string message)
+        {
+            foreach (var behaviour in pair.Item1.GetComponents<MonoBehaviour>())
+                PlayerLoop.Send(behaviour, message, pair.Item2);
+            foreach (var behaviour in pair.Item2.GetComponents<MonoBehaviour>())
+                PlayerLoop.Send(behaviour, message, pair.Item1);
+        }
+
         static List<RaycastHit> CastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
