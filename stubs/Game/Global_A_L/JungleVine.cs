@@ -52,15 +52,14 @@ public class JungleVine : MonoBehaviour, IInteractible
         return !Physics.Raycast(from, first.normalized, first.magnitude, mask) && !Physics.Raycast(mid, second.normalized, second.magnitude, mask);
     }
 
-    public void ForceBuildVine(Vector3 from, Vector3 to, float hang, Vector3 mid)
-    {
-        if (photonView != null && PhotonNetwork.InRoom) photonView.RPC(nameof(ForceBuildVine_RPC), RpcTarget.AllBuffered, from, to, hang, mid);
-        else ForceBuildVine_RPC(from, to, hang, mid);
-    }
+    // Builds the vine here, on this client, as the level's generation does on each client.
+    public void ForceBuildVine(Vector3 from, Vector3 to, float hang, Vector3 mid) => BuildVine(from, to, hang, mid);
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ForceBuildVine_RPC(Vector3 from, Vector3 to, float hang, Vector3 mid)
+    public void ForceBuildVine_RPC(Vector3 from, Vector3 to, float hang, Vector3 mid) => BuildVine(from, to, hang, mid);
+
+    private void BuildVine(Vector3 from, Vector3 to, float hang, Vector3 mid)
     {
         start = from;
         end = to;
@@ -116,7 +115,7 @@ public class JungleVine : MonoBehaviour, IInteractible
         Vector3 start = startTreePlatform.transform.position;
         Vector3 stop = endTreePlatform.transform.position;
         transform.position = start;
-        ForceBuildVine_RPC(start, stop, -minDown, (start + stop) * 0.5f - Vector3.up * minDown);
+        BuildVine(start, stop, -minDown, (start + stop) * 0.5f - Vector3.up * minDown);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
