@@ -130,6 +130,8 @@ public sealed class RunContentTests
             Transform rail = hazards.Single(hazard => hazard.Id == "saw").transform.Find("Rail");
             RunTests.RunUntil(() => Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position) < 0.1f);
             Assert.InRange(Vector3.Distance(rail.Find("Blade").position, rail.Find("End").position), 0f, 0.1f);
+            // The vine is strung between its anchors by the island's own vine.
+            Assert.True(Object.FindAnyObjectByType<JalletixVineAuthoring>().GetComponentInChildren<JungleVine>().built);
             // The scout steps onto the spike trap: its spikes strike and hurt.
             CharacterAfflictions hurt = Character.localCharacter.refs.afflictions;
             float unhurt = hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);

@@ -30,6 +30,7 @@ public static class GameScenes
     private static GameObject spikeTrapPrefab;
     private static GameObject sawPrefab;
     private static GameObject eruptionPrefab;
+    private static GameObject vinePrefab;
     private static GameObject zombieMarker;
     private static Material rock;
     private static int sceneViewIds;
@@ -233,6 +234,8 @@ public static class GameScenes
         // The alpine's two looks: alternative terrain parents, of which its swapper keeps one.
         Transform looks = Node("Looks", map.segments[2].segmentParent.transform, Vector3.zero).transform;
         looks.gameObject.AddComponent<VariationSwapper>().Variations = new[] { new VariationSwapper.Variation { parent = Node("Ridge", looks, Vector3.zero) }, new VariationSwapper.Variation { parent = Node("Gully", looks, Vector3.zero) } };
+        // The beach's jungle vines, strung by the level's spawner.
+        Node("Vines", map.segments[0].segmentParent.transform, new Vector3(0f, 10f, 60f)).AddComponent<PropSpawner>().props = new[] { vinePrefab };
         // The gloom's traps: spike traps and moving saws that the level's spawner places.
         Node("Traps", map.variantSegments[2].segmentParent.transform, new Vector3(0f, 10f, 80f)).AddComponent<PropSpawner>().props = new[] { spikeTrapPrefab, sawPrefab };
         // The tropics' waterfalls and the caldera's lava falls, poured by the level's river spawners.
@@ -686,6 +689,14 @@ public static class GameScenes
             saw.sawBladeVisual = Node("Visual", saw.sawBlade.transform, Vector3.zero);
             saw.hitSound = ScriptableObject.CreateInstance<SFX_Instance>();
             saw.hitSound.clips = new[] { AudioClip.Create("SawHit", 44100, 1, 44100, false) };
+
+            // The beach's jungle vine: its view and its one-material model.
+            vinePrefab = new GameObject("JungleVine");
+            vinePrefab.AddComponent<PhotonView>();
+            vinePrefab.AddComponent<JungleVine>();
+            GameObject vineModel = Node("Mesh", vinePrefab.transform, Vector3.zero);
+            vineModel.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Vine" };
+            vineModel.AddComponent<MeshRenderer>().sharedMaterial = Rock();
 
             // The caldera's eruption: a burst of heat that clears itself away.
             eruptionPrefab = new GameObject("Eruption");
