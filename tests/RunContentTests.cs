@@ -140,10 +140,11 @@ public sealed class RunContentTests
             Assert.True(hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > unhurt);
             // The vent zone erupts with the caldera's own eruptions.
             Assert.NotNull(hazardZones.Single(zone => zone.Id == "vent").OutputRoot.GetComponentInChildren<EruptionSpawner>().eruption.GetComponent<StatusEmitter>());
-            // The scout brushes the thorn bush: the game hands the contact to its collision modifier, which hurts.
+            // The scout walks into the thorn bush: the contact reaches its collision modifier, which hurts.
             CharacterAfflictions afflictions = Character.localCharacter.refs.afflictions;
             float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
-            Object.FindAnyObjectByType<JalletixHazardContact>().GetComponent<CollisionModifier>().Collide(Character.localCharacter, null, null);
+            Character.localCharacter.transform.position = Object.FindAnyObjectByType<JalletixHazardContact>().transform.position + Vector3.down * 0.5f;
+            RunTests.RunUntil(() => afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > injury);
             Assert.Equal(injury + 0.2f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
         }
         finally

@@ -601,6 +601,7 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunMessage("FixedUpdate");
                 Physics.SendTriggerMessages();
+                Physics.SendCollisionMessages();
                 RunCoroutines(Phase.Fixed);
                 Time.EndFixedStep();
             }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's 3D physics: colliders, rigidbodies, joints and materials as data, and scene queries
 // answered from the live colliders (rays against boxes, spheres and mesh triangles; capsules by their bounds;
-// sphere casts and box overlaps against collider bounds; sphere overlaps against mesh triangles). Nothing is simulated.
+// sphere casts and box overlaps against collider bounds; sphere overlaps against mesh triangles), and trigger and collision messages after each fixed step. Nothing is simulated.
 using System;
 using System.Collections.Generic;
 
@@ -380,6 +380,53 @@ namespace UnityEngine
                 PlayerLoop.Send(behaviour, message, pair.Item2);
             foreach (var behaviour in pair.Item2.GetComponents<MonoBehaviour>())
                 PlayerLoop.Send(behaviour, message, pair.Item1);
+        }
+
+        // Collision messages, after each fixed step: two colliders (no triggers) whose shapes touch, one of them on a body that is
+        // not kinematic, get OnCollisionEnter, OnCollisionStay and OnCollisionExit as triggers do; the enabled behaviours on each
+        // collider's object and on its body's object hear of the other. A mesh that is not convex touches through its triangles.
+        static HashSet<(Collider, Collider)> s_Colliding = new HashSet<(Collider, Collider)>();
+        internal static void SendCollisionMessages()
+        {
+            var colliders = new List<Collider>(Candidates(AllLayers, QueryTriggerInteraction.Ignore));
+            var colliding = new HashSet<(Collider, Collider)>();
+            foreach (var moving in colliders)
+                if (Moves(moving))
+                    foreach (var other in colliders)
+                        if (other.attachedRigidbody != moving.attachedRigidbody && (!Moves(other) || moving.GetInstanceID() < other.GetInstanceID()) && Touch(moving, other))
+                            colliding.Add((moving, other));
+            foreach (var pair in colliding)
+                SendCollision(pair, s_Colliding.Contains(pair) ? "OnCollisionStay" : "OnCollisionEnter");
+            foreach (var pair in s_Colliding)
+                if (!colliding.Contains(pair) && pair.Item1 && pair.Item2)
+                    SendCollision(pair, "OnCollisionExit");
+            s_Colliding = colliding;
+        }
+
+        static bool Moves(Collider collider) => collider.attachedRigidbody is Rigidbody body && !body.isKinematic;
+
+        // Each shape against the sphere around the other's bounds, once the bounds meet.
+        static bool Touch(Collider a, Collider b)
+        {
+            Bounds first = a.bounds, second = b.bounds;
+            return first.Intersects(second) && a.OverlapsSphere(second.center, second.extents.magnitude) && b.OverlapsSphere(first.center, first.extents.magnitude);
+        }
+
+        static void SendCollision((Collider, Collider) pair, string message)
+        {
+            Vector3 relative = Velocity(pair.Item2) - Velocity(pair.Item1);
+            Hear(pair.Item1, message, new Collision { collider = pair.Item2, relativeVelocity = relative });
+            Hear(pair.Item2, message, new Collision { collider = pair.Item1, relativeVelocity = -relative });
+        }
+
+        static Vector3 Velocity(Collider collider) => collider.attachedRigidbody ? collider.attachedRigidbody.linearVelocity : Vector3.zero;
+
+        static void Hear(Collider collider, string message, Collision collision)
+        {
+            if (!collider) return;
+            PlayerLoop.SendToBehaviours(collider.gameObject, message, collision);
+            var body = collider.attachedRigidbody;
+            if (body && body.gameObject != collider.gameObject) PlayerLoop.SendToBehaviours(body.gameObject, message, collision);
         }
 
         static List<RaycastHit> CastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
