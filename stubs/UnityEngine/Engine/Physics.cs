@@ -383,8 +383,8 @@ namespace UnityEngine
         }
 
         // Collision messages, after each fixed step: two colliders (no triggers) whose shapes touch, one of them on a body that is
-        // not kinematic, get OnCollisionEnter, OnCollisionStay and OnCollisionExit as triggers do; the enabled behaviours on each
-        // collider's object and on its body's object hear of the other. A mesh that is not convex touches through its triangles.
+        // not kinematic, get OnCollisionEnter, OnCollisionStay and OnCollisionExit as triggers do; every behaviour on each
+        // collider's object and on its body's object hears of the other, enabled or not. A mesh that is not convex touches through its triangles.
         static HashSet<(Collider, Collider)> s_Colliding = new HashSet<(Collider, Collider)>();
         internal static void SendCollisionMessages()
         {
@@ -424,9 +424,12 @@ namespace UnityEngine
         static void Hear(Collider collider, string message, Collision collision)
         {
             if (!collider) return;
-            PlayerLoop.SendToBehaviours(collider.gameObject, message, collision);
+            foreach (var behaviour in collider.GetComponents<MonoBehaviour>())
+                PlayerLoop.Send(behaviour, message, collision);
             var body = collider.attachedRigidbody;
-            if (body && body.gameObject != collider.gameObject) PlayerLoop.SendToBehaviours(body.gameObject, message, collision);
+            if (body && body.gameObject != collider.gameObject)
+                foreach (var behaviour in body.GetComponents<MonoBehaviour>())
+                    PlayerLoop.Send(behaviour, message, collision);
         }
 
         static List<RaycastHit> CastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
