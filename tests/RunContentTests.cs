@@ -138,6 +138,22 @@ public sealed class RunContentTests
             Character.localCharacter.transform.position = hazards.Single(hazard => hazard.Id == "spike").transform.position + Vector3.down * 0.5f;
             RunTests.RunUntil(() => hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > unhurt);
             Assert.True(hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > unhurt);
+            // The scout stands in the arrow shooter's range: each of its two arrows hurts and knocks the scout back by the ridge's 5, then it is empty.
+            ArrowShooter shooter = hazards.Single(hazard => hazard.Id == "arrow").GetComponentInChildren<ArrowShooter>();
+            foreach (int left in new[] { 1, 0 })
+            {
+                float before = hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+                Character.localCharacter.transform.position += shooter.shooter.position + shooter.shooter.forward * 3f - Character.localCharacter.Center;
+                Character.localCharacter.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+                RunTests.RunUntil(() => shooter.ammo == left);
+                Assert.Equal(before + 0.25f, hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
+                Assert.Equal(5f, Vector3.Dot(Character.localCharacter.GetComponent<Rigidbody>().linearVelocity, shooter.shooter.forward), 1);
+            }
+            float spent = hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+            Character.localCharacter.transform.position += shooter.shooter.position + shooter.shooter.forward * 3f - Character.localCharacter.Center;
+            Host.Program.RunFrames(30);
+            Assert.Equal(spent, hurt.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury));
+            Assert.True(shooter.emptyParticles.isPlaying);
             // The vent zone erupts with the caldera's own eruptions.
             Assert.NotNull(hazardZones.Single(zone => zone.Id == "vent").OutputRoot.GetComponentInChildren<EruptionSpawner>().eruption.GetComponent<StatusEmitter>());
             // The scout walks into the thorn bush: the contact reaches its collision modifier, which hurts.

@@ -1,4 +1,4 @@
-// Stands in for the game's class ArrowShooter: a wall trap that fires an arrow down its line at the first character in range.
+// Stands in for the game's class ArrowShooter: a wall trap that fires an arrow down its line at the first character in range, which it injures and knocks back.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,6 +55,7 @@ public class ArrowShooter : MonoBehaviour
             if (ammo > 0) ammo--;
             if (view != null) view.RPC(nameof(FireArrowVisuals_RPC), RpcTarget.All, along);
             else FireArrowVisuals_RPC(along);
+            character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.25f);
             character.AddForce(forward * knockback);
             StartCoroutine(Reload());
             return;

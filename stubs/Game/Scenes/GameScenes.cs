@@ -29,6 +29,7 @@ public static class GameScenes
     private static GameObject pitonPrefab;
     private static GameObject spikeTrapPrefab;
     private static GameObject sawPrefab;
+    private static GameObject arrowShooterPrefab;
     private static GameObject eruptionPrefab;
     private static GameObject vinePrefab;
     private static GameObject zombieMarker;
@@ -236,8 +237,8 @@ public static class GameScenes
         looks.gameObject.AddComponent<VariationSwapper>().Variations = new[] { new VariationSwapper.Variation { parent = Node("Ridge", looks, Vector3.zero) }, new VariationSwapper.Variation { parent = Node("Gully", looks, Vector3.zero) } };
         // The beach's jungle vines, strung by the level's spawner.
         Node("Vines", map.segments[0].segmentParent.transform, new Vector3(0f, 10f, 60f)).AddComponent<PropSpawner>().props = new[] { vinePrefab };
-        // The gloom's traps: spike traps and moving saws that the level's spawner places.
-        Node("Traps", map.variantSegments[2].segmentParent.transform, new Vector3(0f, 10f, 80f)).AddComponent<PropSpawner>().props = new[] { spikeTrapPrefab, sawPrefab };
+        // The gloom's traps: spike traps, moving saws and arrow shooters that the level's spawner places.
+        Node("Traps", map.variantSegments[2].segmentParent.transform, new Vector3(0f, 10f, 80f)).AddComponent<PropSpawner>().props = new[] { spikeTrapPrefab, sawPrefab, arrowShooterPrefab };
         // The tropics' waterfalls and the caldera's lava falls, poured by the level's river spawners.
         Node("Waterfalls", map.segments[1].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("Waterfall", false) };
         Node("LavaFalls", map.segments[3].segmentParent.transform, new Vector3(0f, 30f, 100f)).AddComponent<PropSpawner>().props = new[] { RiverPrefab("LavaFall", true) };
@@ -689,6 +690,29 @@ public static class GameScenes
             saw.sawBladeVisual = Node("Visual", saw.sawBlade.transform, Vector3.zero);
             saw.hitSound = ScriptableObject.CreateInstance<SFX_Instance>();
             saw.hitSound.clips = new[] { AudioClip.Create("SawHit", 44100, 1, 44100, false) };
+
+            // The gloom's arrow shooter: its view observing it, the hazard switch of the run settings (none names traps), a muzzle
+            // with its warning line, the arrow shown while loaded, its trail, the shot and empty puffs, and the shot sound.
+            arrowShooterPrefab = new GameObject("ArrowShooter");
+            ArrowShooter shooter = arrowShooterPrefab.AddComponent<ArrowShooter>();
+            arrowShooterPrefab.AddComponent<PhotonView>().ObservedComponents = new List<Component> { shooter };
+            arrowShooterPrefab.AddComponent<DisableBasedOnRunSettings>().disableIfSettingDisabled = RunSettings.SETTINGTYPE.TumbleWeeds;
+            shooter.shooter = Node("Muzzle", arrowShooterPrefab.transform, Vector3.forward * 0.5f).transform;
+            shooter.lineRenderer = Node("WarningLine", shooter.shooter, Vector3.zero).AddComponent<LineRenderer>();
+            shooter.lineRenderer.useWorldSpace = false;
+            shooter.lineRenderer.sharedMaterial = new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_ArrowWarning" };
+            shooter.colorblindLineMaterial = new Material(shooter.lineRenderer.sharedMaterial) { name = "M_ArrowWarningColorblind" };
+            shooter.arrowPrefab = new GameObject("Arrow");
+            shooter.arrowPrefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Arrow" };
+            shooter.arrowPrefab.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+            shooter.trailParticles = new GameObject("ArrowTrail").AddComponent<ParticleSystem>();
+            ParticleSystem.MainModule trail = shooter.trailParticles.main;
+            trail.loop = false;
+            shooter.firedParticles = Node("Fired", shooter.shooter, Vector3.zero).AddComponent<ParticleSystem>();
+            shooter.emptyParticles = Node("Empty", shooter.shooter, Vector3.zero).AddComponent<ParticleSystem>();
+            SFX_Instance shot = ScriptableObject.CreateInstance<SFX_Instance>();
+            shot.clips = new[] { AudioClip.Create("ArrowShot", 44100, 1, 44100, false) };
+            shooter.shotSFX = new[] { shot };
 
             // The beach's jungle vine: its view and its one-material model.
             vinePrefab = new GameObject("JungleVine");
