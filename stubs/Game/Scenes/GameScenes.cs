@@ -700,7 +700,7 @@ public static class GameScenes
             shooter.shooter = Node("Muzzle", arrowShooterPrefab.transform, Vector3.forward * 0.5f).transform;
             shooter.lineRenderer = Node("WarningLine", shooter.shooter, Vector3.zero).AddComponent<LineRenderer>();
             shooter.lineRenderer.useWorldSpace = false;
-            shooter.lineRenderer.sharedMaterial = new Material(Shader.Find("Standard") ?? new Shader("Standard")) { name = "M_ArrowWarning" };
+            shooter.lineRenderer.sharedMaterial = new Material(Rock()) { name = "M_ArrowWarning" };
             shooter.colorblindLineMaterial = new Material(shooter.lineRenderer.sharedMaterial) { name = "M_ArrowWarningColorblind" };
             shooter.arrowPrefab = new GameObject("Arrow");
             shooter.arrowPrefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Arrow" };
