@@ -1615,13 +1615,14 @@ namespace JALLETIX.Library
                     $"Biome '{Id}' changed its native modifiers before sealing.");
             }
             AuthoringCandidateGraph Graph = AuthoringCandidateGraph.Create(Template, Id);
-            // Native materials are counted across the template and every candidate prefab. The
-            // total must equal the captured count, so adding or removing one before sealing fails
-            // here.
+            // Native materials are counted across the template and every candidate prefab outside
+            // it, so a candidate nested in the template counts once. The total must equal the
+            // captured count, so adding or removing one before sealing fails here.
             int MaterialCount = Template.GetComponentsInChildren<JalletixNativeMaterialAuthoring>(true).Length;
             foreach (GameObject Candidate in Graph.Ordered)
             {
-                MaterialCount += Candidate.GetComponentsInChildren<JalletixNativeMaterialAuthoring>(true).Length;
+                if (!TransformOwnership.Contains(Template, Candidate.transform))
+                    MaterialCount += Candidate.GetComponentsInChildren<JalletixNativeMaterialAuthoring>(true).Length;
             }
             if (MaterialCount != NativeMaterials.Length)
             {
@@ -1638,7 +1639,8 @@ namespace JALLETIX.Library
                 .GetComponentsInChildren<JalletixNativeSpawnerAuthoring>(true).Length;
             foreach (GameObject Candidate in Graph.Ordered)
             {
-                NativeSpawnerCount += Candidate.GetComponentsInChildren<JalletixNativeSpawnerAuthoring>(true).Length;
+                if (!TransformOwnership.Contains(Template, Candidate.transform))
+                    NativeSpawnerCount += Candidate.GetComponentsInChildren<JalletixNativeSpawnerAuthoring>(true).Length;
             }
             if (NativeSpawnerCount != NativeSpawnerDefinitions.Length)
             {

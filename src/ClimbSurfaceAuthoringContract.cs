@@ -504,14 +504,15 @@ internal sealed class ClimbSurfaceAuthoringContract
                     !ValidOwnership(owner, collider.transform, Floor, Campfire))
                     continue;
                 // draftByObject is shared across all graphs, so a GameObject reached from several
-                // roots keeps the first owner, with Template visited first.
+                // roots keeps the first owner, with Template visited first, and its Colliders once.
                 if (!draftByObject.TryGetValue(collider.gameObject, out TargetDraft draft))
                 {
                     draft = new TargetDraft(owner, collider.gameObject);
                     draftByObject.Add(collider.gameObject, draft);
                     targetDrafts.Add(draft);
                 }
-                draft.Colliders.Add(collider);
+                if (!draft.Colliders.Contains(collider))
+                    draft.Colliders.Add(collider);
             }
         }
 
@@ -582,7 +583,9 @@ internal sealed class ClimbSurfaceAuthoringContract
             // Inactive objects are included. Two native surfaces on one GameObject, or a destroyed
             // one, are rejected.
             foreach (ClimbModifierSurface native in GraphRoot.GetComponentsInChildren<ClimbModifierSurface>(true))
-                if (!native || !nativeByObject.TryAdd(native.gameObject, native))
+                if (!native ||
+                    !nativeByObject.TryAdd(native.gameObject, native) &&
+                    !ReferenceEquals(nativeByObject[native.gameObject], native))
                     throw Invalid(Id, GraphRoot, "contains a missing or duplicate native climb surface");
         }
         AddNativeSurfaces(Template.gameObject);
