@@ -688,17 +688,23 @@ internal sealed class LazySlotGenerator
 
             if (failure is null)
             {
-                writer.RequireCurrent();
-                int LightCurrentIndex = Map.Index;
-                if (LightCurrentIndex < 0 || LightCurrentIndex >= run.Slots.Length)
-                    throw MapRun.FeatureWriter.Cancelled();
-                MapSlot LightSlot = run.Slots[index];
-                bool IsCurrentSlot = ReferenceEquals(LightSlot.Occurrence, run.Slots[LightCurrentIndex].Occurrence);
-                bool NewLightFence = run.LightVolumes.ScheduleRebake(run, LightSlot, IsCurrentSlot,
-                    lightingGeometryDirty);
-                if (NewLightFence)
+                bool NewLightFence = false;
+                MapSlot? LightSlot = null;
+                failureMessage = "Lazy visual light-volume rebake failed";
+                try
                 {
-                    failureMessage = "Lazy visual light-volume rebake failed";
+                    writer.RequireCurrent();
+                    int LightCurrentIndex = Map.Index;
+                    if (LightCurrentIndex < 0 || LightCurrentIndex >= run.Slots.Length)
+                        throw MapRun.FeatureWriter.Cancelled();
+                    LightSlot = run.Slots[index];
+                    bool IsCurrentSlot = ReferenceEquals(LightSlot.Occurrence, run.Slots[LightCurrentIndex].Occurrence);
+                    NewLightFence = run.LightVolumes.ScheduleRebake(run, LightSlot, IsCurrentSlot,
+                        lightingGeometryDirty);
+                }
+                catch (Exception Exception) { failure = Exception; }
+                if (NewLightFence && LightSlot is not null)
+                {
                     yield return FeatureGeneration.RunFeatureRoot(
                         new LightVolumeRebake(run.LightVolumes, run, LightSlot, NewLightFence, writer).Execute(),
                         LightGeneration, writer);
