@@ -322,7 +322,7 @@ internal static class MapJumpTransaction
 				if (Codes[Index].opcode != OpCodes.Ldarg_0)
 					continue;
 				CodeInstruction RoleBranch = Codes[Index + 2];
-				bool StandardRole = !RoleProjection &&
+				bool StandardRole =
 					MapTransitionAdapter.LoadsInt(Codes[Index + 1], 5) &&
 					(MapTransitionAdapter.IsEqualBranch(RoleBranch.opcode) ||
 					 MapTransitionAdapter.IsNotEqualBranch(RoleBranch.opcode));
