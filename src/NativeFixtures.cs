@@ -22,6 +22,9 @@ namespace JALLETIX.Library {
 				}
 				/* PEAK's native scene shares this root name with a plane-mesh child.
 				   Only the native enabling owner names the plane-reveal root. */
+				if (candidate.GetComponents<EnablingSubstep>().Length == 0) {
+					continue;
+				}
 				if (candidate.GetComponents<EnablingSubstep>().Length != 1) {
 					throw new InvalidOperationException(
 						"PEAK's Beach crashed-plane root does not own its native enabling component.");

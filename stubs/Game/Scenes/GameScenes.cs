@@ -364,7 +364,9 @@ public static class GameScenes
     {
         GameObject plane = Node("crashed plane", beach, new Vector3(10f, 0f, 15f));
         plane.AddComponent<EnablingSubstep>();
-        // Its fuselage lies across the climb: 12 units long, 4 wide and 5 high, its floor and roof drawn.
+        // Its fuselage, a child of the same name without the substep, lies across the climb: 12 units long, 4 wide
+        // and 5 high, its floor and roof drawn.
+        GameObject hull = Node("crashed plane", plane.transform, Vector3.zero);
         Mesh fuselage = new Mesh { name = "crashed plane" };
         fuselage.vertices = new[]
         {
@@ -373,8 +375,8 @@ public static class GameScenes
         };
         fuselage.triangles = new[] { 0, 1, 2, 1, 3, 2, 4, 6, 5, 5, 6, 7 };
         fuselage.RecalculateBounds();
-        plane.AddComponent<MeshFilter>().sharedMesh = fuselage;
-        plane.AddComponent<MeshRenderer>().sharedMaterial = Rock();
+        hull.AddComponent<MeshFilter>().sharedMesh = fuselage;
+        hull.AddComponent<MeshRenderer>().sharedMaterial = Rock();
         Transform starts = Node("Spawns", beach, new Vector3(0f, 1f, 5f)).transform;
         for (int i = 1; i <= 4; i++)
         {
