@@ -399,7 +399,7 @@ internal sealed class NativeFlowProvider {
 					Writer.Write( Play.stopOnDisable );
 					WriteSfx( Writer, Play.sfx );
 					Writer.Write( Play.sfxs.Length );
-					foreach ( SFX_Instance Child in Play.sfxs ) WriteSfx( Writer, Child );
+					foreach ( SFX_Instance Entry in Play.sfxs ) WriteSfx( Writer, Entry );
 					break;
 				case BakedVolumeLight Volume:
 					Writer.Write( ( int )Volume.mode );
