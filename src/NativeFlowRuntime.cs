@@ -913,7 +913,8 @@ internal abstract class NativeFlowRuntime : IDisposable
             return;
         }
 
-        source.player.OnStopped(handle);
+        if (source.player is not null)
+            source.player.OnStopped(handle);
         if (source.source)
             source.source.Stop();
         source.isPlaying = false;
