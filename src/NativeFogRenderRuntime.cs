@@ -475,7 +475,12 @@ internal static class NativeFogRenderRuntime
             if (!FogShaders.TryGetValue(Material.shader, out Shader? Adapter) ||
                 Adapter == Material.shader)
                 return Material;
-            Lease = Copy(Material);
+            try {
+                Lease = Copy(Material);
+            } catch (ArgumentException Refused) {
+                Plugin.JALLETIXLog.LogWarning(Refused.Message);
+                return Material;
+            }
             Lease.Pins++;
             return Lease.Material;
         }
@@ -492,7 +497,12 @@ internal static class NativeFogRenderRuntime
                     Attach(Renderer, Lease);
                 else if (FogShaders.TryGetValue(Material!.shader, out Shader? Adapter) &&
                     Adapter != Material.shader) {
-                    Lease = Copy(Material);
+                    try {
+                        Lease = Copy(Material);
+                    } catch (ArgumentException Refused) {
+                        Plugin.JALLETIXLog.LogWarning(Refused.Message);
+                        continue;
+                    }
                     Attach(Renderer, Lease);
                     Materials[Slot] = Lease.Material;
                     Changed = true;
@@ -591,7 +601,12 @@ internal static class NativeFogRenderRuntime
             if (!FogShaders.TryGetValue(UnlitShader, out Shader? Adapter) ||
                 Adapter == UnlitShader)
                 return;
-            AdmitStockParticles(Material, Adapter);
+            try {
+                AdmitStockParticles(Material, Adapter);
+            } catch (ArgumentException Refused) {
+                Plugin.JALLETIXLog.LogWarning(Refused.Message);
+                return;
+            }
             MaterialLease Lease = new MaterialLease(Material, UnlitShader, null, 0);
             Leases.Add(Material, Lease);
             Attach(Renderer, Lease);
