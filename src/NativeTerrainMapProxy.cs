@@ -621,14 +621,21 @@ namespace JALLETIX.Library
         }
 
         /// <summary>
-        /// Compares all 16 entries with Mathf.Approximately, so small float drift between
+        /// Compares all 16 entries with Mathf.Approximately after adding twice their column's
+        /// magnitude, which keeps every sum away from zero, so small float drift between
         /// recomputed matrices does not count as a difference.
         /// </summary>
         private static bool Same(Matrix4x4 left, Matrix4x4 right)
         {
             for (int index = 0; index < 16; index++)
             {
-                if (!Mathf.Approximately(left[index], right[index]))
+                float offset = 2f * Mathf.Max(
+                    left.GetColumn(index / 4).magnitude,
+                    right.GetColumn(index / 4).magnitude);
+
+                if (!Mathf.Approximately(
+                        left[index] + offset,
+                        right[index] + offset))
                     return false;
             }
 
