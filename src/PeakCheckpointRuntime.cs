@@ -455,13 +455,14 @@ internal sealed class PeakCheckpointRuntime
     }
 
     /// <summary>
-    /// The native reward runs for statues that are not current checkpoints, and for direct
-    /// checkpoints.
+    /// The native reward runs on the master client only, for statues that are not current
+    /// checkpoints, and for direct checkpoints.
     /// </summary>
     private static bool ShouldRunNativeScoutsHonorReward(ScoutStatue Statue)
     {
-        return !TryGetCurrent(Statue, out _, out PeakCheckpoint? Checkpoint) ||
-               Checkpoint!.Mode != PeakCheckpointMode.ScoutsHonor;
+        return PhotonNetwork.IsMasterClient &&
+               (!TryGetCurrent(Statue, out _, out PeakCheckpoint? Checkpoint) ||
+                Checkpoint!.Mode != PeakCheckpointMode.ScoutsHonor);
     }
 
     private static readonly MethodInfo ScoutsHonorRoutineMethod = AccessTools.DeclaredMethod(typeof(ScoutStatue),
