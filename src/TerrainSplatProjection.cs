@@ -13,6 +13,7 @@ internal static class TerrainSplatProjection
     private static MapSlot[] ProjectedSlots = Array.Empty<MapSlot>();
     private static bool Started;
     private static bool Projected;
+    private static TerrainSplat? StartedInstance;
 
     [HarmonyLib.HarmonyPatch(typeof(TerrainSplat), nameof(TerrainSplat.Start))]
     private static class StartPatch
@@ -21,6 +22,7 @@ internal static class TerrainSplatProjection
         private static void Postfix(TerrainSplat __instance)
         {
             Owner = __instance;
+            StartedInstance = __instance;
             Started = true;
             // A layout published before Start is treated as already painted by Start for those
             // slots.
@@ -37,7 +39,7 @@ internal static class TerrainSplatProjection
         // A different TerrainSplat resets state; Bind waits until its Start postfix has run.
         Owner = live;
         ProjectedSlots = Array.Empty<MapSlot>();
-        Started = false;
+        Started = ReferenceEquals(StartedInstance, live);
         Projected = false;
     }
 
