@@ -26,8 +26,9 @@ namespace JALLETIX.Library
 
         void ISerializationCallbackReceiver.OnAfterDeserialize()
         {
-            // Neither array is present, so existing entries are kept.
-            if (BundleNames == null && BundleWeights == null)
+            // Neither array has entries (Unity loads an unset array as empty), so existing entries
+            // are kept.
+            if (BundleNames is not { Length: > 0 } && BundleWeights is not { Length: > 0 })
             {
                 return;
             }

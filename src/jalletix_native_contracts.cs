@@ -180,7 +180,7 @@ namespace JALLETIX.Library
         void ISerializationCallbackReceiver.OnAfterDeserialize()
         {
             // Without compiled data the serialized Textures array is left as it is.
-            if (BundleTextureReferences == null) return;
+            if (BundleTextureReferences == null || BundleTextureReferences.Length == 0) return;
             // References are stored flat as Property, SourceMaterial, SourceProperty triples. Six
             // strings give two references, and any remainder is an incomplete entry.
             if (BundleTextureReferences.Length % TextureReferenceWidth != 0) throw new InvalidOperationException("Compiled native texture references contain an incomplete entry.");
