@@ -62,9 +62,7 @@ internal sealed class BiomeLayoutConfigSnapshot
         SpatialValues = Array.AsReadOnly(spatial);
         var result = new StringBuilder();
         WriteBase(result, values, this.NativeVariations);
-        // This literal must equal SpatialRevision, or TryDeserialize rejects every snapshot
-        // written here.
-        LengthPrefixedText.Append(result, "1");
+        LengthPrefixedText.Append(result, SpatialRevision);
         LengthPrefixedText.Append(result, spatial.Length.ToString(CultureInfo.InvariantCulture));
         foreach (BiomeSpatialSettings settings in spatial) settings.Write(result);
         Serialized = result.ToString();
