@@ -224,8 +224,8 @@ namespace JALLETIX.Library
                         NativeTerrainMapProxy.ResolveExternalSupport(Source, SourceContainers));
             }
             NativeOrdinarySegmentSource BeachSource = NativeCatalog.RequireOrdinary("Beach");
-            NativeFixtures.FindStartKitRoots(BeachSource, out Transform StartKitSource,
-                out Transform PandionSource, out Transform PlaneSource);
+            NativeFixtures.FindStartKitRoots(BeachSource, out Transform StartPlane,
+                out Transform StartSpawnRoot, out Transform StartAnchor);
             foreach (LayoutSegmentSource Source in Sources)
             {
                 // Each native container's original active state is recorded once, before anything
@@ -247,7 +247,7 @@ namespace JALLETIX.Library
             List<PlacementPlan.LayoutLink> Links;
             int SegmentCount;
             List<PlacementPlan.Placement> Placements = PlacementPlan.CreatePlacements(Plan,
-                Sources, Originals, StartKitSource, PandionSource, out Links,
+                Sources, Originals, StartPlane, StartSpawnRoot, out Links,
                 out SegmentCount);
             // Number of slots generated up front. With lazy generation it covers only the first
             // placement: if placement 0 fills slots 0 to 2 and placement 1 starts at 3, the count
@@ -318,8 +318,8 @@ namespace JALLETIX.Library
                     Reused.Add(Placement.Container);
                 }
             }
-            StartKit = NativeFixtures.CaptureStartKit(CloneParent, StartKitSource,
-                PandionSource, PlaneSource, Configuration.Environment);
+            StartKit = NativeFixtures.CaptureStartKit(CloneParent, StartPlane,
+                StartSpawnRoot, StartAnchor, Configuration.Environment);
             List<Transform> CloneSources = new List<Transform>();
             // Containers are deduplicated by instance ID. Custom sources are not cloned from
             // containers.
