@@ -89,7 +89,7 @@ internal sealed class ItemContract
         // same id, name and type that were sealed.
         if (!ItemDatabase.TryGetItem(ItemId, out Item current)
             || !current
-            || (UnityEngine.Object)current.gameObject != ResolvedPrefab
+            || current.gameObject != ResolvedPrefab
             || current.itemID != ItemId
             || current.gameObject.name != ItemName
             || (current.GetType().FullName ?? current.GetType().Name) != ItemType)
