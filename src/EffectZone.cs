@@ -16,7 +16,7 @@ namespace JALLETIX.Library
         /// </summary>
         internal bool IsReady => !Retired && Enabled && Source &&
             Source.enabled && Source.gameObject.activeInHierarchy &&
-            (object)Map.CurrentRun == Run && Run.Active && Run.IsOccurrenceReady(Occurrence);
+            Map.CurrentRun == Run && Run.Active && Run.IsOccurrenceReady(Occurrence);
 
         internal abstract void Publish();
         internal abstract void SetEnabled(bool Value);
