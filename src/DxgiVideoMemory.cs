@@ -108,7 +108,7 @@ internal static unsafe class DxgiVideoMemory
                 {
                     if (Found != null) Release(Found);
                     Found = Adapter;
-                    FoundBytes = (ulong)Description.DedicatedVideoMemory;
+                    FoundBytes = Description.DedicatedVideoMemory;
                     FoundByName = ByName;
                     continue;
                 }
