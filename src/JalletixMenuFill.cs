@@ -182,7 +182,7 @@ namespace JALLETIX.Library
             }
 
             // The page is the ancestor of the rows' parent that sits directly under the menu's "Content".
-            Transform pagesRoot = ((Component)native).transform.Find("Content");
+            Transform pagesRoot = native.transform.Find("Content");
             Transform pageInScope = native.m_settingsContentParent;
             while (pageInScope != null && pageInScope.parent != pagesRoot) pageInScope = pageInScope.parent;
             Transform tabsRoot = FindDeep(transform, "TABS");
