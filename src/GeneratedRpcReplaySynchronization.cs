@@ -321,8 +321,8 @@ internal sealed class GeneratedRpcReplaySynchronization
         // Example: 250000 retained plus 20000 new gives 242144 < 250000, so it is rejected.
         if (
             CurrentCatalogBytes < 0
-            || ReservedBytes > 32767
-            || CurrentCatalogBytes > 262144 - ReservedBytes
+            || ReservedBytes > GeneratedRpcDeferral.MaximumPropertyBytes
+            || CurrentCatalogBytes > GeneratedRpcDeferral.MaximumRetainedCatalogBytes - ReservedBytes
         )
             throw new InvalidOperationException(
                 "Retained generated RPC catalogs exceed the Photon property budget.");
@@ -644,8 +644,8 @@ internal sealed class GeneratedRpcReplaySynchronization
                 _ = ReadCatalogRevision(CurrentRoom, Index);
                 var ReservedBytes = MaximumCatalogBytes;
                 if (
-                    ReservedBytes > 32767
-                    || RetainedBytes > 262144 - ReservedBytes
+                    ReservedBytes > GeneratedRpcDeferral.MaximumPropertyBytes
+                    || RetainedBytes > GeneratedRpcDeferral.MaximumRetainedCatalogBytes - ReservedBytes
                 )
                     throw new InvalidOperationException(
                         "Recovered generated RPC catalogs exceed the Photon property budget.");
@@ -1215,7 +1215,7 @@ internal sealed class GeneratedRpcReplaySynchronization
             Delivered,
             Master.ReservedBytes);
         Bytes = GeneratedRpcDeferral.SerializePhotonValue(Value).Length;
-        if (Bytes > 32767)
+        if (Bytes > GeneratedRpcDeferral.MaximumPropertyBytes)
             throw new InvalidOperationException(
                 "Generated RPC catalog exceeds its Photon property budget.");
         return Value;
@@ -1254,7 +1254,7 @@ internal sealed class GeneratedRpcReplaySynchronization
         // is a distinct, ascending, positive value at the top of the int range, so it passes the
         // delivery check in ReadCatalogProperty. With 255 entries, position 0 holds int.MaxValue -
         // 254 and position 254 holds int.MaxValue.
-        var MaximumActors = new int[MaximumCatalog.HasCalls ? 255 : 0];
+        var MaximumActors = new int[MaximumCatalog.HasCalls ? GeneratedRpcDeferral.MaximumReplayActors : 0];
         for (var Position = 0; Position < MaximumActors.Length; Position++)
             MaximumActors[Position] = int.MaxValue - MaximumActors.Length + Position + 1;
         var Value = EncodeCatalog(
@@ -1262,9 +1262,9 @@ internal sealed class GeneratedRpcReplaySynchronization
             ViewPathHash,
             MaximumCatalog,
             MaximumActors,
-            32767);
+            GeneratedRpcDeferral.MaximumPropertyBytes);
         var Bytes = GeneratedRpcDeferral.SerializePhotonValue(Value).Length;
-        if (Bytes > 32767)
+        if (Bytes > GeneratedRpcDeferral.MaximumPropertyBytes)
             throw new InvalidOperationException(
                 "Generated replay capacity exceeds its Photon property budget.");
         return Bytes;
@@ -1325,8 +1325,8 @@ internal sealed class GeneratedRpcReplaySynchronization
             throw new InvalidOperationException(
                 "Generated RPC publication exceeds its reserved mutation capacity.");
         if (
-            PublishedBytes > 32767
-            || CurrentCatalogBytes > 262144 - PublishedBytes
+            PublishedBytes > GeneratedRpcDeferral.MaximumPropertyBytes
+            || CurrentCatalogBytes > GeneratedRpcDeferral.MaximumRetainedCatalogBytes - PublishedBytes
         )
             throw new InvalidOperationException(
                 "Retained generated RPC catalogs exceed the Photon property budget.");
@@ -1778,7 +1778,7 @@ internal sealed class GeneratedRpcReplaySynchronization
                 || !HasBeehiveInitialization && BeehiveEffectOwnerActor != 0
                 || Editable[11] is not int MaximumCatalogBytes
                 || MaximumCatalogBytes <= 0
-                || MaximumCatalogBytes > 32767
+                || MaximumCatalogBytes > GeneratedRpcDeferral.MaximumPropertyBytes
                 || GeneratedRpcDeferral.SerializePhotonValue(Editable).Length
                     > MaximumCatalogBytes
                 || Editable[8] is not byte[] Fingerprint
@@ -1792,7 +1792,7 @@ internal sealed class GeneratedRpcReplaySynchronization
                 || Catalog.HasKind(GeneratedRpcDeferral.ReplayKind.Beehive)
                     != HasBeehiveInitialization
                 || Editable[10] is not int[] Delivered
-                || Delivered.Length > 255
+                || Delivered.Length > GeneratedRpcDeferral.MaximumReplayActors
             )
             {
                 Failure = "Generated RPC catalog is malformed.";
