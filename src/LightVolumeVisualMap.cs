@@ -669,17 +669,17 @@ namespace JALLETIX.Library
             Texture2D AlphaTexture, RectInt Source, NativeArray<half4> Output,
             int OutputRowLength)
         {
-            // Despite its name, `rows` is the column count per batch: min(width, 4096). batchRows
-            // then fills the rest of the 4,096-pixel budget. Example: width 1000 reads 1000x4
-            // blocks, and width 5000 reads 4096x1 blocks.
-            var rows = Math.Min(Source.width, MaxDecodedPixelsPerArray);
-            var batchRows = Math.Max(1, MaxDecodedPixelsPerArray / rows);
+            // batchColumns is min(width, 4096), and batchRows then fills the rest of the
+            // 4,096-pixel budget. Example: width 1000 reads 1000x4 blocks, and width 5000 reads
+            // 4096x1 blocks.
+            var batchColumns = Math.Min(Source.width, MaxDecodedPixelsPerArray);
+            var batchRows = Math.Max(1, MaxDecodedPixelsPerArray / batchColumns);
             for (var localY = 0; localY < Source.height; localY += batchRows)
             {
                 var sourceRows = Math.Min(batchRows, Source.height - localY);
-                for (var localX = 0; localX < Source.width; localX += rows)
+                for (var localX = 0; localX < Source.width; localX += batchColumns)
                 {
-                    var columns = Math.Min(rows, Source.width - localX);
+                    var columns = Math.Min(batchColumns, Source.width - localX);
                     var rgb = RgbTexture.GetPixels(Source.x + localX,
                         Source.y + localY, columns, sourceRows);
                     var alpha = AlphaTexture.GetPixels(Source.x + localX,
@@ -724,8 +724,8 @@ namespace JALLETIX.Library
             // quarter of MaxDecodedPixelsPerArray. This keeps every GetPixels call within 4,096
             // source pixels. Example: an output width of 256 gives 4 output rows, which read a
             // 512x8 source block.
-            var rows = Math.Min(outputGridX, MaxDecodedPixelsPerArray / 4);
-            var batchRows = Math.Max(1, MaxDecodedPixelsPerArray / 4 / rows);
+            var batchColumns = Math.Min(outputGridX, MaxDecodedPixelsPerArray / 4);
+            var batchRows = Math.Max(1, MaxDecodedPixelsPerArray / 4 / batchColumns);
             var output = Texture.GetPixelData<half4>(0);
             for (var outputZ = 0; outputZ < Grid.z / 2; outputZ++)
             {
@@ -736,9 +736,9 @@ namespace JALLETIX.Library
                 for (var tileY = 0; tileY < outputGridY; tileY += batchRows)
                 {
                     var tileRows = Math.Min(batchRows, outputGridY - tileY);
-                    for (var tileX = 0; tileX < outputGridX; tileX += rows)
+                    for (var tileX = 0; tileX < outputGridX; tileX += batchColumns)
                     {
-                        var tilePixels = Math.Min(rows, outputGridX - tileX);
+                        var tilePixels = Math.Min(batchColumns, outputGridX - tileX);
                         var columns = tilePixels * 2;
                         var sourceRows = tileRows * 2;
                         var sourceX = tileX * 2;
