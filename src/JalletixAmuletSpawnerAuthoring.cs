@@ -35,12 +35,12 @@ namespace JALLETIX.Library
             };
 
         /// <summary>
-        /// Returns a bitmask of spawner indices and a count, despite the tuple names. Sources
+        /// Returns a bitmask of spawner indices and a count. Sources
         /// directly under Root each set their bit and add one. For each variation group, the mask
         /// keeps only indices present in every entry, and the count adds the largest entry count.
         /// Example: entries with {0,1} and {1} give mask 0b0010 and add 2.
         /// </summary>
-        internal static (int Potential, int Maximum) CapturePotential<T>(
+        internal static (int Mask, int Count) CapturePotential<T>(
             Transform Root,
             IReadOnlyList<JalletixVariationAuthoring> Groups,
             IReadOnlyList<T> Sources,
@@ -88,8 +88,8 @@ namespace JALLETIX.Library
                 foreach (var Entry in Group.Entries)
                 {
                     var Child = CapturePotential(Entry.Root.transform, Groups, Sources, ReadSource);
-                    SharedMask &= Child.Potential;
-                    MaximumPotential = Math.Max(MaximumPotential, Child.Maximum);
+                    SharedMask &= Child.Mask;
+                    MaximumPotential = Math.Max(MaximumPotential, Child.Count);
                 }
                 Mask |= SharedMask;
                 Potential += MaximumPotential;
