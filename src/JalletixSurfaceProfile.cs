@@ -74,10 +74,10 @@ namespace JALLETIX.Library
                     int A = Row[Triangles[T]], B = Row[Triangles[T + 1]], C = Row[Triangles[T + 2]];
                     Vector3 AB = Positions[B] - Positions[A], AC = Positions[C] - Positions[A], BC = Positions[C] - Positions[B];
                     Vector3 Area2 = Vector3.Cross(AB, AC);
-                    // Despite the names, these are dot products at corners A, B and C. A negative
+                    // These are dot products at corners A, B and C. A negative
                     // value means that corner is obtuse. Magnitude is twice the triangle area, so
                     // dot/Magnitude is the corner's cotangent.
-                    double Magnitude = Area2.magnitude, LengthAb = Vector3.Dot(AB, AC), LengthAc = -(double)Vector3.Dot(AB, BC), LengthBc = Vector3.Dot(AC, BC);
+                    double Magnitude = Area2.magnitude, DotA = Vector3.Dot(AB, AC), DotB = -(double)Vector3.Dot(AB, BC), DotC = Vector3.Dot(AC, BC);
                     // Index equality catches corners that welded to one position. The !(>0) test
                     // also rejects NaN.
                     if (A == B || B == C || C == A || !(Magnitude > 0.0) || double.IsInfinity(Magnitude)) throw new ArgumentException("Curvature mesh contains a degenerate triangle. Repair the mesh or choose an imported mask.", nameof(Mesh));
@@ -92,24 +92,24 @@ namespace JALLETIX.Library
 
                     // Each edge gets the cotangent of the corner opposite it: AB pairs with C, BC
                     // with A, CA with B.
-                    AddEdge(A, B, LengthBc / Magnitude, Face); AddEdge(B, C, LengthAb / Magnitude, Face); AddEdge(C, A, LengthAc / Magnitude, Face);
+                    AddEdge(A, B, DotC / Magnitude, Face); AddEdge(B, C, DotA / Magnitude, Face); AddEdge(C, A, DotB / Magnitude, Face);
                     // For obtuse triangles the Voronoi region leaves the triangle. The obtuse
                     // corner takes half the area and the others a quarter each (0.25/0.125 of
                     // twice the area).
-                    if (LengthAb < 0.0 || LengthAc < 0.0 || LengthBc < 0.0)
+                    if (DotA < 0.0 || DotB < 0.0 || DotC < 0.0)
                     {
-                        Area[A] += Magnitude * (LengthAb < 0.0 ? 0.25 : 0.125);
-                        Area[B] += Magnitude * (LengthAc < 0.0 ? 0.25 : 0.125);
-                        Area[C] += Magnitude * (LengthBc < 0.0 ? 0.25 : 0.125);
+                        Area[A] += Magnitude * (DotA < 0.0 ? 0.25 : 0.125);
+                        Area[B] += Magnitude * (DotB < 0.0 ? 0.25 : 0.125);
+                        Area[C] += Magnitude * (DotC < 0.0 ? 0.25 : 0.125);
                     }
                     else
                     {
                         // Voronoi share, (1/8)Σ|e|²·cot. Example: an equilateral triangle with
                         // side 1 gives each corner a third of its area, about 0.144.
                         double LengthAb2 = AB.sqrMagnitude, LengthAc2 = AC.sqrMagnitude, LengthBc2 = BC.sqrMagnitude;
-                        Area[A] += (LengthAb2 * LengthBc + LengthAc2 * LengthAc) / (8.0 * Magnitude);
-                        Area[B] += (LengthAb2 * LengthBc + LengthBc2 * LengthAb) / (8.0 * Magnitude);
-                        Area[C] += (LengthAc2 * LengthAc + LengthBc2 * LengthAb) / (8.0 * Magnitude);
+                        Area[A] += (LengthAb2 * DotC + LengthAc2 * DotB) / (8.0 * Magnitude);
+                        Area[B] += (LengthAb2 * DotC + LengthBc2 * DotA) / (8.0 * Magnitude);
+                        Area[C] += (LengthAc2 * DotB + LengthBc2 * DotA) / (8.0 * Magnitude);
                     }
                 }
             }
