@@ -197,7 +197,7 @@ namespace JALLETIX.Library
             private readonly Dictionary<WindChillZone, Bounds> wind = new Dictionary<WindChillZone, Bounds>();
             private readonly Dictionary<PlayerTrackParticles, Bounds> tracks = new Dictionary<PlayerTrackParticles, Bounds>();
             private readonly Dictionary<PlayerMoveZone, Bounds> movement = new Dictionary<PlayerMoveZone, Bounds>();
-            private readonly Dictionary<ForceHeroTextTrigger, (Bounds Original, Bounds? StableOverride)> heroText =
+            private readonly Dictionary<ForceHeroTextTrigger, (Bounds Moved, Bounds? Captured)> heroText =
                 new Dictionary<ForceHeroTextTrigger, (Bounds, Bounds?)>();
             private readonly Dictionary<WindHeightEffect, (float From, float To)> heights = new Dictionary<WindHeightEffect, (float, float)>();
 
@@ -280,7 +280,7 @@ namespace JALLETIX.Library
                         state = (moved, captured);
                         heroText.Add(caption, state);
                     }
-                    caption.bounds = state.Original;
+                    caption.bounds = state.Moved;
                 }
                 foreach (var fx in Root.GetComponentsInChildren<WindHeightEffect>(true))
                 {
@@ -297,7 +297,7 @@ namespace JALLETIX.Library
             internal void ApplyHeroTextBounds(ForceHeroTextTrigger Trigger)
             {
                 if (heroText.TryGetValue(Trigger, out var state))
-                    Trigger.bounds = state.Original;
+                    Trigger.bounds = state.Moved;
             }
 
             private void RebaseWater(GameObject Root, PlacementFrame Frame, bool Capture, Transform Excluded)
@@ -318,7 +318,7 @@ namespace JALLETIX.Library
                     if (pair.Key)
                     {
                         // Captions with no captured bounds keep their moved bounds.
-                        if (pair.Value.StableOverride is Bounds bounds)
+                        if (pair.Value.Captured is Bounds bounds)
                             pair.Key.bounds = bounds;
                     }
                 // Cleared so the next Rebase computes caption bounds afresh.
