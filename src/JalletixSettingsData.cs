@@ -43,8 +43,8 @@ internal static class JalletixSettingsData
         }
     }
 
-    public const string Guid = "af.jalletix.library";
-    public const string LogSource = "AF.JALLETIX.Library";
+    public const string Guid = PrireVel.PluginGuid;
+    public const string LogSource = PrireVel.PluginName;
     public const string DefaultLayout = "Beach > Tropics > Roots > Alpine > Mesa > "
                                        + "Volcano > Citadel > Nadir";
 
@@ -192,7 +192,7 @@ internal static class JalletixSettingsData
     }
 
     // The Library's version.
-    public static string Version() => "6.1.0";
+    public static string Version() => PrireVel.PluginVersion;
 
     // A layout string as trimmed stop/segment names.
     public static List<string> Stops(string layout)
