@@ -471,7 +471,7 @@ internal static class MenuVersionMark
         text.textWrappingMode = TextWrappingModes.NoWrap;
         text.overflowMode = TextOverflowModes.Overflow;
         text.raycastTarget = false;
-        text.text = "JALLETIX v6.1.0";
+        text.text = "JALLETIX v" + PrireVel.PluginVersion;
     }
 
     /// <summary>
