@@ -309,11 +309,7 @@ internal sealed class ClimbSurfaceAuthoringContract
 
     private const int TerrainLayer = 20;
     private const int MapLayer = 21;
-    /// <summary>
-    /// This must stay equal to (1 &lt;&lt; TerrainLayer) | (1 &lt;&lt; MapLayer): 1,048,576 +
-    /// 2,097,152 = 3,145,728.
-    /// </summary>
-    private const int TerrainMapMask = 3_145_728;
+    private const int TerrainMapMask = (1 << TerrainLayer) | (1 << MapLayer);
     /// <summary>
     /// A static initializer runs once, before the type is first used. If the layer check throws
     /// here, every later use of this class fails with a TypeInitializationException.
