@@ -7,7 +7,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;
-using ZoneGroupId = System.String;
 
 namespace JALLETIX.Library;
 
@@ -31,7 +30,7 @@ internal abstract class EntityZoneBinding
     /// Only zombie marker populations contribute keys. Every other binding leaves the set
     /// untouched.
     /// </summary>
-    internal void DeclareZombieSources(FeatureOccurrence Occurrence, ISet<ZoneGroupId> Keys)
+    internal void DeclareZombieSources(FeatureOccurrence Occurrence, ISet<string> Keys)
     {
         if (this is ZombieMarkers Source)
         {
@@ -797,7 +796,7 @@ internal abstract class EntityZoneBinding
             }
         }
         internal void DeclareSources(FeatureOccurrence Occurrence,
-                                     ISet<ZoneGroupId> Keys)
+                                     ISet<string> Keys)
         {
             // A Count of zero passes the check but adds no keys.
             if (Chance == 0f)
