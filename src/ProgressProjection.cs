@@ -403,13 +403,13 @@ internal sealed class ProgressProjection
             var replacement = ((Action<GUIManager, string, AudioClip, bool, MountainProgressHandler.ProgressPoint>)
                 SetProgressHeroTitle).Method;
             var richPresence = ((Action<MountainProgressHandler.ProgressPoint>)SetProgressRichPresence).Method;
-            var replached = false;
+            var replacedHeroTitle = false;
             var replacedPresence = false;
             foreach (var instruction in instructions)
             {
                 if (instruction.Calls(heroTitle))
                 {
-                    if (replached)
+                    if (replacedHeroTitle)
                         throw new AmbiguousMatchException(
                             "MountainProgressHandler.TriggerReached's hero-title call is ambiguous.");
                     // A label or exception block on the call would let a jump land after the
@@ -425,7 +425,7 @@ internal sealed class ProgressProjection
                     yield return new CodeInstruction(OpCodes.Ldarg_1);
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = replacement;
-                    replached = true;
+                    replacedHeroTitle = true;
                 }
                 else if (instruction.Calls(SetRichPresenceMethod))
                 {
@@ -441,7 +441,7 @@ internal sealed class ProgressProjection
 
             // This check runs only once Harmony has enumerated the whole sequence. Throwing here
             // still aborts the patch.
-            if (!replached || !replacedPresence)
+            if (!replacedHeroTitle || !replacedPresence)
                 throw new MissingMethodException(
                     "MountainProgressHandler.TriggerReached's hero-title or rich-presence call was not found.");
         }
@@ -517,7 +517,7 @@ internal sealed class ProgressProjection
                                    typeof(Ascents).FullName,
                                    nameof(Ascents.shouldRequireNadir));
             var replacement = ((Func<bool, bool>)BlocksPeakHelicopter).Method;
-            var replached = false;
+            var replaced = false;
             foreach (var instruction in instructions)
             {
                 // The native Nadir flag is emitted first. The inserted call then consumes it, and
@@ -526,13 +526,13 @@ internal sealed class ProgressProjection
                 if (!instruction.Calls(requireNadir))
                     continue;
 
-                if (replached)
+                if (replaced)
                     throw new AmbiguousMatchException("Flare's Nadir requirement is ambiguous.");
                 yield return new CodeInstruction(OpCodes.Call, replacement);
-                replached = true;
+                replaced = true;
             }
 
-            if (!replached)
+            if (!replaced)
                 throw new MissingMethodException("Flare's Nadir requirement was not found.");
         }
     }
