@@ -1305,8 +1305,8 @@ namespace JALLETIX.Library
                         }
 
                         global::UnityEngine.Splines.SplineMesh.GetVertexAndIndexCount(
-                            ExtrudeSpline, Settings, out var SplinceVertices, out var SplineIndices);
-                        Vertices = checked(Vertices + SplinceVertices);
+                            ExtrudeSpline, Settings, out var SplineVertices, out var SplineIndices);
+                        Vertices = checked(Vertices + SplineVertices);
                         Indices = checked(Indices + SplineIndices);
                     }
 
