@@ -75,9 +75,9 @@ internal sealed class PropZoneContract
             var spawners = new ComponentBinding<PropSpawner>[item.Spawners.Count];
             var constraints = new JalletixPropZoneConstraint[spawners.Length];
             var constraintIndices = new int[spawners.Length];
-            for (int spawRead = 0; spawRead < spawners.Length; spawRead++)
+            for (int spawnerRead = 0; spawnerRead < spawners.Length; spawnerRead++)
             {
-                var spawner = item.Spawners[spawRead];
+                var spawner = item.Spawners[spawnerRead];
                 if (!spawner ||
                     !Claimed.Add(spawner) ||
                     !TransformOwnership.Contains(
@@ -107,7 +107,7 @@ internal sealed class PropZoneContract
                         }
                         count++;
                         translated = candidate;
-                        constraintIndices[spawRead] = read;
+                        constraintIndices[spawnerRead] = read;
                     }
                 }
                 if (count != 1 || translated == null)
@@ -115,10 +115,10 @@ internal sealed class PropZoneContract
                     throw Invalid(Id, item, true,
                         "an invalid translated constraint");
                 }
-                spawners[spawRead] = ComponentBinding<
+                spawners[spawnerRead] = ComponentBinding<
                     PropSpawner>.Create(
                         component.Owner.BindingRoot, spawner);
-                constraints[spawRead] = translated;
+                constraints[spawnerRead] = translated;
             }
             var contract = new PropZoneContract(
                 component.Owner,
