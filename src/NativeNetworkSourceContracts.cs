@@ -49,7 +49,7 @@ internal sealed class NativeTumbleweedSource
 		Transform Tumblers = OrdinaryRoot.Find("Platteau/Props/Tumblers");
 		NetworkedObjectSpawner Source = null;
 		GameObject Native = NativeNetworkPrefabGraph.Resource("tumbleweed");
-		if ((bool)Tumblers)
+		if (Tumblers)
 		{
 			foreach (NetworkedObjectSpawner Candidate in Tumblers.GetComponentsInChildren<NetworkedObjectSpawner>(true))
 			{
@@ -57,13 +57,13 @@ internal sealed class NativeTumbleweedSource
 				// Each spawner must be gated by the TumbleWeeds setting and spawn the registered
 				// "tumbleweed" resource. Its timer must satisfy 0 < minRate <= maxRate and
 				// randomPow > 0.
-				if (!(bool)CandidateSetting || CandidateSetting.disableIfSettingDisabled != RunSettings.SETTINGTYPE.TumbleWeeds || (UnityEngine.Object)Candidate.objToSpawn != (UnityEngine.Object)Native || Candidate.minRate <= 0f || Candidate.maxRate < Candidate.minRate || Candidate.randomPow <= 0f)
+				if (!CandidateSetting || CandidateSetting.disableIfSettingDisabled != RunSettings.SETTINGTYPE.TumbleWeeds || Candidate.objToSpawn != Native || Candidate.minRate <= 0f || Candidate.maxRate < Candidate.minRate || Candidate.randomPow <= 0f)
 				{
 					throw new InvalidOperationException("PEAK's native Tumbleweed source has an invalid resource or timer policy.");
 				}
 				// Every tumbler spawner must share one timer and offset policy, so whichever
 				// candidate ends up in Source stands for all of them.
-				if ((bool)Source && (Source.minRate != Candidate.minRate || Source.maxRate != Candidate.maxRate || Source.randomPow != Candidate.randomPow || Source.spawnOffset != Candidate.spawnOffset))
+				if (Source && (Source.minRate != Candidate.minRate || Source.maxRate != Candidate.maxRate || Source.randomPow != Candidate.randomPow || Source.spawnOffset != Candidate.spawnOffset))
 				{
 					throw new InvalidOperationException("PEAK's native Tumbleweed sources have different timer or offset policies.");
 				}
@@ -77,7 +77,7 @@ internal sealed class NativeTumbleweedSource
 		// This also covers a missing Tumblers path or no spawners, where Source is still null. The
 		// resource needs exactly one fixed-ownership PhotonView, a positive lifetime removed
 		// through Photon, a non-kinematic body and an enabled solid sphere collider.
-		if (!Source || !View || View.OwnershipTransfer != OwnershipOption.Fixed || Native.GetComponentsInChildren<PhotonView>(true).Length != 1 || !(bool)Native.GetComponent<TumbleWeed>() || !(bool)Native.GetComponent<PhotonRigidbodyView>() || !(bool)Native.GetComponent<Peak.PhotonCleanupHelper>() || !Lifetime || Lifetime.seconds <= 0f || !Lifetime.photonRemove || !Motion || Motion.isKinematic || !Collider || !Collider.enabled || Collider.isTrigger)
+		if (!Source || !View || View.OwnershipTransfer != OwnershipOption.Fixed || Native.GetComponentsInChildren<PhotonView>(true).Length != 1 || !Native.GetComponent<TumbleWeed>() || !Native.GetComponent<PhotonRigidbodyView>() || !Native.GetComponent<Peak.PhotonCleanupHelper>() || !Lifetime || Lifetime.seconds <= 0f || !Lifetime.photonRemove || !Motion || Motion.isKinematic || !Collider || !Collider.enabled || Collider.isTrigger)
 		{
 			throw new InvalidOperationException("PEAK's native Tumbleweed has an incomplete physics, network or lifetime graph.");
 		}
@@ -162,7 +162,7 @@ internal sealed class NativeZombieSource
 				{
 					// The same marker may appear more than once, but two different markers
 					// carrying a zombie spawner are rejected.
-					if ((bool)Source && Source != Candidate)
+					if (Source && Source != Candidate)
 					{
 						throw new InvalidOperationException("PEAK's native candidate graph has distinct NPC zombie markers.");
 					}
@@ -174,7 +174,7 @@ internal sealed class NativeZombieSource
 		MushroomZombie Zombie = Spawn ? Spawn.mushroomZombiePrefab : null;
 		// The marker itself must carry no PhotonView. The zombie must be the registered
 		// "MushroomZombie" resource with exactly two PhotonViews.
-		if (!Spawn || !Zombie || !Zombie.isNPCZombie || Zombie.gameObject.name != "MushroomZombie" || Zombie.gameObject != NativeNetworkPrefabGraph.Resource("MushroomZombie") || Source.GetComponentsInChildren<PhotonView>(true).Length != 0 || !(bool)Zombie.GetComponent<Character>() || !(bool)Zombie.GetComponent<CharacterSyncer>() || Zombie.GetComponentsInChildren<PhotonView>(true).Length != 2)
+		if (!Spawn || !Zombie || !Zombie.isNPCZombie || Zombie.gameObject.name != "MushroomZombie" || Zombie.gameObject != NativeNetworkPrefabGraph.Resource("MushroomZombie") || Source.GetComponentsInChildren<PhotonView>(true).Length != 0 || !Zombie.GetComponent<Character>() || !Zombie.GetComponent<CharacterSyncer>() || Zombie.GetComponentsInChildren<PhotonView>(true).Length != 2)
 		{
 			throw new InvalidOperationException("PEAK's native NPC zombie marker has an incomplete Character or Photon graph.");
 		}
@@ -258,7 +258,7 @@ internal sealed class NativeCondorSource
 		DisableBasedOnRunSettings Setting = CondorTransform ? CondorTransform.GetComponent<DisableBasedOnRunSettings>() : null;
 		// The socket and carry trigger must lie inside the bird's own hierarchy so the copy
 		// carries them. The nest must sit beside the bird under the same parent.
-		if (!Source || !Source.view || !Source.rb || !Source.anim || !Source.anim.runtimeAnimatorController || !Source.nest || Source.nest.transform.parent != CondorTransform.parent || !Source.dragToPoint || !TransformOwnership.Contains(CondorTransform, Source.dragToPoint) || !Source.carryTrigger || !TransformOwnership.Contains(CondorTransform, Source.carryTrigger.transform) || !(bool)Source.carryTrigger.GetComponent<CapsuleCollider>() || !Setting || Setting.disableIfSettingDisabled != RunSettings.SETTINGTYPE.Condor)
+		if (!Source || !Source.view || !Source.rb || !Source.anim || !Source.anim.runtimeAnimatorController || !Source.nest || Source.nest.transform.parent != CondorTransform.parent || !Source.dragToPoint || !TransformOwnership.Contains(CondorTransform, Source.dragToPoint) || !Source.carryTrigger || !TransformOwnership.Contains(CondorTransform, Source.carryTrigger.transform) || !Source.carryTrigger.GetComponent<CapsuleCollider>() || !Setting || Setting.disableIfSettingDisabled != RunSettings.SETTINGTYPE.Condor)
 		{
 			throw new InvalidOperationException("PEAK's native Condor profile has an incomplete body, socket, nest or setting graph.");
 		}
