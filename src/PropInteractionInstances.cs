@@ -39,33 +39,31 @@ internal sealed class PropInteractionInstances
 					Registration.Request(State.Encode());
 				}, () => Registration?.CanRequest == true && Owner.IntentApplied(this), delegate
 				{
-					PhotonView photonView2;
 					// This readiness gate repeats the admission checks in Admit and Tick. Keep the
 					// three in step.
 					if (Released || !Source.gameObject.activeInHierarchy || Registration?.Ready != true || !Owner.Run.PresentationClockReady || !Owner.Run.IsOccurrenceReady(Occurrence) || !Owner.Run.HookedGeneration.InteractionReady(Source.transform))
 					{
 						return false;
 					}
-					photonView2 = Runtime?.NativeView;
+					PhotonView view = Runtime?.NativeView;
 					// A runtime with no network view needs no network readiness. One with a view
 					// needs an allocated positive ViewID and a ready batch origin.
-					return (object)photonView2 == null || (photonView2.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(photonView2, true));
+					return (object)view == null || (view.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(view, true));
 				}, () => Owner.Run.PresentationClock, Platforms, ConnectionScope);
-				string key2 = Owner.Run.NativeSpawns.InteractionSourceKey(Source, Occurrence);
+				string key = Owner.Run.NativeSpawns.InteractionSourceKey(Source, Occurrence);
 				// The seed comes from the occurrence and the source key. Every peer computing it
 				// therefore derives the same initial state.
-				int seed = NativeSpawnAdmission.InteractionSourceSeed(Occurrence, key2);
+				int seed = NativeSpawnAdmission.InteractionSourceSeed(Occurrence, key);
 				PropInteractionState initial = Contract.InitialState(seed, 0.0);
-				Registration = Owner.Run.WorldInteractions.Register(key2, 0, initial.Encode(), delegate(byte[] Bytes, bool Replay)
+				Registration = Owner.Run.WorldInteractions.Register(key, 0, initial.Encode(), delegate(byte[] Bytes, bool Replay)
 				{
-					(string, string) tuple;
-					tuple = Runtime.Adopt(PropInteractionState.Decode(Bytes), Replay);
+					var hooks = Runtime.Adopt(PropInteractionState.Decode(Bytes), Replay);
 					// Hooks are emitted only for the occurrence being presented, so adopting state
 					// elsewhere stays silent.
 					if ((object)AuthoringRuntime.PresentationOccurrence?.Slot.Occurrence == Occurrence)
 					{
-						Observe(tuple.Item1);
-						Observe(tuple.Item2);
+						Observe(hooks.Break);
+						Observe(hooks.Motion);
 					}
 				}, delegate(double Clock)
 				{
@@ -81,13 +79,13 @@ internal sealed class PropInteractionInstances
 					{
 						return null;
 					}
-					double clock2 = Owner.Run.PresentationClock;
-					PropInteractionState result2 = Contract.InitialState(seed, clock2);
-					if (Owner.Run.HookedGeneration.TryGetPropIntent(Occurrence, Contract, out var value2))
+					double clock = Owner.Run.PresentationClock;
+					PropInteractionState state = Contract.InitialState(seed, clock);
+					if (Owner.Run.HookedGeneration.TryGetPropIntent(Occurrence, Contract, out var intent))
 					{
-						result2 = result2.ApplyIntent(value2, Contract.Period, clock2, true);
+						state = state.ApplyIntent(intent, Contract.Period, clock, true);
 					}
-					return result2.Encode();
+					return state.Encode();
 				});
 			}
 			catch
@@ -268,30 +266,30 @@ internal sealed class PropInteractionInstances
 		// occurrence's outer container.
 		if (Root != null)
 		{
-			foreach (Entry value in Entries.Values)
+			foreach (Entry entry in Entries.Values)
 			{
-				if (value.Occurrence != Occurrence || value.Runtime.Admitted || !Reconcile(value) || !TransformOwnership.Contains(Root, value.Source.transform) || !Run.PresentationClockReady || !Run.IsOccurrenceReady(Occurrence) || !Run.HookedGeneration.InteractionReady(value.Source.transform) || !value.Source.gameObject.activeInHierarchy)
+				if (entry.Occurrence != Occurrence || entry.Runtime.Admitted || !Reconcile(entry) || !TransformOwnership.Contains(Root, entry.Source.transform) || !Run.PresentationClockReady || !Run.IsOccurrenceReady(Occurrence) || !Run.HookedGeneration.InteractionReady(entry.Source.transform) || !entry.Source.gameObject.activeInHierarchy)
 				{
 					continue;
 				}
-				PhotonView photonView3 = value.Runtime.NativeView;
-				if ((object)photonView3 == null || (photonView3.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(photonView3, true)))
+				PhotonView view = entry.Runtime.NativeView;
+				if ((object)view == null || (view.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(view, true)))
 				{
-					value.Runtime.Admit(Feedback);
-					Pending.Remove(value);
+					entry.Runtime.Admit(Feedback);
+					Pending.Remove(entry);
 				}
 			}
 			return;
 		}
-		foreach (Entry value2 in Entries.Values)
+		foreach (Entry entry in Entries.Values)
 		{
-			if (value2.Occurrence == Occurrence && !value2.Runtime.Admitted && Reconcile(value2) && Run.HookedGeneration.OwnedByOuter(Occurrence.Container, value2.Source.transform) && Run.PresentationClockReady && Run.IsOccurrenceReady(Occurrence) && Run.HookedGeneration.InteractionReady(value2.Source.transform) && value2.Source.gameObject.activeInHierarchy)
+			if (entry.Occurrence == Occurrence && !entry.Runtime.Admitted && Reconcile(entry) && Run.HookedGeneration.OwnedByOuter(Occurrence.Container, entry.Source.transform) && Run.PresentationClockReady && Run.IsOccurrenceReady(Occurrence) && Run.HookedGeneration.InteractionReady(entry.Source.transform) && entry.Source.gameObject.activeInHierarchy)
 			{
-				PhotonView photonView2 = value2.Runtime.NativeView;
-				if ((object)photonView2 == null || (photonView2.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(photonView2, true)))
+				PhotonView view = entry.Runtime.NativeView;
+				if ((object)view == null || (view.ViewID > 0 && ViewBatchSynchronization.GeneratedBatchOriginReady(view, true)))
 				{
-					value2.Runtime.Admit(Feedback);
-					Pending.Remove(value2);
+					entry.Runtime.Admit(Feedback);
+					Pending.Remove(entry);
 				}
 			}
 		}
