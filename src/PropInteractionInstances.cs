@@ -60,16 +60,14 @@ internal sealed class PropInteractionInstances
 					var hooks = Runtime.Adopt(PropInteractionState.Decode(Bytes), Replay);
 					// Hooks are emitted only for the occurrence being presented, so adopting state
 					// elsewhere stays silent.
-					if ((object)AuthoringRuntime.PresentationOccurrence?.Slot.Occurrence == Occurrence)
+					if (AuthoringRuntime.PresentationOccurrence?.Slot.Occurrence == Occurrence)
 					{
 						Observe(hooks.Break);
 						Observe(hooks.Motion);
 					}
 				}, delegate(double Clock)
 				{
-					PropInteractionRuntime current;
-					current = Runtime;
-					return current.Current.EncodeCheckpoint(Clock);
+					return Runtime.Current.EncodeCheckpoint(Clock);
 				}, (byte[] Bytes, double Clock) => PropInteractionState.Restore(Bytes, Clock), delegate
 				{
 					// Returning null defers the birth state until generation can supply intents.
@@ -188,7 +186,7 @@ internal sealed class PropInteractionInstances
 				MonoBehaviour[] componentsInChildren = root.GetComponentsInChildren<MonoBehaviour>(true);
 				foreach (MonoBehaviour monoBehaviour in componentsInChildren)
 				{
-					if (((object)monoBehaviour is JalletixBreakablePropAuthoring || monoBehaviour is JalletixSwingingPropAuthoring || monoBehaviour is JalletixVineAuthoring) && !Entries.ContainsKey(monoBehaviour.transform))
+					if ((monoBehaviour is JalletixBreakablePropAuthoring || monoBehaviour is JalletixSwingingPropAuthoring || monoBehaviour is JalletixVineAuthoring) && !Entries.ContainsKey(monoBehaviour.transform))
 					{
 						bool flag = false;
 						foreach (PropInteractionContract propInteractionContract2 in biome.PropInteractionContracts)
@@ -230,10 +228,8 @@ internal sealed class PropInteractionInstances
 		{
 			if (Entry.Registration.CanRequest)
 			{
-				WorldInteractionLedger.Registration registration = Entry.Registration;
-				PropInteractionState propInteractionState = Entry.Runtime.Current;
-				PropInteractionState state = propInteractionState.ApplyIntent(value, Entry.Contract.Period, Run.PresentationClock, false);
-				registration.Request(state.Encode());
+				PropInteractionState state = Entry.Runtime.Current.ApplyIntent(value, Entry.Contract.Period, Run.PresentationClock, false);
+				Entry.Registration.Request(state.Encode());
 			}
 			return Entry.Runtime.Current.IntentRevision >= value.Revision;
 		}
