@@ -1545,8 +1545,8 @@ internal sealed class NativeMechanicalHazards
 
         internal bool OwnsOutputTemplate(Object Template)
         {
-            return Template == (Object)Shooter.arrowPrefab ||
-                Template == (Object)Shooter.trailParticles;
+            return Template == Shooter.arrowPrefab ||
+                Template == Shooter.trailParticles;
         }
 
         internal Object InstantiateOutput(Object Template,
@@ -1554,7 +1554,7 @@ internal sealed class NativeMechanicalHazards
         {
             // Only outputs past the planned counts extend the budget. Anything other than the
             // arrow prefab is the trail template, since OwnsOutputTemplate admits only those two.
-            if (Template == (Object)Shooter.arrowPrefab)
+            if (Template == Shooter.arrowPrefab)
             {
                 if (Warnings >= PlannedWarnings)
                 {
