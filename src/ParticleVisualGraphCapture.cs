@@ -33,7 +33,7 @@ namespace JALLETIX.Library
                     throw new InvalidOperationException("A particle visual graph contains a missing component.");
                 }
                 // Only these engine types are allowed, plus the one authoring component passed in.
-                if (!(component is Transform || component is ParticleSystem || component is Renderer || component is MeshFilter || component is ParticleSystemForceField || component is Light) && (!Authoring || component != (Component)Authoring))
+                if (!(component is Transform || component is ParticleSystem || component is Renderer || component is MeshFilter || component is ParticleSystemForceField || component is Light) && (!Authoring || component != Authoring))
                 {
                     throw new InvalidOperationException("A particle visual graph contains unsupported component '" + component.GetType().FullName + "'.");
                 }
