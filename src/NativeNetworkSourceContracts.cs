@@ -338,7 +338,7 @@ internal sealed class NoSpawnContract
 		for (int Index = 0; Index < Contracts.Length; Index++)
 		{
 			var Entry = Markers[Index];
-			JALLETIXNoPropSpawn Marker = Entry.Item3;
+			JALLETIXNoPropSpawn Marker = Entry.Source;
 			// An object may hold only one marker component.
 			if (Marker.GetComponents<JALLETIXNoPropSpawn>().Length != 1) throw Invalid(Id, Marker, true);
 			Collider[] Enabled = Marker.GetComponentsInChildren<Collider>(true);
@@ -348,11 +348,11 @@ internal sealed class NoSpawnContract
 			foreach (Collider Candidate in Enabled) if (Candidate && Candidate.enabled) Count++;
 			var Bindings = new ComponentBinding<Collider>[Count];
 			int Cursor = 0;
-			foreach (Collider Candidate in Enabled) if (Candidate && Candidate.enabled) Bindings[Cursor++] = ComponentBinding<Collider>.Create(Entry.Item1.BindingRoot, Candidate);
-			var Contract = new NoSpawnContract(Entry.Item1, ComponentBinding<JALLETIXNoPropSpawn>.Create(Entry.Item1.BindingRoot, Marker), Bindings);
+			foreach (Collider Candidate in Enabled) if (Candidate && Candidate.enabled) Bindings[Cursor++] = ComponentBinding<Collider>.Create(Entry.Owner.BindingRoot, Candidate);
+			var Contract = new NoSpawnContract(Entry.Owner, ComponentBinding<JALLETIXNoPropSpawn>.Create(Entry.Owner.BindingRoot, Marker), Bindings);
 			// During creation the argument flag is true, so faults surface as an ArgumentException
 			// on Template. Later passes throw InvalidOperationException instead.
-			Contract.ValidateResolved(Entry.Item1.BindingRoot, Marker, Enabled, false, Id, true);
+			Contract.ValidateResolved(Entry.Owner.BindingRoot, Marker, Enabled, false, Id, true);
 			Contracts[Index] = Contract;
 		}
 		return Contracts;
