@@ -507,8 +507,7 @@ internal readonly struct PropInteractionState : IEquatable<PropInteractionState>
         var Local = (Phase % 1.0 + 1.0) % 1.0;
         // Casting a value just below 1 to float can round it to 1f. The second modulo turns that
         // into 0, keeping the [0, 1) range that Read demands.
-        var Result = (float)Local % 1f;
-        return Result;
+        return (float)Local % 1f;
     }
 
     public bool Equals(PropInteractionState Other)
