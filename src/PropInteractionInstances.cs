@@ -183,8 +183,7 @@ internal sealed class PropInteractionInstances
 						}
 					}
 				}
-				MonoBehaviour[] componentsInChildren = root.GetComponentsInChildren<MonoBehaviour>(true);
-				foreach (MonoBehaviour monoBehaviour in componentsInChildren)
+				foreach (MonoBehaviour monoBehaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
 				{
 					if ((monoBehaviour is JalletixBreakablePropAuthoring || monoBehaviour is JalletixSwingingPropAuthoring || monoBehaviour is JalletixVineAuthoring) && !Entries.ContainsKey(monoBehaviour.transform))
 					{
