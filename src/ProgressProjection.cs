@@ -868,13 +868,13 @@ internal sealed class ProgressProjection
         {
             if (character.data.dead)
                 continue;
-            var horizontalDistance = Vector3.Distance(Position, character.Center);
-            if (horizontalDistance <= Radius) continue;
+            var distance = Vector3.Distance(Position, character.Center);
+            if (distance <= Radius) continue;
             lines ??= new StringBuilder(LocalizedText.GetText("CANTLIGHT", true)).Append('\n');
             lines.Append('\n')
                 .Append(character.photonView.Owner.NickName)
                 .Append(' ')
-                .Append(Mathf.RoundToInt(horizontalDistance * CharacterStats.unitsToMeters))
+                .Append(Mathf.RoundToInt(distance * CharacterStats.unitsToMeters))
                 .Append('m');
         }
 
