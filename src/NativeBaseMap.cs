@@ -154,9 +154,9 @@ namespace JALLETIX.Library {
 
                 if (Configuration.Environment.NoPlane) {
                     NativeFixtures.FindStartKitRoots(
-                        RequireSource(Catalog, "Beach"), out Transform SpawnRoot,
+                        RequireSource(Catalog, "Beach"), out Transform Plane,
                         out Transform _, out Transform _);
-                    Map.CaptureActive(SpawnRoot.gameObject);
+                    Map.CaptureActive(Plane.gameObject);
                 }
 
                 Map.Apply();
