@@ -142,15 +142,15 @@ internal sealed class ProgressProjection
                 "CharacterSpawner dead-base-camp iterator");
             var previous = ((Func<Segment, Segment>)NavigationRoles.Previous).Method;
             var expandedIndex = ((Func<int, int>)ExpandedNavigationProgressIndex).Method;
-            var replacedPrevious = false;
             var replacedIndex = false;
+            var replacedPrevious = false;
 
             for (var index = 0; index < instructions.Count; index++)
             {
                 if (instructions[index].opcode == OpCodes.Sub && index >= 2 &&
                     MapTransitionAdapter.LoadsInt(instructions[index - 1], 1))
                 {
-                    if (replacedIndex) throw new AmbiguousMatchException(
+                    if (replacedPrevious) throw new AmbiguousMatchException(
                         "CharacterSpawner's reconnect previous slot was ambiguous.");
                     // The "ldc.i4.1; sub" pair (role minus one) becomes a single call to
                     // NavigationRoles.Previous on the same stack value. The sub's labels and
@@ -165,21 +165,21 @@ internal sealed class ProgressProjection
                     // After removal, index-- makes the loop continue with the instruction that
                     // followed the sub, so nothing is skipped.
                     instructions.RemoveAt(index--);
-                    replacedIndex = true;
+                    replacedPrevious = true;
                 }
-                else if (replacedIndex && instructions[index].Calls(MapTransitionAdapter.Instance.JumpToProgressSegment))
+                else if (replacedPrevious && instructions[index].Calls(MapTransitionAdapter.Instance.JumpToProgressSegment))
                 {
                     // The float pushed right before the call must be a constant. The index
                     // conversion is inserted before that float, so it acts on the int role already
                     // on the stack. Example stack: [role, 1.5f] becomes [Expanded(role), 1.5f].
-                    if (replacedPrevious || index == 0 || instructions[index - 1].opcode != OpCodes.Ldc_R4)
+                    if (replacedIndex || index == 0 || instructions[index - 1].opcode != OpCodes.Ldc_R4)
                         throw new AmbiguousMatchException(
                             "CharacterSpawner's reconnect progress index was ambiguous.");
                     instructions.Insert(index - 1, new CodeInstruction(OpCodes.Call, expandedIndex));
                     // This skips the shifted call. Revisiting it would hit the ambiguity check and
                     // throw.
                     index++;
-                    replacedPrevious = true;
+                    replacedIndex = true;
                 }
             }
 
