@@ -1295,9 +1295,9 @@ namespace JALLETIX.Library
             // The barycentric weights are left scaled by the squared normal length, so the bounds
             // compare against normalSquared instead of 1 and no division is needed. Edges and
             // corners count as inside.
-            Point point2 = point - a;
-            double gamma = Dot(Cross(point2, ac), normal);
-            double beta = Dot(Cross(ab, point2), normal);
+            Point ap = point - a;
+            double gamma = Dot(Cross(ap, ac), normal);
+            double beta = Dot(Cross(ab, ap), normal);
             return gamma >= 0.0 && beta >= 0.0 && gamma + beta <= normalSquared;
         }
 
