@@ -368,7 +368,7 @@ Segment._segmentCampfire=CampfireRoot?CampfireRoot.gameObject:null;
 Segment._dayNightProfile=GloomVoiceClone!=null&& ReferenceEquals(Source,Selected[0]) ?GloomVoiceClone.Profile:Source.DayNightProfile;
 System.Collections.Generic.IReadOnlyList<BiomeWallBox> SpatialBoxes=Configuration.Biomes.SpatialFor(Source).Boxes;
 for(int BoundaryIndex=0;BoundaryIndex<SpatialBoxes.Count;BoundaryIndex++){
-BiomeWallBox Boundary2=SpatialBoxes[BoundaryIndex];
+BiomeWallBox WallBox=SpatialBoxes[BoundaryIndex];
 // Walls are built inactive and enabled only once collider size and surface settings are in place.
 // Local pose is taken relative to the segment parent. Names restart at 000 for each segment.
 UnityEngine.GameObject RuntimeBorder=new UnityEngine.GameObject($"JALLETIX_Boundary_{BoundaryIndex:D3}");
@@ -376,9 +376,9 @@ CreatedObjects.Add(RuntimeBorder);
 RuntimeBorder.SetActive(false);
 RuntimeBorder.layer=BoundaryLayer;
 RuntimeBorder.transform.SetParent(ParentSegment,false);
-RuntimeBorder.transform.localPosition=Boundary2.Center;
-RuntimeBorder.transform.localRotation=Boundary2.Rotation;
-RuntimeBorder.AddComponent<UnityEngine.BoxCollider>().size=Boundary2.Size;
+RuntimeBorder.transform.localPosition=WallBox.Center;
+RuntimeBorder.transform.localRotation=WallBox.Rotation;
+RuntimeBorder.AddComponent<UnityEngine.BoxCollider>().size=WallBox.Size;
 RuntimeBorder.AddComponent<ClimbModifierSurface>().onlySlideDown=true;
 RuntimeBorder.SetActive(true);
 }
