@@ -442,7 +442,7 @@ namespace JALLETIX.Library
             internal bool Cancelled => CancellationRequestedCapability();
             internal bool Owns(Transform Candidate) => Roots.DeepestRoot(Candidate, out _) != null;
             internal RaycastHit[] LineCheckHits
-                => LineCheckBuffer ??= new RaycastHit[64];
+                => LineCheckBuffer ??= new RaycastHit[NativeCollision.InitialQueryHits];
             /// <summary>
             /// Doubles the buffer up to 65536 entries. It returns false once that size is reached,
             /// and callers then throw.
@@ -450,10 +450,10 @@ namespace JALLETIX.Library
             internal bool GrowLineCheckHits()
             {
                 var current = LineCheckHits;
-                if (current.Length >= 65536) return false;
+                if (current.Length >= NativeCollision.MaximumQueryHits) return false;
                 LineCheckBuffer = new RaycastHit[System.Math.Min(
                     current.Length * 2,
-                    65536)];
+                    NativeCollision.MaximumQueryHits)];
                 return true;
             }
             internal void RegisterExternalSupports(
