@@ -129,8 +129,8 @@ internal sealed class PropInteractionContract
 
     internal int RequiresVineMask => Vine switch
     {
-        JalletixVineProfile.Vine => 1,
-        JalletixVineProfile.HangingBridge => 2,
+        JalletixVineProfile.Vine => NativeVineRecipes.VineMask,
+        JalletixVineProfile.HangingBridge => NativeVineRecipes.BridgeMask,
         null => 0,
         _ => throw new InvalidOperationException("Prepared vine profile is unsupported.")
     };
