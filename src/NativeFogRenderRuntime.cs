@@ -475,12 +475,9 @@ internal static class NativeFogRenderRuntime
             if (!FogShaders.TryGetValue(Material.shader, out Shader? Adapter) ||
                 Adapter == Material.shader)
                 return Material;
-            try {
-                Lease = Copy(Material);
-            } catch (ArgumentException Refused) {
-                Plugin.JALLETIXLog.LogWarning(Refused.Message);
+            Lease = Copy(Material);
+            if (Lease is null)
                 return Material;
-            }
             Lease.Pins++;
             return Lease.Material;
         }
@@ -497,12 +494,9 @@ internal static class NativeFogRenderRuntime
                     Attach(Renderer, Lease);
                 else if (FogShaders.TryGetValue(Material!.shader, out Shader? Adapter) &&
                     Adapter != Material.shader) {
-                    try {
-                        Lease = Copy(Material);
-                    } catch (ArgumentException Refused) {
-                        Plugin.JALLETIXLog.LogWarning(Refused.Message);
+                    Lease = Copy(Material);
+                    if (Lease is null)
                         continue;
-                    }
                     Attach(Renderer, Lease);
                     Materials[Slot] = Lease.Material;
                     Changed = true;
@@ -514,13 +508,14 @@ internal static class NativeFogRenderRuntime
         }
         /// <summary>
         /// One copy per source: a second request returns the same lease. A new lease starts with no
-        /// pins and no renderers, so the caller must attach or pin it.
+        /// pins and no renderers, so the caller must attach or pin it. A refused source gets none.
         /// </summary>
-        internal MaterialLease Copy(Material Source) {
+        internal MaterialLease? Copy(Material Source) {
             if (Aliases.TryGetValue(Source, out MaterialLease? Existing))
                 return Existing;
             Shader Adapter = FogShaders[Source.shader];
-            AdmitStockParticles(Source, Adapter);
+            if (!AdmitStockParticles(Source, Adapter))
+                return null;
             Material Copy = new Material(Source);
             AssignShader(Copy, Adapter);
             MaterialLease Lease = new MaterialLease(Copy, Source.shader, Source, 0);
@@ -601,12 +596,8 @@ internal static class NativeFogRenderRuntime
             if (!FogShaders.TryGetValue(UnlitShader, out Shader? Adapter) ||
                 Adapter == UnlitShader)
                 return;
-            try {
-                AdmitStockParticles(Material, Adapter);
-            } catch (ArgumentException Refused) {
-                Plugin.JALLETIXLog.LogWarning(Refused.Message);
+            if (!AdmitStockParticles(Material, Adapter))
                 return;
-            }
             MaterialLease Lease = new MaterialLease(Material, UnlitShader, null, 0);
             Leases.Add(Material, Lease);
             Attach(Renderer, Lease);
@@ -617,18 +608,21 @@ internal static class NativeFogRenderRuntime
         }
         /// <summary>
         /// Only materials that take the stock particle fog adapter are checked; any other blend
-        /// setup is refused.
+        /// setup is refused with a warning, and the material is left as it is.
         /// </summary>
-        internal void AdmitStockParticles(Material Material, Shader Adapted) {
+        internal bool AdmitStockParticles(Material Material, Shader Adapted) {
             if (Adapted != StockParticleFog)
-                return;
+                return true;
             float SourceBlend = Material.GetFloat("_SrcBlend");
             float DestinationBlend = Material.GetFloat("_DstBlend");
             float BlendOperation = Material.GetFloat("_BlendOp");
-            if (SourceBlend != 5f || DestinationBlend != 10f || BlendOperation != 0f)
-                throw new ArgumentException(
+            if (SourceBlend != 5f || DestinationBlend != 10f || BlendOperation != 0f) {
+                Plugin.JALLETIXLog.LogWarning(
                     $"Particle material '{Material.name}' needs normal alpha blending for fog; " +
                     $"received {SourceBlend}/{DestinationBlend}/{BlendOperation}.");
+                return false;
+            }
+            return true;
         }
         /// <summary>
         /// Still pinned or still on a renderer: keep it. Otherwise drop both map entries before
