@@ -9,7 +9,8 @@ namespace JALLETIX.Library;
 /// <summary>
 /// This class builds deferred map slots on demand and coordinates zone transitions through one
 /// lease per run. The lease moves from Idle to Reserved, then to Active, then back to Idle, or to
-/// ReplayScheduled when transitions were queued meanwhile.
+/// ReplayScheduled when transitions were queued meanwhile. A transition queued while hooked
+/// generation blocks transitions moves an Idle lease to ReplayScheduled directly.
 /// </summary>
 internal sealed class LazySlotGenerator
 {
@@ -29,7 +30,7 @@ internal sealed class LazySlotGenerator
         // to be queued.
         if (CompletedIndex > Map.Index)
         {
-            if (!CanQueueTransition(Run.Transitions, CompletedIndex)) return CampfireTransitionAdmission.Stale;
+            if (!CanQueueTransition(Run, CompletedIndex)) return CampfireTransitionAdmission.Stale;
             return CampfireTransitionAdmission.Deferred;
         }
 
@@ -145,10 +146,17 @@ internal sealed class LazySlotGenerator
         // silently dropped.
         if (Operation.CompletedIndex < Map.Index
             || Operation.CompletedIndex >= Run.Slots.Length
-            || !CanQueueTransition(Run.Transitions, Operation.CompletedIndex)) return;
+            || !CanQueueTransition(Run, Operation.CompletedIndex)) return;
         var Queued = Run.Transitions.QueuedTransitions;
         if (!Queued.TryGetValue(Operation.CompletedIndex, out MapTransitionCoordinator.QueuedTransition Current))
         {
+            // No transition holds an Idle lease whose end could replay the operation, so the
+            // replay is scheduled here, to wait until hooked generation no longer blocks it.
+            if (Run.Transitions.Lease.Current == MapTransitionCoordinator.TransitionLease.State.Idle)
+            {
+                Plugin.StartRoutine(ReplayTransitionNextFrame(Run));
+                Run.Transitions.Lease = MapTransitionCoordinator.TransitionLease.ReplayScheduled;
+            }
             Queued.Add(Operation.CompletedIndex, Operation);
             return;
         }
@@ -158,12 +166,13 @@ internal sealed class LazySlotGenerator
     }
 
     /// <summary>
-    /// Idle accepts nothing because no transition is pending that a replay could follow.
-    /// ReplayScheduled accepts only the current slot, since no destination is held.
+    /// Idle accepts only the current slot while hooked generation blocks transitions, because no
+    /// pending transition could otherwise be followed by a replay. ReplayScheduled accepts only the
+    /// current slot, since no destination is held.
     /// </summary>
-    private static bool CanQueueTransition(MapTransitionCoordinator Transitions, int CompletedIndex)
+    private static bool CanQueueTransition(MapRun Run, int CompletedIndex)
     {
-        MapTransitionCoordinator.TransitionLease Lease = Transitions.Lease;
+        MapTransitionCoordinator.TransitionLease Lease = Run.Transitions.Lease;
         switch (Lease.Current)
         {
             case MapTransitionCoordinator.TransitionLease.State.Reserved:
@@ -172,7 +181,7 @@ internal sealed class LazySlotGenerator
             case MapTransitionCoordinator.TransitionLease.State.ReplayScheduled:
                 return CompletedIndex == Map.Index;
             case MapTransitionCoordinator.TransitionLease.State.Idle:
-                return false;
+                return CompletedIndex == Map.Index && Run.HookedGeneration.TransitionBlocked;
             default:
                 throw new InvalidOperationException("A map run has an unknown transition lease state.");
         }
@@ -227,11 +236,13 @@ internal sealed class LazySlotGenerator
     }
 
     /// <summary>
-    /// Replays the lowest queued transition one frame after the previous transition ended.
+    /// Replays the lowest queued transition one frame after the previous transition ended, and not
+    /// before hooked generation stops blocking transitions.
     /// </summary>
     private static IEnumerator ReplayTransitionNextFrame(MapRun run)
     {
-        yield return null;
+        do yield return null;
+        while (ReferenceEquals(Map.CurrentRun, run) && run.Active && run.HookedGeneration.TransitionBlocked);
         // If the run was replaced or deactivated, the queue is dropped. A Reserved or Active lease
         // at that point is an error.
         if (!ReferenceEquals(Map.CurrentRun, run) || !run.Active)

@@ -114,6 +114,9 @@ public sealed class HookedPropTests
             Host.Program.RunFrames(60);
             Assert.Equal("tests/meadow", PrireVel.CurrentBiomeId);
             Assert.Equal(1, PrireVel.RequestPropGeneration("rocks"));
+            // Its campfire, lit while that generation runs, moves the run on once it is done.
+            RunTests.LightCampfire();
+            Assert.NotEqual("tests/meadow", PrireVel.CurrentBiomeId);
         }
         finally { LeaveTheMeadow(); }
     }
